@@ -93,7 +93,7 @@ public static class FrameDispatcher
                     yield return Reply(incoming, failure ?? Ok("Console token saved."));
                     break;
                 }
-            case Frame.PayloadOneofCase.Subscribe:
+            case Frame.PayloadOneofCase.SubscribeLogs:
             case Frame.PayloadOneofCase.Unsubscribe:
                 // Subscriptions are acknowledged without any change in the backend; pushed events
                 // do not depend on them.

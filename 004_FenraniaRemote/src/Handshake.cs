@@ -17,7 +17,7 @@ public static class Handshake
 
     /// <summary>
     /// Builds the <see cref="Hello" /> frame a client sends to open a connection.
-    /// Defaults to the <see cref="ClientType.Hub" /> client type with seq 1. Pass
+    /// Defaults to the <see cref="ClientType.DesktopAgent" /> client type with seq 1. Pass
     /// <paramref name="capabilities" /> to advertise optional features (e.g. "console").
     /// </summary>
     public static Frame BuildHello(
@@ -25,11 +25,11 @@ public static class Handshake
         string machineName,
         IEnumerable<string>? capabilities = null)
     {
-        // Always advertises the protocol version constant and the Hub client type.
+        // Always advertises the protocol version constant and the desktop-agent client type.
         var hello = new Hello
         {
             ProtocolVersion = ProtocolVersion,
-            ClientType = ClientType.Hub,
+            ClientType = ClientType.DesktopAgent,
             DeviceId = deviceId,
             MachineName = machineName,
         };

@@ -28,7 +28,7 @@ public sealed class RelayConnection : IDisposable
     private readonly SemaphoreSlim _sendGate = new(1, 1);
     private ClientWebSocket? _socket;
     private long _seq;
-    private SyncPhase _phase = SyncPhase.Disconnected;
+    private SyncPhase _phase = SyncState.Initial;
     private int _polling; // single-flight guard for the local backend poll timer
 
     public SyncPhase Phase => _phase;

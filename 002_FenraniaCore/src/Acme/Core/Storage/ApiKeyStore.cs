@@ -1,6 +1,6 @@
-namespace Acme.Core.Storage;
+namespace Fenrania.Core.Storage;
 
-using Acme.Core.Storage;
+using Fenrania.Core.Storage;
 
 /// <summary>
 /// Reads an optional API key/URL file sitting in the app's data folder — keeps secrets

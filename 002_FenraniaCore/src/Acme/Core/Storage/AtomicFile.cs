@@ -1,6 +1,6 @@
-namespace Acme.Core.Storage;
+namespace Fenrania.Core.Storage;
 
-using Acme.Core.Storage;
+using Fenrania.Core.Storage;
 
 /// <summary>
 /// Crash-safe file write: writes to a sibling <c>.tmp</c>, then moves it over the destination.

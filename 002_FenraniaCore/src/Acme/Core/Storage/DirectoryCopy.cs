@@ -1,4 +1,4 @@
-namespace Acme.Core.Storage;
+namespace Fenrania.Core.Storage;
 
 using System.IO;
 

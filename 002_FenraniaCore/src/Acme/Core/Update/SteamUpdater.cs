@@ -1,7 +1,7 @@
-namespace Acme.Core.Update;
+namespace Fenrania.Core.Update;
 
-using Acme.Core.Models;
-using Acme.Core.Steam;
+using Fenrania.Core.Models;
+using Fenrania.Core.Steam;
 
 public class SteamUpdater : IServerUpdater
 {

@@ -1,6 +1,6 @@
-namespace Acme.Core.Update;
+namespace Fenrania.Core.Update;
 
-using Acme.Core.Models;
+using Fenrania.Core.Models;
 
 public class UpdaterFactory
 {

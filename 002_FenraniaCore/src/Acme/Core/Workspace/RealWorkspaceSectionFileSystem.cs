@@ -1,7 +1,7 @@
-namespace Acme.Core.Workspace;
+namespace Fenrania.Core.Workspace;
 
 using System.IO;
-using Acme.Core.Storage;
+using Fenrania.Core.Storage;
 
 public sealed class RealWorkspaceSectionFileSystem : IWorkspaceSectionFileSystem
 {

@@ -1,4 +1,4 @@
-namespace Acme.Core.Workspace;
+namespace Fenrania.Core.Workspace;
 
 using System;
 using System.Collections.Generic;

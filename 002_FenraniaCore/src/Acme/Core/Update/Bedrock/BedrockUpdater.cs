@@ -1,8 +1,8 @@
-namespace Acme.Core.Update.Bedrock;
+namespace Fenrania.Core.Update.Bedrock;
 
 using System.IO;
-using Acme.Core.Models;
-using Acme.Core.Steam;
+using Fenrania.Core.Models;
+using Fenrania.Core.Steam;
 
 public class BedrockUpdater : IServerUpdater
 {

@@ -1,4 +1,4 @@
-namespace Acme.Core.Update.Bedrock;
+namespace Fenrania.Core.Update.Bedrock;
 
 using System.IO;
 using System.Net.Http;
