@@ -17,7 +17,7 @@ using Fenrania.Core.Mods;
 using Fenrania.Core.Steam;
 
 
-public class AppController
+public partial class AppController
 {
     public EventLog EventLog => _eventLog;
 
