@@ -73,8 +73,8 @@ public sealed partial class MainWindow : Window
                     // The catalog's pinned package name is tried first. If there is no pin, or the
                     // pin is missing from the index, the BepInExPack listing with the highest
                     // rating is used.
-                    var listing = (pinned != null ? index.FirstOrDefault(l => l.FullName == pinned) : null)
-                        ?? index.Where(m => m.FullName.Contains("BepInExPack", StringComparison.OrdinalIgnoreCase)).OrderByDescending(m => m.RatingScore).FirstOrDefault();
+                    var listing = (pinned != null ? index.FirstOrDefault(l => l.ItemId == pinned) : null)
+                        ?? index.Where(m => m.ItemId.Contains("BepInExPack", StringComparison.OrdinalIgnoreCase)).OrderByDescending(m => m.Score).FirstOrDefault();
                     if (listing == null) { StatusText.Text = "BepInEx package not found for this game"; return; }
                     var path = await _mods.DownloadZipAsync(listing.DownloadUrl);
                     if (path == null) { StatusText.Text = "Download failed"; return; }

@@ -104,7 +104,7 @@ public sealed class ModUpdateChecker
         var ts = new ThunderstoreClient(_http, null);
         var index = await ts.GetIndexAsync(game.Community).ConfigureAwait(false);
         foreach (var l in index)
-            if (l.FullName == fullName)
+            if (l.ItemId == fullName)
                 return string.IsNullOrWhiteSpace(l.Version) ? null : l.Version;
         return null;
     }
@@ -146,11 +146,11 @@ public sealed class ModUpdateChecker
         var index = await ts.GetIndexAsync(game.Community).ConfigureAwait(false);
         foreach (var l in index)
         {
-            if (l.FullName != fullName) continue;
+            if (l.ItemId != fullName) continue;
             if (string.IsNullOrWhiteSpace(l.Version)) return null;
             // A listing with a blank version is treated as not found, the same as in
             // ThunderstoreLatestAsync.
-            return new ModInfo(l.Version, l.Name, l.Description, l.Owner, l.IconUrl, l.PackageUrl, l.Downloads, l.RatingScore);
+            return new ModInfo(l.Version, l.Name, l.Summary, l.Author, l.PreviewUrl, l.SourceUrl, l.Downloads, l.Score);
         }
         return null;
     }

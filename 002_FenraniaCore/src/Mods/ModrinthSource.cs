@@ -143,12 +143,12 @@ public sealed class ModrinthSource : IModSearchSource
             if (string.IsNullOrWhiteSpace(v)) return null;
 
             return new ModInfo(
-                LatestVersion: v,
-                Title: Str(root, "title"),
-                Description: Str(root, "description"),
+                Version: v,
+                Name: Str(root, "title"),
+                Summary: Str(root, "description"),
                 Author: Str(root, "team"),
-                IconUrl: HttpsOnly(Str(root, "icon_url")),
-                PageUrl: SlugUrl(Str(root, "slug")),
+                ImageUrl: HttpsOnly(Str(root, "icon_url")),
+                SourceUrl: SlugUrl(Str(root, "slug")),
                 Downloads: LongOf(root, "downloads")
             );
         }

@@ -1,0 +1,77 @@
+using Fenrania.Core.Query;
+
+namespace Fenrania.Core.Mods;
+
+/// <summary>
+/// Downloads the mods the store asks for, one at a time in request order, into
+/// {dataDir}/mods/staged/{server}/, hands each zip to the stager and records it in the downloads
+/// ledger. The mod is installed later, when the user confirms it for its server.
+/// </summary>
+public sealed class ModDownloadQueue
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromMinutes(5);
+    private readonly IModStager _stager;
+    private readonly IHttpGet _http;
+    private readonly string _stageDir;
+    private readonly ModDownloadHistory _history;
+    // One download at a time keeps a burst of clicks from saturating the connection.
+    private readonly SemaphoreSlim _one = new(1, 1);
+
+    public ModDownloadQueue(IModStager stager, string dataDir, IHttpGet? http = null)
+    {
+        _stager = stager;
+        _http = http ?? new HttpGet();
+        _stageDir = Path.Combine(dataDir, "mods", "staged");
+        _history = new ModDownloadHistory(dataDir);
+    }
+
+    /// <summary>Queues a download; the task ends when it is staged, or fails with the reason.</summary>
+    public async Task Enqueue(ModDownloadRequest request)
+    {
+        var l = request.Listing;
+        await _one.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var url = await ResolveUrlAsync(request).ConfigureAwait(false)
+                      ?? throw new InvalidOperationException("No download is offered for " + l.Name + ".");
+            var bytes = await _http.GetBytesAsync(url, null, Timeout).ConfigureAwait(false)
+                        ?? throw new InvalidOperationException("Download failed: " + l.Name + ".");
+            var dir = Path.Combine(_stageDir, ModPathSafety.SanitizeName(request.ServerId));
+            Directory.CreateDirectory(dir);
+            var zip = Path.Combine(dir, ModPathSafety.SanitizeName(l.ItemId + "-" + l.Version) + ".zip");
+            await File.WriteAllBytesAsync(zip, bytes).ConfigureAwait(false);
+            _stager.Stage(request, zip);
+            _history.Append(Entry(request, null));
+        }
+        catch (Exception ex)
+        {
+            _history.Append(Entry(request, ex.Message));
+            throw;
+        }
+        finally { _one.Release(); }
+    }
+
+    private static ModDownloadHistoryEntry Entry(ModDownloadRequest r, string? error) =>
+        new(r.ServerId, r.ServerName, r.Listing.Name, r.Listing.ItemId, r.Listing.Version, r.Listing.Source, DateTime.UtcNow, error);
+
+    /// <summary>Thunderstore and mod.io listings carry their file link; Modrinth and Nexus are asked for it.</summary>
+    private async Task<string?> ResolveUrlAsync(ModDownloadRequest r)
+    {
+        var l = r.Listing;
+        if (!string.IsNullOrEmpty(l.DownloadUrl)) return l.DownloadUrl;
+        var id = l.ItemId[(l.ItemId.IndexOf('-') + 1)..];
+        switch (l.Source)
+        {
+            case ModSourceKind.Modrinth:
+                return await new ModrinthSource(_http).ResolveDownloadUrlAsync(id).ConfigureAwait(false);
+            case ModSourceKind.Modio:
+                return await new ModioSource(_http).ResolveDownloadUrlAsync(r.Game.SourceRef, id).ConfigureAwait(false);
+            case ModSourceKind.NexusMods:
+                // "nexus-{domain}-{id}": the id follows the last hyphen, as ModUpdateChecker reads it.
+                var cut = id.LastIndexOf('-');
+                return cut <= 0 ? null : await new NexusSource(_http).ResolveDownloadUrlAsync(id[..cut], id[(cut + 1)..]).ConfigureAwait(false);
+            default:
+                return null;
+        }
+    }
+}
