@@ -138,7 +138,7 @@ public sealed class ModrinthSource : IModSearchSource
             JsonElement latest = versionDoc.RootElement[0];
             if (!latest.TryGetProperty("version_number", out var vn) || vn.ValueKind != JsonValueKind.String) return null;
             string? v = vn.GetString();
-            // A blank version makes the whole ModInfo null, so LatestVersion is never empty in a
+            // A blank version makes the whole ModInfo null, so Version is never empty in a
             // returned result.
             if (string.IsNullOrWhiteSpace(v)) return null;
 
