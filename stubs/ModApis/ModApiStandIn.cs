@@ -27,19 +27,23 @@ public sealed class ModApiStandIn : IHttpGet
         public string Latest => Versions[0];
     }
 
-    public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan timeout = default) =>
+    public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null, string? bearerToken = null) =>
         Task.FromResult(Answer(new Uri(url)));
 
-    public Task<bool> ExistsAsync(string url, TimeSpan timeout) =>
+    public Task<bool> ExistsAsync(string url, TimeSpan? timeout = null) =>
         Task.FromResult(Answer(new Uri(url)) is not null || FileFor(new Uri(url)) is not null);
 
-    public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth, TimeSpan timeout)
+    public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null)
     {
         var file = FileFor(new Uri(url));
         if (file is null) return Task.FromResult<byte[]?>(null);
         _downloads.AddOrUpdate(Path.GetDirectoryName(file)!, 1, (_, n) => n + 1);
         return Task.FromResult<byte[]?>(File.ReadAllBytes(file));
     }
+
+    // These sites take no POSTs from the sources it stands in for.
+    public Task<string?> PostAsync(string url, string json, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) =>
+        Task.FromResult<string?>(null);
 
     private string? FileFor(Uri uri)
     {

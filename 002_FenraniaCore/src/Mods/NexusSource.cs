@@ -5,7 +5,7 @@ using Fenrania.Core.Storage;
 namespace Fenrania.Core.Mods;
 
 /// <summary>
-/// Nexus Mods: search through the public GraphQL API (parsed by <see cref="NexusParser"/>); a mod's
+/// Nexus Mods: search through the public GraphQL API (a POST) (parsed by <see cref="NexusParser"/>); a mod's
 /// version, info and download link through the keyed REST API. The key is the override when given,
 /// else the "nexus.key" file; without a key the keyed calls return null.
 /// </summary>
@@ -41,14 +41,18 @@ public sealed class NexusSource : IModSearchSource
                 ModSortKey.Updated => "updatedAt",
                 _ => "endorsements",
             };
-            var variables = JsonSerializer.Serialize(new Dictionary<string, object>
+            var body = JsonSerializer.Serialize(new
             {
-                ["filter"] = filter,
-                ["sort"] = new[] { new Dictionary<string, object> { [sortField] = new { direction = "DESC" } } },
-                ["count"] = PageSize,
-                ["offset"] = query.Page * PageSize,
+                query = gql,
+                variables = new Dictionary<string, object>
+                {
+                    ["filter"] = filter,
+                    ["sort"] = new[] { new Dictionary<string, object> { [sortField] = new { direction = "DESC" } } },
+                    ["count"] = PageSize,
+                    ["offset"] = query.Page * PageSize,
+                },
             });
-            var json = await _http.GetAsync($"{Api}/v2/graphql?query={Uri.EscapeDataString(gql)}&variables={Uri.EscapeDataString(variables)}", null, Timeout).ConfigureAwait(false);
+            var json = await _http.PostAsync(Api + "/v2/graphql", body, null, Timeout).ConfigureAwait(false);
             if (json is null) return empty;
             var (items, total) = NexusParser.Parse(json, gameRef);
             return new ModPage(items, total, query.Page, PageSize, (query.Page + 1) * PageSize < total);
