@@ -117,12 +117,12 @@ public static class ConsoleEndpoint
         catch { return (null, null); }
     }
 
-    private static bool IsEnabled(string? value) =>
+    internal static bool IsEnabled(string? value) =>
         value is not null && EnabledSpellings.Contains(value, StringComparer.OrdinalIgnoreCase);
     private static int ParsePort(string? value, int defaultPort) =>
         int.TryParse(value, out var p) && p > 0 ? p : defaultPort;
     // An exact-case match is preferred, so a case-only collision between two entries cannot pick the wrong one.
-    private static string? Get(IReadOnlyDictionary<string, string> configValues, string? key)
+    internal static string? Get(IReadOnlyDictionary<string, string> configValues, string? key)
     {
         // A profile that names no key reads as a missing value.
         if (key is null) return null;

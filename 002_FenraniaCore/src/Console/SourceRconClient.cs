@@ -11,8 +11,9 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
     // Packet kinds: 3 = auth request, 2 = exec command; the response end is framed by the empty SentinelId packet.
     private const int CommandId = 2;
     /// <summary>
-    /// The auth request reuses this value as its request id, so a successful auth reply echoes it
-    /// back; the collection loop stops on the first packet carrying it.
+    /// The id of the empty packet sent after the command; the server echoes it back after the
+    /// command's reply, so the collection loop stops on the first packet carrying it. (3 is also the
+    /// auth request's type, which is how the auth packet uses it.)
     /// </summary>
     private const int SentinelId = 3;
 
@@ -21,6 +22,7 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
     private readonly int _port;
     private readonly string _password;
     private readonly TimeSpan _timeout;
+    private byte[] _pending = [];
 
     private const string NoResponse = "No response from the server's RCON port.";
 
@@ -76,7 +78,7 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
 
             // 2. The command, bracketed by the empty SentinelId packet so the response end is unambiguous.
             await _conduit.WriteAsync(SourceRconPacket.Encode(2, CommandId, command), ct);
-            // Id 0 with kind 3 and an empty body; an echoed SentinelId ends collection, which a
+            // Id 3 with kind 0 and an empty body; an echoed SentinelId ends collection, which a
             // multi-packet command reply alone could not signal.
             await _conduit.WriteAsync(SourceRconPacket.Encode(3, 0, ""), ct);
 
@@ -125,18 +127,24 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
     /// <summary>Read the conduit until one whole packet is decoded; null when the read fails, times out, or the bytes aren't a packet.</summary>
     private async Task<(int Id, int Kind, string Body)?> ReadPacketAsync(TimeSpan timeout, CancellationToken ct)
     {
-        // Each call decodes from a single receive of at most 4096 bytes; a packet split across
-        // receives, or several packets in one receive, decode only as far as TryDecode allows.
-        var buffer = new byte[4096];
-        var read = await _conduit.ReadAsync(buffer, timeout, ct);
-        if (read <= 0)
+        // Bytes past one packet stay pending, so packets that share a receive (a multi-packet reply and the
+        // sentinel's echo) or one split across receives all decode.
+        int id, kind;
+        string body;
+        while (!SourceRconPacket.TryDecode(_pending, _pending.Length, out id, out kind, out body))
         {
-            return null;
+            var buffer = new byte[4096];
+            var read = await _conduit.ReadAsync(buffer, timeout, ct);
+            if (read <= 0)
+            {
+                return null;
+            }
+
+            _pending = [.. _pending, .. buffer.AsSpan(0, read)];
         }
 
-        return SourceRconPacket.TryDecode(buffer, read, out var id, out var kind, out var body)
-            ? (id, kind, body)
-            : null;
+        _pending = _pending[(4 + BitConverter.ToInt32(_pending, 0))..];
+        return (id, kind, body);
     }
 
     public void Dispose() => _conduit.Dispose();
