@@ -239,23 +239,23 @@ public sealed partial class ServerWorkspaceView : UserControl
 
         switch (target.Capability)
         {
-            case ConsoleCapabilityKind.Unsupported:
+            case ConsoleCapabilityKind.None:
                 SetConsoleInputState(false, "This game's server has no console protocol.");
                 break;
 
-            case ConsoleCapabilityKind.NeedsRconEnable:
+            case ConsoleCapabilityKind.SetupEnableInConfig:
                 ConsoleBannerHost.Children.Add(BuildEnableRconBanner());
                 SetConsoleInputState(false, "Enable RCON above — it takes effect on the next restart.");
                 break;
 
-            case ConsoleCapabilityKind.NeedsToken:
+            case ConsoleCapabilityKind.SetupTokenFromGame:
                 ConsoleBannerHost.Children.Add(BuildTokenBanner());
                 SetConsoleInputState(false, "Paste an API token above to use the console.");
                 break;
 
-            case ConsoleCapabilityKind.UseRcon:
-            case ConsoleCapabilityKind.UseApi:
-                // RCON and API consoles need a live process, so input stays disabled until the
+            case ConsoleCapabilityKind.Stdin:
+            case ConsoleCapabilityKind.Remote:
+                // Stdin, RCON and API consoles need a live process, so input stays disabled until the
                 // server runs. OnRowPropertyChanged re-evaluates this on start and stop.
                 if (!_row.IsRunning)
                 {

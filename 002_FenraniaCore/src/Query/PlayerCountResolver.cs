@@ -37,7 +37,7 @@ public sealed class PlayerCountResolver
         if (entry.AppId == PalworldAppId) return await PalworldAsync(entry, host, http);
 
         if (ConnectionInfo.ResolveQueryPort(entry, profile) is not { } port) return new(null, PlayerCountSource.None, "no query port");
-        var info = await ChallengedAsync(udp, host, port, A2SInfo.Request(), c => A2SInfo.IsChallenge(c, out var n) ? n : null, A2SInfo.Request);
+        var info = await ChallengedAsync(udp, host, port, A2SInfo.Request(), c => A2SInfo.IsChallenge(c, out var n) ? n : null, n => A2SInfo.Request(n));
         if (info is null || A2SInfo.Parse(info) is not { } count) return new(null, PlayerCountSource.A2S, "no reply");
         // Names are asked for only when someone is on; an empty server has none to give.
         IReadOnlyList<string>? names = null;
