@@ -70,6 +70,21 @@ public sealed class ConsoleControllerTests : IDisposable
         Assert.Equal("ran: status", result.Text);
     }
 
+    [Fact]
+    public void A_console_token_turns_an_api_console_from_setup_to_remote()
+    {
+        var game = _catalog.All.First(g => g.ConsoleTransport == "http-api" && string.IsNullOrEmpty(g.RconPasswordKey));
+        var entry = Register("api-server", game, "");
+        var before = _controller.ConsoleTargetFor(entry.Id);
+
+        _controller.SetConsoleToken(entry.Id, "token-from-the-game");
+        var after = _controller.ConsoleTargetFor(entry.Id);
+
+        Assert.Equal(ConsoleCapabilityKind.SetupTokenFromGame, before.Capability);
+        Assert.Equal(ConsoleCapabilityKind.Remote, after.Capability);
+        Assert.Equal("token-from-the-game", after.Password);
+    }
+
     private ServerEntry Register(string id, GameProfile game, string args)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "GameServer.exe" : "GameServer");
