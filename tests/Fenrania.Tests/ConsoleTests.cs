@@ -44,8 +44,8 @@ public class ConsoleTests
         var entry = new ServerEntry { Id = "q", AppId = 1, Args = $"-queryport {port}" };
 
         PlayerQueryResult result = new(null, PlayerCountSource.None, null);
-        // The query socket may bind a moment after the start line; a lost datagram is asked again.
-        for (var attempt = 0; attempt < 3 && result.Count is null; attempt++)
+        // The query socket may bind a moment after the start line; until it does, the query is asked again.
+        for (var deadline = DateTime.UtcNow.AddSeconds(5); result.Count is null && DateTime.UtcNow < deadline; await Task.Delay(50))
             result = await new PlayerCountResolver().ResolveAsync(entry, new GameProfile(), "127.0.0.1", new UdpQuery(), new HttpGet());
 
         Assert.Equal(new PlayerCount(3, 10), result.Count);
