@@ -65,7 +65,7 @@ public static class Composition
         // Account: platform config, embedded session store and the auth/entitlement clients.
         var pc = PlatformConfig.Load(appData);
         var httpGet = new HttpGet();
-        var sessionStore = new SessionStore(appData, new DpapiProtector());
+        var sessionStore = new SessionStore(appData, SecretProtectorFactory.Create(appData));
         var authClient = new SupabaseAuthClient(httpGet, pc);
         var entitlementClient = new EntitlementClient(httpGet, pc);
         var account = new AccountService(pc, authClient, entitlementClient, sessionStore);

@@ -47,7 +47,7 @@ public sealed class AccountService
 
     /// <summary>The single chokepoint for tier gating (D13) — combines the resolved
     /// snapshot with the user's concurrency-limit preference.</summary>
-    public EntitlementGate Gate() => new(Status.Snapshot, enforceConcurrencyLimit: _cfg.EnforceConcurrencyLimit);
+    public EntitlementGate Gate() => new(Status.Snapshot, enforce: _cfg.EnforceConcurrencyLimit);
 
     /// <summary>Current access token for authenticated requests (null when signed out).</summary>
     public string? AccessToken => _session?.AccessToken;
@@ -65,7 +65,7 @@ public sealed class AccountService
     /// Anonymous means Free caps, no snapshot source and no in-app purchase eligibility.
     /// </summary>
     static AccountStatus Anonymous() => new(AccountKind.Anonymous, null, null,
-        new EntitlementSnapshot(EffectiveCaps.Free, SnapshotSource.None, null, InAppPurchaseEligible: false), null);
+        new EntitlementSnapshot(EffectiveCaps.Free, EntitlementSource.None, null, InAppPurchaseEligible: false), null);
 
     void RaiseChanged()
     {

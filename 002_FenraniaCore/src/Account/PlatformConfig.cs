@@ -1,0 +1,48 @@
+using System.Text.Json;
+using Fenrania.Core.Json;
+
+namespace Fenrania.Core.Account;
+
+/// <summary>
+/// The platform settings from <c>platform.json</c>: the sign-in service, the entitlement API, the
+/// concurrency rule, the OAuth loopback port and the app update feed. Empty strings mean "not configured".
+/// </summary>
+public sealed record PlatformConfig
+{
+    public const string FileName = "platform.json";
+
+    /// <summary>Base URL of the sign-in (Supabase) service, e.g. <c>https://x.supabase.co</c>.</summary>
+    public string SupabaseUrl { get; init; } = "";
+    public string SupabaseAnonKey { get; init; } = "";
+    /// <summary>Base URL of the platform API that answers <c>/entitlements</c>.</summary>
+    public string ApiBaseUrl { get; init; } = "";
+    // On unless platform.json says otherwise: Free's one-server rule holds when the file is missing.
+    public bool EnforceConcurrencyLimit { get; init; } = true;
+    public int OverLimitGraceHours { get; init; } = 24;
+    public int LoopbackPort { get; init; } = 53682;
+    public string UpdateFeedUrl { get; init; } = "";
+
+    public bool HasAnonKey => !string.IsNullOrWhiteSpace(SupabaseAnonKey);
+
+    /// <summary>Where the OAuth provider sends the browser back; LoopbackListener listens on this path.</summary>
+    public string LoopbackRedirect => $"http://localhost:{LoopbackPort}/auth/callback/";
+
+    /// <summary>
+    /// Reads platform.json from the data folder (a per-machine override), else the copy shipped beside
+    /// the app; with neither, or an unreadable file, the defaults above (sign-in not configured).
+    /// </summary>
+    public static PlatformConfig Load(string dataDir)
+    {
+        foreach (var dir in new[] { dataDir, AppContext.BaseDirectory })
+        {
+            var path = Path.Combine(dir, FileName);
+            try
+            {
+                if (File.Exists(path))
+                    return JsonSerializer.Deserialize<PlatformConfig>(File.ReadAllText(path), JsonDefaults.Options) ?? new();
+            }
+            catch { /* unreadable: try the next place */ }
+        }
+        return new();
+    }
+}
