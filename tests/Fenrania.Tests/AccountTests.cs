@@ -75,7 +75,6 @@ public sealed class AccountTests : IDisposable
         var code = _service.LastCodeFor("bob@example.test")!;
         var wrong = await _auth.VerifyOtpAsync("bob@example.test", code == "000000" ? "000001" : "000000");
         Assert.False(wrong.Succeeded);
-        Assert.Equal(AuthErrorKind.Rejected, wrong.Error);
         Assert.Null(wrong.Session);
 
         var bare = PlatformConfig.Load(Path.Combine(_dir, "no-such-folder"));

@@ -6,8 +6,8 @@ namespace Fenrania.Core.Account;
 /// <summary>A signed-in session: the short-lived access JWT and the refresh token that renews it.</summary>
 public sealed record Session(string AccessToken, string RefreshToken, DateTime AccessExpiresUtc);
 
-/// <summary>Why a sign-in call failed: the service couldn't be reached, or it refused the request.</summary>
-public enum AuthErrorKind { Network, Rejected }
+/// <summary>Why a sign-in call failed.</summary>
+public enum AuthErrorKind { Network }
 
 /// <summary>Outcome of a sign-in call; <see cref="Session"/> is set exactly when it succeeded.</summary>
 public sealed record AuthResult(bool Succeeded, Session? Session, AuthErrorKind? Error, string? Message)

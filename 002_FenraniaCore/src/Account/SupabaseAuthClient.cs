@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using Fenrania.Core.Query;
 
@@ -10,11 +9,15 @@ namespace Fenrania.Core.Account;
 /// </summary>
 public sealed class SupabaseAuthClient
 {
-    // The shared IHttpGet only GETs, and every auth call is a POST, so requests go through this client.
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+    readonly IHttpGet _http;
     readonly PlatformConfig _cfg;
 
-    public SupabaseAuthClient(IHttpGet http, PlatformConfig cfg) => _cfg = cfg;
+    public SupabaseAuthClient(IHttpGet http, PlatformConfig cfg)
+    {
+        _http = http;
+        _cfg = cfg;
+    }
 
     string Base => _cfg.SupabaseUrl.TrimEnd('/') + "/auth/v1/";
 
@@ -46,18 +49,20 @@ public sealed class SupabaseAuthClient
 
     async Task<AuthResult> PostAsync(string path, object body, string? bearer, bool expectSession)
     {
+        // The service wants its anon key on every call; a signed-in call carries the user's token instead.
+        var headers = new Dictionary<string, string>
+        {
+            ["apikey"] = _cfg.SupabaseAnonKey,
+            ["Authorization"] = "Bearer " + (bearer ?? _cfg.SupabaseAnonKey),
+        };
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, Base + path) { Content = JsonContent.Create(body) };
-            req.Headers.Add("apikey", _cfg.SupabaseAnonKey);
-            req.Headers.Authorization = new("Bearer", bearer ?? _cfg.SupabaseAnonKey);
-            using var resp = await Http.SendAsync(req);
-            var text = await resp.Content.ReadAsStringAsync();
-            if (!resp.IsSuccessStatusCode)
-                return AuthResult.Fail((int)resp.StatusCode >= 500 ? AuthErrorKind.Network : AuthErrorKind.Rejected,
-                    ErrorMessage(text) ?? $"Sign-in failed ({(int)resp.StatusCode}).");
+            // IHttpGet answers null for a refusal and for an unreachable host alike.
+            var reply = await _http.PostAsync(Base + path, JsonSerializer.Serialize(body), headers, Timeout);
+            if (reply is null)
+                return AuthResult.Fail(AuthErrorKind.Network, "The sign-in service refused the request or couldn't be reached.");
             if (!expectSession) return new AuthResult(true, null, null, null);
-            return ParseSession(text) is { } s ? AuthResult.Ok(s)
+            return ParseSession(reply) is { } s ? AuthResult.Ok(s)
                 : AuthResult.Fail(AuthErrorKind.Network, "The sign-in service sent no session.");
         }
         catch (Exception ex) { return AuthResult.Fail(AuthErrorKind.Network, ex.Message); }
@@ -72,18 +77,5 @@ public sealed class SupabaseAuthClient
             ? DateTimeOffset.FromUnixTimeSeconds(sec).UtcDateTime
             : DateTime.UtcNow.AddSeconds(r.TryGetProperty("expires_in", out var ei) && ei.TryGetInt32(out var s) ? s : 3600);
         return new Session(at.GetString()!, rt.GetString()!, expires);
-    }
-
-    // GoTrue words its errors as msg, error_description or message depending on the endpoint.
-    static string? ErrorMessage(string json)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(json);
-            foreach (var name in new[] { "msg", "error_description", "message" })
-                if (doc.RootElement.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String) return v.GetString();
-        }
-        catch { }
-        return null;
     }
 }
