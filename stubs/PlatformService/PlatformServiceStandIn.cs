@@ -62,19 +62,20 @@ public sealed class PlatformServiceStandIn : IDisposable
     void Handle(HttpListenerContext ctx)
     {
         var req = ctx.Request;
-        var (status, body) = (500, (JsonNode?)null);
+        int status;
+        JsonNode? body;
         try
         {
-            var body0 = req.HasEntityBody ? JsonNode.Parse(new StreamReader(req.InputStream).ReadToEnd()) : null;
+            var input = req.HasEntityBody ? JsonNode.Parse(new StreamReader(req.InputStream).ReadToEnd()) : null;
             var path = req.Url!.AbsolutePath;
             var bearer = req.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a[7..] : null;
             if (path.StartsWith("/auth/v1/") && string.IsNullOrEmpty(req.Headers["apikey"]))
                 (status, body) = (401, Error("No API key found in request"));
             else (status, body) = (req.HttpMethod, path, req.QueryString["grant_type"]) switch
             {
-                ("POST", "/auth/v1/otp", _) => SendCode(Str(body0, "email")),
-                ("POST", "/auth/v1/verify", _) => Verify(Str(body0, "email"), Str(body0, "token")),
-                ("POST", "/auth/v1/token", "refresh_token") => Refresh(Str(body0, "refresh_token")),
+                ("POST", "/auth/v1/otp", _) => SendCode(Str(input, "email")),
+                ("POST", "/auth/v1/verify", _) => Verify(Str(input, "email"), Str(input, "token")),
+                ("POST", "/auth/v1/token", "refresh_token") => Refresh(Str(input, "refresh_token")),
                 ("POST", "/auth/v1/logout", _) => Logout(bearer),
                 ("GET", "/entitlements", _) => EntitlementsFor(bearer),
                 _ => (404, Error("Not found")),

@@ -4,14 +4,6 @@ using System.Text;
 
 namespace Fenrania.Core.Account;
 
-/// <summary>Protects secrets at rest for one Windows user.</summary>
-public interface IDataProtector
-{
-    string Protect(string plaintext);
-    /// <summary>Null when the text can't be decrypted (other user, other key, tampered).</summary>
-    string? Unprotect(string protectedText);
-}
-
 /// <summary>Windows DPAPI, bound to the current user's profile, so no key file needs keeping.</summary>
 [SupportedOSPlatform("windows")]
 public sealed class DpapiProtector : IDataProtector
