@@ -988,13 +988,13 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
             // Missing files abort the launch and mark the row not installed. A missing config only
             // warns, and the launch goes on. Any error in the check itself is ignored so it never
             // blocks a launch.
-            if (fingerprint.Status == Core.Install.FingerprintStatus.FilesMissing)
+            if (fingerprint.Status is Core.Install.FingerprintStatus.MissingExe or Core.Install.FingerprintStatus.ServerMissing)
             {
                 row.IsInstalled = false;
                 Status = $"{row.Name}: server files are missing — click INSTALL to download it again.";
                 return;
             }
-            if (fingerprint.Status == Core.Install.FingerprintStatus.ConfigMissing)
+            if (fingerprint.Status == Core.Install.FingerprintStatus.Mismatch)
                 Status = $"{row.Name}: config file missing — the server will regenerate it (or use Rescan).";
         }
         catch { }

@@ -345,7 +345,7 @@ public partial class AppController
                 if (!TrySaveFieldValue(f, req.FieldValues, out var val)) continue;
                 // Boolean arg fields are toggled as bare flags. Any other type is written as flag
                 // plus value. Only the exact value "true" turns a flag on.
-                newArgs = f.Type == ConfigFieldType.Boolean
+                newArgs = f.Type == ConfigFieldType.Toggle
                     ? LaunchArgs.SetFlag(newArgs, f.ArgFlag!, val == "true")
                     : LaunchArgs.Set(newArgs, f.ArgFlag!, val);
             }
@@ -515,7 +515,7 @@ public partial class AppController
     {
         if (f.ArgFlag is not null)
         {
-            if (f.Type == ConfigFieldType.Boolean)
+            if (f.Type == ConfigFieldType.Toggle)
                 return LaunchArgs.HasFlag(args, f.ArgFlag) ? "true" : "false";
             return LaunchArgs.Get(args, f.ArgFlag) ?? "";
         }

@@ -19,16 +19,16 @@ public interface IServerUpdater
         => Update(entry);
 
     /// <summary>
-    /// Update. <paramref name="validate"/> = steamcmd <c>validate</c>: re-checks every installed
+    /// Update. <paramref name="verify"/> = steamcmd <c>validate</c>: re-checks every installed
     /// file against Steam's manifest (and repairs / re-downloads bad ones) — the "verify game
     /// files" pass. Backends without such a pass ignore it.
     /// </summary>
-    UpdateOutcome Update(ServerEntry entry, bool validate, Action<string>? onOutputLine)
+    UpdateOutcome Update(ServerEntry entry, bool verify, Action<string>? onOutputLine)
         => Update(entry, onOutputLine);
 
     /// <summary>As the 3-arg overload, with a cancellation token (the Cancel button on the update window).</summary>
-    UpdateOutcome Update(ServerEntry entry, bool validate, Action<string>? onOutputLine, CancellationToken ct)
-        => Update(entry, validate, onOutputLine);
+    UpdateOutcome Update(ServerEntry entry, bool verify, Action<string>? onOutputLine, CancellationToken ct)
+        => Update(entry, verify, onOutputLine);
 
     /// <summary>
     /// Each overload drops the argument it cannot use: validate, then the output callback, then the
