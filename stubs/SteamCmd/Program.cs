@@ -1,10 +1,10 @@
 // Stand-in for SteamCMD (the real one can't be had here). Placed as <library>/steamcmd.sh (a wrapper script that cds
 // to its own folder and runs this program), it answers the commands Fenrania sends:
 //   +force_install_dir D  +login anonymous  +app_update N [-beta B] [validate]  +app_info_update 1  +app_info_print N  +quit
-// Its apps come from steamcmd-apps.txt beside it, one per line: "appid installdir buildid exe [branch=buildid ...]
-// [from:FILE]"; rewrite the file to publish a later build. An install writes the exe (a copy of FILE, e.g. a script
-// starting the game-server stand-in, else a small script naming the build) and steamapps/appmanifest_N.acf, printing
-// SteamCMD-style progress and Success/Error lines.
+// Its apps come from steamcmd-apps.txt beside it, one per line, tab-separated: appid, installdir, buildid, exe, then
+// optional branch=buildid and from:FILE; rewrite the file to publish a later build. An install writes the exe (a copy
+// of FILE, e.g. a script starting the game-server stand-in, else a small script naming the build) and
+// steamapps/appmanifest_N.acf, printing SteamCMD-style progress and Success/Error lines.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -103,7 +103,7 @@ static Dictionary<int, App> LoadApps(string path)
     if (!File.Exists(path)) return result;
     foreach (var line in File.ReadAllLines(path))
     {
-        var f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var f = line.Split('\t', StringSplitOptions.RemoveEmptyEntries);
         if (f.Length < 4 || f[0].StartsWith('#')) continue;
         // "public" comes first so it is the first branch listed, as in SteamCMD's output.
         var builds = new Dictionary<string, string> { ["public"] = f[2] };
