@@ -1,0 +1,230 @@
+// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
+#if INTEGRATION
+using System.IO.Compression;
+using Fenrania.Core.App;
+using Fenrania.Core.Catalog;
+using Fenrania.Core.Config;
+using Fenrania.Core.Console;
+using Fenrania.Core.Detection;
+using Fenrania.Core.Install;
+using Fenrania.Core.Models;
+using Fenrania.Core.Process;
+using Fenrania.Core.Steam;
+using Fenrania.Core.Storage;
+using Fenrania.Core.Update;
+using Fenrania.Core.Update.Bedrock;
+using Xunit;
+
+namespace Fenrania.Tests;
+
+/// <summary>Install, update and configure servers through AppController, with the SteamCMD stand-in as the library's SteamCMD.</summary>
+public class InstallTests
+{
+    private const int Palworld = 2394010; // a SteamCMD game whose config schema ships a default template
+
+    /// <summary>AppController joined as Composition.cs joins it, over a temporary data folder and library.</summary>
+    private sealed class Rig : IDisposable
+    {
+        public readonly string Root = Directory.CreateTempSubdirectory("fen-install-").FullName;
+        public readonly GameCatalog Catalog = GameCatalog.LoadBuiltIn();
+        public readonly AppController Controller;
+        public string Library => Path.Combine(Root, "Library");
+        private static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+
+        public Rig()
+        {
+            var data = Path.Combine(Root, "data");
+            Directory.CreateDirectory(Library);
+            var store = new ServerStore(data);
+            store.Save(store.Load() with { Settings = new AppSettings { LibraryRoot = Library } });
+            // The stand-in sits where SteamCmdPaths looks for SteamCMD, so nothing is downloaded.
+            Script(SteamCmdPaths.ExePath(Library), $"cd \"$(dirname \"$0\")\" && exec \"{Dotnet}\" \"{Built("SteamCmdStub.dll")}\" \"$@\"");
+            Script(Path.Combine(Root, "server.sh"), $"exec \"{Dotnet}\" \"{Built("GameServer.dll")}\" \"$@\"");
+            var launcher = new ServerLauncher(new ServerProcess(),
+                entry => ConsoleCommands.For(entry, Catalog.Find(entry.AppId)).Stop,
+                entry => Catalog.Find(entry.AppId)?.SteamLaunchAppId ?? 0);
+            var steam = new SteamCmd(Library, new ProcessRunner(), new HttpFileDownloader());
+            var updaters = new UpdaterFactory(new IServerUpdater[] { new SteamUpdater(steam), new BedrockUpdater(new MojangBedrockSource()) });
+            Controller = new AppController(store, Catalog, new FolderDetector(Catalog), updaters, launcher, data, new SystemClock());
+        }
+
+        private static string Built(string file) => Path.Combine(AppContext.BaseDirectory, file);
+
+        private static void Script(string path, string body)
+        {
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+        }
+
+        /// <summary>Makes the stand-in serve <paramref name="build"/> of a catalog game (its server exe starts the game-server stand-in).</summary>
+        public GameProfile Publish(int appId, string build, string branches = "")
+        {
+            var p = Catalog.Find(appId)!;
+            File.WriteAllText(Path.Combine(Library, "steamcmd-apps.txt"),
+                $"{appId}\t{p.InstallDir}\t{build}\t{p.ServerExe}\tfrom:{Path.Combine(Root, "server.sh")}\t{branches}\n");
+            return p;
+        }
+
+        public ServerEntry Installed(int appId, string build)
+        {
+            var p = Publish(appId, build);
+            var outcome = Controller.InstallByAppId(appId, p.Name, null);
+            Assert.True(outcome.Succeeded, outcome.Message);
+            return Controller.ListServers().Single(s => s.AppId == appId);
+        }
+
+        public ServerEntry Get(string id) => Controller.ListServers().Single(s => s.Id == id);
+
+        public void Dispose()
+        {
+            try { Controller.StopAllServers(); } catch { }
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public void Installing_an_app_through_SteamCMD_registers_it_with_the_installed_build()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        Assert.Equal("1001", e.LastKnownBuildId);
+        Assert.Equal(Path.Combine(rig.Library, "steamapps", "common", rig.Catalog.Find(Palworld)!.InstallDir), e.InstallPath);
+        Assert.True(File.Exists(Path.Combine(e.InstallPath, e.ServerExe)));
+        Assert.True(rig.Controller.IsInstalled(e.Id));
+    }
+
+    [Fact]
+    public void A_later_build_shows_as_an_update_and_updating_brings_it_while_a_cancelled_update_changes_nothing()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        rig.Publish(Palworld, "1002");
+        Assert.Equal(new VersionStatus("1001", "1002", true), rig.Controller.GetVersionStatus(e.Id));
+
+        var cancelled = rig.Controller.UpdateServer(e.Id, null, new CancellationToken(true));
+        Assert.False(cancelled.Succeeded);
+        Assert.Equal("1001", rig.Get(e.Id).LastKnownBuildId);
+
+        var outcome = rig.Controller.UpdateServer(e.Id, null);
+        Assert.True(outcome.Succeeded, outcome.Message);
+        Assert.Equal("1002", rig.Get(e.Id).LastKnownBuildId);
+        Assert.False(rig.Controller.GetAllRemoteInfo().Single().Remote.Version.UpdateAvailable);
+    }
+
+    [Fact]
+    public void An_update_that_finds_its_game_files_gone_downloads_them_again()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        // SteamCMD trusts its manifest and calls this "already up to date"; the update must notice the missing folder.
+        Directory.Delete(e.InstallPath, true);
+        Assert.True(rig.Controller.UpdateServer(e.Id, null).Succeeded);
+        Assert.True(File.Exists(Path.Combine(e.InstallPath, e.ServerExe)));
+    }
+
+    [Fact]
+    public void A_beta_branch_is_offered_and_updating_on_it_installs_its_build()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        rig.Publish(Palworld, "1001", "experimental=2000");
+        Assert.Equal(new[] { "public", "experimental" }, rig.Controller.AvailableBranches(e.Id));
+        rig.Controller.SetBranch(e.Id, "experimental");
+        Assert.True(rig.Controller.UpdateServer(e.Id, null).Succeeded);
+        Assert.Equal("2000", rig.Get(e.Id).LastKnownBuildId);
+    }
+
+    [Fact]
+    public void Repair_verifies_and_restores_a_damaged_server_file()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        var exe = Path.Combine(e.InstallPath, e.ServerExe);
+        var good = File.ReadAllText(exe);
+        File.WriteAllText(exe, "damaged");
+        Assert.True(rig.Controller.RepairServer(e.Id, null).Succeeded);
+        Assert.Equal(good, File.ReadAllText(exe));
+    }
+
+    [Fact]
+    public void A_local_zip_installs_by_the_download_path()
+    {
+        using var rig = new Rig();
+        var p = rig.Catalog.All.First(g => g.Acquire == "download" && g.ServerFile is null);
+        var zip = Path.Combine(rig.Root, "server.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(z.CreateEntry(string.IsNullOrEmpty(p.ServerSubdir) ? p.ServerExe : p.ServerSubdir + "/" + p.ServerExe).Open()))
+                w.Write("server");
+
+        var outcome = rig.Controller.InstallByDownload(p, zip);
+        Assert.True(outcome.Succeeded, outcome.Message);
+        var e = rig.Controller.ListServers().Single();
+        Assert.Equal("server", File.ReadAllText(Path.Combine(e.InstallPath, p.ServerExe)));
+        Assert.False(rig.Controller.InstallByDownload(p, zip).Succeeded); // the same game is not added twice
+    }
+
+    [Fact]
+    public void A_config_reads_as_a_form_saves_in_its_format_is_refused_while_running_and_restores_defaults()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        // The game ships a default settings file; the config is made from it on first read.
+        File.WriteAllText(Path.Combine(e.InstallPath, "DefaultPalWorldSettings.ini"),
+            "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"Default Server\",ServerPlayerMaxNum=32)\n");
+        var config = Path.Combine(e.InstallPath, "Pal", "Saved", "Config", "WindowsServer", "PalWorldSettings.ini");
+
+        var form = rig.Controller.GetConfig(e.Id).Form!;
+        Assert.Equal(config, form.FilePath);
+        Assert.Equal("Default Server", form.Fields.Single(f => f.Field.Key == "ServerName").Value);
+
+        rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = "Mine" }));
+        Assert.Contains("OptionSettings=(ServerName=\"Mine\",ServerPlayerMaxNum=32", File.ReadAllText(config));
+
+        rig.Controller.LaunchServer(e.Id);
+        Assert.Throws<InvalidOperationException>(() =>
+            rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = "Other" })));
+        rig.Controller.StopServer(e.Id);
+        Assert.Contains("ServerName=\"Mine\"", File.ReadAllText(config));
+
+        // Each save keeps a backup named to the second; wait for the next second before saving again.
+        Thread.Sleep(1100);
+        var defaults = rig.Controller.GetConfigDefaults(e.Id);
+        rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = defaults["ServerName"] }));
+        Assert.Contains("ServerName=\"Default Server\"", File.ReadAllText(config));
+    }
+
+    [Fact]
+    public void Rescan_records_the_curated_config_and_the_fingerprint_tells_what_went_missing()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        var config = Path.Combine(e.InstallPath, "Pal", "Saved", "Config", "WindowsServer", "PalWorldSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"x\")\n");
+        Directory.CreateDirectory(Path.Combine(e.InstallPath, "Pal", "Saved", "SaveGames")); // the curated save folder
+
+        var profile = rig.Controller.RescanProfile(e.Id);
+        Assert.Equal(ProfileSource.Static, profile.Source);
+        Assert.Contains(profile.ConfigFiles, c => c.Curated && c.Keys.Count > 0);
+        Assert.Equal(FingerprintStatus.Ok, rig.Controller.CheckFingerprint(e.Id).Status);
+
+        File.Delete(config);
+        Assert.Equal(FingerprintStatus.Mismatch, rig.Controller.CheckFingerprint(e.Id).Status);
+        File.Delete(Path.Combine(e.InstallPath, e.ServerExe));
+        Assert.Equal(FingerprintStatus.MissingExe, rig.Controller.CheckFingerprint(e.Id).Status);
+    }
+
+    [Fact]
+    public void Uninstall_removes_the_files_and_keeps_the_entry_until_it_is_removed()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        rig.Controller.UninstallServer(e.Id);
+        Assert.False(Directory.Exists(e.InstallPath));
+        Assert.False(File.Exists(Path.Combine(rig.Library, "steamapps", $"appmanifest_{Palworld}.acf")));
+        Assert.False(rig.Controller.IsInstalled(e.Id));
+        rig.Controller.RemoveServer(e.Id);
+        Assert.Empty(rig.Controller.ListServers());
+    }
+}
+#endif
