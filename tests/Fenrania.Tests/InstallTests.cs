@@ -214,6 +214,26 @@ public class InstallTests
         Assert.Equal(FingerprintStatus.MissingExe, rig.Controller.CheckFingerprint(e.Id).Status);
     }
 
+    /// <summary>Config writes as a server's first boot makes them: one at the moment watching starts.</summary>
+    private sealed class FirstBootWrites : IConfigEventSource
+    {
+        public DateTime? LastEventUtc { get; private set; }
+        public void Start(IReadOnlyList<string> watchDirs) => LastEventUtc = DateTime.UtcNow;
+        public void Stop() { }
+    }
+
+    [Fact]
+    public void Priming_boots_the_server_until_its_config_writes_settle_then_stops_it_and_keeps_the_profile()
+    {
+        using var rig = new Rig();
+        var e = rig.Installed(Palworld, "1001");
+        var profile = rig.Controller.PrimeInstall(e.Id, new FirstBootWrites(), TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(20),
+            () => Thread.Sleep(20));
+        Assert.Equal(ProfileSource.FromPrime, profile.Source);
+        Assert.Equal(ProfileSource.FromPrime, rig.Controller.ProfileFor(e.Id)!.Source);
+        Assert.False(rig.Controller.IsServerRunning(e.Id));
+    }
+
     [Fact]
     public void Uninstall_removes_the_files_and_keeps_the_entry_until_it_is_removed()
     {
