@@ -14,6 +14,8 @@ public enum ConfigFormat { Json, Properties, Ini, KeyValueIni, Xml, Args }
 /// </summary>
 public sealed class ConfigField
 {
+    // The schemas name the flag and the mirrored key as ArgNameWhenTrue / ClearWhenValueFalse; config editing reads them
+    // as ArgFlag / MirrorsPresenceOf.
     public ConfigField(string label, string key, ConfigFieldType type, string[]? choices = null,
         string? ClearWhenValueFalse = null, string? ArgNameWhenTrue = null)
     {
@@ -40,6 +42,8 @@ public sealed class ConfigField
 /// </summary>
 public sealed class ConfigSchema
 {
+    // The registry passes DataRoot / InitialDefaultFile / DefaultConfigFileContent; config editing reads them under the
+    // names below.
     public ConfigSchema(string relativePath, ConfigFormat format, IReadOnlyList<ConfigField> fields,
         DataRoot DataRoot = DataRoot.Install, string? InitialDefaultFile = null,
         Func<string, string>? DefaultConfigFileContent = null)
