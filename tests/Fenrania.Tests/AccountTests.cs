@@ -21,8 +21,7 @@ public sealed class AccountTests : IDisposable
     {
         Directory.CreateDirectory(_dir);
         File.WriteAllText(Path.Combine(_dir, PlatformConfig.FileName), $$"""
-            { "SupabaseUrl": "{{_service.BaseUrl}}", "SupabaseAnonKey": "anon", "ApiBaseUrl": "{{_service.BaseUrl}}",
-              "OverLimitGraceHours": 2 }
+            { "SupabaseUrl": "{{_service.BaseUrl}}", "SupabaseAnonKey": "anon", "ApiBaseUrl": "{{_service.BaseUrl}}" }
             """);
         _cfg = PlatformConfig.Load(_dir);
         _auth = new SupabaseAuthClient(new HttpGet(), _cfg);
@@ -79,7 +78,6 @@ public sealed class AccountTests : IDisposable
 
         var bare = PlatformConfig.Load(Path.Combine(_dir, "no-such-folder"));
         Assert.False(bare.HasAnonKey);
-        Assert.True(bare.EnforceConcurrencyLimit);
     }
 
     [Fact]
@@ -98,7 +96,7 @@ public sealed class AccountTests : IDisposable
         ReconcileDecision Evaluate(DateTime at) => OverLimitReconciler.Evaluate(snapshot, _cfg.EnforceConcurrencyLimit,
             running, 1, new OverLimitStore(_dir).Load(), at, _cfg.OverLimitGraceHours);
         var grace = Assert.IsType<ReconcileDecision.EnterGrace>(Evaluate(now));
-        Assert.Equal(now.AddHours(2), grace.DeadlineUtc);
+        Assert.Equal(now.AddHours(24), grace.DeadlineUtc);
         new OverLimitStore(_dir).Save(new OverLimitState(true, grace.DeadlineUtc, null, grace.Reason));
         Assert.IsType<ReconcileDecision.HoldGrace>(Evaluate(now.AddHours(1)));
 

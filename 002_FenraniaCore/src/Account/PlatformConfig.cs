@@ -16,9 +16,10 @@ public sealed record PlatformConfig
     public string SupabaseAnonKey { get; init; } = "";
     /// <summary>Base URL of the platform API that answers <c>/entitlements</c>.</summary>
     public string ApiBaseUrl { get; init; } = "";
-    // On unless platform.json says otherwise: Free's one-server rule holds when the file is missing.
-    public bool EnforceConcurrencyLimit { get; init; } = true;
-    public int OverLimitGraceHours { get; init; } = 24;
+    // The plan's limits are not settings: no platform.json turns Free's one-server rule off or
+    // stretches its grace period.
+    public bool EnforceConcurrencyLimit => true;
+    public int OverLimitGraceHours => 24;
     public int LoopbackPort { get; init; } = 53682;
     public string UpdateFeedUrl { get; init; } = "";
 
