@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Markup;
 namespace Fenrania.App
 {
     /// <summary>Application entry: installs crash logging and opens the main window.</summary>
-    public class App : Microsoft.UI.Xaml.Application, IXamlMetadataProvider
+    public partial class App : Microsoft.UI.Xaml.Application, IXamlMetadataProvider
     {
         private Microsoft.UI.Xaml.Window _window;
 
