@@ -2,6 +2,7 @@
 // (*.g.i.cs, *.g.cs, XamlTypeInfo.g.cs): each page's InitializeComponent and its x:Name fields.
 // XamlCompiler.exe cannot run on Linux, so this lets the app's C# compile there; it follows the
 // .xaml files (x:Class, x:Name, element type) and is never built on Windows.
+#nullable disable
 #pragma warning disable CS0169, CS0649
 
 namespace Fenrania.App

@@ -35,9 +35,10 @@ public sealed partial class TaskbarIcon : FrameworkElement
         if (_hwnd != 0) return;
         // One window procedure for the element's life: the registered class keeps pointing at it.
         _proc ??= OnMessage;
-        var cls = new WndClass { lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc), lpszClassName = "FenraniaTrayIcon" + Environment.ProcessId };
-        RegisterClassW(ref cls);
-        _hwnd = CreateWindowExW(0, cls.lpszClassName, "", 0, 0, 0, 0, 0, -3 /* HWND_MESSAGE */, 0, 0, 0);
+        var module = GetModuleHandleW(null);
+        var cls = new WndClass { lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc), hInstance = module, lpszClassName = "FenraniaTrayIcon" + Environment.ProcessId };
+        RegisterClassW(ref cls); // fails harmlessly when the class is already registered
+        _hwnd = CreateWindowExW(0, cls.lpszClassName, "", 0, 0, 0, 0, 0, -3 /* HWND_MESSAGE */, 0, module, 0);
         var data = Data(NifMessage | NifTip);
         // ms-appx:/// names a file under the app folder in an unpackaged app.
         if (IconSource is BitmapImage { UriSource: { } uri })
@@ -102,6 +103,7 @@ public sealed partial class TaskbarIcon : FrameworkElement
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern ushort RegisterClassW(ref WndClass cls);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint CreateWindowExW(uint exStyle, string cls, string name, uint style, int x, int y, int w, int h, nint parent, nint menu, nint inst, nint param);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandleW(string? name);
     [DllImport("user32.dll")] private static extern bool DestroyWindow(nint hwnd);
     [DllImport("user32.dll")] private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint LoadImageW(nint inst, string name, uint type, int cx, int cy, uint load);
