@@ -15,7 +15,8 @@ public static class SteamAppSearch
         List<(string Name, string Icon)> hits;
         try
         {
-            hits = JsonDocument.Parse(json).RootElement.EnumerateArray()
+            using var doc = JsonDocument.Parse(json);
+            hits = doc.RootElement.EnumerateArray()
                 .Select(h => (Name: Text(h, "name"), Icon: Text(h, "icon")))
                 .Where(h => h.Icon.Length > 0).ToList();
         }

@@ -32,10 +32,11 @@ public static class SteamGridDb
     {
         try
         {
-            var root = JsonDocument.Parse(json).RootElement;
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
             return root.TryGetProperty("success", out var ok) && ok.ValueKind == JsonValueKind.True
                 && root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Array
-                ? data.EnumerateArray().ToList() : null;
+                ? data.EnumerateArray().Select(e => e.Clone()).ToList() : null;
         }
         catch (JsonException) { return null; }
     }

@@ -14,6 +14,7 @@ namespace Fenrania.Core.Net;
 public sealed class Upnp
 {
     private static readonly IPEndPoint SsdpMulticast = new(IPAddress.Parse("239.255.255.250"), 1900);
+    // Its own client: SOAP needs a text/xml body and a SOAPAction header, which IHttpGet's JSON POST can't send.
     private static readonly HttpClient Http = new();
     private readonly Uri _controlUrl;
     private readonly string _serviceType;
