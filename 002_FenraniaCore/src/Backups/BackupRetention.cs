@@ -1,6 +1,4 @@
 using Fenrania.Core.App;
-using Fenrania.Core.Files;
-using Fenrania.Core.Servers;
 
 namespace Fenrania.Core.Backups;
 
@@ -197,9 +195,9 @@ public sealed class BackupService
                 CopyPath(source, target.AbsolutePath);
             }
 
-            // A backup with Unknown integrity is still restored, but the message tells the user it
-            // was never verified.
-            string note = integrity == BackupIntegrity.Unknown
+            // A backup with Unverified integrity (no manifest) is still restored, but the message
+            // tells the user it was never verified.
+            string note = integrity == BackupIntegrity.Unverified
                 ? "Restored — this backup predates integrity checks and could not be verified."
                 : "Restored successfully.";
             return new BackupResult(true, note, backupId, snapshot.BackupId);
@@ -215,7 +213,7 @@ public sealed class BackupService
                 : " ROLLBACK FAILED for: " + string.Join(", ", rollbackFailures.Select(t => t.RelKey)) +
                   " — live files may be in a mixed state; the pre-restore snapshot is still available for manual recovery.";
             // The snapshot id is returned on failure too, so the caller can recover manually.
-            return new BackupResult(false, "Restore failed: " + ex.Message + "." + rollbackNote, SnapshotId: snapshot.BackupId);
+            return new BackupResult(false, "Restore failed: " + ex.Message + "." + rollbackNote, PreRestoreSnapshotId: snapshot.BackupId);
         }
     }
 

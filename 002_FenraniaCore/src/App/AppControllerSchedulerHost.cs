@@ -1,0 +1,115 @@
+using Fenrania.Core.Scheduling;
+
+namespace Fenrania.Core.App;
+
+/// <summary>
+/// Carries out scheduled actions on the app's own servers through <see cref="AppController"/>, keeping the hosting
+/// supervisor told, so a scheduled stop is not taken for a crash and a managed server is not relaunched mid-backup.
+/// </summary>
+public sealed class AppControllerSchedulerHost : ISchedulerHost
+{
+    /// <summary>How long a stop may take before the action is reported as failed (as long as a manual stop waits).</summary>
+    private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(20);
+
+    private readonly AppController _controller;
+    private readonly EventLog _log;
+    private readonly HostingSupervisor? _supervisor;
+
+    public AppControllerSchedulerHost(AppController controller, EventLog log, HostingSupervisor? supervisor)
+    {
+        _controller = controller;
+        _log = log;
+        _supervisor = supervisor;
+    }
+
+    public Task RestartAsync(string serverId) => Task.Run(async () =>
+    {
+        await StopAndWaitAsync(serverId);
+        _controller.LaunchServer(serverId);
+        _log.Append(serverId, ServerEventKind.Started, "A scheduled task restarted the server");
+    });
+
+    public Task StartAsync(string serverId) => Task.Run(() =>
+    {
+        if (_controller.IsServerRunning(serverId)) return;
+        _controller.LaunchServer(serverId);
+        _log.Append(serverId, ServerEventKind.Started, "A scheduled task started the server");
+    });
+
+    public Task StopAsync(string serverId) => Task.Run(async () =>
+    {
+        await StopAndWaitAsync(serverId);
+        _log.Append(serverId, ServerEventKind.Stopped, "A scheduled task stopped the server");
+    });
+
+    /// <summary>Backs up (which stops the server), applies the server's retention, and brings it back if it was up.</summary>
+    public Task BackupAsync(string serverId) => WhileSuspendedAsync(serverId, () =>
+    {
+        _controller.Backup(serverId);
+        _controller.PruneBackups(serverId);
+    });
+
+    public Task UpdateAsync(string serverId) => WhileSuspendedAsync(serverId, () =>
+    {
+        var outcome = _controller.UpdateServer(serverId);
+        _log.Append(serverId, ServerEventKind.Update, "Scheduled update: " + outcome.Message);
+        if (!outcome.Succeeded) throw new InvalidOperationException(outcome.Message);
+    });
+
+    public async Task ConsoleAsync(string serverId, string? command)
+    {
+        var result = await _controller.SendConsoleCommandAsync(serverId, command ?? "", "Scheduler");
+        if (!result.Ok) throw new InvalidOperationException(result.Error);
+    }
+
+    /// <summary>Sends the game's broadcast line; a stopped server or one without a console has nobody to warn.</summary>
+    public async Task AnnounceAsync(string serverId, string message)
+    {
+        if (!_controller.IsServerRunning(serverId)) return;
+        var console = _controller.ConsoleCommandsFor(serverId);
+        if (!console.HasConsole) return;
+        await _controller.SendConsoleCommandAsync(serverId, console.BroadcastLine(message), "Scheduler");
+        _log.Append(serverId, ServerEventKind.Broadcast, $"Announced to players: \"{message}\"");
+    }
+
+    /// <summary>0 for a stopped server; otherwise the live count, or null when the server can't be asked.</summary>
+    public int? PlayersOnline(string serverId) =>
+        Task.Run(() => _controller.PlayersOnlineAsync(serverId)).GetAwaiter().GetResult();
+
+    public void Log(string serverId, string message) => _log.Append(serverId, ServerEventKind.Note, message);
+
+    private async Task StopAndWaitAsync(string serverId)
+    {
+        if (!_controller.IsServerRunning(serverId)) return;
+        // Flagged first, so the exit is not logged as a crash or answered with a supervisor relaunch.
+        _supervisor?.NotifyExpectedStop(serverId);
+        _controller.StopServer(serverId);
+        var deadline = DateTime.UtcNow + StopTimeout;
+        while (_controller.IsServerRunning(serverId))
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The server did not stop in time.");
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>
+    /// Runs an action that stops the server with the supervisor suspended (as the manual backup and update do), then
+    /// relaunches the server if it was running before, so a nightly job does not leave it down.
+    /// </summary>
+    private Task WhileSuspendedAsync(string serverId, Action action) => Task.Run(() =>
+    {
+        var wasRunning = _controller.IsServerRunning(serverId);
+        _supervisor?.Suspend(serverId);
+        if (wasRunning) _supervisor?.NotifyExpectedStop(serverId);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            // Also after a failed update: the old build is still there to run.
+            try { if (wasRunning && !_controller.IsServerRunning(serverId)) _controller.LaunchServer(serverId); }
+            finally { _supervisor?.Resume(serverId); }
+        }
+    });
+}
