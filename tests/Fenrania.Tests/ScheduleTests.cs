@@ -172,13 +172,15 @@ public sealed class ScheduleJobTests : IDisposable
         Assert.Equal("skipped (players online)", controller.Schedules("gs").Single().LastResult);
         Assert.Same(first, controller.RunningHandle("gs"));
 
-        await controller.SendConsoleCommandAsync("gs", "players 0", "You");
+        controller.RunningHandle("gs")!.SendLine("players 0");
+        await Task.Delay(300);
         clock.UtcNow = clock.UtcNow.AddHours(6);
         await scheduler.TickAsync();
 
         Assert.Equal("ok", controller.Schedules("gs").Single(t => t.Id == task.Id).LastResult);
         Assert.True(controller.IsServerRunning("gs"));
         Assert.NotSame(first, controller.RunningHandle("gs"));
+        Assert.Contains(controller.EventLog.Read("gs"), e => e.Message == "A scheduled task restarted the server");
     }
 
     private static int FreeUdpPort()

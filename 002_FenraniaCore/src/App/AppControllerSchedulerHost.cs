@@ -62,13 +62,12 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         if (!result.Ok) throw new InvalidOperationException(result.Error);
     }
 
-    /// <summary>Sends the game's broadcast line; a stopped server or one without a console has nobody to warn.</summary>
+    /// <summary>Sends the game's say line; a stopped server or a game without one has nobody to warn.</summary>
     public async Task AnnounceAsync(string serverId, string message)
     {
         if (!_controller.IsServerRunning(serverId)) return;
-        var console = _controller.ConsoleCommandsFor(serverId);
-        if (!console.HasConsole) return;
-        await _controller.SendConsoleCommandAsync(serverId, console.BroadcastLine(message), "Scheduler");
+        if (_controller.ConsoleCommandsFor(serverId).Say is not { } say) return;
+        await _controller.SendConsoleCommandAsync(serverId, say + message, "Scheduler");
         _log.Append(serverId, ServerEventKind.Broadcast, $"Announced to players: \"{message}\"");
     }
 
