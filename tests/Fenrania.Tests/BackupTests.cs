@@ -108,7 +108,7 @@ public sealed class BackupTests : IDisposable
 }
 
 /// <summary>An <see cref="AppController"/> wired as Composition.cs wires it, over a temp data dir and library.</summary>
-internal static class ControllerFixture
+internal static class BackupsComposition
 {
     public static AppController Build(string root, IClock clock)
     {
@@ -146,7 +146,7 @@ public sealed class BackupJobTests : IDisposable
         Directory.CreateDirectory(world);
         File.WriteAllText(Path.Combine(world, "level.dat"), "seed=7");
         File.WriteAllText(Path.Combine(install, "server.properties"), "gamemode=survival");
-        var controller = ControllerFixture.Build(_root, new SystemClock());
+        var controller = BackupsComposition.Build(_root, new SystemClock());
         controller.ConfirmAdd(new Fenrania.Core.Models.ServerEntry
         {
             Id = "bed", Name = "Bedrock", Kind = Fenrania.Core.Models.ServerKind.Bedrock, InstallPath = install,

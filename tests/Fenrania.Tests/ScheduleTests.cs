@@ -150,7 +150,7 @@ public sealed class ScheduleJobTests : IDisposable
     public async Task A_restart_waits_while_players_are_on_and_runs_once_they_left()
     {
         var clock = new StepClock();
-        var controller = _controller = ControllerFixture.Build(_root, clock);
+        var controller = _controller = BackupsComposition.Build(_root, clock);
         var query = FreeUdpPort();
         controller.ConfirmAdd(new Fenrania.Core.Models.ServerEntry
         {
