@@ -129,7 +129,8 @@ public sealed class ScheduleTests : IDisposable
     }
 }
 
-/// <summary>A schedule acting on a real (stand-in) server through AppControllerSchedulerHost, as Composition.cs joins it.</summary>
+/// <summary>A schedule acting on a real (stand-in) server through AppControllerSchedulerHost, as Composition.cs joins it.
+/// Uses RunTests' <c>StandInInstall</c> (helper "run"), a private copy of the stand-in.</summary>
 public sealed class ScheduleJobTests : IDisposable
 {
     private sealed class StepClock : IClock
@@ -139,10 +140,12 @@ public sealed class ScheduleJobTests : IDisposable
 
     private readonly string _root = Directory.CreateTempSubdirectory("fenrania-schedulejob-").FullName;
     private AppController? _controller;
+    private StandInInstall? _server;
 
     public void Dispose()
     {
         _controller?.StopAllServers();
+        _server?.Dispose();
         Directory.Delete(_root, recursive: true);
     }
 
@@ -152,12 +155,9 @@ public sealed class ScheduleJobTests : IDisposable
         var clock = new StepClock();
         var controller = _controller = BackupsComposition.Build(_root, clock);
         var query = FreeUdpPort();
-        controller.ConfirmAdd(new Fenrania.Core.Models.ServerEntry
-        {
-            Id = "gs", Name = "Stand-in", InstallPath = AppContext.BaseDirectory,
-            ServerExe = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "GameServer.exe" : "GameServer"),
-            Args = $"--players 2 --query-port {query} -queryport {query}",
-        });
+        // The stand-in ignores -queryport; the player-count query reads its port from there.
+        _server = new StandInInstall($"--players 2 --query-port {query} -queryport {query}");
+        controller.ConfirmAdd(_server.Entry("gs"));
         var first = controller.LaunchServer("gs");
         var task = controller.AddSchedule(new ScheduledTask
         {
