@@ -5,7 +5,7 @@ using Fenrania.Core.Query;
 public partial class AppController
 {
     /// <summary>Players on a server now, for skip-if-players schedules: 0 when it is stopped, null when its count can't be read.</summary>
-    public async Task<int?> PlayersOnlineAsync(string id)
+    internal async Task<int?> PlayersOnlineAsync(string id)
     {
         if (!IsServerRunning(id)) return 0;
         var entry = Get(id);
