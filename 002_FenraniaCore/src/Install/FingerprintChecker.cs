@@ -30,7 +30,7 @@ public static class FingerprintChecker
 
             missing.Add(p.Rel);
             // Eksik dosya InstallRoot-altındaki sunucu exe'si ise sunucu bulunamadı.
-            if (p.Root == DataPathRoot.InstallRoot &&
+            if (p.Root == DataRoot.Install &&
                 p.Rel.Replace('\\', '/') == exe)
                 serverMissing = true;
         }
