@@ -1,0 +1,140 @@
+// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
+#if INTEGRATION
+using Fenrania.Core.App;
+using Fenrania.Core.Catalog;
+using Fenrania.Core.Console;
+using Fenrania.Core.Detection;
+using Fenrania.Core.Instances;
+using Fenrania.Core.Models;
+using Fenrania.Core.Process;
+using Fenrania.Core.Storage;
+using Fenrania.Core.Update;
+using Xunit;
+
+namespace Fenrania.Tests;
+
+/// <summary>The library jobs through AppController, joined as Composition.cs joins it, over a temp data folder and library.</summary>
+public sealed class LibraryTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("fenrania-ac-").FullName;
+    private string DataDir => Path.Combine(_root, "data");
+    private string Library => Path.Combine(_root, "Library");
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private AppController Controller()
+    {
+        var store = new ServerStore(DataDir);
+        if (store.Load().Settings.LibraryRoot != Library)
+            store.Save(store.Load() with { Settings = new AppSettings { LibraryRoot = Library } });
+        var catalog = GameCatalog.LoadBuiltIn();
+        var launcher = new ServerLauncher(new ServerProcess(),
+            e => ConsoleCommands.For(e, catalog.Find(e.AppId)).Stop,
+            e => catalog.Find(e.AppId)?.SteamLaunchAppId ?? 0);
+        return new AppController(store, catalog, new FolderDetector(catalog),
+            new UpdaterFactory(Array.Empty<IServerUpdater>()), launcher, DataDir, new SystemClock());
+    }
+
+    [Fact]
+    public void Adding_by_folder_stores_the_detected_server_and_it_survives_a_reload()
+    {
+        var game = LibraryRuleTests.MakeSteamInstall(Path.Combine(_root, "Elsewhere"), 896660, "Valheim dedicated server", "valheim_server.exe");
+        var ac = Controller();
+
+        var draft = ac.PreviewAdd(game).Draft;
+        ac.ConfirmAdd(draft);
+
+        var stored = Assert.Single(Controller().ListServers());
+        Assert.Equal((draft.Id, "Valheim", game, "valheim_server.exe"), (stored.Id, stored.Name, stored.InstallPath, stored.ServerExe));
+    }
+
+    [Fact]
+    public void Renaming_a_server_trims_the_name_and_ignores_a_blank_one()
+    {
+        var ac = Controller();
+        ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 896660, "Valheim dedicated server", "valheim_server.exe")).Draft);
+        var id = ac.ListServers()[0].Id;
+
+        ac.RenameServer(id, "  Friday Night  ");
+        ac.RenameServer(id, "   ");
+
+        Assert.Equal("Friday Night", Controller().ListServers()[0].Name);
+    }
+
+    [Fact]
+    public void Moving_a_folder_into_the_library_moves_game_and_manifest_and_registers_it()
+    {
+        var oldSteam = Path.Combine(_root, "OldSteam");
+        LibraryRuleTests.MakeSteamInstall(oldSteam, 2394010, "PalServer", "PalServer.exe");
+
+        var result = Controller().Consolidate(oldSteam);
+
+        var moved = Path.Combine(Library, "steamapps", "common", "PalServer");
+        Assert.Equal((moved, (string?)null), (result.Report.MovedTo, result.Report.Warning));
+        Assert.True(File.Exists(Path.Combine(moved, "PalServer.exe")));
+        Assert.True(File.Exists(Path.Combine(Library, "steamapps", "appmanifest_2394010.acf")));
+        Assert.False(Directory.Exists(Path.Combine(oldSteam, "steamapps", "common", "PalServer")));
+        Assert.Equal(moved, Assert.Single(Controller().ListServers()).InstallPath);
+    }
+
+    [Fact]
+    public async Task First_run_scan_of_the_library_finds_the_install_and_knows_it_is_registered()
+    {
+        var game = LibraryRuleTests.MakeSteamInstall(Library, 2394010, "PalServer", "PalServer.exe");
+        var ac = Controller();
+        ac.ConfirmAdd(ac.PreviewAdd(game).Draft);
+
+        var found = new List<Fenrania.Core.FirstRun.FirstRunFinding>();
+        await foreach (var f in ac.CreateFirstRunScanner().ScanAsync(ac.FirstRunRootsToScan()))
+            if (f.InstallPath.StartsWith(_root, StringComparison.Ordinal)) found.Add(f);
+
+        Assert.Equal(new Fenrania.Core.FirstRun.FirstRunFinding("Palworld", 2394010, game, true), Assert.Single(found));
+    }
+
+    [Fact]
+    public void Instances_are_added_duplicated_with_their_own_ports_and_deleted()
+    {
+        var game = LibraryRuleTests.MakeSteamInstall(Library, 2394010, "PalServer", "PalServer.exe");
+        var saves = Path.Combine(game, "Pal", "Saved", "SaveGames");
+        Directory.CreateDirectory(saves);
+        File.WriteAllText(Path.Combine(saves, "world.sav"), "w");
+        var ac = Controller();
+        ac.ConfirmAdd(ac.PreviewAdd(game).Draft);
+        var source = ac.ListServers()[0];
+
+        var addedId = ac.AddInstance(source.Id);
+        var dupId = ac.DuplicateInstance(source.Id);
+
+        ServerEntry Row(string id) => ac.ListServers().Single(s => s.Id == id);
+        string Port(ServerEntry e) => System.Text.RegularExpressions.Regex.Match(e.Args, @"-port=(\d+)").Groups[1].Value;
+        var (src, added, dup) = (Row(source.Id), Row(addedId), Row(dupId));
+        Assert.Equal(3, new[] { Port(src), Port(added), Port(dup) }.Where(p => p != "").Distinct().Count());
+        Assert.All(new[] { src, added, dup }, e => Assert.Equal("g2394010", e.GroupId));
+        Assert.Equal("Palworld 1", src.InstanceLabel);
+        // A new instance starts with no world; a duplicate carries the source's.
+        Assert.False(File.Exists(Path.Combine(added.InstallPath, "Pal", "Saved", "SaveGames", "world.sav")));
+        Assert.True(File.Exists(Path.Combine(dup.InstallPath, "Pal", "Saved", "SaveGames", "world.sav")));
+
+        ac.DeleteInstance(dupId);
+        ac.DeleteInstance(addedId);
+
+        Assert.False(Directory.Exists(dup.InstallPath));
+        var last = Assert.Single(Controller().ListServers());
+        Assert.Equal((source.Id, (string?)null, (string?)null), (last.Id, last.GroupId, last.InstanceLabel));
+        Assert.True(File.Exists(Path.Combine(saves, "world.sav")));
+    }
+
+    [Fact]
+    public void Reordering_a_group_child_is_stored_and_shown_in_the_new_order()
+    {
+        var ac = Controller();
+        ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 2394010, "PalServer", "PalServer.exe")).Draft);
+        var first = ac.ListServers()[0].Id;
+        var second = ac.AddInstance(first);
+
+        ac.ApplySortOrder(ServerGrouping.ReorderWithinGroup(ac.ListServers(), second, 0));
+
+        Assert.Equal(new[] { second, first }, ServerGrouping.OrderedIds(Controller().ListServers()));
+    }
+}
+#endif
