@@ -22,6 +22,8 @@ public sealed record PlatformConfig
     public int OverLimitGraceHours => 24;
     public int LoopbackPort { get; init; } = 53682;
     public string UpdateFeedUrl { get; init; } = "";
+    /// <summary>WebSocket URL of the remote-control relay the agent dials out to; empty leaves remote control off.</summary>
+    public string RelayUrl { get; init; } = "";
 
     public bool HasAnonKey => !string.IsNullOrWhiteSpace(SupabaseAnonKey);
 
