@@ -34,13 +34,13 @@ public sealed class RelayStandIn : IAsyncDisposable
         _ = AcceptLoopAsync();
     }
 
-    /// <summary>Closes the agent's socket, as a relay restart would; the agent is expected to reconnect.</summary>
+    /// <summary>Closes the agent's socket, as a relay restart would: without waiting for the agent's answer. The agent is expected to reconnect.</summary>
     public async Task DropAgentAsync()
     {
         var agent = _agent;
         _agent = null;
         if (agent is { State: WebSocketState.Open })
-            await agent.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "relay restart", CancellationToken.None);
+            await agent.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "relay restart", CancellationToken.None);
     }
 
     private async Task AcceptLoopAsync()

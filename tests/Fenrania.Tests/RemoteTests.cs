@@ -123,12 +123,13 @@ public sealed class RemoteTests : IAsyncLifetime
     [Fact]
     public async Task A_controller_enables_rcon_and_a_console_command_gets_its_reply()
     {
-        var game = _catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
-        var entry = _install.Entry("r1") with { AppId = game.AppId, InstallPath = Path.Combine(_install.DataDir, "r1"),
+        const int Ark = 376030;   // an RCON game whose settings file the server writes on its first boot
+        var entry = _install.Entry("r1") with { AppId = Ark, InstallPath = Path.Combine(_install.DataDir, "r1"),
             ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe) };
-        Directory.CreateDirectory(entry.InstallPath);
+        var config = Path.Combine(entry.InstallPath, "ShooterGame", "Saved", "Config", "WindowsServer", "GameUserSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, "[ServerSettings]\n");
         _store.Upsert(entry);
-        _controller.EnsureConfigProvisioned("r1");
 
         var enabled = (await _client.AskAsync(new Frame { EnableRcon = new EnableRcon { Id = "r1" } })).Ack;
         Assert.True(enabled.Ok, enabled.Message);
