@@ -40,7 +40,8 @@ public sealed class RelayStandIn : IAsyncDisposable
         var agent = _agent;
         _agent = null;
         if (agent is { State: WebSocketState.Open })
-            await agent.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "relay restart", CancellationToken.None);
+            try { await agent.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "relay restart", CancellationToken.None); }
+            catch (WebSocketException) { /* the agent left first */ }
     }
 
     private async Task AcceptLoopAsync()

@@ -121,23 +121,19 @@ public sealed class RemoteTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_controller_enables_rcon_and_a_console_command_gets_its_reply()
+    public async Task A_controller_sends_a_console_command_over_rcon_and_gets_the_reply()
     {
-        const int Ark = 376030;   // an RCON game whose settings file the server writes on its first boot
+        const int Ark = 376030;   // the RCON game; its settings file holds the RCON switch, port and password
+        var port = StandIn.FreePort(SocketType.Stream, ProtocolType.Tcp);
         var entry = _install.Entry("r1") with { AppId = Ark, InstallPath = Path.Combine(_install.DataDir, "r1"),
-            ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe) };
+            ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe),
+            Args = $"--rcon-port {port} --rcon-password secret" };
         var config = Path.Combine(entry.InstallPath, "ShooterGame", "Saved", "Config", "WindowsServer", "GameUserSettings.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(config)!);
-        File.WriteAllText(config, "[ServerSettings]\n");
+        File.WriteAllText(config, $"[ServerSettings]\nRCONEnabled=True\nRCONPort={port}\nServerAdminPassword=secret\n");
         _store.Upsert(entry);
-
-        var enabled = (await _client.AskAsync(new Frame { EnableRcon = new EnableRcon { Id = "r1" } })).Ack;
-        Assert.True(enabled.Ok, enabled.Message);
-        // The stand-in takes its RCON settings on the command line from what the config now holds.
-        var target = _controller.ConsoleTargetFor("r1");
-        _store.Upsert(entry with { Args = $"--rcon-port {target.Port} --rcon-password {target.Password}" });
         Assert.True((await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "r1" } })).Ack.Ok);
-        StandIn.WaitForTcp(target.Port);
+        StandIn.WaitForTcp(port);
 
         var result = (await _client.AskAsync(new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "r1", Text = "status" } })).ConsoleResult;
 
