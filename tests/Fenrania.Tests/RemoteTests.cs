@@ -18,7 +18,6 @@ using Fenrania.Core.Update.Bedrock;
 using Fenrania.Protocol;
 using Fenrania.Remote;
 using Fenrania.Stubs.Relay;
-using Google.Protobuf;
 using Xunit;
 
 namespace Fenrania.Tests;
@@ -121,24 +120,22 @@ public sealed class RemoteTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_controller_sends_a_console_command_over_rcon_and_gets_the_reply()
+    public async Task A_controller_sends_a_console_command_to_a_running_server_and_gets_the_result()
     {
-        const int Ark = 376030;   // the RCON game; its settings file holds the RCON switch, port and password
-        var port = StandIn.FreePort(SocketType.Stream, ProtocolType.Tcp);
-        var entry = _install.Entry("r1") with { AppId = Ark, InstallPath = Path.Combine(_install.DataDir, "r1"),
-            ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe),
-            Args = $"--rcon-port {port} --rcon-password secret" };
-        var config = Path.Combine(entry.InstallPath, "ShooterGame", "Saved", "Config", "WindowsServer", "GameUserSettings.ini");
-        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
-        File.WriteAllText(config, $"[ServerSettings]\nRCONEnabled=True\nRCONPort={port}\nServerAdminPassword=secret\n");
-        _store.Upsert(entry);
-        Assert.True((await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "r1" } })).Ack.Ok);
-        StandIn.WaitForTcp(port);
+        // A game whose console is the server's stdin. (The RCON path, which carries a reply text, waits on ARK's
+        // RCON keys reaching its settings file; see ConsoleControllerTests.)
+        // One that stops on "stop", as the stand-in does.
+        var game = _catalog.All.First(g => g.ConsoleTransport == "stdin" && ConsoleCommands.For(new ServerEntry { AppId = g.AppId }, g).Stop == "stop");
+        _store.Upsert(_install.Entry("c1") with { AppId = game.AppId });
+        var command = new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "c1", Text = "players 2" } };
 
-        var result = (await _client.AskAsync(new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "r1", Text = "status" } })).ConsoleResult;
+        var stopped = (await _client.AskAsync(command.Clone())).ConsoleResult;
+        await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "c1" } });
+        var running = (await _client.AskAsync(command.Clone())).ConsoleResult;
 
-        Assert.True(result.Ok, result.Error);
-        Assert.Equal("ran: status", result.Text);
+        Assert.False(stopped.Ok);
+        Assert.True(running.Ok, running.Error);
+        _client.WaitForPush(f => f.LogLine is { Id: "c1" } l && l.Text == "web: players 2");
     }
 
     [Fact]
