@@ -11,11 +11,13 @@ namespace Fenrania.App
     {
         private Microsoft.UI.Xaml.Window _window;
 
+#if XAML_STANDIN // on Windows the XAML compiler writes these members itself
         [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2406")]
         private bool _contentLoaded;
 
         [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2406")]
         private Fenrania_App_XamlTypeInfo.XamlMetaDataProvider __appProvider;
+#endif
 
         public App()
         {
@@ -66,6 +68,7 @@ namespace Fenrania.App
             }
         }
 
+#if XAML_STANDIN
         #region XAML infra
 
         // Generated code to load the XAML application.
@@ -113,5 +116,6 @@ namespace Fenrania.App
             return _AppProvider.GetXmlnsDefinitions();
         }
         #endregion
+#endif
     }
 }

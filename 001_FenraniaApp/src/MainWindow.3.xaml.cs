@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window, IModStager
         catch { }
     }
 
-    private async void BackupServer_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void OnBackup(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
         var s = Vm.SelectedServer;
         if (s is null) return;

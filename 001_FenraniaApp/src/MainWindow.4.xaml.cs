@@ -6,7 +6,7 @@ namespace Fenrania.App;
 
 public sealed partial class MainWindow : Window, IModStager
 {
-    private async void CancelUpdate_Click(object sender, RoutedEventArgs e)
+    private async void OnCancelDownload(object sender, RoutedEventArgs e)
     {
         // Every handler here returns quietly when no server is selected, so a click with nothing
         // selected does nothing.
@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window, IModStager
         StatusText.Text = Vm.Status;
     }
 
-    private async void DeleteInstance_Click(object sender, RoutedEventArgs e)
+    private async void OnDeleteInstance(object sender, RoutedEventArgs e)
     {
         if (Vm.SelectedServer is not { } server) return;
         var dlg = new ContentDialog
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window, IModStager
         StatusText.Text = Vm.Status;
     }
 
-    private async void CancelDownloadRow_Click(object sender, RoutedEventArgs e)
+    private async void OnDownloadRowCancel(object sender, RoutedEventArgs e)
     {
         if (((FrameworkElement)sender).DataContext is not DownloadRowView row) return;
         string? id = row.ServerId;
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window, IModStager
         StatusText.Text = Vm.Status;
     }
 
-    private async void EditAddresses_Click(object sender, RoutedEventArgs e)
+    private async void OnEditAddresses(object sender, RoutedEventArgs e)
     {
         if (Vm.SelectedServer is not { } server) return;
         var lanBox = new TextBox { Header = "LAN" };
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window, IModStager
         }
     }
 
-    private async void EnablePlayerCounts_Click(object sender, RoutedEventArgs e)
+    private async void OnEnablePalworldRest(object sender, RoutedEventArgs e)
     {
         if (Vm.SelectedServer is not { } server) return;
         var pw = new PasswordBox { PlaceholderText = "Admin password" };

@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
     /// status text, because an exception escaping an async void handler would not be caught by any
     /// caller.
     /// </summary>
-    private async void OnWebMessage(CoreWebView2 _, CoreWebView2WebMessageReceivedEventArgs e)
+    private async void OnManagerMessage(CoreWebView2 _, CoreWebView2WebMessageReceivedEventArgs e)
     {
         try
         {
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                 {
                     var game = ModCatalog.For(server.AppId);
                     if (game == null) return;
-                    var index = await _mods.GetIndexAsync(game.Community);
+                    var index = await _thunderSource.GetIndexAsync(game.Community);
                     var pinned = game.BepInExPackFullName;
                     // The catalog's pinned package name is tried first. If there is no pin, or the
                     // pin is missing from the index, the BepInExPack listing with the highest
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                     var listing = (pinned != null ? index.FirstOrDefault(l => l.ItemId == pinned) : null)
                         ?? index.Where(m => m.ItemId.Contains("BepInExPack", StringComparison.OrdinalIgnoreCase)).OrderByDescending(m => m.Score).FirstOrDefault();
                     if (listing == null) { StatusText.Text = "BepInEx package not found for this game"; return; }
-                    var path = await _mods.DownloadZipAsync(listing.DownloadUrl);
+                    var path = await _thunderSource.DownloadZipAsync(listing.DownloadUrl);
                     if (path == null) { StatusText.Text = "Download failed"; return; }
                     try
                     {

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
     /// Both artwork pickers share _artworkPickerBusy, so a second click while one picker is open is
     /// ignored.
     /// </summary>
-    private async void OnPickCustomLogo(object sender, RoutedEventArgs e)
+    private async void OnSetCustomLogo(object sender, RoutedEventArgs e)
     {
         if (_artworkPickerBusy || Vm.SelectedServer is not { } row) return;
         _artworkPickerBusy = true;
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void OnPickCustomBanner(object sender, RoutedEventArgs e)
+    private async void OnSetCustomHero(object sender, RoutedEventArgs e)
     {
         if (_artworkPickerBusy || Vm.SelectedServer is not { } row) return;
         _artworkPickerBusy = true;

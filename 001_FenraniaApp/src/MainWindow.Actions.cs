@@ -9,7 +9,7 @@ public sealed partial class MainWindow
 {
     // ---- Start / Stop with a polite owner-gate swap ---------------------------------
 
-    private async void OnStartStop(object sender, RoutedEventArgs e)
+    private async void OnPrimaryAction(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         // A server already stopping is ignored so a second click can't queue another stop or
@@ -105,7 +105,7 @@ public sealed partial class MainWindow
 
     // ---- Remove from library ------------------------------------------------------
 
-    private async void OnRemoveServer(object sender, RoutedEventArgs e)
+    private async void OnRemoveFromLibrary(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         if (selected is null) return;
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
 
     // ---- Repair -------------------------------------------------------------------
 
-    private async void OnRepairServer(object sender, RoutedEventArgs e)
+    private async void OnRepair(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         if (selected is null) return;
