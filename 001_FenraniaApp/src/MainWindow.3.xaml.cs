@@ -59,7 +59,12 @@ public sealed partial class MainWindow : Window, IModStager
         // The default dialog width limit is narrower than the frame can be, so it is raised to fit
         // a 760-wide frame.
         dlg.Resources["ContentDialogMaxWidth"] = 1000.0;
-        dlg.PrimaryButtonClick += (s, e) => baked = PasteView(source, frameW, frameH, transform);
+        dlg.PrimaryButtonClick += async (s, e) =>
+        {
+            // Rendering is asynchronous; the deferral keeps the dialog (and the frame) up until it is done.
+            var wait = e.GetDeferral();
+            try { baked = await PasteView(source, frameW, frameH, transform); } finally { wait.Complete(); }
+        };
         return await dlg.ShowAsync() == ContentDialogResult.Primary ? baked : null;
     }
 
