@@ -79,13 +79,9 @@ public sealed partial class MainWindow : IModStager
         BindToVm(FaultedBanner, UIElement.VisibilityProperty, "SelectedServer.FaultedVisibility");
         BindToVm(DrainStatusText, TextBlock.TextProperty, "SelectedServer.DrainStatus");
         BindToVm(DrainStatusText, UIElement.VisibilityProperty, "SelectedServer.DrainStatusVisibility");
-        // Run is not a UIElement, so only its text is bound. Its visibility follows the
-        // surrounding element.
-        BindToVm(CpuRun, Run.TextProperty, "SelectedServer.CpuText");
-        BindToVm(MemRun, Run.TextProperty, "SelectedServer.MemText");
-        BindToVm(BuildIdRun, Run.TextProperty, "SelectedServer.BuildIdValue");
-        BindToVm(VersionNameRun, Run.TextProperty, "SelectedServer.VersionName");
-        BindToVm(PlayerRun, Run.TextProperty, "SelectedServer.PlayerText");
+        // Run is not a UIElement, so only its text follows the server; its visibility follows the
+        // surrounding element. Run.Text is no dependency property, so it is set in code.
+        FollowSelectedRuns();
         BindToVm(SupervisorToggle, Control.IsEnabledProperty, "SelectedServer.SupervisorEnabled");
         BindToVm(SupervisorToggle, ToolTipService.ToolTipProperty, "SelectedServer.SupervisorTip");
         BindToVm(SupervisorBloomEllipse, Shape.FillProperty, "SelectedServer.SupervisorBloom");

@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -20,6 +21,8 @@ namespace Fenrania.App;
 /// </summary>
 public sealed partial class MainWindow
 {
+    private ServerRowViewModel? _runsRow;
+
     // ---- Sidebar -------------------------------------------------------------------
 
     private void OnSearchChanged(object sender, TextChangedEventArgs e) => Vm.SearchText = SearchBox.Text;
@@ -69,6 +72,29 @@ public sealed partial class MainWindow
     // Whole pixels keep the list's text crisp once the drag ends.
     private void OnSidebarResizeDone(object sender, ManipulationCompletedRoutedEventArgs e) =>
         SidebarColumn.Width = new GridLength(Math.Round(SidebarColumn.ActualWidth));
+
+    /// <summary>Keeps the CPU, memory, build, version and player runs on the selected server's values.</summary>
+    private void FollowSelectedRuns()
+    {
+        Vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(MainViewModel.SelectedServer)) return;
+            if (_runsRow is not null) _runsRow.PropertyChanged -= OnRunsRowChanged;
+            _runsRow = Vm.SelectedServer;
+            if (_runsRow is not null) _runsRow.PropertyChanged += OnRunsRowChanged;
+            OnRunsRowChanged(null, null);
+        };
+    }
+
+    private void OnRunsRowChanged(object? sender, PropertyChangedEventArgs? e) => DispatcherQueue.TryEnqueue(() =>
+    {
+        var row = _runsRow;
+        CpuRun.Text = row?.CpuText ?? "";
+        MemRun.Text = row?.MemText ?? "";
+        BuildIdRun.Text = row?.BuildIdValue ?? "";
+        VersionNameRun.Text = row?.VersionName ?? "";
+        PlayerRun.Text = row?.PlayerText ?? "";
+    });
 
     // ---- Server menu and actions ---------------------------------------------------
 
