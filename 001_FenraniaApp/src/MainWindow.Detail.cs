@@ -245,6 +245,7 @@ public sealed partial class MainWindow
 
     private void OnSelectTab(object sender, RoutedEventArgs e)
     {
+        var clicked = sender as Button;
         var tabs = new (Button Tab, FrameworkElement Panel)[]
         {
             (TabConsole, ConsolePanel), (TabBasic, BasicPanel), (TabAdvanced, AdvancedPanel),
@@ -252,14 +253,14 @@ public sealed partial class MainWindow
         };
         foreach (var (tab, panel) in tabs)
         {
-            panel.Visibility = tab == sender ? Visibility.Visible : Visibility.Collapsed;
-            tab.FontWeight = tab == sender ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal;
+            panel.Visibility = tab == clicked ? Visibility.Visible : Visibility.Collapsed;
+            tab.FontWeight = tab == clicked ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal;
         }
         if (Vm.SelectedServer is not { } s) return;
-        if (sender == TabBasic || sender == TabAdvanced) PopulateConfig(s.Id, s.Name);
-        else if (sender == TabEvents) PopulateEvents();
-        else if (sender == TabSchedules) PopulateSchedules();
-        else if (sender == TabMods) { _modsTabRunningState = s.IsRunning; _ = PopulateManagerAsync(); }
+        if (clicked == TabBasic || clicked == TabAdvanced) PopulateConfig(s.Id, s.Name);
+        else if (clicked == TabEvents) PopulateEvents();
+        else if (clicked == TabSchedules) PopulateSchedules();
+        else if (clicked == TabMods) { _modsTabRunningState = s.IsRunning; _ = PopulateManagerAsync(); }
     }
 
     /// <summary>Gives the tabs the hero's room, or gives it back.</summary>
@@ -514,7 +515,7 @@ public sealed partial class MainWindow
     private void OnSaveSettings(object sender, RoutedEventArgs e)
     {
         if (_configServerId is null || Vm.SelectedServer is not { } s) return;
-        var host = sender == SettingsSaveBasic ? BasicContent : AdvancedContent;
+        var host = ReferenceEquals(sender, SettingsSaveBasic) ? BasicContent : AdvancedContent;
         var changed = new Dictionary<string, string>();
         foreach (var child in host.Children)
         {
