@@ -29,9 +29,11 @@ public sealed partial class MainWindow
 
     private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // A group header can't be selected: the selection stays on the server it was on.
-        if (ServerList.SelectedItem is not ServerRowViewModel row) return;
+        // A group header only folds its group (OnServerItemClick); the detail stays on the last server.
+        if (ServerList.SelectedItem is GroupHeaderViewModel) return;
+        var row = ServerList.SelectedItem as ServerRowViewModel;
         Vm.SelectedServer = row;
+        if (row is null) return;
         Vm.EnsureArtForSelected(Post);
         ShowView(null);
         AttachConsole(row);

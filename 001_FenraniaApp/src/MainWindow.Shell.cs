@@ -163,13 +163,15 @@ public sealed partial class MainWindow
             await Vm.VerifyPortForwardingAsync(Post);
             if (await _appUpdate.CheckAndStageAsync()) UpdateReadyLink.Visibility = Visibility.Visible;
         }
-        catch (Exception ex) { CrashLog.Write("Update check", ex); }
+        catch { /* offline or the feed is unreachable: the next tick tries again */ }
         finally { _remoteCheckRunning = false; }
     }
 
     private void OnUpdateReadyRestart(object sender, RoutedEventArgs e)
     {
         _reallyQuitting = true;
+        // The updater ends the process without closing the window, so the clean exit is stamped here.
+        Vm.MarkSessionClean();
         _appUpdate.RestartToUpdate();
     }
 
