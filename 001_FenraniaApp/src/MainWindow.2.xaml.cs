@@ -20,12 +20,12 @@ public sealed partial class MainWindow : IModStager
     /// </summary>
     private void InitializeViewBindings()
     {
-        PaletteResultsList.ItemsSource = PaletteResults;
+        PaletteList.ItemsSource = PaletteResults;
         // The lists are assigned only when a view model exists. Nothing here assigns them again,
         // so they stay empty if Vm is null now.
         if (Vm is not null)
         {
-            FirstRunFindingsList.ItemsSource = Vm.FirstRunFindings;
+            FirstRunResultsList.ItemsSource = Vm.FirstRunFindings;
             ServerList.ItemsSource = Vm.FilteredServers;
         }
 

@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         }
 
         // Reached either with no swap needed or after every other server is confirmed stopped.
-        Vm.LaunchAttached(selected.Id, marshal, gateOwner: "You", onFirstLaunch: () => MaybePromptSignIn("first-launch"));
+        Vm.LaunchAttached(selected.Id, marshal, actor: "You", onLaunched: () => MaybePromptSignIn("first-launch"));
         StatusText.Text = Vm.Status;
     }
 

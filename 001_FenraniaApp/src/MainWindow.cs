@@ -14,7 +14,7 @@ public sealed partial class MainWindow
     /// dropped, and any failure ends up in the status bar, since an async void handler must not
     /// throw.
     /// </summary>
-    private async void OnStoreMessage(CoreWebView2WebMessageReceivedEventArgs e)
+    private async void OnStoreMessage(CoreWebView2 _, CoreWebView2WebMessageReceivedEventArgs e)
     {
         try
         {

@@ -91,7 +91,7 @@ public sealed partial class LibraryShelfView : UserControl
 
         if (row.IsRunning)
         {
-            _ = _vm.RequestStop(row.Id, uiDispatcher);
+            _vm.RequestStop(row.Id, uiDispatcher);
             return;
         }
 
@@ -99,7 +99,7 @@ public sealed partial class LibraryShelfView : UserControl
         // the tile is opened instead.
         if (row.IsInstalled && row.Badge != VersionBadge.UpdateAvailable)
         {
-            _ = _vm.LaunchAttached(row.Id, uiDispatcher);
+            _vm.LaunchAttached(row.Id, uiDispatcher);
             return;
         }
 

@@ -555,7 +555,7 @@ public sealed partial class ServerWorkspaceView : UserControl
                 // A key with no default leaves original null, and the filter receives that null
                 // with the value.
                 _configDefaults.TryGetValue(fv.Field.Key, out string? original);
-                result.Add(new SearchableSetting(fv.Field.Key, fv.Field.Label, fv.Value, original, source));
+                result.Add(new SearchableSetting { Key = fv.Field.Key, Label = fv.Field.Label, Value = fv.Value, DefaultValue = original });
             }
         }
     }
