@@ -1,6 +1,7 @@
 using System;
 using Fenrania.Core.App;
 using Fenrania.Core.Catalog;
+using Fenrania.Core.Console;
 using Fenrania.Core.Detection;
 using Fenrania.Core.Update;
 using Fenrania.Core.Update.Bedrock;

@@ -82,7 +82,7 @@ public sealed partial class AccountView : ContentDialog
     }
 
     private void OnCopyLicenseKey(object sender, RoutedEventArgs e)
-        => Clip.TryCopy(_account.Status.ProLicenseKey);
+        => Services.Clip.TryCopy(_account.Status.ProLicenseKey);
 
     private void OnUpgradeClicked(object sender, RoutedEventArgs e)
         => OpenBrowserLink("https://vendor.example/pricing");
