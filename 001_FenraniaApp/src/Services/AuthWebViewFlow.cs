@@ -24,7 +24,9 @@ public sealed class AuthWebViewFlow
         using var reg = ct.Register(() => { done.TrySetCanceled(ct); window.DispatcherQueue.TryEnqueue(window.Close); });
 
         window.Activate();
-        await web.EnsureCoreWebView2Async();
+        // Without the WebView2 runtime the flow fails; the window mustn't stay open behind it.
+        try { await web.EnsureCoreWebView2Async(); }
+        catch { window.Close(); throw; }
         web.CoreWebView2.NavigationStarting += (_, e) =>
         {
             if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) || !isRedirect(uri)) return;

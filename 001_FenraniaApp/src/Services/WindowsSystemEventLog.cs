@@ -11,7 +11,7 @@ public sealed class WindowsSystemEventLog : IHostEventLog
 
     public IReadOnlyList<HostLogEntry> Query(DateTime sinceUtc)
     {
-        var since = DateTime.SpecifyKind(sinceUtc, DateTimeKind.Utc).ToString("o");
+        var since = sinceUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         var query = new EventLogQuery("System", PathType.LogName,
             $"*[System[({Ids}) and TimeCreated[@SystemTime>='{since}']]]");
         var entries = new List<HostLogEntry>();
