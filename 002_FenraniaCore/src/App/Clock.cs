@@ -12,8 +12,9 @@ public sealed class SystemClock : IClock
     public DateTime UtcNow => DateTime.UtcNow;
 }
 
-/// <summary>Whether a server is ready to host: Red until its boot is confirmed.</summary>
+/// <summary>Whether the supervisor keeps a server always on (Green) or leaves it alone (Red); stored on the entry.</summary>
 public enum HostingState
 {
     Red,
+    Green,
 }

@@ -26,7 +26,7 @@ namespace Fenrania.Core.Steam
         public ProcessResult Run(string exePath, string arguments, string? workingDir = null)
         {
             var psi = MakePsi(exePath, arguments, workingDir);
-            using var p = Process.Start(psi)!;
+            using var p = System.Diagnostics.Process.Start(psi)!;
             // Both streams are drained concurrently before waiting; reading one after exit could
             // deadlock once the other's pipe buffer fills.
             var stdout = p.StandardOutput.ReadToEndAsync();
@@ -47,7 +47,7 @@ namespace Fenrania.Core.Steam
             // A null callback becomes a no-op so the streaming loop never has to check for it.
             onOutputLine ??= _ => { };
             var psi = MakePsi(exePath, arguments, workingDir);
-            using var p = Process.Start(psi)!;
+            using var p = System.Diagnostics.Process.Start(psi)!;
             using var ctReg = ct.Register(() =>
             {
                 // Wrapped in try because the process can exit between the check and the kill.
