@@ -45,6 +45,8 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
         // Fan the controller's event-log appends out to pages
         _events.Appended += id => EventAppended?.Invoke(id);
         _supervisor = supervisor;
+        // The supervisor starts managed servers through this view model, which logs and attaches them.
+        supervisor.Attach(this);
         _account = account;
         _account.Changed += () =>
         {
