@@ -21,9 +21,9 @@ public class RunTests
 
         var handle = launcher.Launch(install.Entry("s1"));
         handle.OutputLine += lines.Enqueue;
-        Wait.Until(() => lines.Any(l => l.StartsWith("Server started")));
+        RunWait.Until(() => lines.Any(l => l.StartsWith("Server started")));
         handle.SendLine("hello");
-        Wait.Until(() => lines.Contains("ran: hello"));
+        RunWait.Until(() => lines.Contains("ran: hello"));
 
         Assert.True(launcher.IsRunning("s1"));
         Assert.Same(handle, launcher.Get("s1"));
@@ -34,7 +34,7 @@ public class RunTests
         launcher.Stop("s1");
         Assert.False(launcher.IsRunning("s1"));
         Assert.Null(launcher.Get("s1"));
-        Wait.Until(() => lines.Contains("Server stopping"));
+        RunWait.Until(() => lines.Contains("Server stopping"));
     }
 
     [Fact]
@@ -58,11 +58,11 @@ public class RunTests
         Assert.Empty(after.AdoptRunning([a.Entry("a")]));
 
         after.KillOrphans([a.Entry("a"), b.Entry("b")]);
-        Wait.Until(() => exited == 1);
+        RunWait.Until(() => exited == 1);
         Assert.True(after.IsRunning("a"));
 
         after.Stop("a");   // no console to ask, so it is ended
-        Wait.Until(() => exited == 2);
+        RunWait.Until(() => exited == 2);
         Assert.False(after.IsRunning("a"));
     }
 
@@ -70,35 +70,18 @@ public class RunTests
     public void The_supervisor_restarts_a_crashed_managed_server_and_faults_it_after_repeated_crashes()
     {
         using var install = new StandInInstall("--crash-after 0.3");
-        var clock = new ManualClock();
+        var clock = new RunClock();
         var store = new ServerStore(install.DataDir);
         store.Upsert(install.Entry("s1"));
         var events = new EventLog(install.DataDir);
         var launcher = new ServerLauncher(new ServerProcess(), _ => "stop", _ => 0);
         var supervisor = new HostingSupervisor(store, clock, () => true, () => 0, _ => { });
-        supervisor.Attach(new AppLikeLauncher(launcher, store, supervisor, events));
-        int Count(ServerEventKind k) => events.Read("s1").Count(e => e.Kind == k);
+        supervisor.Attach(new AppLikeLauncher(id => launcher.Launch(store.Load().Servers.First(s => s.Id == id)),
+            launcher.IsRunning, supervisor, events));
 
         supervisor.SetManaged("s1", true);
         Assert.True(new HostingSupervisor(store, clock, () => true, () => 0, _ => { }).IsManaged("s1"));
-        for (var crash = 1; crash <= HostingSupervisor.MaxCrashes; crash++)
-        {
-            supervisor.Reconcile();
-            Assert.Equal(crash, Count(ServerEventKind.Started));
-            Wait.Until(() => Count(ServerEventKind.Crashed) == crash && supervisor.StatusOf("s1").CrashCount == crash);
-            var status = supervisor.StatusOf("s1");
-            if (crash == HostingSupervisor.MaxCrashes) break;
-            Assert.False(status.Faulted);
-            Assert.Equal(10.0 * crash, status.SecondsUntilRestart);
-            supervisor.Reconcile();   // still inside the restart delay
-            Assert.Equal(crash, Count(ServerEventKind.Started));
-            clock.UtcNow += TimeSpan.FromSeconds(status.SecondsUntilRestart);
-        }
-
-        Assert.True(supervisor.StatusOf("s1").Faulted);
-        clock.UtcNow += TimeSpan.FromMinutes(1);
-        supervisor.Reconcile();
-        Assert.Equal(HostingSupervisor.MaxCrashes, Count(ServerEventKind.Started));
+        AppLikeLauncher.CrashUntilFaulted(supervisor, clock, events, "s1");
 
         // Restart by hand clears the fault.
         supervisor.NotifyManualRestart("s1");
@@ -109,7 +92,7 @@ public class RunTests
     public void The_supervisor_holds_back_under_the_one_server_rule_while_suspended_and_after_a_stop_on_purpose()
     {
         using var install = new StandInInstall();
-        var clock = new ManualClock();
+        var clock = new RunClock();
         var store = new ServerStore(install.DataDir);
         store.Upsert(install.Entry("s1"));
         var allowsConcurrent = false;
@@ -151,12 +134,12 @@ public class RunTests
         using var install = new StandInInstall();
         var down = new DateTime(2026, 3, 1, 2, 0, 0, DateTimeKind.Utc);
         var boot = down.AddMinutes(4);
-        new SessionHeartbeat(install.DataDir, new ManualClock { UtcNow = down.AddMinutes(-1) }).Beat(["s1"]);
+        new SessionHeartbeat(install.DataDir, new RunClock { UtcNow = down.AddMinutes(-1) }).Beat(["s1"]);
         var hostLog = new FixedHostLog([new(down, HostSignal.Crash), new(boot, HostSignal.Boot)]);
         var events = new EventLog(install.DataDir);
         var now = boot.AddMinutes(2);
 
-        new LifecycleStartup(new SessionHeartbeat(install.DataDir, new ManualClock { UtcNow = now }),
+        new LifecycleStartup(new SessionHeartbeat(install.DataDir, new RunClock { UtcNow = now }),
             new LifecycleReconciler(), hostLog, events).Reconcile([], now);
 
         Assert.Equal([(down, ServerEventKind.Offline), (boot, ServerEventKind.Online)],
@@ -209,12 +192,12 @@ internal sealed class StandInInstall : IDisposable
     {
         // Anything a failed test left running from this copy is ended before its folder goes.
         new ServerLauncher(new ServerProcess(), _ => null, _ => 0).KillOrphans([Entry("cleanup")]);
-        Wait.Until(() => new ServerProcess().FindRunning(Path.Combine(InstallPath, Exe)).Count == 0);
+        RunWait.Until(() => new ServerProcess().FindRunning(Path.Combine(InstallPath, Exe)).Count == 0);
         Directory.Delete(_root, recursive: true);
     }
 }
 
-internal static class Wait
+internal static class RunWait
 {
     public static void Until(Func<bool> condition, int seconds = 10)
     {
@@ -227,7 +210,7 @@ internal static class Wait
     }
 }
 
-internal sealed class ManualClock : IClock
+internal sealed class RunClock : IClock
 {
     public DateTime UtcNow { get; set; } = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 }
@@ -245,11 +228,11 @@ internal sealed class FixedHostLog(IReadOnlyList<HostLogEntry> entries) : IHostE
 }
 
 /// <summary>Launches for the supervisor the way the app's view model does: logs the start, and on exit tells the supervisor and logs a crash.</summary>
-internal sealed class AppLikeLauncher(ServerLauncher launcher, ServerStore store, HostingSupervisor supervisor, EventLog events) : ISupervisedLauncher
+internal sealed class AppLikeLauncher(Func<string, IServerHandle> launch, Func<string, bool> isRunning, HostingSupervisor supervisor, EventLog events) : ISupervisedLauncher
 {
     public void Launch(string id)
     {
-        var handle = launcher.Launch(store.Load().Servers.First(s => s.Id == id));
+        var handle = launch(id);
         events.Append(id, ServerEventKind.Started, "Supervisor launched the server");
         handle.Exited += () =>
         {
@@ -259,5 +242,32 @@ internal sealed class AppLikeLauncher(ServerLauncher launcher, ServerStore store
         };
     }
 
-    public bool IsRunning(string id) => launcher.IsRunning(id);
+    public bool IsRunning(string id) => isRunning(id);
+
+    /// <summary>
+    /// Drives a managed server that crashes on every start: each crash is restarted once its delay
+    /// has passed, until the crash limit faults it; every start and crash is in the event log.
+    /// </summary>
+    public static void CrashUntilFaulted(HostingSupervisor supervisor, RunClock clock, EventLog events, string id)
+    {
+        int Count(ServerEventKind k) => events.Read(id).Count(e => e.Kind == k);
+        for (var crash = 1; crash <= HostingSupervisor.MaxCrashes; crash++)
+        {
+            supervisor.Reconcile();
+            Assert.Equal(crash, Count(ServerEventKind.Started));
+            RunWait.Until(() => Count(ServerEventKind.Crashed) == crash && supervisor.StatusOf(id).CrashCount == crash);
+            var status = supervisor.StatusOf(id);
+            if (crash == HostingSupervisor.MaxCrashes) break;
+            Assert.False(status.Faulted);
+            Assert.Equal(10.0 * crash, status.SecondsUntilRestart);
+            supervisor.Reconcile();   // still inside the restart delay
+            Assert.Equal(crash, Count(ServerEventKind.Started));
+            clock.UtcNow += TimeSpan.FromSeconds(status.SecondsUntilRestart);
+        }
+
+        Assert.True(supervisor.StatusOf(id).Faulted);
+        clock.UtcNow += TimeSpan.FromMinutes(1);
+        supervisor.Reconcile();
+        Assert.Equal(HostingSupervisor.MaxCrashes, Count(ServerEventKind.Started));
+    }
 }
