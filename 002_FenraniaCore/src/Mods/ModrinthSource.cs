@@ -138,17 +138,17 @@ public sealed class ModrinthSource : IModSearchSource
             JsonElement latest = versionDoc.RootElement[0];
             if (!latest.TryGetProperty("version_number", out var vn) || vn.ValueKind != JsonValueKind.String) return null;
             string? v = vn.GetString();
-            // A blank version makes the whole ModInfo null, so LatestVersion is never empty in a
+            // A blank version makes the whole ModInfo null, so Version is never empty in a
             // returned result.
             if (string.IsNullOrWhiteSpace(v)) return null;
 
             return new ModInfo(
-                LatestVersion: v,
-                Title: Str(root, "title"),
-                Description: Str(root, "description"),
+                Version: v,
+                Name: Str(root, "title"),
+                Summary: Str(root, "description"),
                 Author: Str(root, "team"),
-                IconUrl: HttpsOnly(Str(root, "icon_url")),
-                PageUrl: SlugUrl(Str(root, "slug")),
+                ImageUrl: HttpsOnly(Str(root, "icon_url")),
+                SourceUrl: SlugUrl(Str(root, "slug")),
                 Downloads: LongOf(root, "downloads")
             );
         }
