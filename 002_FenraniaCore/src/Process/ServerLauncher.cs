@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Fenrania.Core.App;
 using Fenrania.Core.Models;
 
 namespace Fenrania.Core.Process;

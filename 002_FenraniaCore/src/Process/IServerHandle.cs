@@ -1,4 +1,4 @@
-namespace Fenrania.Core.App;
+namespace Fenrania.Core.Process;
 
 /// <summary>Control of one running game-server process, launched by this app or re-attached after a restart.</summary>
 public interface IServerHandle
@@ -16,11 +16,4 @@ public interface IServerHandle
     event Action? Exited;
     /// <summary>Writes one console line to the server's standard input.</summary>
     void SendLine(string line);
-}
-
-/// <summary>What the <see cref="HostingSupervisor"/> starts servers through (the app's view model, which logs and attaches).</summary>
-public interface ISupervisedLauncher
-{
-    void Launch(string id);
-    bool IsRunning(string id);
 }
