@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Fenrania.Core.App;
+using Fenrania.Core.Console;
 using Fenrania.Core.Firewall;
 using Fenrania.Core.Lifecycle;
 using Fenrania.Core.Models;
@@ -126,6 +127,33 @@ public class RunTests
         supervisor.SetManaged("s1", false);
         supervisor.Reconcile();
         Assert.Single(fake.Launched);
+    }
+
+    [Fact]
+    public void A_drain_warns_players_at_each_mark_then_saves_and_hands_over_to_the_update()
+    {
+        var clock = new RunClock();
+        var drains = new DrainCoordinator(clock);
+        var log = new List<string>();
+        void Tick() => drains.Tick((id, msg, line) => log.Add(line), id => log.Add("save " + id), id => log.Add("update " + id));
+
+        drains.Begin("s1", new ConsoleProfile("stop", "save-all", "say "), TimeSpan.FromMinutes(15));
+        Tick();
+        Tick();
+        clock.UtcNow += TimeSpan.FromMinutes(5.5);   // 9.5 minutes left
+        Tick();
+        clock.UtcNow += TimeSpan.FromMinutes(9);     // half a minute left: the 5-minute mark was missed
+        Tick();
+        Assert.True(drains.IsDraining("s1"));
+        clock.UtcNow += TimeSpan.FromMinutes(1);
+        Tick();
+
+        Assert.Equal([
+            "say Server restarting for an update in 15 minutes",
+            "say Server restarting for an update in 10 minutes",
+            "say Server restarting for an update in 1 minute",
+            "save s1", "update s1"], log);
+        Assert.False(drains.IsDraining("s1"));
     }
 
     [Fact]
