@@ -107,8 +107,6 @@ public sealed class BackupTests : IDisposable
     }
 }
 
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 /// <summary>An <see cref="AppController"/> wired as Composition.cs wires it, over a temp data dir and library.</summary>
 internal static class BackupsComposition
 {
@@ -169,4 +167,3 @@ public sealed class BackupJobTests : IDisposable
         Assert.Contains(controller.ListBackups("bed"), b => b.Label == result.PreRestoreSnapshotId);
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 using System.IO.Compression;
 using Fenrania.Core.App;
 using Fenrania.Core.Catalog;
@@ -247,4 +245,3 @@ public class InstallTests
         Assert.Empty(rig.Controller.ListServers());
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 using Fenrania.Core.App;
 using Fenrania.Core.Catalog;
 using Fenrania.Core.Console;
@@ -137,4 +135,3 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal(new[] { second, first }, ServerGrouping.OrderedIds(Controller().ListServers()));
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 using Fenrania.Core.App;
 using Fenrania.Core.Catalog;
 using Fenrania.Core.Console;
@@ -68,4 +66,3 @@ public sealed class RunControllerTests
         Assert.False(controller.IsServerRunning("s1"));
     }
 }
-#endif

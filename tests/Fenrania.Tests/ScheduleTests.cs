@@ -129,8 +129,6 @@ public sealed class ScheduleTests : IDisposable
     }
 }
 
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 /// <summary>A schedule acting on a real (stand-in) server through AppControllerSchedulerHost, as Composition.cs joins it.
 /// Uses RunTests' <c>StandInInstall</c> (helper "run"), a private copy of the stand-in.</summary>
 public sealed class ScheduleJobTests : IDisposable
@@ -191,4 +189,3 @@ public sealed class ScheduleJobTests : IDisposable
         return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 }
-#endif
