@@ -4,7 +4,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Fenrania.App.Services;
 using Fenrania.Core;
-using Fenrania.Core.App;
 using Fenrania.Core.Models;
 using Fenrania.Core.Process;
 using Fenrania.Core.Query;

@@ -4,10 +4,10 @@ using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Fenrania.Core.App;
 using Fenrania.Core.Models;
 using Fenrania.Core.Mods;
 using Fenrania.Core.Net;
+using Fenrania.Core.Process;
 
 namespace Fenrania.App.ViewModels;
 
