@@ -61,9 +61,10 @@ public sealed partial class MainWindow
         if (Vm.SelectedServer is not { } s) return;
         static Visibility Show(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
         var hasData = Vm.HasDataProfile(s.Id);
-        BackupMenuItem.Visibility = RestoreMenuItem.Visibility = WipeMenuItem.Visibility = Show(hasData && s.IsInstalled);
-        RescanMenuItem.Visibility = Show(s.IsInstalled);
-        UninstallMenuItem.Visibility = RepairMenuItem.Visibility = Show(s.IsInstalled && !s.IsRunning && !s.IsUpdating);
+        BackupMenuItem.Visibility = RestoreMenuItem.Visibility = WipeMenuItem.Visibility = Show(hasData);
+        RescanMenuItem.Visibility = UninstallMenuItem.Visibility = RepairMenuItem.Visibility = Show(s.IsInstalled);
+        // The separator goes with the maintenance group above it.
+        MaintSeparator.Visibility = Show(hasData || s.IsInstalled);
         DeleteInstanceMenuItem.Visibility = Show(s.IsGroupChild);
         SimMenuItem.Text = s.Simulated ? "Stop simulating" : "Simulate";
     }

@@ -331,9 +331,13 @@ public sealed partial class MainWindow
     private async void OnGoMods(object sender, RoutedEventArgs e)
     {
         ShowView(ModsView);
-        await EnsureStoreWebAsync();
-        if (_storeGameKey is null) await PopulateStoreAsync(null);
-        else await RenderCurrentStorePageAsync();
+        try
+        {
+            await EnsureStoreWebAsync();
+            if (_storeGameKey is null) await PopulateStoreAsync(null);
+            else await RenderCurrentStorePageAsync();
+        }
+        catch (Exception ex) { StatusText.Text = ex.Message; }
     }
 
     private void OnExpandDownloads(object sender, RoutedEventArgs e) => ShowView(DownloadsView);

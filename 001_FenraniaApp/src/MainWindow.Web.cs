@@ -74,6 +74,7 @@ public sealed partial class MainWindow
         _storeGameKey = community;
         if (community is null)
         {
+            ++_storeNav;
             await EnsureStoreWebAsync();
             await PostViewAsync(StoreWeb, "store.html", new
             {
@@ -199,31 +200,36 @@ public sealed partial class MainWindow
 
     private async Task PopulateManagerAsync()
     {
-        if (Vm.SelectedServer is not { } server) return;
-        await EnsureModsWebAsync();
-        var target = ModTargets.For(server.AppId, server.Entry.InstallPath);
-        var game = ModCatalog.For(server.AppId);
-        var installed = _modManifest.Read(server.Id);
-        string Key(InstalledMod m) => server.Id + "/" + m.FullName;
-        await PostViewAsync(ModsWeb, "mods.html", new
+        // Drawn from tab switches and timers that don't wait on it, so a failure shows here.
+        try
         {
-            View = "manager", Server = server.Name, Running = server.IsRunning, ModsDir = EffectiveModsDir(server),
-            Loader = target.Loader == ModLoaderKind.None ? null : target.Loader.ToString(),
-            LoaderInstalled = _modInstaller.IsLoaderInstalled(server.Entry.InstallPath, target.Loader),
-            Mods = installed.Select(m => new
+            if (Vm.SelectedServer is not { } server) return;
+            await EnsureModsWebAsync();
+            var target = ModTargets.For(server.AppId, server.Entry.InstallPath);
+            var game = ModCatalog.For(server.AppId);
+            var installed = _modManifest.Read(server.Id);
+            string Key(InstalledMod m) => server.Id + "/" + m.FullName;
+            await PostViewAsync(ModsWeb, "mods.html", new
             {
-                m.FullName, m.Name, m.Version, m.Enabled, m.Author, m.Description, m.IconUrl, m.Downloads,
-                UpdateAvailable = _modLatest.TryGetValue(Key(m), out var latest) && latest is not null && latest != m.Version,
-            }),
-            Staged = _staged.TryGetValue(server.Id, out var staged) ? staged.Values.Select(s => s.Request.Listing).ToList() : new List<ModListing>(),
-        });
-        // Latest versions are looked up once per mod, then the page is drawn again if any is newer.
-        var unchecked_ = installed.Where(m => !_modLatest.ContainsKey(Key(m))).ToList();
-        if (unchecked_.Count == 0) return;
-        var checker = new ModUpdateChecker();
-        var found = await Task.WhenAll(unchecked_.Select(m => checker.GetLatestVersionAsync(m, game)));
-        for (int i = 0; i < unchecked_.Count; i++) _modLatest[Key(unchecked_[i])] = found[i];
-        if (found.Where((v, i) => v is not null && v != unchecked_[i].Version).Any() && Vm.SelectedServer == server) await PopulateManagerAsync();
+                View = "manager", Server = server.Name, Running = server.IsRunning, ModsDir = EffectiveModsDir(server),
+                Loader = target.Loader == ModLoaderKind.None ? null : target.Loader.ToString(),
+                LoaderInstalled = _modInstaller.IsLoaderInstalled(server.Entry.InstallPath, target.Loader),
+                Mods = installed.Select(m => new
+                {
+                    m.FullName, m.Name, m.Version, m.Enabled, m.Author, m.Description, m.IconUrl, m.Downloads,
+                    UpdateAvailable = _modLatest.TryGetValue(Key(m), out var latest) && latest is not null && latest != m.Version,
+                }),
+                Staged = _staged.TryGetValue(server.Id, out var staged) ? staged.Values.Select(s => s.Request.Listing).ToList() : new List<ModListing>(),
+            });
+            // Latest versions are looked up once per mod, then the page is drawn again if any is newer.
+            var toCheck = installed.Where(m => !_modLatest.ContainsKey(Key(m))).ToList();
+            if (toCheck.Count == 0) return;
+            var checker = new ModUpdateChecker();
+            var found = await Task.WhenAll(toCheck.Select(m => checker.GetLatestVersionAsync(m, game)));
+            for (int i = 0; i < toCheck.Count; i++) _modLatest[Key(toCheck[i])] = found[i];
+            if (found.Where((v, i) => v is not null && v != toCheck[i].Version).Any() && Vm.SelectedServer == server) await PopulateManagerAsync();
+        }
+        catch (Exception ex) { StatusText.Text = ex.Message; }
     }
 
     /// <summary>Downloads the mod's current listing through the queue and installs it over the old one.</summary>
