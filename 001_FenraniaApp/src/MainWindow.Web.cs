@@ -33,7 +33,8 @@ public sealed partial class MainWindow
         var url = $"https://{WebHost}/{page}";
         if (web.Source?.AbsoluteUri != url)
         {
-            core.SetVirtualHostNameToFolderMapping(WebHost, Path.Combine(AppContext.BaseDirectory, "Web"), CoreWebView2HostResourceAccessKind.Allow);
+            if (web.Source?.Host != WebHost)
+                core.SetVirtualHostNameToFolderMapping(WebHost, Path.Combine(AppContext.BaseDirectory, "Web"), CoreWebView2HostResourceAccessKind.Allow);
             var loaded = new TaskCompletionSource();
             void Done(CoreWebView2 s, CoreWebView2NavigationCompletedEventArgs e) { core.NavigationCompleted -= Done; loaded.TrySetResult(); }
             core.NavigationCompleted += Done;
