@@ -44,7 +44,7 @@ sealed class StandInServer(Options o)
 
     private void Log(string line) { lock (_gate) Console.Out.WriteLine(line); }
 
-    /// <summary>Runs one command and returns its answer; stop/quit and crash end the process.</summary>
+    /// <summary>Runs one command and returns its answer; stop/quit/exit and crash end the process.</summary>
     private string Handle(string command)
     {
         var parts = command.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
@@ -53,6 +53,7 @@ sealed class StandInServer(Options o)
         {
             case "stop":
             case "quit":
+            case "exit": // Terraria's stop line
                 Log("Server stopping");
                 Environment.Exit(0);
                 return "";

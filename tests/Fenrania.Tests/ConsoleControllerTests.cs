@@ -53,7 +53,10 @@ public sealed class ConsoleControllerTests : IDisposable
     {
         var game = _catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
         var entry = Register("rcon-server", game, "");
-        _controller.EnsureConfigProvisioned(entry.Id);
+        // Ark ships no config template, so nothing is provisioned; the game writes this file on its first run.
+        var ini = Path.Combine(entry.InstallPath, "ShooterGame/Saved/Config/WindowsServer/GameUserSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllText(ini, "[ServerSettings]\nServerPassword=\nMaxPlayers=70\n");
 
         var enabled = _controller.EnableRcon(entry.Id);
         var target = _controller.ConsoleTargetFor(entry.Id);

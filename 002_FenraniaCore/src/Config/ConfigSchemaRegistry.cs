@@ -370,6 +370,8 @@ public class ConfigSchemaRegistry
             new ConfigField("Password",    "ServerPassword",     ConfigFieldType.Text),
             new ConfigField("Admin password", "ServerAdminPassword", ConfigFieldType.Text),
             new ConfigField("Max players", "MaxPlayers",         ConfigFieldType.Number),
+            new ConfigField("RCON enabled", "RCONEnabled",       ConfigFieldType.Toggle),
+            new ConfigField("RCON port",   "RCONPort",           ConfigFieldType.Number),
         },
         DataRoot: DataRoot.Install);
 
