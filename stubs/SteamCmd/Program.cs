@@ -1,15 +1,19 @@
 // Stand-in for SteamCMD (the real one can't be had here). Placed as <library>/steamcmd.sh (a wrapper script that cds
 // to its own folder and runs this program), it answers the commands Fenrania sends:
-//   +force_install_dir D  +login anonymous  +app_update N [-beta B] [validate]  +app_info_update 1  +app_info_print N  +quit
+//   +force_install_dir D  +login anonymous  +app_update N [-beta B] [validate]  +app_info_update 1  +app_info_print N
+//   +workshop_download_item APPID ITEMID  +quit
 // Its apps come from steamcmd-apps.txt beside it, one per line, tab-separated: appid, installdir, buildid, exe, then
 // optional branch=buildid and from:FILE; rewrite the file to publish a later build. An install writes the exe (a copy
 // of FILE, e.g. a script starting the game-server stand-in, else a small script naming the build) and
 // steamapps/appmanifest_N.acf, printing SteamCMD-style progress and Success/Error lines.
+// Its Workshop items come from steamcmd-workshop.txt beside it, tab-separated: appid, item id, folder; a download copies
+// the folder's files to steamapps/workshop/content/APPID/ITEMID, as SteamCMD does.
 using System.Security.Cryptography;
 using System.Text;
 
 var root = Environment.CurrentDirectory;
 var apps = LoadApps(Path.Combine(root, "steamcmd-apps.txt"));
+var items = LoadItems(Path.Combine(root, "steamcmd-workshop.txt"));
 string? forceDir = null;
 int exit = 0;
 Console.WriteLine("Redirecting stderr to 'logs/stderr.txt'");
@@ -35,6 +39,9 @@ for (int i = 0; i < args.Length; i++)
                 else if (args[i + 1] == "validate") validate = true;
             }
             exit = Install(appId, branch, validate) ? exit : 8;
+            break;
+        case "+workshop_download_item":
+            exit = DownloadItem(args[++i], args[++i]) ? exit : 10;
             break;
         case "+quit": return exit;
     }
@@ -79,6 +86,27 @@ bool Install(int appId, string branch, bool validate)
     return true;
 }
 
+bool DownloadItem(string appId, string itemId)
+{
+    Console.WriteLine($"Downloading item {itemId} ...");
+    if (!items.TryGetValue((appId, itemId), out var from) || !Directory.Exists(from))
+    {
+        Console.WriteLine($"ERROR! Download item {itemId} failed (File Not Found).");
+        return false;
+    }
+    var dir = Path.Combine(forceDir ?? root, "steamapps", "workshop", "content", appId, itemId);
+    long bytes = 0;
+    foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+    {
+        var dest = Path.Combine(dir, Path.GetRelativePath(from, file));
+        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+        File.Copy(file, dest, overwrite: true);
+        bytes += new FileInfo(file).Length;
+    }
+    Console.WriteLine($"Success. Downloaded item {itemId} to \"{dir}\" ({bytes} bytes) ");
+    return true;
+}
+
 void Progress(string state, string phase)
 {
     foreach (var pct in new[] { 0, 50, 100 })
@@ -113,5 +141,9 @@ static Dictionary<int, App> LoadApps(string path)
     }
     return result;
 }
+
+static Dictionary<(string, string), string> LoadItems(string path) =>
+    !File.Exists(path) ? new() : File.ReadAllLines(path).Select(l => l.Split('\t'))
+        .Where(f => f.Length >= 3 && !f[0].StartsWith('#')).ToDictionary(f => (f[0], f[1]), f => f[2]);
 
 record App(string InstallDir, string Exe, Dictionary<string, string> Builds, string? From);

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Fenrania.Core.Mods;
+using Fenrania.Core.Steam;
 using Fenrania.Stubs.ModApis;
 using Xunit;
 
@@ -138,6 +139,32 @@ public sealed class ModTests : IDisposable
         Assert.Equal("game", File.ReadAllText(Path.Combine(ctx.BinariesDir!, "Server.exe")));
         Assert.Empty(_manifest.Read("srv"));
         Assert.Throws<ArgumentException>(() => ModPathSafety.SafeModDir(ctx.GenericModsDir, ".."));
+    }
+
+    [Fact]
+    public void A_Workshop_item_downloads_with_SteamCMD_into_the_games_mods_folder()
+    {
+        // The SteamCMD stand-in sits where SteamCmdPaths looks, publishing one item of 7 Days to Die's Workshop (app 251570).
+        var library = Path.Combine(_root, "library");
+        var item = Path.Combine(_root, "item", "MyMod");
+        Directory.CreateDirectory(item);
+        File.WriteAllText(Path.Combine(item, "ModInfo.xml"), "<xml/>");
+        Directory.CreateDirectory(library);
+        File.WriteAllText(Path.Combine(library, "steamcmd-workshop.txt"), $"251570\t3001\t{Path.GetDirectoryName(item)}\n");
+        var exe = SteamCmdPaths.ExePath(library);
+        var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+        File.WriteAllText(exe, $"#!/bin/sh\ncd \"$(dirname \"$0\")\" && exec \"{dotnet}\" \"{Path.Combine(AppContext.BaseDirectory, "SteamCmdStub.dll")}\" \"$@\"\n");
+        File.SetUnixFileMode(exe, (UnixFileMode)0b111_101_101);
+        var server = Path.Combine(_root, "7dtd");
+
+        // Built as the app builds it, from the SteamCmd Composition returns.
+        var workshop = new WorkshopInstaller(new SteamCmd(library, new ProcessRunner(), new HttpFileDownloader()));
+        var modsDir = ModTargets.For(294420, server).ModsDir;
+        workshop.Install(251570, "3001", modsDir, _manifest, "srv");
+
+        Assert.Equal("<xml/>", File.ReadAllText(Path.Combine(server, "Mods", "workshop-3001", "MyMod", "ModInfo.xml")));
+        var mod = Assert.Single(_manifest.Read("srv"));
+        Assert.Equal(("workshop-3001", "workshop"), (mod.FullName, mod.Origin));
     }
 
     [Theory]
