@@ -9,7 +9,7 @@ public sealed partial class MainWindow
 {
     // ---- Start / Stop with a polite owner-gate swap ---------------------------------
 
-    private async void OnStartStop(object sender, RoutedEventArgs e)
+    private async void OnPrimaryAction(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         // A server already stopping is ignored so a second click can't queue another stop or
@@ -99,13 +99,13 @@ public sealed partial class MainWindow
         }
 
         // Reached either with no swap needed or after every other server is confirmed stopped.
-        Vm.LaunchAttached(selected.Id, marshal, gateOwner: "You", onFirstLaunch: () => MaybePromptSignIn("first-launch"));
+        Vm.LaunchAttached(selected.Id, marshal, actor: "You", onLaunched: () => MaybePromptSignIn("first-launch"));
         StatusText.Text = Vm.Status;
     }
 
     // ---- Remove from library ------------------------------------------------------
 
-    private async void OnRemoveServer(object sender, RoutedEventArgs e)
+    private async void OnRemoveFromLibrary(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         if (selected is null) return;
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
 
     // ---- Repair -------------------------------------------------------------------
 
-    private async void OnRepairServer(object sender, RoutedEventArgs e)
+    private async void OnRepair(object sender, RoutedEventArgs e)
     {
         var selected = Vm.SelectedServer;
         if (selected is null) return;
