@@ -1,5 +1,3 @@
-// Waits for integration: AppController compiles only once every helper's types exist. Remove this #if then.
-#if INTEGRATION
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -120,22 +118,29 @@ public sealed class RemoteTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_controller_sends_a_console_command_to_a_running_server_and_gets_the_result()
+    public async Task A_controller_enables_rcon_then_a_console_command_gets_its_reply()
     {
-        // A game whose console is the server's stdin. (The RCON path, which carries a reply text, waits on ARK's
-        // RCON keys reaching its settings file; see ConsoleControllerTests.)
-        // One that stops on "stop", as the stand-in does.
-        var game = _catalog.All.First(g => g.ConsoleTransport == "stdin" && ConsoleCommands.For(new ServerEntry { AppId = g.AppId }, g).Stop == "stop");
-        _store.Upsert(_install.Entry("c1") with { AppId = game.AppId });
-        var command = new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "c1", Text = "players 2" } };
+        var game = _catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
+        var entry = _install.Entry("r1") with { AppId = game.AppId, InstallPath = Path.Combine(_install.DataDir, "r1"),
+            ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe) };
+        // The settings file the game writes on its first run (Ark ships no template).
+        var ini = Path.Combine(entry.InstallPath, "ShooterGame/Saved/Config/WindowsServer/GameUserSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllText(ini, "[ServerSettings]\nServerPassword=\nMaxPlayers=70\n");
+        _store.Upsert(entry);
 
-        var stopped = (await _client.AskAsync(command.Clone())).ConsoleResult;
-        await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "c1" } });
-        var running = (await _client.AskAsync(command.Clone())).ConsoleResult;
+        var enabled = (await _client.AskAsync(new Frame { EnableRcon = new EnableRcon { Id = "r1" } })).Ack;
+        Assert.True(enabled.Ok, enabled.Message);
+        // The stand-in takes its RCON settings on the command line from what the config now holds.
+        var target = _controller.ConsoleTargetFor("r1");
+        _store.Upsert(entry with { Args = $"--rcon-port {target.Port} --rcon-password {target.Password}" });
+        Assert.True((await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "r1" } })).Ack.Ok);
+        StandIn.WaitForTcp(target.Port);
 
-        Assert.False(stopped.Ok);
-        Assert.True(running.Ok, running.Error);
-        _client.WaitForPush(f => f.LogLine is { Id: "c1" } l && l.Text == "web: players 2");
+        var result = (await _client.AskAsync(new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "r1", Text = "status" } })).ConsoleResult;
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal("ran: status", result.Text);
     }
 
     [Fact]
@@ -221,4 +226,3 @@ public sealed class RemoteTests : IAsyncLifetime
         }
     }
 }
-#endif
