@@ -8,11 +8,11 @@ namespace Fenrania.App.Services;
 /// <summary>
 /// Remote control through the relay: the agent (a <see cref="CoreSupervisorBackend"/> behind a
 /// <see cref="RelayConnection"/>) dials out to the relay named in platform.json and serves this machine's servers to
-/// the controllers there. The UI starts and stops it and shows its <see cref="Phase"/>.
+/// the controllers there. The UI starts and stops it; <see cref="Phase"/> tells how the link stands.
 /// Partial: the constructor that takes the WinUI-bound AccountService is in RemoteSupervisorService.Account.cs, so
 /// this part builds without WinUI.
 /// </summary>
-public sealed partial class RemoteSupervisorService : IDisposable
+public sealed partial class RemoteSupervisorService
 {
     private readonly AppController _controller;
     private readonly HostingSupervisor _supervisor;
@@ -39,9 +39,6 @@ public sealed partial class RemoteSupervisorService : IDisposable
     /// <summary>Where the link to the relay stands; Offline while stopped or with no relay configured.</summary>
     public SyncPhase Phase => _relay?.Phase ?? SyncState.Initial;
 
-    /// <summary>Raised on the relay loop's thread when <see cref="Phase"/> changes.</summary>
-    public event Action<SyncPhase>? PhaseChanged;
-
     /// <summary>Connects to the relay and keeps reconnecting until <see cref="Stop"/>. Without a relay URL it stays off.</summary>
     public void Start()
     {
@@ -50,7 +47,6 @@ public sealed partial class RemoteSupervisorService : IDisposable
             startCommand: StartServer, stopCommand: StopServer, artResolver: id => _controller.RemoteArtFor(id));
         _relay = new RelayConnection(() => new Uri(_relayUrl), RemoteIdentity.DeviceId(_appData),
             RemoteIdentity.MachineName, _backend);
-        _relay.PhaseChanged += p => PhaseChanged?.Invoke(p);
         _cts = new CancellationTokenSource();
         var relay = _relay;
         var ct = _cts.Token;
@@ -67,10 +63,7 @@ public sealed partial class RemoteSupervisorService : IDisposable
         _backend!.Dispose();
         _cts.Dispose();
         (_relay, _backend, _cts) = (null, null, null);
-        PhaseChanged?.Invoke(SyncState.Initial);
     }
-
-    public void Dispose() => Stop();
 
     /// <summary>
     /// A remote start keeps the plan's one-server-at-a-time rule the UI's Launch keeps; it can't ask to swap, so it
