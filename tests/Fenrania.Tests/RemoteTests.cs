@@ -72,6 +72,8 @@ public sealed class RemoteTests : IAsyncLifetime
         _agent.Stop();
         await _client.DisposeAsync();
         await _relay.DisposeAsync();
+        // Expected stops: no crash line is written into the event log while its folder is deleted.
+        foreach (var s in _store.Load().Servers) _supervisor.NotifyExpectedStop(s.Id);
         _controller.StopAllServers();
         _install.Dispose();
     }
