@@ -11,7 +11,8 @@ namespace Fenrania.Tests;
 /// </summary>
 public sealed class AccountTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "fenrania-account-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _temp = new("fenrania-account-");
+    string Dir => _temp.Path;
     readonly PlatformServiceStandIn _service = new();
     readonly PlatformConfig _cfg;
     readonly SupabaseAuthClient _auth;
@@ -19,11 +20,10 @@ public sealed class AccountTests : IDisposable
 
     public AccountTests()
     {
-        Directory.CreateDirectory(_dir);
-        File.WriteAllText(Path.Combine(_dir, PlatformConfig.FileName), $$"""
+        File.WriteAllText(Path.Combine(Dir, PlatformConfig.FileName), $$"""
             { "SupabaseUrl": "{{_service.BaseUrl}}", "SupabaseAnonKey": "anon", "ApiBaseUrl": "{{_service.BaseUrl}}" }
             """);
-        _cfg = PlatformConfig.Load(_dir);
+        _cfg = PlatformConfig.Load(Dir);
         _auth = new SupabaseAuthClient(new HttpGet(), _cfg);
         _entitlements = new EntitlementClient(new HttpGet(), _cfg);
     }
@@ -31,10 +31,10 @@ public sealed class AccountTests : IDisposable
     public void Dispose()
     {
         _service.Dispose();
-        try { Directory.Delete(_dir, true); } catch { }
+        _temp.Dispose();
     }
 
-    SessionStore NewSessionStore() => new(_dir, SecretProtectorFactory.Create(_dir));
+    SessionStore NewSessionStore() => new(Dir, SecretProtectorFactory.Create(Dir));
 
     async Task<Session> SignInWithEmailCodeAsync(string email)
     {
@@ -76,8 +76,9 @@ public sealed class AccountTests : IDisposable
         Assert.False(wrong.Succeeded);
         Assert.Null(wrong.Session);
 
-        var bare = PlatformConfig.Load(Path.Combine(_dir, "no-such-folder"));
+        var bare = PlatformConfig.Load(Path.Combine(Dir, "no-such-folder"));
         Assert.False(bare.HasAnonKey);
+        Assert.True(bare.EnforceConcurrencyLimit);
     }
 
     [Fact]
@@ -94,17 +95,17 @@ public sealed class AccountTests : IDisposable
         var now = DateTime.UtcNow;
         var running = new List<RunningServer> { new("a", 3, now.AddHours(-1)), new("b", 0, now) };
         ReconcileDecision Evaluate(DateTime at) => OverLimitReconciler.Evaluate(snapshot, _cfg.EnforceConcurrencyLimit,
-            running, 1, new OverLimitStore(_dir).Load(), at, _cfg.OverLimitGraceHours);
+            running, 1, new OverLimitStore(Dir).Load(), at, _cfg.OverLimitGraceHours);
         var grace = Assert.IsType<ReconcileDecision.EnterGrace>(Evaluate(now));
         Assert.Equal(now.AddHours(24), grace.DeadlineUtc);
-        new OverLimitStore(_dir).Save(new OverLimitState(true, grace.DeadlineUtc, null, grace.Reason));
+        new OverLimitStore(Dir).Save(new OverLimitState(true, grace.DeadlineUtc, null, grace.Reason));
         Assert.IsType<ReconcileDecision.HoldGrace>(Evaluate(now.AddHours(1)));
 
         // After the deadline all but one stop: the busiest by default, else the server the user chose to keep.
         var enforce = Assert.IsType<ReconcileDecision.Enforce>(Evaluate(grace.DeadlineUtc.AddMinutes(1)));
         Assert.Equal("a", enforce.KeepId);
         Assert.Equal(new[] { "b" }, enforce.StopIds);
-        var store = new OverLimitStore(_dir);
+        var store = new OverLimitStore(Dir);
         store.Save(store.Load() with { KeepServerId = "b" });
         enforce = Assert.IsType<ReconcileDecision.Enforce>(Evaluate(grace.DeadlineUtc.AddMinutes(1)));
         Assert.Equal("b", enforce.KeepId);

@@ -1,5 +1,4 @@
-using System.Diagnostics;
-using System.Net;
+using System.Collections.Concurrent;
 using System.Net.Sockets;
 using Fenrania.Core.App;
 using Fenrania.Core.Console;
@@ -9,55 +8,93 @@ using Xunit;
 
 namespace Fenrania.Tests;
 
-/// <summary>Console commands and player counts against the game-server stand-in, and the RCON clients' rules.</summary>
-public class ConsoleTests
+/// <summary>Console commands through AppController as Composition.cs joins it, to the game-server stand-in, then the
+/// rules the consoles rest on: RCON clients' replies and refusals, and RCON provisioning.</summary>
+public sealed class ConsoleTests : IDisposable
 {
-    [Fact]
-    public async Task Console_command_over_rcon_returns_the_servers_reply()
+    private readonly Composed _app = new();
+    private readonly StandInInstall _server = new();
+
+    public void Dispose()
     {
-        var port = StandIn.FreePort(SocketType.Stream, ProtocolType.Tcp);
-        using var server = StandIn.Start($"--rcon-port {port} --rcon-password secret");
-        StandIn.WaitForTcp(port);
-        var profile = new GameProfile
-        {
-            ConsoleTransport = "source-rcon", RconEnableKey = "enable-rcon", RconPasswordKey = "rcon.password",
-            RconPortKey = "rcon.port",
-        };
-        var config = new Dictionary<string, string>
-        {
-            ["enable-rcon"] = "true", ["rcon.password"] = "secret", ["rcon.port"] = port.ToString(),
-        };
-        var target = ConsoleEndpoint.Resolve(profile, config, "", hasStdin: false, hasToken: false);
-        var console = new ServerConsole(t => new SourceRconClient(new TcpConduit(), t.Host, t.Port, t.Password));
-
-        var result = await console.SendAsync(target, "give everyone cake");
-
-        Assert.True(result.Ok, result.Error);
-        Assert.Equal("ran: give everyone cake", result.Text);
+        _app.Dispose();
+        _server.Dispose();
     }
 
     [Fact]
-    public async Task Player_count_comes_from_A2S_INFO()
+    public async Task Console_command_over_stdin_reaches_the_running_server()
     {
-        var port = StandIn.FreePort(SocketType.Dgram, ProtocolType.Udp);
-        using var server = StandIn.Start($"--query-port {port} --players 3 --max-players 10");
-        var entry = new ServerEntry { Id = "q", AppId = 1, Args = $"-queryport {port}" };
+        var game = _app.Catalog.All.First(g => g.ConsoleTransport == "stdin");
+        var lines = Launch(Register("stdin-server", game, ""));
 
-        PlayerQueryResult result = new(null, PlayerCountSource.None, null);
-        // The query socket may bind a moment after the start line; until it does, the query is asked again.
-        for (var deadline = DateTime.UtcNow.AddSeconds(5); result.Count is null && DateTime.UtcNow < deadline; await Task.Delay(50))
-            result = await new PlayerCountResolver().ResolveAsync(entry, new GameProfile(), "127.0.0.1", new UdpQuery(), new HttpGet());
+        var result = await _app.Controller.SendConsoleCommandAsync("stdin-server", "players 2", "test");
 
-        Assert.Equal(new PlayerCount(3, 10), result.Count);
-        Assert.Equal(PlayerCountSource.A2S, result.Source);
+        Assert.True(result.Ok, result.Error);
+        RunWait.Until(() => lines.Any(l => l.Contains("players: 2/8")));
+    }
+
+    [Fact]
+    public async Task Enabled_rcon_carries_a_console_command_and_its_reply()
+    {
+        var game = _app.Catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
+        var entry = Register("rcon-server", game, "");
+        // Ark ships no config template, so nothing is provisioned; the game writes this file on its first run.
+        var ini = Path.Combine(entry.InstallPath, "ShooterGame/Saved/Config/WindowsServer/GameUserSettings.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllText(ini, "[ServerSettings]\nServerPassword=\nMaxPlayers=70\n");
+
+        var enabled = _app.Controller.EnableRcon(entry.Id);
+        var target = _app.Controller.ConsoleTargetFor(entry.Id);
+        Assert.True(enabled.Ok, enabled.Message);
+        Assert.Equal(ConsoleCapabilityKind.Remote, target.Capability);
+        // The stand-in takes its RCON settings on the command line from what the config now holds.
+        Launch(Register(entry.Id, game, $"--rcon-port {target.Port} --rcon-password {target.Password}"));
+        StandIns.WaitForTcp(target.Port);
+
+        var result = await _app.Controller.SendConsoleCommandAsync(entry.Id, "status", "test");
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal("ran: status", result.Text);
+    }
+
+    [Fact]
+    public void A_console_token_turns_an_api_console_from_setup_to_remote()
+    {
+        var game = _app.Catalog.All.First(g => g.ConsoleTransport == "http-api" && string.IsNullOrEmpty(g.RconPasswordKey));
+        var entry = Register("api-server", game, "");
+        var before = _app.Controller.ConsoleTargetFor(entry.Id);
+
+        _app.Controller.SetConsoleToken(entry.Id, "token-from-the-game");
+        var after = _app.Controller.ConsoleTargetFor(entry.Id);
+
+        Assert.Equal(ConsoleCapabilityKind.SetupTokenFromGame, before.Capability);
+        Assert.Equal(ConsoleCapabilityKind.Remote, after.Capability);
+        Assert.Equal("token-from-the-game", after.Password);
+    }
+
+    /// <summary>Adds a server of <paramref name="game"/> in its own folder, run by the stand-in.</summary>
+    private ServerEntry Register(string id, GameProfile game, string args)
+    {
+        var entry = _server.Entry(id, args) with { AppId = game.AppId, Name = id, InstallPath = Path.Combine(_app.Root, id), ServerExe = _server.Exe };
+        Directory.CreateDirectory(entry.InstallPath);
+        _app.Controller.ConfirmAdd(entry);
+        return entry;
+    }
+
+    private ConcurrentQueue<string> Launch(ServerEntry entry)
+    {
+        var lines = new ConcurrentQueue<string>();
+        _app.Controller.LaunchServer(entry.Id).OutputLine += lines.Enqueue;
+        RunWait.Until(() => lines.Any(l => l.Contains("Server started")));
+        return lines;
     }
 
     [Fact]
     public async Task Rcon_clients_report_a_rejected_password()
     {
-        var port = StandIn.FreePort(SocketType.Stream, ProtocolType.Tcp);
+        var port = StandIns.FreePort(SocketType.Stream, ProtocolType.Tcp);
         using var server = StandIn.Start($"--rcon-port {port} --rcon-password secret");
-        StandIn.WaitForTcp(port);
+        StandIns.WaitForTcp(port);
         var source = await new SourceRconClient(new TcpConduit(), "127.0.0.1", port, "guess").SendAsync("stop");
         var battlEye = await new BattlEyeRconClient(new FakeBattlEye(loginOk: false), "127.0.0.1", 2306, "guess", new SystemClock())
             .SendAsync("players");
@@ -156,50 +193,5 @@ public class ConsoleTests
             var crc = BitConverter.GetBytes(Crc32.Compute(body, 0, body.Length));
             return [(byte)'B', (byte)'E', .. crc, .. body];
         }
-    }
-}
-
-/// <summary>Starts the game-server stand-in (stubs/GameServer, built next to the tests) and ends it on dispose.</summary>
-internal sealed class StandIn : IDisposable
-{
-    private readonly Process _process;
-    private StandIn(Process process) => _process = process;
-
-    public static string Dll => Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
-
-    /// <summary>Starts it and waits for its start line, so its ports are being opened.</summary>
-    public static StandIn Start(string args)
-    {
-        var psi = new ProcessStartInfo("dotnet", $"\"{Dll}\" {args}")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
-        };
-        var process = Process.Start(psi)!;
-        var started = process.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(10));
-        Assert.True(started, "the stand-in did not start");
-        return new StandIn(process);
-    }
-
-    /// <summary>Waits until the stand-in's RCON port takes connections (it opens it beside its start line).</summary>
-    public static void WaitForTcp(int port)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < deadline; Thread.Sleep(50))
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) { }
-        }
-    }
-
-    public static int FreePort(SocketType type, ProtocolType protocol)
-    {
-        using var socket = new Socket(AddressFamily.InterNetwork, type, protocol);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.LocalEndPoint!).Port;
-    }
-
-    public void Dispose()
-    {
-        try { _process.Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
-        _process.Dispose();
     }
 }

@@ -11,37 +11,33 @@ public class InstallRulesTests
     [Fact]
     public void Each_config_format_saves_a_changed_field_in_its_own_syntax_and_keeps_the_rest()
     {
-        var dir = Directory.CreateTempSubdirectory("fen-cfg-").FullName;
-        try
-        {
-            string Write(string name, string text) { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
+        using var temp = new TempDir("fenrania-cfg-");
+        string Write(string name, string text) { var p = Path.Combine(temp.Path, name); File.WriteAllText(p, text); return p; }
 
-            var props = Write("server.properties", "# comment\nmotd=Hi\nmax-players=20");
-            var w1 = PropertiesConfigFile.Load(props); w1.Set("max-players", "8"); w1.Save(props);
-            Assert.Equal("# comment\nmotd=Hi\nmax-players=8", File.ReadAllText(props));
+        var props = Write("server.properties", "# comment\nmotd=Hi\nmax-players=20");
+        var w1 = PropertiesConfigFile.Load(props); w1.Set("max-players", "8"); w1.Save(props);
+        Assert.Equal("# comment\nmotd=Hi\nmax-players=8", File.ReadAllText(props));
 
-            var ini = Write("Game.ini", "[ServerSettings]\nPvP=False\nName=x");
-            var w2 = IniConfigFile.Load(ini); w2.Set("PvP", "true", ConfigFieldType.Toggle); w2.Save(ini);
-            Assert.Equal("[ServerSettings]\nPvP=True\nName=x", File.ReadAllText(ini));
+        var ini = Write("Game.ini", "[ServerSettings]\nPvP=False\nName=x");
+        var w2 = IniConfigFile.Load(ini); w2.Set("PvP", "true", ConfigFieldType.Toggle); w2.Save(ini);
+        Assert.Equal("[ServerSettings]\nPvP=True\nName=x", File.ReadAllText(ini));
 
-            var pal = Write("PalWorldSettings.ini", "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"Old\",PublicPort=8211)");
-            var w3 = PalworldIniFile.Load(pal); w3.Set("ServerName", "New \"one\"", ConfigFieldType.Text); w3.Save(pal);
-            Assert.Equal("[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"New one\",PublicPort=8211)", File.ReadAllText(pal));
+        var pal = Write("PalWorldSettings.ini", "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"Old\",PublicPort=8211)");
+        var w3 = PalworldIniFile.Load(pal); w3.Set("ServerName", "New \"one\"", ConfigFieldType.Text); w3.Save(pal);
+        Assert.Equal("[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"New one\",PublicPort=8211)", File.ReadAllText(pal));
 
-            var json = Write("settings.json", "{\"Name\":\"a\",\"Net\":{\"Port\":1}}");
-            var w4 = JsonConfigFile.Load(json); w4.Set("Net.Port", "2456", ConfigFieldType.Number); w4.Save(json);
-            Assert.Equal("2456", JsonConfigFile.Load(json).Get("Net.Port"));
-            Assert.Contains("\"Port\": 2456", File.ReadAllText(json));
+        var json = Write("settings.json", "{\"Name\":\"a\",\"Net\":{\"Port\":1}}");
+        var w4 = JsonConfigFile.Load(json); w4.Set("Net.Port", "2456", ConfigFieldType.Number); w4.Save(json);
+        Assert.Equal("2456", JsonConfigFile.Load(json).Get("Net.Port"));
+        Assert.Contains("\"Port\": 2456", File.ReadAllText(json));
 
-            var xml = Write("serverconfig.xml", "<ServerSettings><property name=\"ServerName\" value=\"a\"/><property name=\"Port\" value=\"1\"/></ServerSettings>");
-            var w5 = XmlPropertyConfigFile.Load(xml); w5.Set("Port", "26900"); w5.Save(xml);
-            Assert.Equal(new[] { ("ServerName", "a"), ("Port", "26900") }, XmlPropertyConfigFile.Load(xml).All().ToArray());
+        var xml = Write("serverconfig.xml", "<ServerSettings><property name=\"ServerName\" value=\"a\"/><property name=\"Port\" value=\"1\"/></ServerSettings>");
+        var w5 = XmlPropertyConfigFile.Load(xml); w5.Set("Port", "26900"); w5.Save(xml);
+        Assert.Equal(new[] { ("ServerName", "a"), ("Port", "26900") }, XmlPropertyConfigFile.Load(xml).All().ToArray());
 
-            // What the install scan records of a file: every key with the type its text suggests.
-            Assert.Equal(new[] { new ConfigKey("motd", "Hi", ConfigFieldType.Text), new ConfigKey("max-players", "8", ConfigFieldType.Number) },
-                ConfigKeyReader.ReadAll(props, ConfigFormat.Properties));
-        }
-        finally { Directory.Delete(dir, true); }
+        // What the install scan records of a file: every key with the type its text suggests.
+        Assert.Equal(new[] { new ConfigKey("motd", "Hi", ConfigFieldType.Text), new ConfigKey("max-players", "8", ConfigFieldType.Number) },
+            ConfigKeyReader.ReadAll(props, ConfigFormat.Properties));
     }
 
     [Fact]

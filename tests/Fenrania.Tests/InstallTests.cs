@@ -2,15 +2,8 @@ using System.IO.Compression;
 using Fenrania.Core.App;
 using Fenrania.Core.Catalog;
 using Fenrania.Core.Config;
-using Fenrania.Core.Console;
-using Fenrania.Core.Detection;
 using Fenrania.Core.Install;
 using Fenrania.Core.Models;
-using Fenrania.Core.Process;
-using Fenrania.Core.Steam;
-using Fenrania.Core.Storage;
-using Fenrania.Core.Update;
-using Fenrania.Core.Update.Bedrock;
 using Xunit;
 
 namespace Fenrania.Tests;
@@ -20,39 +13,15 @@ public class InstallTests
 {
     private const int Palworld = 2394010; // a SteamCMD game whose config schema ships a default template
 
-    /// <summary>AppController joined as Composition.cs joins it, over a temporary data folder and library.</summary>
+    /// <summary>AppController as Composition.cs joins it, with the SteamCMD stand-in in its library.</summary>
     private sealed class Rig : IDisposable
     {
-        public readonly string Root = Directory.CreateTempSubdirectory("fen-install-").FullName;
-        public readonly GameCatalog Catalog = GameCatalog.LoadBuiltIn();
-        public readonly AppController Controller;
-        public string Library => Path.Combine(Root, "Library");
-        private static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-
-        public Rig()
-        {
-            var data = Path.Combine(Root, "data");
-            Directory.CreateDirectory(Library);
-            var store = new ServerStore(data);
-            store.Save(store.Load() with { Settings = new AppSettings { LibraryRoot = Library } });
-            // The stand-in sits where SteamCmdPaths looks for SteamCMD, so nothing is downloaded.
-            Script(SteamCmdPaths.ExePath(Library), $"cd \"$(dirname \"$0\")\" && exec \"{Dotnet}\" \"{Built("SteamCmdStub.dll")}\" \"$@\"");
-            Script(Path.Combine(Root, "server.sh"), $"exec \"{Dotnet}\" \"{Built("GameServer.dll")}\" \"$@\"");
-            var launcher = new ServerLauncher(new ServerProcess(),
-                entry => ConsoleCommands.For(entry, Catalog.Find(entry.AppId)).Stop,
-                entry => Catalog.Find(entry.AppId)?.SteamLaunchAppId ?? 0);
-            var steam = new SteamCmd(Library, new ProcessRunner(), new HttpFileDownloader());
-            var updaters = new UpdaterFactory(new IServerUpdater[] { new SteamUpdater(steam), new BedrockUpdater(new MojangBedrockSource()) });
-            Controller = new AppController(store, Catalog, new FolderDetector(Catalog), updaters, launcher, data, new SystemClock());
-        }
-
-        private static string Built(string file) => Path.Combine(AppContext.BaseDirectory, file);
-
-        private static void Script(string path, string body)
-        {
-            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
-            File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
-        }
+        private readonly Composed _app = new(steamCmd: true);
+        public Rig() => StandIns.GameServerScript(Path.Combine(Root, "server.sh"));
+        public string Root => _app.Root;
+        public string Library => _app.Library;
+        public GameCatalog Catalog => _app.Catalog;
+        public AppController Controller => _app.Controller;
 
         /// <summary>Makes the stand-in serve <paramref name="build"/> of a catalog game (its server exe starts the game-server stand-in).</summary>
         public GameProfile Publish(int appId, string build, string branches = "")
@@ -73,11 +42,7 @@ public class InstallTests
 
         public ServerEntry Get(string id) => Controller.ListServers().Single(s => s.Id == id);
 
-        public void Dispose()
-        {
-            try { Controller.StopAllServers(); } catch { }
-            try { Directory.Delete(Root, true); } catch { }
-        }
+        public void Dispose() => _app.Dispose();
     }
 
     [Fact]
@@ -184,8 +149,8 @@ public class InstallTests
         rig.Controller.StopServer(e.Id);
         Assert.Contains("ServerName=\"Mine\"", File.ReadAllText(config));
 
-        // Each save keeps a backup named to the second; wait for the next second before saving again.
-        Thread.Sleep(1100);
+        // Each save keeps a backup named to the second; the next save waits until that name is free.
+        RunWait.Until(() => !File.Exists(config + ".bak-" + DateTime.Now.ToString("yyyyMMdd_HHmmss")));
         var defaults = rig.Controller.GetConfigDefaults(e.Id);
         rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = defaults["ServerName"] }));
         Assert.Contains("ServerName=\"Default Server\"", File.ReadAllText(config));

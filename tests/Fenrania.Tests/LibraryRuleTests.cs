@@ -12,9 +12,10 @@ namespace Fenrania.Tests;
 /// <summary>The library rules the add, first-run and instance jobs rest on, without AppController.</summary>
 public sealed class LibraryRuleTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("fenrania-lib-").FullName;
+    private readonly TempDir _temp = new("fenrania-lib-");
+    private string Root => _temp.Path;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose() => _temp.Dispose();
 
     /// <summary>A Steam library under the temp root holding one app, with its manifest; returns the game folder.</summary>
     internal static string MakeSteamInstall(string library, int appId, string installDir, string exe, int stateFlags = 4)
@@ -35,30 +36,27 @@ public sealed class LibraryRuleTests : IDisposable
     }
 
     [Fact]
-    public void Detection_names_a_catalog_game_from_its_manifest_and_reads_install_state()
+    public void A_manifest_tells_a_finished_install_from_one_still_updating()
     {
-        var game = MakeSteamInstall(_root, 896660, "Valheim dedicated server", "valheim_server.exe");
-        var draft = new FolderDetector(GameCatalog.LoadBuiltIn()).Detect(game).Draft;
-
-        Assert.Equal(("Valheim", 896660, "valheim_server.exe", "1234"), (draft.Name, draft.AppId, draft.ServerExe, draft.LastKnownBuildId));
-        Assert.Contains("-port 2456", draft.Args);
-        Assert.True(AppManifestParser.TryReadFromLibrary(_root, 896660)!.IsFullyInstalled);
+        MakeSteamInstall(Root, 896660, "Valheim dedicated server", "valheim_server.exe");
         // 1026 = update running + files locked: the install is not complete.
-        MakeSteamInstall(_root, 258550, "rust_dedicated", "RustDedicated.exe", stateFlags: 1026);
-        Assert.False(AppManifestParser.TryReadFromLibrary(_root, 258550)!.IsFullyInstalled);
+        MakeSteamInstall(Root, 258550, "rust_dedicated", "RustDedicated.exe", stateFlags: 1026);
+
+        Assert.True(AppManifestParser.TryReadFromLibrary(Root, 896660)!.IsFullyInstalled);
+        Assert.False(AppManifestParser.TryReadFromLibrary(Root, 258550)!.IsFullyInstalled);
     }
 
     [Fact]
     public async Task First_run_scan_finds_an_install_in_a_library_that_libraryfolders_vdf_names()
     {
-        var steam = Path.Combine(_root, "Steam");
-        var second = Path.Combine(_root, "SteamLibrary");
+        var steam = Path.Combine(Root, "Steam");
+        var second = Path.Combine(Root, "SteamLibrary");
         Directory.CreateDirectory(Path.Combine(steam, "steamapps"));
         File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"),
             $"\"libraryfolders\"\n{{\n\t\"1\"\n\t{{\n\t\t\"path\"\t\t\"{second.Replace("\\", "\\\\")}\"\n\t}}\n}}\n");
         var game = MakeSteamInstall(second, 2394010, "PalServer", "PalServer.exe");
 
-        var roots = FirstRunRoots.DefaultRoots(Path.Combine(_root, "Fenrania"), RealFirstRunFileSystem.Instance, new FakeRegistry(steam));
+        var roots = FirstRunRoots.DefaultRoots(Path.Combine(Root, "Fenrania"), RealFirstRunFileSystem.Instance, new FakeRegistry(steam));
         var scanner = new FirstRunScanner(new FolderDetector(GameCatalog.LoadBuiltIn()), appId => appId == 2394010);
         var found = new List<FirstRunFinding>();
         await foreach (var f in scanner.ScanAsync(roots)) found.Add(f);
@@ -84,22 +82,22 @@ public sealed class LibraryRuleTests : IDisposable
     [Fact]
     public void Config_injected_ports_are_written_into_the_instance_copy()
     {
-        File.WriteAllText(Path.Combine(_root, "serverconfig.xml"),
+        File.WriteAllText(Path.Combine(Root, "serverconfig.xml"),
             "<ServerSettings>\n  <property name=\"ServerPort\" value=\"26900\"/>\n  <property name=\"GameName\" value=\"World\"/>\n</ServerSettings>\n");
         var profile = PortProfileRegistry.For(294420, null);
         var assign = PortAllocator.Allocate(profile, new HashSet<int>(), _ => true);
         var plan = InstancePlanner.Plan(profile, assign, "", "Second World");
 
         // Telnet and web ports have no key in this file; they are reported, the rest is written.
-        var issues = ConfigPortWriter.Apply(_root, plan.ConfigEdits);
-        var xml = File.ReadAllText(Path.Combine(_root, "serverconfig.xml"));
+        var issues = ConfigPortWriter.Apply(Root, plan.ConfigEdits);
+        var xml = File.ReadAllText(Path.Combine(Root, "serverconfig.xml"));
         Assert.Contains($"name=\"ServerPort\" value=\"{26900 + assign.Offset}\"", xml);
         Assert.Contains("name=\"GameName\" value=\"second-world\"", xml);
         Assert.Equal(2, issues.Count);
     }
 
     [Fact]
-    public void Sidebar_groups_instances_under_one_header_and_reorders_within_the_group()
+    public void Sidebar_groups_instances_under_one_header()
     {
         ServerEntry E(string id, string name, string? group, int order) =>
             new() { Id = id, Name = name, AppId = group is null ? 1 : 896660, GroupId = group, SortOrder = order };
@@ -112,10 +110,6 @@ public sealed class LibraryRuleTests : IDisposable
             new HeaderSlot("g896660", 896660, "Valheim", 2, false),
             new ServerSlot("v1", true), new ServerSlot("v2", true),
         }, slots);
-
-        // Moving v2 to the top of its group renumbers the flat list; only changed orders come back.
-        var changes = ServerGrouping.ReorderWithinGroup(entries, "v2", 0);
-        Assert.Equal(new Dictionary<string, int> { ["ark"] = 0, ["v1"] = 2 }, changes);
     }
 
     [Fact]
@@ -131,21 +125,20 @@ public sealed class LibraryRuleTests : IDisposable
     [Fact]
     public void Workspace_sections_opened_and_closed_are_kept_for_the_next_start()
     {
-        new WorkspaceSectionStore(_root).SetExpanded("valheim", WorkspaceSection.Mods, true);
-        new WorkspaceSectionStore(_root).SetExpanded("valheim", WorkspaceSection.Console, false);
+        new WorkspaceSectionStore(Root).SetExpanded("valheim", WorkspaceSection.Mods, true);
+        new WorkspaceSectionStore(Root).SetExpanded("valheim", WorkspaceSection.Console, false);
 
-        var store = new WorkspaceSectionStore(_root);
+        var store = new WorkspaceSectionStore(Root);
         Assert.Equal([true, false, true, false], new[] { WorkspaceSection.Live, WorkspaceSection.Console,
             WorkspaceSection.Mods, WorkspaceSection.Backups }.Select(s => store.IsExpanded("valheim", s)));
         // A server never toggled keeps the defaults: Live and Console open.
         Assert.True(store.IsExpanded("other", WorkspaceSection.Console));
     }
 
-    [Theory]
-    [InlineData(0, PrereqResult.Ok)]
-    [InlineData(1223, PrereqResult.Cancelled)]
-    [InlineData(740, PrereqResult.NotElevated)]
-    [InlineData(5, PrereqResult.Failed)]
-    public void Prereq_installer_exit_codes_classify(int code, PrereqResult expected)
-        => Assert.Equal(expected, PrereqOutcome.Classify(code));
+    [Fact]
+    public void Prereq_installer_exit_codes_classify()
+    {
+        Assert.Equal([PrereqResult.Ok, PrereqResult.Cancelled, PrereqResult.NotElevated, PrereqResult.Failed],
+            new[] { 0, 1223, 740, 5 }.Select(PrereqOutcome.Classify));
+    }
 }

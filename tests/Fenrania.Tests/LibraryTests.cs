@@ -1,90 +1,73 @@
 using Fenrania.Core.App;
-using Fenrania.Core.Catalog;
-using Fenrania.Core.Console;
-using Fenrania.Core.Detection;
 using Fenrania.Core.Instances;
 using Fenrania.Core.Models;
-using Fenrania.Core.Process;
-using Fenrania.Core.Storage;
-using Fenrania.Core.Update;
 using Xunit;
 
 namespace Fenrania.Tests;
 
-/// <summary>The library jobs through AppController, joined as Composition.cs joins it, over a temp data folder and library.</summary>
+/// <summary>The library jobs through AppController as Composition.cs joins it, over a temp data folder and library.</summary>
 public sealed class LibraryTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("fenrania-ac-").FullName;
-    private string DataDir => Path.Combine(_root, "data");
-    private string Library => Path.Combine(_root, "Library");
+    private readonly Composed _app = new();
+    private string Root => _app.Root;
+    private string Library => _app.Library;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
-    private AppController Controller()
-    {
-        var store = new ServerStore(DataDir);
-        if (store.Load().Settings.LibraryRoot != Library)
-            store.Save(store.Load() with { Settings = new AppSettings { LibraryRoot = Library } });
-        var catalog = GameCatalog.LoadBuiltIn();
-        var launcher = new ServerLauncher(new ServerProcess(),
-            e => ConsoleCommands.For(e, catalog.Find(e.AppId)).Stop,
-            e => catalog.Find(e.AppId)?.SteamLaunchAppId ?? 0);
-        return new AppController(store, catalog, new FolderDetector(catalog),
-            new UpdaterFactory(Array.Empty<IServerUpdater>()), launcher, DataDir, new SystemClock());
-    }
+    public void Dispose() => _app.Dispose();
 
     [Fact]
     public void Adding_by_folder_stores_the_detected_server_and_it_survives_a_reload()
     {
-        var game = LibraryRuleTests.MakeSteamInstall(Path.Combine(_root, "Elsewhere"), 896660, "Valheim dedicated server", "valheim_server.exe");
-        var ac = Controller();
+        var game = LibraryRuleTests.MakeSteamInstall(Path.Combine(Root, "Elsewhere"), 896660, "Valheim dedicated server", "valheim_server.exe");
+        var ac = _app.Controller;
 
         var draft = ac.PreviewAdd(game).Draft;
         ac.ConfirmAdd(draft);
 
-        var stored = Assert.Single(Controller().ListServers());
-        Assert.Equal((draft.Id, "Valheim", game, "valheim_server.exe"), (stored.Id, stored.Name, stored.InstallPath, stored.ServerExe));
+        var stored = Assert.Single(_app.Reopened().ListServers());
+        Assert.Equal((draft.Id, "Valheim", game, "valheim_server.exe", "1234"),
+            (stored.Id, stored.Name, stored.InstallPath, stored.ServerExe, stored.LastKnownBuildId));
+        Assert.Contains("-port 2456", stored.Args);
     }
 
     [Fact]
     public void Renaming_a_server_trims_the_name_and_ignores_a_blank_one()
     {
-        var ac = Controller();
+        var ac = _app.Controller;
         ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 896660, "Valheim dedicated server", "valheim_server.exe")).Draft);
         var id = ac.ListServers()[0].Id;
 
         ac.RenameServer(id, "  Friday Night  ");
         ac.RenameServer(id, "   ");
 
-        Assert.Equal("Friday Night", Controller().ListServers()[0].Name);
+        Assert.Equal("Friday Night", _app.Reopened().ListServers()[0].Name);
     }
 
     [Fact]
     public void Moving_a_folder_into_the_library_moves_game_and_manifest_and_registers_it()
     {
-        var oldSteam = Path.Combine(_root, "OldSteam");
+        var oldSteam = Path.Combine(Root, "OldSteam");
         LibraryRuleTests.MakeSteamInstall(oldSteam, 2394010, "PalServer", "PalServer.exe");
 
-        var result = Controller().Consolidate(oldSteam);
+        var result = _app.Controller.Consolidate(oldSteam);
 
         var moved = Path.Combine(Library, "steamapps", "common", "PalServer");
         Assert.Equal((moved, (string?)null), (result.Report.MovedTo, result.Report.Warning));
         Assert.True(File.Exists(Path.Combine(moved, "PalServer.exe")));
         Assert.True(File.Exists(Path.Combine(Library, "steamapps", "appmanifest_2394010.acf")));
         Assert.False(Directory.Exists(Path.Combine(oldSteam, "steamapps", "common", "PalServer")));
-        Assert.Equal(moved, Assert.Single(Controller().ListServers()).InstallPath);
+        Assert.Equal(moved, Assert.Single(_app.Reopened().ListServers()).InstallPath);
     }
 
     [Fact]
     public async Task First_run_scan_of_the_library_finds_the_install_and_knows_it_is_registered()
     {
         var game = LibraryRuleTests.MakeSteamInstall(Library, 2394010, "PalServer", "PalServer.exe");
-        var ac = Controller();
+        var ac = _app.Controller;
         ac.ConfirmAdd(ac.PreviewAdd(game).Draft);
 
         var found = new List<Fenrania.Core.FirstRun.FirstRunFinding>();
         await foreach (var f in ac.CreateFirstRunScanner().ScanAsync(ac.FirstRunRootsToScan()))
-            if (f.InstallPath.StartsWith(_root, StringComparison.Ordinal)) found.Add(f);
+            if (f.InstallPath.StartsWith(Root, StringComparison.Ordinal)) found.Add(f);
 
         Assert.Equal(new Fenrania.Core.FirstRun.FirstRunFinding("Palworld", 2394010, game, true), Assert.Single(found));
     }
@@ -96,7 +79,7 @@ public sealed class LibraryTests : IDisposable
         var saves = Path.Combine(game, "Pal", "Saved", "SaveGames");
         Directory.CreateDirectory(saves);
         File.WriteAllText(Path.Combine(saves, "world.sav"), "w");
-        var ac = Controller();
+        var ac = _app.Controller;
         ac.ConfirmAdd(ac.PreviewAdd(game).Draft);
         var source = ac.ListServers()[0];
 
@@ -117,7 +100,7 @@ public sealed class LibraryTests : IDisposable
         ac.DeleteInstance(addedId);
 
         Assert.False(Directory.Exists(dup.InstallPath));
-        var last = Assert.Single(Controller().ListServers());
+        var last = Assert.Single(_app.Reopened().ListServers());
         Assert.Equal((source.Id, (string?)null, (string?)null), (last.Id, last.GroupId, last.InstanceLabel));
         Assert.True(File.Exists(Path.Combine(saves, "world.sav")));
     }
@@ -125,13 +108,13 @@ public sealed class LibraryTests : IDisposable
     [Fact]
     public void Reordering_a_group_child_is_stored_and_shown_in_the_new_order()
     {
-        var ac = Controller();
+        var ac = _app.Controller;
         ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 2394010, "PalServer", "PalServer.exe")).Draft);
         var first = ac.ListServers()[0].Id;
         var second = ac.AddInstance(first);
 
         ac.ApplySortOrder(ServerGrouping.ReorderWithinGroup(ac.ListServers(), second, 0));
 
-        Assert.Equal(new[] { second, first }, ServerGrouping.OrderedIds(Controller().ListServers()));
+        Assert.Equal(new[] { second, first }, ServerGrouping.OrderedIds(_app.Reopened().ListServers()));
     }
 }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Fenrania.Core.Mods;
-using Fenrania.Core.Steam;
 using Fenrania.Stubs.ModApis;
 using Xunit;
 
@@ -11,21 +10,20 @@ namespace Fenrania.Tests;
 /// ModUpdateChecker finds a newer published version.</summary>
 public sealed class ModTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "fenrania-mods-" + Guid.NewGuid().ToString("N"));
+    private readonly TempDir _temp = new("fenrania-mods-");
+    private readonly string _root;
     private readonly ModApiStandIn _apis;
     private readonly ModManifest _manifest;
     private readonly ModInstaller _installer = new();
 
     public ModTests()
     {
+        _root = _temp.Path;
         _apis = new ModApiStandIn(Path.Combine(_root, "apis"));
         _manifest = new ModManifest(Path.Combine(_root, "data"));
     }
 
-    public void Dispose()
-    {
-        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
-    }
+    public void Dispose() => _temp.Dispose();
 
     /// <summary>Plays the app's main window: keeps the zip the queue staged.</summary>
     private sealed class Stager : IModStager
@@ -144,21 +142,16 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void A_Workshop_item_downloads_with_SteamCMD_into_the_games_mods_folder()
     {
-        // The SteamCMD stand-in sits where SteamCmdPaths looks, publishing one item of 7 Days to Die's Workshop (app 251570).
-        var library = Path.Combine(_root, "library");
+        // The SteamCMD stand-in in the app's library publishes one item of 7 Days to Die's Workshop (app 251570).
+        using var app = new Composed(steamCmd: true);
         var item = Path.Combine(_root, "item", "MyMod");
         Directory.CreateDirectory(item);
         File.WriteAllText(Path.Combine(item, "ModInfo.xml"), "<xml/>");
-        Directory.CreateDirectory(library);
-        File.WriteAllText(Path.Combine(library, "steamcmd-workshop.txt"), $"251570\t3001\t{Path.GetDirectoryName(item)}\n");
-        var exe = SteamCmdPaths.ExePath(library);
-        var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-        File.WriteAllText(exe, $"#!/bin/sh\ncd \"$(dirname \"$0\")\" && exec \"{dotnet}\" \"{Path.Combine(AppContext.BaseDirectory, "SteamCmdStub.dll")}\" \"$@\"\n");
-        File.SetUnixFileMode(exe, (UnixFileMode)0b111_101_101);
+        File.WriteAllText(Path.Combine(app.Library, "steamcmd-workshop.txt"), $"251570\t3001\t{Path.GetDirectoryName(item)}\n");
         var server = Path.Combine(_root, "7dtd");
 
         // Built as the app builds it, from the SteamCmd Composition returns.
-        var workshop = new WorkshopInstaller(new SteamCmd(library, new ProcessRunner(), new HttpFileDownloader()));
+        var workshop = new WorkshopInstaller(app.Steam);
         var modsDir = ModTargets.For(294420, server).ModsDir;
         workshop.Install(251570, "3001", modsDir, _manifest, "srv");
 
@@ -167,13 +160,14 @@ public sealed class ModTests : IDisposable
         Assert.Equal(("workshop-3001", "workshop"), (mod.FullName, mod.Origin));
     }
 
-    [Theory]
-    [InlineData("1.9.0", "1.10.0", true)]
-    [InlineData("v1.2", "1.2", false)]
-    [InlineData("1.0", "1.0.0", false)]
-    [InlineData("1.0", "1.0.1", true)]
-    [InlineData("2.0.0", "1.9.9", false)]
-    [InlineData("", "1.0", false)]
-    public void Version_compare_is_numeric_per_segment(string installed, string latest, bool newer) =>
-        Assert.Equal(newer, ModVersion.IsNewer(installed, latest));
+    [Fact]
+    public void Version_compare_is_numeric_per_segment()
+    {
+        Assert.True(ModVersion.IsNewer("1.9.0", "1.10.0"));
+        Assert.True(ModVersion.IsNewer("1.0", "1.0.1"));
+        Assert.False(ModVersion.IsNewer("v1.2", "1.2"));
+        Assert.False(ModVersion.IsNewer("1.0", "1.0.0"));
+        Assert.False(ModVersion.IsNewer("2.0.0", "1.9.9"));
+        Assert.False(ModVersion.IsNewer("", "1.0"));
+    }
 }

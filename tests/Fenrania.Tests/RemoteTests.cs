@@ -4,15 +4,7 @@ using System.Net.WebSockets;
 using Fenrania.App.Services;
 using Fenrania.Core.Account;
 using Fenrania.Core.App;
-using Fenrania.Core.Catalog;
-using Fenrania.Core.Console;
-using Fenrania.Core.Detection;
 using Fenrania.Core.Models;
-using Fenrania.Core.Process;
-using Fenrania.Core.Steam;
-using Fenrania.Core.Storage;
-using Fenrania.Core.Update;
-using Fenrania.Core.Update.Bedrock;
 using Fenrania.Protocol;
 using Fenrania.Remote;
 using Fenrania.Stubs.Relay;
@@ -31,37 +23,23 @@ public sealed class RemoteTests : IAsyncLifetime
     private static readonly EntitlementGate Free = new(
         new EntitlementSnapshot(EffectiveCaps.Free, EntitlementSource.None, null, false), enforce: true);
 
+    private readonly Composed _app = new();
     private readonly StandInInstall _install = new();
-    private readonly GameCatalog _catalog = GameCatalog.LoadBuiltIn();
-    private readonly RelayStandIn _relay = new(StandIn.FreePort(SocketType.Stream, ProtocolType.Tcp));
-    private readonly ServerStore _store;
-    private readonly AppController _controller;
-    private readonly HostingSupervisor _supervisor;
+    private readonly RelayStandIn _relay = new(StandIns.FreePort(SocketType.Stream, ProtocolType.Tcp));
     private RemoteSupervisorService _agent = null!;
     private RelayClient _client = null!;
     private EntitlementGate _gate = Unlimited;
 
     public RemoteTests()
     {
-        _store = new ServerStore(_install.DataDir);
-        var launcher = new ServerLauncher(new ServerProcess(),
-            entry => ConsoleCommands.For(entry, _catalog.Find(entry.AppId)).Stop,
-            entry => _catalog.Find(entry.AppId)?.SteamLaunchAppId ?? 0);
-        // No downloader: a version lookup finds no SteamCMD and reports "unknown" instead of fetching one.
-        var steam = new SteamCmd(Path.Combine(_install.DataDir, "Library"), new ProcessRunner());
-        var updaters = new UpdaterFactory(new IServerUpdater[] { new SteamUpdater(steam), new BedrockUpdater(new MojangBedrockSource()) });
-        _controller = new AppController(_store, _catalog, new FolderDetector(_catalog), updaters, launcher, _install.DataDir, new SystemClock());
-        _supervisor = new HostingSupervisor(_store, new SystemClock(), () => true,
-            () => _store.Load().Servers.Count(s => _controller.IsServerRunning(s.Id)), _ => { });
-        _controller.SetHostingSupervisor(_supervisor);
-        _store.Upsert(_install.Entry("s1"));
-        _store.Upsert(_install.Entry("s2"));
+        _app.Store.Upsert(_install.Entry("s1"));
+        _app.Store.Upsert(_install.Entry("s2"));
     }
 
     public async Task InitializeAsync()
     {
-        _agent = new RemoteSupervisorService(_controller, _supervisor, _controller.EventLog, () => _gate,
-            _relay.AgentUri.ToString(), _install.DataDir);
+        _agent = new RemoteSupervisorService(_app.Controller, _app.Supervisor, _app.Controller.EventLog, () => _gate,
+            _relay.AgentUri.ToString(), _app.DataDir);
         _agent.Start();
         RunWait.Until(() => _agent.Phase == SyncPhase.Synced);
         _client = await RelayClient.ConnectAsync(_relay.ControllerUri);
@@ -72,9 +50,7 @@ public sealed class RemoteTests : IAsyncLifetime
         _agent.Stop();
         await _client.DisposeAsync();
         await _relay.DisposeAsync();
-        // Expected stops: no crash line is written into the event log while its folder is deleted.
-        foreach (var s in _store.Load().Servers) _supervisor.NotifyExpectedStop(s.Id);
-        _controller.StopAllServers();
+        _app.Dispose();
         _install.Dispose();
     }
 
@@ -92,23 +68,23 @@ public sealed class RemoteTests : IAsyncLifetime
     {
         _gate = Free;
         Assert.True((await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "s1" } })).Ack.Ok);
-        Assert.True(_controller.IsServerRunning("s1"));
+        Assert.True(_app.Controller.IsServerRunning("s1"));
 
         var refused = (await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "s2" } })).Ack;
         Assert.False(refused.Ok);
         Assert.Contains("one server at a time", refused.Message);
-        Assert.False(_controller.IsServerRunning("s2"));
+        Assert.False(_app.Controller.IsServerRunning("s2"));
 
         Assert.True((await _client.AskAsync(new Frame { StopServer = new StopServer { Id = "s1" } })).Ack.Ok);
-        RunWait.Until(() => !_controller.IsServerRunning("s1"));
+        RunWait.Until(() => !_app.Controller.IsServerRunning("s1"));
     }
 
     [Fact]
     public async Task A_controller_reads_the_config_schema_saves_a_value_and_reads_it_back()
     {
         const int Terraria = 105600;   // a game whose config is a properties file
-        _store.Upsert(new ServerEntry { Id = "t1", Name = "Terraria", AppId = Terraria, InstallPath = Path.Combine(_install.DataDir, "t1") });
-        Directory.CreateDirectory(Path.Combine(_install.DataDir, "t1"));
+        _app.Store.Upsert(new ServerEntry { Id = "t1", Name = "Terraria", AppId = Terraria, InstallPath = Path.Combine(_app.Root, "t1") });
+        Directory.CreateDirectory(Path.Combine(_app.Root, "t1"));
 
         var schema = (await _client.AskAsync(new Frame { GetConfigSchema = new GetConfigSchema { Id = "t1" } })).ConfigSchema;
         var saved = (await _client.AskAsync(new Frame { SetConfig = new SetConfig { Id = "t1", ValuesJson = """{"maxplayers":"12"}""" } })).Ack;
@@ -122,22 +98,22 @@ public sealed class RemoteTests : IAsyncLifetime
     [Fact]
     public async Task A_controller_enables_rcon_then_a_console_command_gets_its_reply()
     {
-        var game = _catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
-        var entry = _install.Entry("r1") with { AppId = game.AppId, InstallPath = Path.Combine(_install.DataDir, "r1"),
-            ServerExe = Path.Combine(_install.InstallPath, _install.Entry("r1").ServerExe) };
+        var game = _app.Catalog.All.First(g => g.ConsoleTransport == "source-rcon" && g.RconEnableKey is not null && g.RconPasswordKey is not null);
+        var entry = _install.Entry("r1") with { AppId = game.AppId, InstallPath = Path.Combine(_app.Root, "r1"),
+            ServerExe = _install.Exe };
         // The settings file the game writes on its first run (Ark ships no template).
         var ini = Path.Combine(entry.InstallPath, "ShooterGame/Saved/Config/WindowsServer/GameUserSettings.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
         File.WriteAllText(ini, "[ServerSettings]\nServerPassword=\nMaxPlayers=70\n");
-        _store.Upsert(entry);
+        _app.Store.Upsert(entry);
 
         var enabled = (await _client.AskAsync(new Frame { EnableRcon = new EnableRcon { Id = "r1" } })).Ack;
         Assert.True(enabled.Ok, enabled.Message);
         // The stand-in takes its RCON settings on the command line from what the config now holds.
-        var target = _controller.ConsoleTargetFor("r1");
-        _store.Upsert(entry with { Args = $"--rcon-port {target.Port} --rcon-password {target.Password}" });
+        var target = _app.Controller.ConsoleTargetFor("r1");
+        _app.Store.Upsert(entry with { Args = $"--rcon-port {target.Port} --rcon-password {target.Password}" });
         Assert.True((await _client.AskAsync(new Frame { StartServer = new StartServer { Id = "r1" } })).Ack.Ok);
-        StandIn.WaitForTcp(target.Port);
+        StandIns.WaitForTcp(target.Port);
 
         var result = (await _client.AskAsync(new Frame { SendConsoleCommand = new SendConsoleCommand { Id = "r1", Text = "status" } })).ConsoleResult;
 

@@ -10,92 +10,83 @@ using Xunit;
 
 namespace Fenrania.Tests;
 
-/// <summary>Running servers: launch and stop, re-attach after an app restart, the always-on supervisor, lifecycle markers.</summary>
+/// <summary>Running servers through AppController as Composition.cs joins it (start, stop, adopt after a restart, the
+/// always-on supervisor), then the rules they rest on: the supervisor's holds, drains, lifecycle markers, firewall rules.</summary>
 public class RunTests
 {
     [Fact]
-    public void A_launched_server_runs_with_console_cpu_and_memory_then_stops_through_its_stop_command()
+    public void A_server_starts_is_listed_running_with_cpu_and_memory_and_stops_through_its_stop_line()
     {
+        using var app = new Composed();
         using var install = new StandInInstall();
-        var launcher = new ServerLauncher(new ServerProcess(), _ => "stop", _ => 0);
+        var stdinGame = app.Catalog.All.First(g => g.ConsoleTransport == "stdin");
+        app.Store.Upsert(install.Entry("s1") with { AppId = stdinGame.AppId });
         var lines = new ConcurrentQueue<string>();
 
-        var handle = launcher.Launch(install.Entry("s1"));
+        var handle = app.Controller.LaunchServer("s1");
         handle.OutputLine += lines.Enqueue;
         RunWait.Until(() => lines.Any(l => l.StartsWith("Server started")));
-        handle.SendLine("hello");
-        RunWait.Until(() => lines.Contains("ran: hello"));
 
-        Assert.True(launcher.IsRunning("s1"));
-        Assert.Same(handle, launcher.Get("s1"));
+        Assert.True(app.Controller.IsServerRunning("s1"));
+        Assert.Same(handle, app.Controller.RunningHandle("s1"));
         Assert.True(handle.WorkingSetBytes > 0);
         Assert.InRange(handle.CpuPercent, 0, 100);
         Assert.NotNull(handle.StartedAtUtc);
-
-        launcher.Stop("s1");
-        Assert.False(launcher.IsRunning("s1"));
-        Assert.Null(launcher.Get("s1"));
+        app.Controller.StopServer("s1");
+        Assert.False(app.Controller.IsServerRunning("s1"));
+        Assert.Null(app.Controller.RunningHandle("s1"));
         RunWait.Until(() => lines.Contains("Server stopping"));
     }
 
     [Fact]
-    public void Servers_left_running_by_an_earlier_session_are_adopted_or_killed()
+    public void After_an_app_restart_the_servers_still_running_are_adopted_and_one_without_a_console_is_ended_on_stop()
     {
+        using var app = new Composed();
         using var a = new StandInInstall();
         using var b = new StandInInstall();
-        var before = new ServerLauncher(new ServerProcess(), _ => "stop", _ => 0);
-        var adoptedEarlier = before.Launch(a.Entry("a"));
-        var orphan = before.Launch(b.Entry("b"));
-        var exited = 0;
-        adoptedEarlier.Exited += () => Interlocked.Increment(ref exited);
-        orphan.Exited += () => Interlocked.Increment(ref exited);
+        app.Store.Upsert(a.Entry("a"));
+        app.Store.Upsert(b.Entry("b"));
+        app.Controller.LaunchServer("a");
+        app.Controller.LaunchServer("b");
 
-        // The app restarts: a new launcher holds no handles, only the registered entries.
-        var after = new ServerLauncher(new ServerProcess(), _ => "stop", _ => 0);
-        Assert.Equal(["a"], after.AdoptRunning([a.Entry("a")]));
-        var adopted = after.Get("a")!;
+        // The app restarts: a new controller over the same data folder holds no handles.
+        var after = app.Reopened();
+        Assert.Equal(["a", "b"], after.AdoptRunningServers().Order());
+        var adopted = after.RunningHandle("a")!;
         Assert.False(adopted.HasStdin);
         Assert.True(adopted.WorkingSetBytes > 0);
-        Assert.Empty(after.AdoptRunning([a.Entry("a")]));
+        Assert.Empty(after.AdoptRunningServers());
 
-        after.KillOrphans([a.Entry("a"), b.Entry("b")]);
-        RunWait.Until(() => exited == 1);
-        Assert.True(after.IsRunning("a"));
-
-        after.Stop("a");   // no console to ask, so it is ended
-        RunWait.Until(() => exited == 2);
-        Assert.False(after.IsRunning("a"));
+        after.StopServer("a");
+        Assert.False(after.IsServerRunning("a"));
+        RunWait.Until(() => new ServerProcess().FindRunning(a.Exe).Count == 0);
+        Assert.True(after.IsServerRunning("b"));
     }
 
     [Fact]
-    public void The_supervisor_restarts_a_crashed_managed_server_and_faults_it_after_repeated_crashes()
+    public void A_managed_server_that_crashes_is_restarted_until_repeated_crashes_fault_it_and_a_restart_by_hand_clears_that()
     {
+        var clock = new StepClock();
+        using var app = new Composed(clock);
         using var install = new StandInInstall("--crash-after 0.3");
-        var clock = new RunClock();
-        var store = new ServerStore(install.DataDir);
-        store.Upsert(install.Entry("s1"));
-        var events = new EventLog(install.DataDir);
-        var launcher = new ServerLauncher(new ServerProcess(), _ => "stop", _ => 0);
-        var supervisor = new HostingSupervisor(store, clock, () => true, () => 0, _ => { });
-        supervisor.Attach(new AppLikeLauncher(id => launcher.Launch(store.Load().Servers.First(s => s.Id == id)),
-            launcher.IsRunning, supervisor, events));
+        app.Store.Upsert(install.Entry("s1"));
+        app.Supervisor.Attach(new AppLikeLauncher(app.Controller.LaunchServer, app.Controller.IsServerRunning, app.Supervisor, app.Controller.EventLog));
 
-        supervisor.SetManaged("s1", true);
-        Assert.True(new HostingSupervisor(store, clock, () => true, () => 0, _ => { }).IsManaged("s1"));
-        AppLikeLauncher.CrashUntilFaulted(supervisor, clock, events, "s1");
+        app.Supervisor.SetManaged("s1", true);
+        AppLikeLauncher.CrashUntilFaulted(app.Supervisor, clock, app.Controller.EventLog, "s1");
+        Assert.False(app.Controller.IsServerRunning("s1"));
 
-        // Restart by hand clears the fault.
-        supervisor.NotifyManualRestart("s1");
-        Assert.Equal(new SupervisorStatus(true, false, 0, 0), supervisor.StatusOf("s1"));
+        app.Supervisor.NotifyManualRestart("s1");
+        Assert.Equal(new SupervisorStatus(true, false, 0, 0), app.Supervisor.StatusOf("s1"));
     }
 
     [Fact]
     public void The_supervisor_holds_back_under_the_one_server_rule_while_suspended_and_after_a_stop_on_purpose()
     {
-        using var install = new StandInInstall();
-        var clock = new RunClock();
-        var store = new ServerStore(install.DataDir);
-        store.Upsert(install.Entry("s1"));
+        using var dir = new TempDir("fenrania-run-");
+        var clock = new StepClock();
+        var store = new ServerStore(dir.Path);
+        store.Upsert(new ServerEntry { Id = "s1", Name = "s1" });
         var allowsConcurrent = false;
         var blocked = new List<string>();
         var fake = new RecordingLauncher();
@@ -132,7 +123,7 @@ public class RunTests
     [Fact]
     public void A_drain_warns_players_at_each_mark_then_saves_and_hands_over_to_the_update()
     {
-        var clock = new RunClock();
+        var clock = new StepClock();
         var drains = new DrainCoordinator(clock);
         var log = new List<string>();
         void Tick() => drains.Tick((id, msg, line) => log.Add(line), id => log.Add("save " + id), id => log.Add("update " + id));
@@ -159,15 +150,15 @@ public class RunTests
     [Fact]
     public void Startup_backfills_the_host_crash_and_the_servers_that_were_online()
     {
-        using var install = new StandInInstall();
+        using var dir = new TempDir("fenrania-run-");
         var down = new DateTime(2026, 3, 1, 2, 0, 0, DateTimeKind.Utc);
         var boot = down.AddMinutes(4);
-        new SessionHeartbeat(install.DataDir, new RunClock { UtcNow = down.AddMinutes(-1) }).Beat(["s1"]);
+        new SessionHeartbeat(dir.Path, new StepClock { UtcNow = down.AddMinutes(-1) }).Beat(["s1"]);
         var hostLog = new FixedHostLog([new(down, HostSignal.Crash), new(boot, HostSignal.Boot)]);
-        var events = new EventLog(install.DataDir);
+        var events = new EventLog(dir.Path);
         var now = boot.AddMinutes(2);
 
-        new LifecycleStartup(new SessionHeartbeat(install.DataDir, new RunClock { UtcNow = now }),
+        new LifecycleStartup(new SessionHeartbeat(dir.Path, new StepClock { UtcNow = now }),
             new LifecycleReconciler(), hostLog, events).Reconcile([], now);
 
         Assert.Equal([(down, ServerEventKind.Offline), (boot, ServerEventKind.Online)],
@@ -194,53 +185,6 @@ public class RunTests
         var native = Assert.Single(FirewallRules.For(entry with { ServerExe = "srv/Server.exe" }, 2456));
         Assert.Equal(Path.Combine(Path.GetTempPath(), "srv", "Server.exe"), native.ExePath);
     }
-}
-
-/// <summary>A private copy of the game-server stand-in (so no other test's process matches its path), plus a data folder.</summary>
-internal sealed class StandInInstall : IDisposable
-{
-    private static readonly string Exe = OperatingSystem.IsWindows() ? "GameServer.exe" : "GameServer";
-    private readonly string _root = Directory.CreateTempSubdirectory("fenrania-run-").FullName;
-    private readonly string _args;
-
-    public StandInInstall(string args = "")
-    {
-        _args = args;
-        Directory.CreateDirectory(InstallPath);
-        foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "GameServer*"))
-            File.Copy(f, Path.Combine(InstallPath, Path.GetFileName(f)));
-    }
-
-    public string InstallPath => Path.Combine(_root, "server");
-    public string DataDir => Path.Combine(_root, "data");
-
-    public ServerEntry Entry(string id) => new() { Id = id, Name = "Stand-in " + id, InstallPath = InstallPath, ServerExe = Exe, Args = _args };
-
-    public void Dispose()
-    {
-        // Anything a failed test left running from this copy is ended before its folder goes.
-        new ServerLauncher(new ServerProcess(), _ => null, _ => 0).KillOrphans([Entry("cleanup")]);
-        RunWait.Until(() => new ServerProcess().FindRunning(Path.Combine(InstallPath, Exe)).Count == 0);
-        Directory.Delete(_root, recursive: true);
-    }
-}
-
-internal static class RunWait
-{
-    public static void Until(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            Thread.Sleep(25);
-        }
-    }
-}
-
-internal sealed class RunClock : IClock
-{
-    public DateTime UtcNow { get; set; } = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 }
 
 internal sealed class RecordingLauncher : ISupervisedLauncher
@@ -276,7 +220,7 @@ internal sealed class AppLikeLauncher(Func<string, IServerHandle> launch, Func<s
     /// Drives a managed server that crashes on every start: each crash is restarted once its delay
     /// has passed, until the crash limit faults it; every start and crash is in the event log.
     /// </summary>
-    public static void CrashUntilFaulted(HostingSupervisor supervisor, RunClock clock, EventLog events, string id)
+    public static void CrashUntilFaulted(HostingSupervisor supervisor, StepClock clock, EventLog events, string id)
     {
         int Count(ServerEventKind k) => events.Read(id).Count(e => e.Kind == k);
         for (var crash = 1; crash <= HostingSupervisor.MaxCrashes; crash++)

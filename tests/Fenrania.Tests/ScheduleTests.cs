@@ -4,19 +4,13 @@ using Xunit;
 
 namespace Fenrania.Tests;
 
-/// <summary>Scheduled restart/backup/update/console tasks as <see cref="SchedulerService"/> runs them against a host.</summary>
+/// <summary>The rules scheduled tasks rest on, as <see cref="SchedulerService"/> runs them against a recording host.</summary>
 public sealed class ScheduleTests : IDisposable
 {
-    private sealed class StepClock : IClock
-    {
-        public DateTime UtcNow { get; set; } = new(2026, 3, 2, 3, 0, 0, DateTimeKind.Utc);
-    }
-
-    /// <summary>Records what the scheduler asked for; the player count is whatever the test sets.</summary>
+    /// <summary>Records what the scheduler asked for; it cannot tell how many players are on.</summary>
     private sealed class RecordingHost : ISchedulerHost
     {
         public List<string> Calls { get; } = [];
-        public int? Players { get; set; }
         private Task Record(string call) { Calls.Add(call); return Task.CompletedTask; }
         public Task RestartAsync(string serverId) => Record("restart " + serverId);
         public Task StartAsync(string serverId) => Record("start " + serverId);
@@ -25,11 +19,11 @@ public sealed class ScheduleTests : IDisposable
         public Task UpdateAsync(string serverId) => throw new InvalidOperationException("steamcmd failed");
         public Task ConsoleAsync(string serverId, string? command) => Record($"console {serverId} {command}");
         public Task AnnounceAsync(string serverId, string message) => Record("announce " + message);
-        public int? PlayersOnline(string serverId) => Players;
+        public int? PlayersOnline(string serverId) => null;
         public void Log(string serverId, string message) { }
     }
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("fenrania-schedules-").FullName;
+    private readonly TempDir _dir = new("fenrania-schedules-");
     private readonly StepClock _clock = new();
     private readonly RecordingHost _host = new();
     private readonly ScheduleStore _store;
@@ -37,11 +31,11 @@ public sealed class ScheduleTests : IDisposable
 
     public ScheduleTests()
     {
-        _store = new ScheduleStore(_dir);
+        _store = new ScheduleStore(_dir.Path);
         _scheduler = new SchedulerService(_store, _host, _clock, TimeZoneInfo.Utc);
     }
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _dir.Dispose();
 
     private ScheduledTask Add(ScheduledActionKind action, TimeSpan? lastRunAgo = null, bool skipIfPlayers = false, bool runIfMissed = false) =>
         _store.Add(new ScheduledTask
@@ -56,7 +50,7 @@ public sealed class ScheduleTests : IDisposable
             RunIfMissed = runIfMissed,
         });
 
-    private ScheduledTask Reload(ScheduledTask task) => new ScheduleStore(_dir).All().Single(t => t.Id == task.Id);
+    private ScheduledTask Reload(ScheduledTask task) => new ScheduleStore(_dir.Path).All().Single(t => t.Id == task.Id);
 
     [Fact]
     public async Task A_task_due_now_runs_through_the_host_once_and_its_result_is_stored()
@@ -73,31 +67,28 @@ public sealed class ScheduleTests : IDisposable
         Assert.Equal(TimeSpan.FromHours(1), stored.Trigger.Every);
     }
 
-    [Theory]
-    [InlineData(3, "skipped (players online)")]
-    [InlineData(0, "ok")]
-    [InlineData(null, "ok")]
-    public async Task Skip_if_players_online_skips_only_when_players_are_known_to_be_on(int? players, string result)
+    [Fact]
+    public async Task An_unknown_player_count_does_not_hold_back_a_task_that_waits_for_an_empty_server()
     {
-        _host.Players = players;
         var task = Add(ScheduledActionKind.Restart, skipIfPlayers: true);
 
         await _scheduler.TickAsync();
 
-        Assert.Equal(result, Reload(task).LastResult);
-        Assert.Equal(result == "ok", _host.Calls.Contains("restart srv"));
+        Assert.Equal("ok", Reload(task).LastResult);
+        Assert.Equal(["restart srv"], _host.Calls);
     }
 
-    [Theory]
-    [InlineData(false, "skipped (missed window)")]
-    [InlineData(true, "ok")]
-    public async Task A_slot_missed_while_the_app_was_closed_runs_only_when_it_says_so(bool runIfMissed, string result)
+    [Fact]
+    public async Task A_slot_missed_while_the_app_was_closed_runs_only_when_it_says_so()
     {
-        var task = Add(ScheduledActionKind.Backup, lastRunAgo: TimeSpan.FromHours(5), runIfMissed: runIfMissed);
+        var skipped = Add(ScheduledActionKind.Backup, lastRunAgo: TimeSpan.FromHours(5));
+        var caughtUp = Add(ScheduledActionKind.Backup, lastRunAgo: TimeSpan.FromHours(5), runIfMissed: true);
 
         await _scheduler.TickAsync();
 
-        Assert.Equal(result, Reload(task).LastResult);
+        Assert.Equal("skipped (missed window)", Reload(skipped).LastResult);
+        Assert.Equal("ok", Reload(caughtUp).LastResult);
+        Assert.Equal(["backup srv"], _host.Calls);
     }
 
     [Fact]
@@ -129,51 +120,37 @@ public sealed class ScheduleTests : IDisposable
     }
 }
 
-/// <summary>A schedule acting on a real (stand-in) server through AppControllerSchedulerHost, as Composition.cs joins it.
-/// Uses RunTests' <c>StandInInstall</c> (helper "run"), a private copy of the stand-in.</summary>
-public sealed class ScheduleJobTests : IDisposable
+/// <summary>A schedule acting on a stand-in server through AppControllerSchedulerHost, as Composition.cs joins it.</summary>
+public sealed class ScheduleJobTests
 {
-    private sealed class StepClock : IClock
-    {
-        public DateTime UtcNow { get; set; } = DateTime.UtcNow;
-    }
-
-    private readonly string _root = Directory.CreateTempSubdirectory("fenrania-schedulejob-").FullName;
-    private AppController? _controller;
-    private StandInInstall? _server;
-
-    public void Dispose()
-    {
-        _controller?.StopAllServers();
-        _server?.Dispose();
-        Directory.Delete(_root, recursive: true);
-    }
-
     [Fact]
     public async Task A_restart_waits_while_players_are_on_and_runs_once_they_left()
     {
-        var clock = new StepClock();
-        var controller = _controller = BackupsComposition.Build(_root, clock);
-        var query = FreeUdpPort();
+        var clock = new StepClock(DateTime.UtcNow);
+        using var app = new Composed(clock);
+        var query = StandIns.FreePort(System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
         // The stand-in ignores -queryport; the player-count query reads its port from there.
-        _server = new StandInInstall($"--players 2 --query-port {query} -queryport {query}");
-        controller.ConfirmAdd(_server.Entry("gs"));
+        using var server = new StandInInstall($"--players 2 --query-port {query} -queryport {query}");
+        var controller = app.Controller;
+        controller.ConfirmAdd(server.Entry("gs"));
         var first = controller.LaunchServer("gs");
+        var lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        first.OutputLine += lines.Enqueue;
+        StandIns.WaitForQuery(query);
         var task = controller.AddSchedule(new ScheduledTask
         {
             ServerId = "gs", Name = "Restart", Action = ScheduledActionKind.Restart, SkipIfPlayersOnline = true, WarnMinutes = [],
             Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
         });
-        var scheduler = new SchedulerService(new ScheduleStore(Path.Combine(_root, "data")),
-            new AppControllerSchedulerHost(controller, controller.EventLog, null), clock, TimeZoneInfo.Local);
-        await Task.Delay(500);
+        var host = new AppControllerSchedulerHost(controller, controller.EventLog, app.Supervisor);
+        var scheduler = new SchedulerService(new ScheduleStore(app.DataDir), host, clock, TimeZoneInfo.Local);
 
         await scheduler.TickAsync();
         Assert.Equal("skipped (players online)", controller.Schedules("gs").Single().LastResult);
         Assert.Same(first, controller.RunningHandle("gs"));
 
         controller.RunningHandle("gs")!.SendLine("players 0");
-        await Task.Delay(300);
+        RunWait.Until(() => lines.Contains("players: 0/8"));
         clock.UtcNow = clock.UtcNow.AddHours(6);
         await scheduler.TickAsync();
 
@@ -181,11 +158,5 @@ public sealed class ScheduleJobTests : IDisposable
         Assert.True(controller.IsServerRunning("gs"));
         Assert.NotSame(first, controller.RunningHandle("gs"));
         Assert.Contains(controller.EventLog.Read("gs"), e => e.Message == "A scheduled task restarted the server");
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
-        return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 }
