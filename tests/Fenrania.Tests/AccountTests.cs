@@ -68,7 +68,7 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
-    public async Task A_wrong_code_is_refused_and_unconfigured_sign_in_stays_off_with_the_limit_on()
+    public async Task A_wrong_code_is_refused_and_a_missing_platform_config_leaves_sign_in_unconfigured()
     {
         Assert.True((await _auth.SendOtpAsync("bob@example.test")).Succeeded);
         var code = _service.LastCodeFor("bob@example.test")!;
@@ -78,7 +78,6 @@ public sealed class AccountTests : IDisposable
 
         var bare = PlatformConfig.Load(Path.Combine(Dir, "no-such-folder"));
         Assert.False(bare.HasAnonKey);
-        Assert.True(bare.EnforceConcurrencyLimit);
     }
 
     [Fact]

@@ -14,21 +14,22 @@ namespace Fenrania.Tests;
 /// <summary>
 /// The app's services joined as 001_FenraniaApp/src/Composition.cs joins them (store, catalog, launcher with each
 /// game's stop line, SteamCMD and Bedrock updaters, AppController, HostingSupervisor), over a temp data folder whose
-/// settings name a library in the same temp folder. The account gate is a plain switch here, and SteamCMD is never
-/// downloaded: it is the stand-in when a test asks for it, else absent (a version lookup then reports nothing).
+/// settings name a library in the same temp folder. The supervisor's account gate is open (the relay tests give the
+/// agent its own), and SteamCMD is never downloaded: it is the stand-in when a test asks for it, else absent (a
+/// version lookup then reports nothing).
 /// </summary>
 internal sealed class Composed : IDisposable
 {
     private readonly TempDir _temp = new("fenrania-");
     private readonly IClock _clock;
 
-    public Composed(IClock? clock = null, bool steamCmd = false, Func<bool>? allowsConcurrentRun = null)
+    public Composed(IClock? clock = null, bool steamCmd = false)
     {
         _clock = clock ?? new SystemClock();
         Directory.CreateDirectory(Library);
         new ServerStore(DataDir).Save(new StoreData { Settings = new AppSettings { LibraryRoot = Library } });
         if (steamCmd) StandIns.PlaceSteamCmd(Library);
-        (Store, Catalog, Steam, Controller, Supervisor) = Build(allowsConcurrentRun ?? (() => true));
+        (Store, Catalog, Steam, Controller, Supervisor) = Build();
     }
 
     public string Root => _temp.Path;
@@ -41,9 +42,9 @@ internal sealed class Composed : IDisposable
     public HostingSupervisor Supervisor { get; }
 
     /// <summary>The app started again over the same data folder.</summary>
-    public AppController Reopened() => Build(() => true).Controller;
+    public AppController Reopened() => Build().Controller;
 
-    private (ServerStore Store, GameCatalog, SteamCmd, AppController Controller, HostingSupervisor) Build(Func<bool> allowsConcurrentRun)
+    private (ServerStore Store, GameCatalog, SteamCmd, AppController Controller, HostingSupervisor) Build()
     {
         var store = new ServerStore(DataDir);
         var settings = store.Load().Settings;
@@ -58,7 +59,7 @@ internal sealed class Composed : IDisposable
             new BedrockUpdater(new MojangBedrockSource()),
         });
         var controller = new AppController(store, catalog, new FolderDetector(catalog), updaters, launcher, DataDir, _clock);
-        var supervisor = new HostingSupervisor(store, _clock, allowsConcurrentRun,
+        var supervisor = new HostingSupervisor(store, _clock, () => true,
             () => store.Load().Servers.Count(s => controller.IsServerRunning(s.Id)),
             id => controller.EventLog.AppendHost(ServerEventKind.Error, "Free runs one server at a time — " + id + " not auto-started"));
         controller.SetHostingSupervisor(supervisor);

@@ -20,12 +20,8 @@ public class NetTests
     /// <summary>Answers GETs from a URL → body table and HEADs from a set of URLs that exist; all else fails.</summary>
     private sealed class WebReplies(Dictionary<string, string> pages, params string[] existing) : IHttpGet
     {
-        public List<string?> Bearers { get; } = new();
         public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null, string? bearerToken = null)
-        {
-            Bearers.Add(bearerToken);
-            return Task.FromResult(pages.GetValueOrDefault(url));
-        }
+            => Task.FromResult(pages.GetValueOrDefault(url));
         public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<byte[]?>(null);
         public Task<bool> ExistsAsync(string url, TimeSpan? timeout = null) => Task.FromResult(existing.Contains(url));
         public Task<string?> PostAsync(string url, string json, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<string?>(null);

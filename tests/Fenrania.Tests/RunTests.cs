@@ -153,12 +153,12 @@ public class RunTests
         using var dir = new TempDir("fenrania-run-");
         var down = new DateTime(2026, 3, 1, 2, 0, 0, DateTimeKind.Utc);
         var boot = down.AddMinutes(4);
-        new SessionHeartbeat(dir.Path, new StepClock { UtcNow = down.AddMinutes(-1) }).Beat(["s1"]);
+        new SessionHeartbeat(dir.Path, new StepClock(down.AddMinutes(-1))).Beat(["s1"]);
         var hostLog = new FixedHostLog([new(down, HostSignal.Crash), new(boot, HostSignal.Boot)]);
         var events = new EventLog(dir.Path);
         var now = boot.AddMinutes(2);
 
-        new LifecycleStartup(new SessionHeartbeat(dir.Path, new StepClock { UtcNow = now }),
+        new LifecycleStartup(new SessionHeartbeat(dir.Path, new StepClock(now)),
             new LifecycleReconciler(), hostLog, events).Reconcile([], now);
 
         Assert.Equal([(down, ServerEventKind.Offline), (boot, ServerEventKind.Online)],

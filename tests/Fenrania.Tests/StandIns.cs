@@ -105,7 +105,7 @@ internal sealed class StandIn : IDisposable
     }
 }
 
-/// <summary>A private copy of the game-server stand-in (so no other test's process matches its path), plus a data folder.</summary>
+/// <summary>A private copy of the game-server stand-in, so no other test's process matches its path.</summary>
 internal sealed class StandInInstall : IDisposable
 {
     private readonly TempDir _root = new("fenrania-run-");
@@ -120,7 +120,6 @@ internal sealed class StandInInstall : IDisposable
     }
 
     public string InstallPath => System.IO.Path.Combine(_root.Path, "server");
-    public string DataDir => System.IO.Path.Combine(_root.Path, "data");
     private static string ExeName => OperatingSystem.IsWindows() ? "GameServer.exe" : "GameServer";
     public string Exe => System.IO.Path.Combine(InstallPath, ExeName);
 
