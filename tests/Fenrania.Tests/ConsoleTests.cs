@@ -9,7 +9,7 @@ using Xunit;
 namespace Fenrania.Tests;
 
 /// <summary>Console commands through AppController as Composition.cs joins it, to the game-server stand-in, then the
-/// rules the consoles rest on: RCON clients' replies and refusals, and RCON provisioning.</summary>
+/// rules the consoles rest on: RCON clients' replies and refusals, and RCON provisioning; and the player count query.</summary>
 public sealed class ConsoleTests : IDisposable
 {
     private readonly Composed _app = new();
@@ -87,6 +87,20 @@ public sealed class ConsoleTests : IDisposable
         _app.Controller.LaunchServer(entry.Id).OutputLine += lines.Enqueue;
         RunWait.Until(() => lines.Any(l => l.Contains("Server started")));
         return lines;
+    }
+
+    [Fact]
+    public async Task Player_count_comes_from_A2S_INFO()
+    {
+        var port = StandIns.FreePort(SocketType.Dgram, ProtocolType.Udp);
+        using var server = StandIn.Start($"--query-port {port} --players 3 --max-players 10");
+        StandIns.WaitForQuery(port);
+
+        var result = await new PlayerCountResolver().ResolveAsync(new ServerEntry { Id = "q", AppId = 1, Args = $"-queryport {port}" },
+            new GameProfile(), "127.0.0.1", new UdpQuery(), new HttpGet());
+
+        Assert.Equal(new PlayerCount(3, 10), result.Count);
+        Assert.Equal(PlayerCountSource.A2S, result.Source);
     }
 
     [Fact]
