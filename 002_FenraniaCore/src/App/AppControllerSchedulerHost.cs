@@ -32,6 +32,9 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
     public Task StartAsync(string serverId) => Task.Run(() =>
     {
         if (_controller.IsServerRunning(serverId)) return;
+        // A scheduled start keeps the plan's one-server-at-a-time rule, as the supervisor's starts do.
+        if (_supervisor?.AllowsStart() == false)
+            throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
         _controller.LaunchServer(serverId);
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task started the server");
     });
@@ -42,14 +45,11 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         _log.Append(serverId, ServerEventKind.Stopped, "A scheduled task stopped the server");
     });
 
-    /// <summary>Backs up (which stops the server), applies the server's retention, and brings it back if it was up.</summary>
-    public Task BackupAsync(string serverId) => WhileSuspendedAsync(serverId, () =>
-    {
-        _controller.Backup(serverId);
-        _controller.PruneBackups(serverId);
-    });
+    /// <summary>Backs up, which stops the server; as the manual backup, it stays stopped.</summary>
+    public Task BackupAsync(string serverId) => WhileSuspendedAsync(serverId, relaunch: false, () => _controller.Backup(serverId));
 
-    public Task UpdateAsync(string serverId) => WhileSuspendedAsync(serverId, () =>
+    /// <summary>Updates and brings the server back if it was up, as the app's own update does.</summary>
+    public Task UpdateAsync(string serverId) => WhileSuspendedAsync(serverId, relaunch: true, () =>
     {
         var outcome = _controller.UpdateServer(serverId);
         _log.Append(serverId, ServerEventKind.Update, "Scheduled update: " + outcome.Message);
@@ -92,10 +92,10 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
     }
 
     /// <summary>
-    /// Runs an action that stops the server with the supervisor suspended (as the manual backup and update do), then
-    /// relaunches the server if it was running before, so a nightly job does not leave it down.
+    /// Runs an action that stops the server with the supervisor suspended (as the manual backup and update do), then,
+    /// with <paramref name="relaunch"/>, relaunches the server if it was running before.
     /// </summary>
-    private Task WhileSuspendedAsync(string serverId, Action action) => Task.Run(() =>
+    private Task WhileSuspendedAsync(string serverId, bool relaunch, Action action) => Task.Run(() =>
     {
         var wasRunning = _controller.IsServerRunning(serverId);
         _supervisor?.Suspend(serverId);
@@ -107,7 +107,7 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         finally
         {
             // Also after a failed update: the old build is still there to run.
-            try { if (wasRunning && !_controller.IsServerRunning(serverId)) _controller.LaunchServer(serverId); }
+            try { if (relaunch && wasRunning && !_controller.IsServerRunning(serverId)) _controller.LaunchServer(serverId); }
             finally { _supervisor?.Resume(serverId); }
         }
     });

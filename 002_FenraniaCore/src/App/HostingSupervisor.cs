@@ -51,6 +51,9 @@ public sealed class HostingSupervisor
     /// <summary>Sets what <see cref="Reconcile"/> launches through; until then it launches nothing.</summary>
     public void Attach(ISupervisedLauncher launcher) => _launcher = launcher;
 
+    /// <summary>Whether the entitlement rule lets one more server start now.</summary>
+    public bool AllowsStart() => _allowsConcurrentRun() || _runningCount() == 0;
+
     public bool IsManaged(string id) =>
         _store.Load().Servers.Any(s => s.Id == id && s.Hosting == HostingState.Green);
 
