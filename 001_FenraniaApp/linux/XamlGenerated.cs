@@ -7,6 +7,20 @@
 
 namespace Fenrania.App
 {
+    /// <summary>What each page's generated InitializeComponent does: load its markup once.</summary>
+    internal static class XamlStandIn
+    {
+        public static void Load(object page, ref bool loaded, string xaml)
+        {
+            if (loaded) return;
+            loaded = true;
+            global::Microsoft.UI.Xaml.Application.LoadComponent(page, new global::System.Uri("ms-appx:///" + xaml), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+        }
+    }
+}
+
+namespace Fenrania.App
+{
     partial class MainWindow
     {
         private bool _contentLoaded;
@@ -168,12 +182,7 @@ namespace Fenrania.App
         private global::Microsoft.UI.Xaml.Controls.TextBox PaletteBox;
         private global::Microsoft.UI.Xaml.Controls.ListView PaletteList;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///MainWindow.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "MainWindow.xaml");
 
         // No x:Bind in the markup, so there is no binding connector.
         public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target) => null;
@@ -206,12 +215,7 @@ namespace Fenrania.App.Views
         private global::Microsoft.UI.Xaml.Controls.TextBlock RenewalText;
         private global::Microsoft.UI.Xaml.Controls.TextBlock TierText;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/AccountView.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/AccountView.xaml");
     }
 }
 
@@ -222,12 +226,7 @@ namespace Fenrania.App.Views
         private bool _contentLoaded;
         private global::Microsoft.UI.Xaml.Controls.ItemsControl PulseItems;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/FleetPulseStrip.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/FleetPulseStrip.xaml");
     }
 }
 
@@ -238,12 +237,7 @@ namespace Fenrania.App.Views
         private bool _contentLoaded;
         private global::Microsoft.UI.Xaml.Controls.StackPanel OptionsPanel;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/KeepServerDialog.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/KeepServerDialog.xaml");
     }
 }
 
@@ -255,12 +249,7 @@ namespace Fenrania.App.Views
         private global::Microsoft.UI.Xaml.Controls.GridView ShelfGrid;
         private global::Microsoft.UI.Xaml.Controls.TextBlock SummaryText;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/LibraryShelfView.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/LibraryShelfView.xaml");
     }
 }
 
@@ -285,12 +274,7 @@ namespace Fenrania.App.Views
         private global::Microsoft.UI.Xaml.Controls.TextBlock ErrorText;
         private global::Microsoft.UI.Xaml.Controls.Button NotNowButton;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/LoginSplash.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/LoginSplash.xaml");
     }
 }
 
@@ -303,12 +287,7 @@ namespace Fenrania.App.Views
         private global::Microsoft.UI.Xaml.Controls.ContentControl ShelfHost;
         private global::Microsoft.UI.Xaml.Controls.ContentControl WorkspaceHost;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/RedesignRootView.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/RedesignRootView.xaml");
     }
 }
 
@@ -362,11 +341,6 @@ namespace Fenrania.App.Views
         private global::Microsoft.UI.Xaml.Controls.FontIcon SchedulesChevron;
         private global::Microsoft.UI.Xaml.Controls.StackPanel SchedulesContent;
 
-        public void InitializeComponent()
-        {
-            if (_contentLoaded) return;
-            _contentLoaded = true;
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Views/ServerWorkspaceView.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
-        }
+        public void InitializeComponent() => global::Fenrania.App.XamlStandIn.Load(this, ref _contentLoaded, "Views/ServerWorkspaceView.xaml");
     }
 }
