@@ -23,9 +23,6 @@ public sealed class RelayStandIn : IAsyncDisposable
     public Uri AgentUri => new($"ws://127.0.0.1:{Port}/agent");
     public Uri ControllerUri => new($"ws://127.0.0.1:{Port}/controller");
 
-    /// <summary>Raised when an agent has said Hello and been welcomed.</summary>
-    public event Action<Hello>? AgentRegistered;
-
     public RelayStandIn(int port)
     {
         Port = port;
@@ -65,7 +62,6 @@ public sealed class RelayStandIn : IAsyncDisposable
             if (hello?.PayloadCase != Frame.PayloadOneofCase.Hello) { socket.Abort(); return; }
             _agent = socket;
             await SendAsync(socket, new Frame { InReplyTo = hello.Seq, Welcome = new Welcome { ProtocolVersion = hello.Hello.ProtocolVersion } }, _agentSend);
-            AgentRegistered?.Invoke(hello.Hello);
             // Everything the agent sends after the handshake goes to the controllers.
             while (await ReceiveAsync(socket) is { } frame)
             {
