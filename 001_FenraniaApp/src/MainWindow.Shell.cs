@@ -382,11 +382,12 @@ public sealed partial class MainWindow
         foreach (var row in Vm.Servers.ToList())
         {
             Add("Open " + row.Name, "Server", () => { ShowView(null); ServerList.SelectedItem = row; });
+            // Through the primary button, so a start keeps the plan's one-server rule as a click does.
             if (row.IsInstalled && !row.IsUpdating)
-                Add((row.IsRunning ? "Stop " : "Start ") + row.Name, "Server", () =>
+                Add(row.PrimaryActionText + " " + row.Name, "Server", () =>
                 {
-                    if (row.IsRunning) Vm.RequestStop(row.Id, Post); else Vm.LaunchAttached(row.Id, Post);
-                    StatusText.Text = Vm.Status;
+                    ServerList.SelectedItem = row;
+                    OnPrimaryAction(this, new RoutedEventArgs());
                 });
             Add("Launch options of " + row.Name, "Server", () => { ServerList.SelectedItem = row; OpenConfigPanel(row); });
         }

@@ -139,7 +139,7 @@ public sealed partial class ServerRowViewModel : INotifyPropertyChanged
     public Brush StatusDotBrush =>
         Faulted ? Red : IsPaused || IsUpdating ? Amber : IsRunning ? (HighResourceUse ? Amber : Green) : Grey;
 
-    /// <summary>Follows the order MainWindow.OnStartStop acts in: pause/resume, install, stop, update, launch.</summary>
+    /// <summary>Follows the order MainWindow.OnPrimaryAction acts in: pause/resume, install, stop, update, launch.</summary>
     public string PrimaryActionText =>
         IsPaused ? "▶ Paused"
         : IsUpdating ? "Pause"
