@@ -106,8 +106,8 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         }
         finally
         {
-            // Also after a failed update: the old build is still there to run.
-            try { if (relaunch && wasRunning && !_controller.IsServerRunning(serverId)) _controller.LaunchServer(serverId); }
+            // Also after a failed update: the old build is still there to run. The plan's one-server rule still holds.
+            try { if (relaunch && wasRunning && !_controller.IsServerRunning(serverId) && _supervisor?.AllowsStart() != false) _controller.LaunchServer(serverId); }
             finally { _supervisor?.Resume(serverId); }
         }
     });
