@@ -27,15 +27,15 @@ public sealed class PalworldApiClient : IConsoleTransport
         var rest = parts.Length > 1 ? parts[1].Trim() : "";
         var (method, path, body) = (parts.FirstOrDefault() ?? "").ToLowerInvariant() switch
         {
-            "showplayers" or "players" => ("GET", "players", null),
+            "showplayers" => ("GET", "players", null),
             "info" => ("GET", "info", null),
-            "broadcast" or "announce" => ("POST", "announce", Json(new { message = rest })),
+            "broadcast" => ("POST", "announce", Json(new { message = rest })),
             "save" => ("POST", "save", "{}"),
-            "doexit" or "stop" => ("POST", "stop", "{}"),
+            "doexit" => ("POST", "stop", "{}"),
             "shutdown" => ("POST", "shutdown", ShutdownBody(rest)),
-            "kickplayer" or "kick" => ("POST", "kick", Json(new { userid = rest, message = "" })),
-            "banplayer" or "ban" => ("POST", "ban", Json(new { userid = rest, message = "" })),
-            "unbanplayer" or "unban" => ("POST", "unban", Json(new { userid = rest })),
+            "kickplayer" => ("POST", "kick", Json(new { userid = rest, message = "" })),
+            "banplayer" => ("POST", "ban", Json(new { userid = rest, message = "" })),
+            "unbanplayer" => ("POST", "unban", Json(new { userid = rest })),
             _ => ((string?)null, "", (string?)null),
         };
         if (method is null)
