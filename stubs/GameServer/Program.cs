@@ -1,6 +1,6 @@
 // Stand-in for a dedicated game server (no real game can run here). It keeps a name and a player
 // count, prints a log line per command, takes commands on stdin, answers Source RCON on
-// 127.0.0.1 (TCP) and A2S_INFO on 127.0.0.1 (UDP), and can crash on request or after a delay.
+// 127.0.0.1 (TCP) and A2S_INFO on 127.0.0.1 (UDP), and can crash after a delay.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -44,7 +44,7 @@ sealed class StandInServer(Options o)
 
     private void Log(string line) { lock (_gate) Console.Out.WriteLine(line); }
 
-    /// <summary>Runs one command and returns its answer; stop/quit/exit and crash end the process.</summary>
+    /// <summary>Runs one command and returns its answer; stop/quit/exit end the process.</summary>
     private string Handle(string command)
     {
         var parts = command.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
@@ -56,9 +56,6 @@ sealed class StandInServer(Options o)
             case "exit": // Terraria's stop line
                 Log("Server stopping");
                 Environment.Exit(0);
-                return "";
-            case "crash":
-                Environment.Exit(1);
                 return "";
             case "players" when parts.Length == 2 && int.TryParse(parts[1], out var n):
                 _players = n;
