@@ -15,7 +15,7 @@ namespace Fenrania.Tests;
 public class RunTests
 {
     [Fact]
-    public void A_server_starts_is_listed_running_with_cpu_and_memory_and_stops_through_its_stop_line()
+    public void A_server_starts_running_with_cpu_and_memory_and_stops_through_its_stop_line()
     {
         using var app = new Composed();
         using var install = new StandInInstall();
