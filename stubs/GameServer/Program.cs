@@ -1,6 +1,7 @@
 // Stand-in for a dedicated game server (no real game can run here). It keeps a name and a player
 // count, prints a log line per command, takes commands on stdin, answers Source RCON on
-// 127.0.0.1 (TCP) and A2S_INFO on 127.0.0.1 (UDP), and can crash after a delay.
+// 127.0.0.1 (TCP) and A2S_INFO and A2S_PLAYER (names Player1..PlayerN) on 127.0.0.1 (UDP), and
+// can crash after a delay.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -140,20 +141,48 @@ sealed class StandInServer(Options o)
     }
 
     // A2S_INFO: FF FF FF FF 'T' "Source Engine Query\0" → FF FF FF FF 'I' info (no challenge step).
+    // A2S_PLAYER: FF FF FF FF 'U' challenge → FF FF FF FF 'A' challenge while it is not this server's
+    // (-1 asks for it), then FF FF FF FF 'D' count and per player index, name, score, duration.
     private void ServeQuery(int port)
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+        var challenge = Random.Shared.Next();
         while (true)
         {
             var from = new IPEndPoint(IPAddress.Any, 0);
             var req = udp.Receive(ref from);
-            if (req.Length < 5 || req[4] != 0x54) continue;
-            var info = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17 };
-            foreach (var s in new[] { o.Name, "standin", "standin", "Stand-in Game" })
-            { info.AddRange(Encoding.UTF8.GetBytes(s)); info.Add(0); }
-            info.AddRange(new byte[] { 0, 0, (byte)_players, (byte)o.MaxPlayers, 0, (byte)'d', (byte)'l', 0, 0 });
-            info.AddRange(Encoding.UTF8.GetBytes("1.0")); info.Add(0);
-            udp.Send(info.ToArray(), info.Count, from);
+            if (req.Length < 5) continue;
+            byte[]? reply = req[4] switch
+            {
+                0x54 => Info(),
+                0x55 when req.Length >= 9 && BitConverter.ToInt32(req, 5) == challenge => Players(),
+                0x55 => [0xFF, 0xFF, 0xFF, 0xFF, 0x41, .. BitConverter.GetBytes(challenge)],
+                _ => null,
+            };
+            if (reply is not null) udp.Send(reply, reply.Length, from);
         }
+    }
+
+    private byte[] Info()
+    {
+        var info = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17 };
+        foreach (var s in new[] { o.Name, "standin", "standin", "Stand-in Game" })
+        { info.AddRange(Encoding.UTF8.GetBytes(s)); info.Add(0); }
+        info.AddRange(new byte[] { 0, 0, (byte)_players, (byte)o.MaxPlayers, 0, (byte)'d', (byte)'l', 0, 0 });
+        info.AddRange(Encoding.UTF8.GetBytes("1.0")); info.Add(0);
+        return [.. info];
+    }
+
+    private byte[] Players()
+    {
+        var count = _players;
+        var list = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x44, (byte)count };
+        for (var n = 1; n <= count; n++)
+        {
+            list.Add((byte)(n - 1));
+            list.AddRange(Encoding.UTF8.GetBytes("Player" + n)); list.Add(0);
+            list.AddRange(new byte[8]); // score 0, duration 0
+        }
+        return [.. list];
     }
 }

@@ -15,17 +15,19 @@ namespace Fenrania.Tests;
 /// The app's services joined as 001_FenraniaApp/src/Composition.cs joins them (store, catalog, launcher with each
 /// game's stop line, SteamCMD and Bedrock updaters, AppController, HostingSupervisor), over a temp data folder whose
 /// settings name a library in the same temp folder. The supervisor's account gate is open (the relay tests give the
-/// agent its own), and SteamCMD is never downloaded: it is the stand-in when a test asks for it, else absent (a
+/// agent its own) unless <c>freePlan</c> gives it Free's one-server rule, and SteamCMD is never downloaded: it is the stand-in when a test asks for it, else absent (a
 /// version lookup then reports nothing).
 /// </summary>
 internal sealed class Composed : IDisposable
 {
     private readonly TempDir _temp = new("fenrania-");
     private readonly IClock _clock;
+    private readonly bool _freePlan;
 
-    public Composed(IClock? clock = null, bool steamCmd = false)
+    public Composed(IClock? clock = null, bool steamCmd = false, bool freePlan = false)
     {
         _clock = clock ?? new SystemClock();
+        _freePlan = freePlan;
         Directory.CreateDirectory(Library);
         new ServerStore(DataDir).Save(new StoreData { Settings = new AppSettings { LibraryRoot = Library } });
         if (steamCmd) StandIns.PlaceSteamCmd(Library);
@@ -59,7 +61,7 @@ internal sealed class Composed : IDisposable
             new BedrockUpdater(new MojangBedrockSource()),
         });
         var controller = new AppController(store, catalog, new FolderDetector(catalog), updaters, launcher, DataDir, _clock);
-        var supervisor = new HostingSupervisor(store, _clock, () => true,
+        var supervisor = new HostingSupervisor(store, _clock, () => !_freePlan,
             () => store.Load().Servers.Count(s => controller.IsServerRunning(s.Id)),
             id => controller.EventLog.AppendHost(ServerEventKind.Error, "Free runs one server at a time — " + id + " not auto-started"));
         controller.SetHostingSupervisor(supervisor);

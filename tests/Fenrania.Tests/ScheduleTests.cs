@@ -159,4 +159,27 @@ public sealed class ScheduleJobTests
         Assert.NotSame(first, controller.RunningHandle("gs"));
         Assert.Contains(controller.EventLog.Read("gs"), e => e.Message == "A scheduled task restarted the server");
     }
+
+    [Fact]
+    public async Task On_Free_a_scheduled_start_is_refused_while_another_server_runs()
+    {
+        using var app = new Composed(freePlan: true);
+        using var running = new StandInInstall();
+        using var other = new StandInInstall();
+        var controller = app.Controller;
+        controller.ConfirmAdd(running.Entry("a"));
+        controller.ConfirmAdd(other.Entry("b"));
+        controller.LaunchServer("a");
+        RunWait.Until(() => controller.IsServerRunning("a"));
+        controller.AddSchedule(new ScheduledTask
+        {
+            ServerId = "b", Name = "Start", Action = ScheduledActionKind.Start, Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
+        });
+        var host = new AppControllerSchedulerHost(controller, controller.EventLog, app.Supervisor);
+
+        await new SchedulerService(new ScheduleStore(app.DataDir), host, new SystemClock(), TimeZoneInfo.Local).TickAsync();
+
+        Assert.StartsWith("failed: Your plan runs one server at a time", controller.Schedules("b").Single().LastResult);
+        Assert.False(controller.IsServerRunning("b"));
+    }
 }
