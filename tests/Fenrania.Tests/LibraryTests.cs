@@ -43,6 +43,20 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void The_public_hostname_and_the_redesigned_window_choice_survive_a_restart_beside_the_servers()
+    {
+        var ac = _app.Controller;
+        ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 896660, "Valheim dedicated server", "valheim_server.exe")).Draft);
+
+        ac.SetPublicHostname("  play.example.net ");
+        ac.SetUseRedesignedWindow(true);
+
+        var reopened = _app.Reopened();
+        Assert.Equal(("play.example.net", true, Library), (reopened.PublicHostname, reopened.UseRedesignedWindow, reopened.LibraryRoot));
+        Assert.Single(reopened.ListServers());
+    }
+
+    [Fact]
     public void Moving_a_folder_into_the_library_moves_game_and_manifest_and_registers_it()
     {
         var oldSteam = Path.Combine(Root, "OldSteam");

@@ -35,8 +35,9 @@ public sealed class DataDirLock : IDisposable
         FileStream handle;
         try
         {
-            // FileShare.Read keeps the file openable (to read the holder's banner) while exclusive.
-            handle = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            // FileShare.Read keeps the file openable (to read the holder's banner) while exclusive. Off Windows,
+            // .NET takes an exclusive OS lock only for FileShare.None (the banner then goes unread).
+            handle = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, OperatingSystem.IsWindows() ? FileShare.Read : FileShare.None);
         }
         catch (IOException)
         {
