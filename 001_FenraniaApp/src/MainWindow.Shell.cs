@@ -178,21 +178,19 @@ public sealed partial class MainWindow
     /// <summary>Closing the window hides it to the tray; only Quit really closes it.</summary>
     private void OnClosing(AppWindow sender, AppWindowClosingEventArgs e)
     {
-        if (!_reallyQuitting)
-        {
-            e.Cancel = true;
-            sender.Hide();
-            return;
-        }
-        foreach (var timer in new[] { _healthTimer, _updateTimer, _statusTimer, _overLimitTimer }) timer.Stop();
-        _schedulerTick.Stop();
-        _remoteSupervisor.Stop();
-        Vm.MarkSessionClean();
+        if (_reallyQuitting) return;
+        e.Cancel = true;
+        sender.Hide();
     }
 
     private void Quit()
     {
         _reallyQuitting = true;
+        // Window.Close() doesn't raise AppWindow.Closing, so the shutdown work is done here.
+        foreach (var timer in new[] { _healthTimer, _updateTimer, _statusTimer, _overLimitTimer }) timer.Stop();
+        _schedulerTick.Stop();
+        _remoteSupervisor.Stop();
+        Vm.MarkSessionClean();
         Close();
     }
 
