@@ -67,9 +67,9 @@ public sealed class ModDownloadQueue
             case ModSourceKind.Modio:
                 return await new ModioSource(_http).ResolveDownloadUrlAsync(r.Game.SourceRef, id).ConfigureAwait(false);
             case ModSourceKind.NexusMods:
-                // "nexus-{domain}-{id}": the id follows the last hyphen, as ModUpdateChecker reads it.
-                var cut = id.LastIndexOf('-');
-                return cut <= 0 ? null : await new NexusSource(_http).ResolveDownloadUrlAsync(id[..cut], id[(cut + 1)..]).ConfigureAwait(false);
+                return ModUpdateChecker.ParseNexusFullName(l.ItemId) is { } nexus
+                    ? await new NexusSource(_http).ResolveDownloadUrlAsync(nexus.domain, nexus.modId).ConfigureAwait(false)
+                    : null;
             default:
                 return null;
         }

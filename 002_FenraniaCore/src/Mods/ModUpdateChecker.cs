@@ -168,7 +168,7 @@ public sealed class ModUpdateChecker
     /// The string is split at the last hyphen, so the id must be the final hyphen-free part.
     /// "nexus--5" (empty domain) and "nexus-x-" (empty id) both give null.
     /// </summary>
-    private static (string domain, string modId)? ParseNexusFullName(string? fullName)
+    internal static (string domain, string modId)? ParseNexusFullName(string? fullName)
     {
         if (string.IsNullOrEmpty(fullName) || !fullName.StartsWith("nexus-", StringComparison.Ordinal)) return null;
         var rest = fullName.Substring("nexus-".Length);
