@@ -78,17 +78,17 @@ public static class NexusParser
     /// <summary>
     /// Any URL that is not https, including http, becomes empty.
     /// </summary>
-    private static string Https(string url) =>
+    internal static string Https(string url) =>
         url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? url : "";
 
-    private static string Str(JsonElement e, string name) =>
+    internal static string Str(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
 
     private static int Int(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt32(out var i) ? i : 0;
 
-    private static long Long(JsonElement e, string name) =>
+    internal static long Long(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt64(out var i) ? i : 0;
 
     private static string NestedStr(JsonElement e, string a, string b) =>

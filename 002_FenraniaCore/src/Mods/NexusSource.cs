@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Fenrania.Core.Query;
 using Fenrania.Core.Storage;
+// The REST replies are read with the same field helpers the search parser uses.
+using static Fenrania.Core.Mods.NexusParser;
 
 namespace Fenrania.Core.Mods;
 
@@ -103,12 +105,4 @@ public sealed class NexusSource : IModSearchSource
         }
         catch { return null; }
     }
-
-    private static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-    private static long Long(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt64(out var n) ? n : 0;
-
-    private static string Https(string url) => url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? url : "";
 }
