@@ -1,3 +1,4 @@
+using Fenrania.Core.Install;
 using Fenrania.Core.Models;
 
 namespace Fenrania.Core.Data;
@@ -28,16 +29,9 @@ public record DataPath(DataRoot Root, string Rel)
     /// <summary>The absolute path on this machine for <paramref name="entry"/>.</summary>
     public string Resolve(ServerEntry entry) => Path.Combine(BaseDir(entry), Rel);
 
-    private string BaseDir(ServerEntry entry) => Root switch
-    {
-        DataRoot.Install => entry.InstallPath,
-        DataRoot.AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        DataRoot.LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        // Windows has no special-folder id for LocalLow; it sits beside Local and Roaming.
-        DataRoot.LocalLow => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData", "LocalLow"),
-        DataRoot.Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-        _ => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-    };
+    // The per-user roots are the ones the install scan walks, so a path resolves where the scan found it.
+    private string BaseDir(ServerEntry entry) =>
+        Root == DataRoot.Install ? entry.InstallPath : InstallScanner.DefaultUserRoots().First(r => r.Root == Root).Base;
 }
 
 /// <summary>A game's world data and config locations, for backup, wipe and install introspection.</summary>

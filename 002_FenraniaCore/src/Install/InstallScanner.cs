@@ -40,7 +40,7 @@ public class InstallScanner
     /// <summary>The well-known directories whose <c>&lt;GameName&gt;</c> subfolder holds a game's user data (its config and its bundled databases). We scan these
     /// rather than the entire user profile — a recursive walk of AppData/Documents is enormous and hangs the tool. The path is a subtree, not an exhaustive list:
     /// files a game writes elsewhere are handled by <see cref="ScanInstallDir"/> or declared as curated data paths.</summary>
-    private static IReadOnlyList<(DataRoot Root, string Base)> DefaultUserRoots() => new[]
+    internal static IReadOnlyList<(DataRoot Root, string Base)> DefaultUserRoots() => new[]
     {
         (DataRoot.UserProfile, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)),
         (DataRoot.AppData,     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)),
