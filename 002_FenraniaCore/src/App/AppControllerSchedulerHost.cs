@@ -8,9 +8,6 @@ namespace Fenrania.Core.App;
 /// </summary>
 public sealed class AppControllerSchedulerHost : ISchedulerHost
 {
-    /// <summary>How long a stop may take before the action is reported as failed (as long as a manual stop waits).</summary>
-    private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(20);
-
     private readonly AppController _controller;
     private readonly EventLog _log;
     private readonly HostingSupervisor? _supervisor;
@@ -22,9 +19,9 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         _supervisor = supervisor;
     }
 
-    public Task RestartAsync(string serverId) => Task.Run(async () =>
+    public Task RestartAsync(string serverId) => Task.Run(() =>
     {
-        await StopAndWaitAsync(serverId);
+        Stop(serverId);
         _controller.LaunchServer(serverId);
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task restarted the server");
     });
@@ -39,9 +36,9 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task started the server");
     });
 
-    public Task StopAsync(string serverId) => Task.Run(async () =>
+    public Task StopAsync(string serverId) => Task.Run(() =>
     {
-        await StopAndWaitAsync(serverId);
+        Stop(serverId);
         _log.Append(serverId, ServerEventKind.Stopped, "A scheduled task stopped the server");
     });
 
@@ -77,18 +74,13 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
 
     public void Log(string serverId, string message) => _log.Append(serverId, ServerEventKind.Note, message);
 
-    private async Task StopAndWaitAsync(string serverId)
+    /// <summary>Stops the server; the launcher's stop returns once it has ended (killed after its grace).</summary>
+    private void Stop(string serverId)
     {
         if (!_controller.IsServerRunning(serverId)) return;
         // Flagged first, so the exit is not logged as a crash or answered with a supervisor relaunch.
         _supervisor?.NotifyExpectedStop(serverId);
         _controller.StopServer(serverId);
-        var deadline = DateTime.UtcNow + StopTimeout;
-        while (_controller.IsServerRunning(serverId))
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The server did not stop in time.");
-            await Task.Delay(250);
-        }
     }
 
     /// <summary>
