@@ -51,8 +51,8 @@ public sealed class HostingSupervisor
     /// <summary>Sets what <see cref="Reconcile"/> launches through; until then it launches nothing.</summary>
     public void Attach(ISupervisedLauncher launcher) => _launcher = launcher;
 
-    /// <summary>Whether the entitlement rule lets one more server start now.</summary>
-    public bool AllowsStart() => _allowsConcurrentRun() || _runningCount() == 0;
+    /// <summary>Whether the entitlement rule lets one more server start now, with <paramref name="starting"/> launches not yet counted as running.</summary>
+    public bool AllowsStart(int starting = 0) => _allowsConcurrentRun() || _runningCount() + starting == 0;
 
     public bool IsManaged(string id) =>
         _store.Load().Servers.Any(s => s.Id == id && s.Hosting == HostingState.Green);
@@ -101,7 +101,7 @@ public sealed class HostingSupervisor
                 if (st.LaunchedAtUtc is { } l && now - l < LaunchGrace) continue;
             }
             // The rule is asked afresh for each start, counting the starts of this pass.
-            if (!_allowsConcurrentRun() && _runningCount() + launched > 0)
+            if (!AllowsStart(launched))
             {
                 bool first;
                 lock (_gate) { first = !StateOf(id).Blocked; StateOf(id).Blocked = true; }
