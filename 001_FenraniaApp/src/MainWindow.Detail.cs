@@ -231,8 +231,7 @@ public sealed partial class MainWindow
         if (labels.Count == 0) { StatusText.Text = $"No backups of {s.Name} yet."; return; }
         _restoreServerId = s.Id;
         _restoreList = new ListView { ItemsSource = labels, SelectionMode = ListViewSelectionMode.Single, MaxHeight = 320, SelectedIndex = 0 };
-        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Restore {s.Name}", Content = _restoreList, PrimaryButtonText = "Restore…", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
-        if (await dlg.ShowAsync() == ContentDialogResult.Primary) OnRestoreBackup(sender, e);
+        if (await ConfirmAsync($"Restore {s.Name}", _restoreList, "Restore…")) OnRestoreBackup(sender, e);
     }
 
     private Task<bool> ConfirmAsync(string title, string text, string yes) =>
