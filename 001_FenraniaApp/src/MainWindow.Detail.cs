@@ -109,6 +109,14 @@ public sealed partial class MainWindow
         StatusText.Text = Vm.Status;
     }
 
+    /// <summary>As <see cref="OnSelected"/>, for an action that completes later.</summary>
+    private async Task OnSelectedAsync(Func<ServerRowViewModel, Task> act)
+    {
+        if (Vm.SelectedServer is not { } s) return;
+        await act(s);
+        StatusText.Text = Vm.Status;
+    }
+
     private void OnRescan(object sender, RoutedEventArgs e) => OnSelected(s => Vm.RescanProfile(s.Id));
 
     private void OnRestartServer(object sender, RoutedEventArgs e) => OnSelected(s => Vm.RestartServer(s.Id));
@@ -128,45 +136,20 @@ public sealed partial class MainWindow
 
     private void OnResetName(object sender, RoutedEventArgs e) => OnSelected(s => Vm.ResetName(s.Id, Post));
 
-    private async void OnAddInstance(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.AddInstanceAsync(s.Id);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnAddInstance(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.AddInstanceAsync(s.Id));
 
-    private async void OnDuplicateInstance(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.DuplicateInstanceAsync(s.Id);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnDuplicateInstance(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.DuplicateInstanceAsync(s.Id));
 
     private async void OnSetCustomIcon(object sender, RoutedEventArgs e)
     {
         if (Vm.SelectedServer is { } s) await SetCustomHeaderAsync(s.Id);
     }
 
-    private async void OnResetIcon(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.RemoveCustomIconAsync(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetIcon(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.RemoveCustomIconAsync(s.Id, Post));
 
-    private async void OnResetHero(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.RemoveCustomHeroAsync(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetHero(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.RemoveCustomHeroAsync(s.Id, Post));
 
-    private async void OnResetLogo(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.ResetLogo(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetLogo(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.ResetLogo(s.Id, Post));
 
     private void OnCopyLan(object sender, RoutedEventArgs e) => CopyAddress(Vm.SelectedServer?.LanAddress);
 
