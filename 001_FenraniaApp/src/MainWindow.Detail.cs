@@ -22,6 +22,7 @@ namespace Fenrania.App;
 public sealed partial class MainWindow
 {
     private ServerRowViewModel? _runsRow;
+    private bool _consoleRedrawQueued;
 
     // ---- Sidebar -------------------------------------------------------------------
 
@@ -294,13 +295,22 @@ public sealed partial class MainWindow
         }
     }
 
-    private void OnConsoleLinesChanged(object? sender, NotifyCollectionChangedEventArgs? e) => DispatcherQueue.TryEnqueue(() =>
+    // The redraw rebuilds the whole text, so a burst of lines queues only one.
+    private void OnConsoleLinesChanged(object? sender, NotifyCollectionChangedEventArgs? e)
     {
+        if (_consoleRedrawQueued) return;
+        _consoleRedrawQueued = true;
+        DispatcherQueue.TryEnqueue(RedrawConsole);
+    }
+
+    private void RedrawConsole()
+    {
+        _consoleRedrawQueued = false;
         if (_consoleRow is null) return;
         ConsoleBox.Text = string.Join("\n", _consoleRow.ConsoleLines);
         _consoleScroller ??= FindScroller(ConsoleBox);
         _consoleScroller?.ChangeView(null, _consoleScroller.ScrollableHeight, null);
-    });
+    }
 
     private static ScrollViewer? FindScroller(DependencyObject root)
     {
