@@ -144,7 +144,13 @@ public sealed partial class MainWindow
         if (Vm.Status != _lastVmStatus) StatusText.Text = _lastVmStatus = Vm.Status;
         RefreshDownloadsPanel();
         if (Vm.SelectedServer is not { } sel) return;
-        if (_configServerId == sel.Id && _configRunningState is { } was && was != sel.IsRunning) PopulateConfig(sel.Id, sel.Name);
+        if (_configServerId == sel.Id && _configRunningState is { } was && was != sel.IsRunning)
+        {
+            PopulateConfig(sel.Id, sel.Name);
+            // The row's state, not the config's: a simulated row runs where the launcher says it
+            // doesn't, and would otherwise redraw the settings (and drop edits) on every tick.
+            _configRunningState = sel.IsRunning;
+        }
         if (ModsPanel.Visibility == Visibility.Visible && _modsTabRunningState != sel.IsRunning)
         {
             _modsTabRunningState = sel.IsRunning;
