@@ -275,10 +275,9 @@ public sealed partial class MainWindow
         void Find()
         {
             var q = search.Text.Trim();
-            var games = catalog.Where(p => q.Length == 0 || p.Name.Contains(q, StringComparison.OrdinalIgnoreCase)).OrderBy(p => p.Name)
-                .Select(p => (object)p).ToList();
-            if (games.Count == 0 && q.Length >= 2) games.AddRange(Vm.SearchSteam(q).Select(a => (object)new GameProfile { AppId = a.AppId, Name = a.Name }));
-            results.ItemsSource = games.Select(g => new ListViewItem { Content = ((GameProfile)g).Name, Tag = g }).ToList();
+            var games = catalog.Where(p => q.Length == 0 || p.Name.Contains(q, StringComparison.OrdinalIgnoreCase)).OrderBy(p => p.Name).ToList();
+            if (games.Count == 0 && q.Length >= 2) games.AddRange(Vm.SearchSteam(q).Select(a => new GameProfile { AppId = a.AppId, Name = a.Name }));
+            results.ItemsSource = games.Select(g => new ListViewItem { Content = g.Name, Tag = g }).ToList();
             results.SelectedIndex = games.Count > 0 ? 0 : -1;
         }
         search.TextChanged += (_, _) => Find();
