@@ -22,6 +22,7 @@ namespace Fenrania.App;
 public sealed partial class MainWindow
 {
     private ServerRowViewModel? _runsRow;
+    private bool _consoleRedrawQueued;
 
     // ---- Sidebar -------------------------------------------------------------------
 
@@ -109,6 +110,14 @@ public sealed partial class MainWindow
         StatusText.Text = Vm.Status;
     }
 
+    /// <summary>As <see cref="OnSelected"/>, for an action that completes later.</summary>
+    private async Task OnSelectedAsync(Func<ServerRowViewModel, Task> act)
+    {
+        if (Vm.SelectedServer is not { } s) return;
+        await act(s);
+        StatusText.Text = Vm.Status;
+    }
+
     private void OnRescan(object sender, RoutedEventArgs e) => OnSelected(s => Vm.RescanProfile(s.Id));
 
     private void OnRestartServer(object sender, RoutedEventArgs e) => OnSelected(s => Vm.RestartServer(s.Id));
@@ -128,45 +137,20 @@ public sealed partial class MainWindow
 
     private void OnResetName(object sender, RoutedEventArgs e) => OnSelected(s => Vm.ResetName(s.Id, Post));
 
-    private async void OnAddInstance(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.AddInstanceAsync(s.Id);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnAddInstance(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.AddInstanceAsync(s.Id));
 
-    private async void OnDuplicateInstance(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.DuplicateInstanceAsync(s.Id);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnDuplicateInstance(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.DuplicateInstanceAsync(s.Id));
 
     private async void OnSetCustomIcon(object sender, RoutedEventArgs e)
     {
         if (Vm.SelectedServer is { } s) await SetCustomHeaderAsync(s.Id);
     }
 
-    private async void OnResetIcon(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.RemoveCustomIconAsync(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetIcon(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.RemoveCustomIconAsync(s.Id, Post));
 
-    private async void OnResetHero(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.RemoveCustomHeroAsync(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetHero(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.RemoveCustomHeroAsync(s.Id, Post));
 
-    private async void OnResetLogo(object sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedServer is not { } s) return;
-        await Vm.ResetLogo(s.Id, Post);
-        StatusText.Text = Vm.Status;
-    }
+    private async void OnResetLogo(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.ResetLogo(s.Id, Post));
 
     private void OnCopyLan(object sender, RoutedEventArgs e) => CopyAddress(Vm.SelectedServer?.LanAddress);
 
@@ -231,8 +215,7 @@ public sealed partial class MainWindow
         if (labels.Count == 0) { StatusText.Text = $"No backups of {s.Name} yet."; return; }
         _restoreServerId = s.Id;
         _restoreList = new ListView { ItemsSource = labels, SelectionMode = ListViewSelectionMode.Single, MaxHeight = 320, SelectedIndex = 0 };
-        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Restore {s.Name}", Content = _restoreList, PrimaryButtonText = "Restore…", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
-        if (await dlg.ShowAsync() == ContentDialogResult.Primary) OnRestoreBackup(sender, e);
+        if (await ConfirmAsync($"Restore {s.Name}", _restoreList, "Restore…")) OnRestoreBackup(sender, e);
     }
 
     private Task<bool> ConfirmAsync(string title, string text, string yes) =>
@@ -312,13 +295,22 @@ public sealed partial class MainWindow
         }
     }
 
-    private void OnConsoleLinesChanged(object? sender, NotifyCollectionChangedEventArgs? e) => DispatcherQueue.TryEnqueue(() =>
+    // The redraw rebuilds the whole text, so a burst of lines queues only one.
+    private void OnConsoleLinesChanged(object? sender, NotifyCollectionChangedEventArgs? e)
     {
+        if (_consoleRedrawQueued) return;
+        _consoleRedrawQueued = true;
+        DispatcherQueue.TryEnqueue(RedrawConsole);
+    }
+
+    private void RedrawConsole()
+    {
+        _consoleRedrawQueued = false;
         if (_consoleRow is null) return;
         ConsoleBox.Text = string.Join("\n", _consoleRow.ConsoleLines);
         _consoleScroller ??= FindScroller(ConsoleBox);
         _consoleScroller?.ChangeView(null, _consoleScroller.ScrollableHeight, null);
-    });
+    }
 
     private static ScrollViewer? FindScroller(DependencyObject root)
     {
