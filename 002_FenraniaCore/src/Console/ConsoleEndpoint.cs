@@ -119,7 +119,7 @@ public static class ConsoleEndpoint
 
     internal static bool IsEnabled(string? value) =>
         value is not null && EnabledSpellings.Contains(value, StringComparer.OrdinalIgnoreCase);
-    private static int ParsePort(string? value, int defaultPort) =>
+    internal static int ParsePort(string? value, int defaultPort) =>
         int.TryParse(value, out var p) && p > 0 ? p : defaultPort;
     // An exact-case match is preferred, so a case-only collision between two entries cannot pick the wrong one.
     internal static string? Get(IReadOnlyDictionary<string, string> configValues, string? key)

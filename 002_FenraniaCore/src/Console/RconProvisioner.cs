@@ -21,7 +21,7 @@ public static class RconProvisioner
         // The server rewrites its config when it shuts down, so an edit made while it runs would be lost.
         if (running) return (edits, new(false, "Stop the server first — it rewrites its config on shutdown.", 0));
 
-        int port = int.TryParse(ConsoleEndpoint.Get(values, profile.RconPortKey), out var p) && p > 0 ? p : profile.RconDefaultPort;
+        int port = ConsoleEndpoint.ParsePort(ConsoleEndpoint.Get(values, profile.RconPortKey), profile.RconDefaultPort);
         if (!isPortFree(port))
         {
             // Only a port the config names can be moved; the next free one above it is taken.
