@@ -1,4 +1,4 @@
-using System.Net.Sockets;
+using Fenrania.Core.Console;
 
 namespace Fenrania.Core.Query;
 
@@ -9,20 +9,14 @@ public interface IUdpQuery
     Task<byte[]?> QueryAsync(string host, int port, byte[] request, TimeSpan timeout, CancellationToken ct = default);
 }
 
-/// <summary>The real <see cref="IUdpQuery"/>: a fresh socket per query, so a late reply can't answer the next one.</summary>
+/// <summary>The real <see cref="IUdpQuery"/>: a fresh <see cref="UdpConduit"/> per query, so a late reply can't answer the next one.</summary>
 public sealed class UdpQuery : IUdpQuery
 {
     public async Task<byte[]?> QueryAsync(string host, int port, byte[] request, TimeSpan timeout, CancellationToken ct = default)
     {
-        using var udp = new UdpClient();
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(timeout);
-        try
-        {
-            udp.Connect(host, port);
-            await udp.SendAsync(request, cts.Token);
-            return (await udp.ReceiveAsync(cts.Token)).Buffer;
-        }
-        catch { return null; }
+        using var udp = new UdpConduit();
+        udp.Connect(host, port);
+        await udp.SendAsync(request, ct);
+        return await udp.ReceiveAsync(timeout, ct);
     }
 }
