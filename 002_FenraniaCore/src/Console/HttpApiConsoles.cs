@@ -9,14 +9,16 @@ namespace Fenrania.Core.Console;
 /// UnBanPlayer — each mapped to its endpoint.</summary>
 public sealed class PalworldApiClient : IConsoleTransport
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
     private readonly IHttpGet _http;
     private readonly string _base;
     private readonly Dictionary<string, string> _auth;
+    private readonly TimeSpan _timeout;
 
-    public PalworldApiClient(IHttpGet http, string host, int port, string password)
+    /// <param name="timeout">Per request; 5 seconds by default.</param>
+    public PalworldApiClient(IHttpGet http, string host, int port, string password, TimeSpan? timeout = null)
     {
         _http = http;
+        _timeout = timeout ?? TimeSpan.FromSeconds(5);
         _base = $"http://{host}:{port}/v1/api/";
         _auth = new() { ["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:" + password)) };
     }
@@ -41,8 +43,8 @@ public sealed class PalworldApiClient : IConsoleTransport
         if (method is null)
             return ConsoleResult.Fail("Palworld's API takes: ShowPlayers, Info, Broadcast <text>, Save, Shutdown [seconds] [text], DoExit, KickPlayer <id>, BanPlayer <id>, UnBanPlayer <id>.");
         var reply = method == "GET"
-            ? await _http.GetAsync(_base + path, _auth, Timeout)
-            : await _http.PostAsync(_base + path, body!, _auth, Timeout);
+            ? await _http.GetAsync(_base + path, _auth, _timeout)
+            : await _http.PostAsync(_base + path, body!, _auth, _timeout);
         return reply is null ? ConsoleResult.Fail("The server's REST API didn't accept the request — check it runs and the admin password.")
             : ConsoleResult.Pass(reply.Length > 0 ? reply : "OK");
     }

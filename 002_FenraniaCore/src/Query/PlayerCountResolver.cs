@@ -1,6 +1,6 @@
-using System.Text;
 using System.Text.Json;
 using Fenrania.Core.Config;
+using Fenrania.Core.Console;
 using Fenrania.Core.Models;
 
 namespace Fenrania.Core.Query;
@@ -65,11 +65,9 @@ public sealed class PlayerCountResolver
         if (settings is null || !string.Equals(settings.Get("RESTAPIEnabled"), "True", StringComparison.OrdinalIgnoreCase))
             return new(null, PlayerCountSource.PalworldApi, "enable the REST API");
         var port = int.TryParse(settings.Get("RESTAPIPort"), out var p) ? p : 8212;
-        var basic = Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:" + settings.Get("AdminPassword")));
-        var json = await http.GetAsync($"http://{host}:{port}/v1/api/players",
-            new Dictionary<string, string> { ["Authorization"] = "Basic " + basic }, Timeout);
-        if (json is null) return new(null, PlayerCountSource.PalworldApi, "no reply");
-        using var doc = JsonDocument.Parse(json);
+        var reply = await new PalworldApiClient(http, host, port, settings.Get("AdminPassword") ?? "", Timeout).SendAsync("ShowPlayers");
+        if (!reply.Ok) return new(null, PlayerCountSource.PalworldApi, "no reply");
+        using var doc = JsonDocument.Parse(reply.Text);
         var names = doc.RootElement.GetProperty("players").EnumerateArray()
             .Select(pl => pl.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "").ToList();
         var max = int.TryParse(settings.Get("ServerPlayerMaxNum"), out var m) ? m : 32;
