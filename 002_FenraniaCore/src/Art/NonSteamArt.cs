@@ -1,4 +1,5 @@
 using Fenrania.Core.Models;
+using Fenrania.Core.Net;
 
 namespace Fenrania.Core.Art;
 
@@ -9,7 +10,6 @@ public static class NonSteamArt
 {
     public static (string? BoxUrl, string? HeroUrl) For(int appId, ServerKind kind) =>
         kind == ServerKind.Steam && appId is > 0 and < 900000000
-            ? ($"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/library_600x900.jpg",
-               $"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/library_hero.jpg")
+            ? (SteamHeader.Cdn(appId, "library_600x900.jpg"), SteamHeader.Cdn(appId, "library_hero.jpg"))
             : (null, null);
 }

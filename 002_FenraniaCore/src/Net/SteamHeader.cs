@@ -7,7 +7,7 @@ public static class SteamHeader
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(6);
 
-    private static string Cdn(int appId, string file) => $"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/{file}";
+    internal static string Cdn(int appId, string file) => $"https://cdn.cloudflare.steamstatic.com/steam/apps/{appId}/{file}";
 
     /// <summary>The hero and logo URLs that exist for the app; each is null when Steam has none.</summary>
     public static async Task<(string? HeroUrl, string? LogoUrl)> BannerAsync(int appId, IHttpGet? http)
