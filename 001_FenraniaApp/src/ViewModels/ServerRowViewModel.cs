@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
@@ -14,8 +13,8 @@ namespace Fenrania.App.ViewModels;
 /// <summary>
 /// One server in the sidebar, shelf and detail pane: the stored entry plus the live state the view
 /// model tracks (running, updating, addresses, art, console). The derived members are what the
-/// pages bind; every change raises the property's own name and then an empty name, so bindings of
-/// the derived members refresh too.
+/// pages bind; every change raises one event with an empty name, which refreshes the changed
+/// property's bindings and those of the derived members alike.
 /// </summary>
 public sealed partial class ServerRowViewModel : INotifyPropertyChanged
 {
@@ -218,12 +217,12 @@ public sealed partial class ServerRowViewModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
+    private void Set<T>(ref T field, T value)
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return;
         field = value;
-        Notify(name);
-        // The derived members read several fields each; an empty name refreshes all of them.
+        // The derived members read several fields each; an empty name refreshes all of them, the
+        // changed one included. Its own name as well would run every listener twice per change.
         Notify("");
     }
 
