@@ -543,11 +543,11 @@ public sealed partial class ServerWorkspaceView : UserControl
     {
         var result = new List<SearchableSetting>();
         if (_configView is null) return result;
-        AddFields(_configView.Form, "Curated");
-        AddFields(_configView.AllSettings, "All settings");
+        AddFields(_configView.Form);
+        AddFields(_configView.AllSettings);
         return result;
 
-        void AddFields(ConfigForm? form, string source)
+        void AddFields(ConfigForm? form)
         {
             if (form is null) return;
             foreach (ConfigFieldValue fv in form.Fields)
