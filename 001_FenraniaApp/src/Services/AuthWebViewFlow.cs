@@ -1,3 +1,4 @@
+using System.Web;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
@@ -32,22 +33,12 @@ public sealed class AuthWebViewFlow
             if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) || !isRedirect(uri)) return;
             // The redirect target (a loopback listener or a finish page) needn't load: its address holds the answer.
             e.Cancel = true;
-            var query = ParsePairs(uri.Query);
-            done.TrySetResult((query.GetValueOrDefault("code"), uri.Fragment, query.GetValueOrDefault("state")));
+            // Read as LoopbackListener's HttpListener reads the same redirect, so both waiters see one code.
+            var query = HttpUtility.ParseQueryString(uri.Query);
+            done.TrySetResult((query["code"], uri.Fragment, query["state"]));
             window.Close();
         };
         web.CoreWebView2.Navigate(startUrl.AbsoluteUri);
         return await done.Task;
-    }
-
-    private static Dictionary<string, string> ParsePairs(string query)
-    {
-        var pairs = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var part in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var eq = part.IndexOf('=');
-            if (eq > 0) pairs[part[..eq]] = Uri.UnescapeDataString(part[(eq + 1)..]);
-        }
-        return pairs;
     }
 }
