@@ -10,16 +10,14 @@ public static class PalworldRest
 {
     private const int DefaultPort = 8212;
 
-    /// <summary>What the settings file says about the REST API; defaults when the file isn't there yet.</summary>
-    public sealed record Settings(bool Enabled, int Port);
+    /// <summary>What the settings file says about the REST API (its port); the default when the file isn't there yet.</summary>
+    public sealed record Settings(int Port);
 
     public static Settings ReadSettings(string installPath)
     {
         var path = SettingsPath(installPath);
-        if (!File.Exists(path)) return new Settings(false, DefaultPort);
-        var ini = PalworldIniFile.Load(path);
-        return new Settings(string.Equals(ini.Get("RESTAPIEnabled"), "True", StringComparison.OrdinalIgnoreCase),
-            int.TryParse(ini.Get("RESTAPIPort"), out var port) ? port : DefaultPort);
+        if (!File.Exists(path)) return new Settings(DefaultPort);
+        return new Settings(int.TryParse(PalworldIniFile.Load(path).Get("RESTAPIPort"), out var port) ? port : DefaultPort);
     }
 
     /// <summary>
