@@ -178,7 +178,7 @@ public sealed partial class ServerRowViewModel : INotifyPropertyChanged
     public Brush PortForwardBrush =>
         PortForward == PortForwardStatus.Open ? Green : PortForward == PortForwardStatus.Unknown ? Grey : Amber;
     public string PortForwardPorts => ForwardPortsLabel;
-    public Visibility PortForwardPortsVisibility => Show(!string.IsNullOrEmpty(ForwardPortsLabel));
+    public Visibility PortForwardPortsVisibility => ForwardPortsVisibility;
     public Visibility OpenPortsButtonVisibility =>
         Show(!string.IsNullOrEmpty(ForwardPortsLabel) && PortForward != PortForwardStatus.Open && !PortForwardBusy);
 
