@@ -64,8 +64,8 @@ bool Install(int appId, string branch, bool validate)
     var dir = forceDir ?? Path.Combine(root, "steamapps", "common", app.InstallDir);
     var manifest = Path.Combine(baseDir, "steamapps", $"appmanifest_{appId}.acf");
     // Like SteamCMD, a plain update trusts the manifest: the same build is "up to date" even if files are gone.
-    if (!validate && File.Exists(manifest) && File.ReadAllText(manifest).Contains($"\"buildid\"\t\t\"{build}\"")
-        && File.ReadAllText(manifest).Contains($"\"BetaKey\"\t\t\"{branch}\""))
+    if (!validate && File.Exists(manifest) && File.ReadAllText(manifest) is var acf
+        && acf.Contains($"\"buildid\"\t\t\"{build}\"") && acf.Contains($"\"BetaKey\"\t\t\"{branch}\""))
     {
         Console.WriteLine($"Success! App '{appId}' already up to date.");
         return true;
