@@ -93,7 +93,8 @@ public sealed class RelayStandIn : IAsyncDisposable
         finally { lock (_controllers) _controllers.Remove(socket); }
     }
 
-    private static async Task<Frame?> ReceiveAsync(WebSocket socket)
+    /// <summary>Receives one WebSocket message as a Frame (null on close): the relay's wire, for its clients too.</summary>
+    public static async Task<Frame?> ReceiveAsync(WebSocket socket)
     {
         var buffer = new byte[8192];
         using var ms = new MemoryStream();
@@ -108,7 +109,8 @@ public sealed class RelayStandIn : IAsyncDisposable
         return Frame.Parser.ParseDelimitedFrom(ms);
     }
 
-    private static async Task SendAsync(WebSocket socket, Frame frame, SemaphoreSlim? gate)
+    /// <summary>Sends one Frame as one WebSocket message, behind <paramref name="gate"/> when the socket has several senders.</summary>
+    public static async Task SendAsync(WebSocket socket, Frame frame, SemaphoreSlim? gate)
     {
         using var ms = new MemoryStream();
         frame.WriteDelimitedTo(ms);

@@ -163,9 +163,7 @@ public sealed class RemoteTests : IAsyncLifetime
         {
             request.Seq = (ulong)Interlocked.Increment(ref _seq);
             var reply = _waiting.GetOrAdd(request.Seq, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
-            using var ms = new MemoryStream();
-            Framing.WriteFrame(ms, request);
-            await _socket.SendAsync(ms.ToArray(), WebSocketMessageType.Binary, true, CancellationToken.None);
+            await RelayStandIn.SendAsync(_socket, request, null);
             return await reply.Task.WaitAsync(TimeSpan.FromSeconds(15));
         }
 
@@ -173,24 +171,11 @@ public sealed class RemoteTests : IAsyncLifetime
 
         private async Task ReceiveLoopAsync()
         {
-            var buffer = new byte[64 * 1024];
             try
             {
-                while (true)
-                {
-                    using var ms = new MemoryStream();
-                    WebSocketReceiveResult r;
-                    do
-                    {
-                        r = await _socket.ReceiveAsync(buffer, CancellationToken.None);
-                        if (r.MessageType == WebSocketMessageType.Close) return;
-                        ms.Write(buffer, 0, r.Count);
-                    } while (!r.EndOfMessage);
-                    ms.Position = 0;
-                    var frame = Framing.ReadFrame(ms);
+                while (await RelayStandIn.ReceiveAsync(_socket) is { } frame)
                     if (frame.InReplyTo != 0 && _waiting.TryGetValue(frame.InReplyTo, out var reply)) reply.TrySetResult(frame);
                     else _pushed.Enqueue(frame);
-                }
             }
             catch (WebSocketException) { }
             catch (ObjectDisposedException) { }
