@@ -1,6 +1,5 @@
 using Fenrania.Core.Commands;
 using Fenrania.Core.Net;
-using Fenrania.Core.Query;
 using Fenrania.Core.Storage;
 using Xunit;
 
@@ -14,34 +13,20 @@ public sealed class DataDirEnvironment;
 [Collection(nameof(DataDirEnvironment))]
 public sealed class JobTests
 {
-    /// <summary>Answers the Steam Web API app list from pages given by the test (by the cursor asked for), only
-    /// for the saved key; records each request.</summary>
-    private sealed class SteamWebApi(Dictionary<string, string> pagesByCursor) : IHttpGet
-    {
-        public List<string> Requests { get; } = new();
-        public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null, string? bearerToken = null)
-        {
-            Requests.Add(url);
-            var cursor = url.Contains("&last_appid=") ? url[(url.IndexOf("&last_appid=") + 12)..] : "";
-            return Task.FromResult(url.StartsWith("https://api.steampowered.com/IStoreService/GetAppList/v1/?key=SECRET&")
-                ? pagesByCursor.GetValueOrDefault(cursor) : null);
-        }
-        public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<byte[]?>(null);
-        public Task<bool> ExistsAsync(string url, TimeSpan? timeout = null) => Task.FromResult(false);
-        public Task<string?> PostAsync(string url, string json, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<string?>(null);
-    }
-
     [Fact]
     public async Task Steam_search_finds_seed_apps_and_a_keyed_refresh_adds_dedicated_servers_cached_for_a_day()
     {
         using var temp = new TempDir("fenrania-steam-");
         var dataDir = Path.Combine(temp.Path, "data");
         var cacheDir = Path.Combine(temp.Path, "cache");
-        var web = new SteamWebApi(new()
+        // The Steam Web API app list, a page per cursor asked for, only for the saved key.
+        var pagesByCursor = new Dictionary<string, string>
         {
             [""] = """{"response":{"apps":[{"appid":3000001,"name":"Frostfall Dedicated Server"},{"appid":3000002,"name":"Frostfall Soundtrack"}],"have_more_results":true,"last_appid":3000002}}""",
             ["3000002"] = """{"response":{"apps":[{"appid":3000010,"name":"Frostfall Arena dedicated server"}]}}""",
-        });
+        };
+        var web = new WebReplies(url => url.StartsWith("https://api.steampowered.com/IStoreService/GetAppList/v1/?key=SECRET&")
+            ? pagesByCursor.GetValueOrDefault(url.Contains("&last_appid=") ? url[(url.IndexOf("&last_appid=") + 12)..] : "") : null);
         var before = Environment.GetEnvironmentVariable("FENRANIA_DATA");
         Environment.SetEnvironmentVariable("FENRANIA_DATA", dataDir);
         try

@@ -5,7 +5,6 @@ using Fenrania.Core.Models;
 using Fenrania.Core.Net;
 using Fenrania.Core.News;
 using Fenrania.Core.Players;
-using Fenrania.Core.Query;
 using Fenrania.Stubs.UpnpRouter;
 using Xunit;
 
@@ -16,16 +15,6 @@ namespace Fenrania.Tests;
 public class NetTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(3);
-
-    /// <summary>Answers GETs from a URL → body table and HEADs from a set of URLs that exist; all else fails.</summary>
-    private sealed class WebReplies(Dictionary<string, string> pages, params string[] existing) : IHttpGet
-    {
-        public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null, string? bearerToken = null)
-            => Task.FromResult(pages.GetValueOrDefault(url));
-        public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<byte[]?>(null);
-        public Task<bool> ExistsAsync(string url, TimeSpan? timeout = null) => Task.FromResult(existing.Contains(url));
-        public Task<string?> PostAsync(string url, string json, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<string?>(null);
-    }
 
     [Fact]
     public async Task Opening_ports_maps_them_to_this_pc_and_verifies_them()
@@ -70,7 +59,7 @@ public class NetTests
     public async Task Home_page_news_comes_newest_first_from_each_game_and_the_gaming_feed()
     {
         static string Steam(int appId) => $"https://api.steampowered.com/ISteamNews/GetNewsForApp/v2/?appid={appId}&count=3&maxlength=300&format=json";
-        var web = new WebReplies(new()
+        var web = new WebReplies(new Dictionary<string, string>
         {
             [Steam(892970)] = """{"appnews":{"appid":892970,"newsitems":[{"title":"Patch 0.219","url":"https://s/1","feedlabel":"Community Announcements","date":1700000000}]}}""",
             [Steam(252490)] = """{"appnews":{"appid":252490,"newsitems":[{"title":"Devblog","url":"https://s/2","feedlabel":"Community Announcements","date":1700050000},{"title":"Press","url":"https://s/3","feedlabel":"PC Gamer","date":1690000000}]}}""",
@@ -81,7 +70,7 @@ public class NetTests
                 <item><title>Newest</title><link>https://g/3</link><pubDate>Wed, 15 Nov 2023 10:00:00 +0100</pubDate></item>
                 </channel></rss>
                 """,
-        });
+        }.GetValueOrDefault);
 
         var news = await new SteamNews(web).GetForAppsAsync([(892970, "Valheim"), (252490, "Rust"), (1, "Gone")], 3, Wait);
         Assert.Equal(["Devblog", "Patch 0.219", "Press"], news.Select(n => n.Title));
@@ -119,11 +108,11 @@ public class NetTests
     [Fact]
     public async Task Artwork_is_found_by_name_on_steamgriddb_and_steam_and_as_steam_banners()
     {
-        var web = new WebReplies(new()
+        var web = new WebReplies(new Dictionary<string, string>
         {
             [SteamGridDb.SearchUrl("Vintage Story")] = """{"success":true,"data":[{"id":5248,"name":"Vintage Story"},{"id":9,"name":"Vintage Story Mods"}]}""",
             [SteamGridDb.HeroesUrl(5248)] = """{"success":true,"data":[{"id":1,"score":2,"url":"https://grid/h1.png"},{"id":2,"score":7,"url":"https://grid/h2.png"}]}""",
-        }, "https://cdn.cloudflare.steamstatic.com/steam/apps/440/header.jpg", "https://cdn.cloudflare.steamstatic.com/steam/apps/440/logo.png");
+        }.GetValueOrDefault, "https://cdn.cloudflare.steamstatic.com/steam/apps/440/header.jpg", "https://cdn.cloudflare.steamstatic.com/steam/apps/440/logo.png");
 
         // As the app's resolver chains them: search with the key, then the found game's assets.
         var id = SteamGridDb.ParseFirstGameId((await web.GetAsync(SteamGridDb.SearchUrl("Vintage Story"), null, Wait, "key"))!);

@@ -41,6 +41,21 @@ internal static class RunWait
     }
 }
 
+/// <summary>Web replies given by a test: each GET is recorded and answered by <c>answer</c> (null: not found), a HEAD
+/// finds the URLs in <c>existing</c>; downloads and POSTs fail.</summary>
+internal sealed class WebReplies(Func<string, string?> answer, params string[] existing) : IHttpGet
+{
+    public List<string> Requests { get; } = new();
+    public Task<string?> GetAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null, string? bearerToken = null)
+    {
+        Requests.Add(url);
+        return Task.FromResult(answer(url));
+    }
+    public Task<byte[]?> GetBytesAsync(string url, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<byte[]?>(null);
+    public Task<bool> ExistsAsync(string url, TimeSpan? timeout = null) => Task.FromResult(existing.Contains(url));
+    public Task<string?> PostAsync(string url, string json, IReadOnlyDictionary<string, string>? auth = null, TimeSpan? timeout = null) => Task.FromResult<string?>(null);
+}
+
 /// <summary>Finds and starts the stand-ins built next to the tests (stubs/GameServer, stubs/SteamCmd).</summary>
 internal static class StandIns
 {
