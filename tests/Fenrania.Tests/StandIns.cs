@@ -59,7 +59,7 @@ internal sealed class WebReplies(Func<string, string?> answer, params string[] e
 /// <summary>Finds and starts the stand-ins built next to the tests (stubs/GameServer, stubs/SteamCmd).</summary>
 internal static class StandIns
 {
-    private static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+    internal static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
 
     public static string Built(string file) => System.IO.Path.Combine(AppContext.BaseDirectory, file);
 
@@ -104,7 +104,7 @@ internal sealed class StandIn : IDisposable
     /// <summary>Starts it and waits for its start line, so its ports are being opened.</summary>
     public static StandIn Start(string args)
     {
-        var psi = new ProcessStartInfo("dotnet", $"\"{StandIns.Built("GameServer.dll")}\" {args}")
+        var psi = new ProcessStartInfo(StandIns.Dotnet, $"\"{StandIns.Built("GameServer.dll")}\" {args}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
         };
