@@ -14,7 +14,6 @@ namespace Fenrania.Stubs.Relay;
 public sealed class RelayStandIn : IAsyncDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly CancellationTokenSource _cts = new();
     private readonly List<WebSocket> _controllers = new();
     private readonly SemaphoreSlim _agentSend = new(1, 1);
     private WebSocket? _agent;
@@ -43,7 +42,7 @@ public sealed class RelayStandIn : IAsyncDisposable
 
     private async Task AcceptLoopAsync()
     {
-        while (!_cts.IsCancellationRequested)
+        while (_listener.IsListening)
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); }
@@ -121,7 +120,6 @@ public sealed class RelayStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        _cts.Cancel();
         await DropAgentAsync();
         _listener.Close();
     }
