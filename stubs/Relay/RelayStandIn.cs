@@ -14,7 +14,6 @@ namespace Fenrania.Stubs.Relay;
 public sealed class RelayStandIn : IAsyncDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly CancellationTokenSource _cts = new();
     private readonly List<WebSocket> _controllers = new();
     private readonly SemaphoreSlim _agentSend = new(1, 1);
     private WebSocket? _agent;
@@ -43,7 +42,7 @@ public sealed class RelayStandIn : IAsyncDisposable
 
     private async Task AcceptLoopAsync()
     {
-        while (!_cts.IsCancellationRequested)
+        while (_listener.IsListening)
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); }
@@ -93,7 +92,8 @@ public sealed class RelayStandIn : IAsyncDisposable
         finally { lock (_controllers) _controllers.Remove(socket); }
     }
 
-    private static async Task<Frame?> ReceiveAsync(WebSocket socket)
+    /// <summary>Receives one WebSocket message as a Frame (null on close): the relay's wire, for its clients too.</summary>
+    public static async Task<Frame?> ReceiveAsync(WebSocket socket)
     {
         var buffer = new byte[8192];
         using var ms = new MemoryStream();
@@ -108,7 +108,8 @@ public sealed class RelayStandIn : IAsyncDisposable
         return Frame.Parser.ParseDelimitedFrom(ms);
     }
 
-    private static async Task SendAsync(WebSocket socket, Frame frame, SemaphoreSlim? gate)
+    /// <summary>Sends one Frame as one WebSocket message, behind <paramref name="gate"/> when the socket has several senders.</summary>
+    public static async Task SendAsync(WebSocket socket, Frame frame, SemaphoreSlim? gate)
     {
         using var ms = new MemoryStream();
         frame.WriteDelimitedTo(ms);
@@ -119,7 +120,6 @@ public sealed class RelayStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        _cts.Cancel();
         await DropAgentAsync();
         _listener.Close();
     }
