@@ -46,6 +46,9 @@ namespace Fenrania.Core.Steam
         {
             // A null callback becomes a no-op so the streaming loop never has to check for it.
             onOutputLine ??= _ => { };
+            // A request cancelled before the start never starts the process: killing one that has only just
+            // been spawned can miss it, and it would then run to the end.
+            if (ct.IsCancellationRequested) return new ProcessResult(-1, "", "");
             var psi = MakePsi(exePath, arguments, workingDir);
             using var p = System.Diagnostics.Process.Start(psi)!;
             using var ctReg = ct.Register(() =>
