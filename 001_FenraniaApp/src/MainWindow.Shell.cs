@@ -28,7 +28,6 @@ public sealed partial class MainWindow
     private DateTime _lastAccountRefreshUtc;
     private readonly ModInstaller _modInstaller = new();
     private readonly ModManifest _modManifest;
-    private readonly ModDownloadHistory _downloadHistory;
     private readonly WorkspaceSectionStore _sections;
     private readonly Dictionary<CommandDefinition, Action> _paletteActions = new();
     private string _lastVmStatus = "";
@@ -58,7 +57,6 @@ public sealed partial class MainWindow
         _workshopInstaller = new WorkshopInstaller(steam);
         var dataDir = ServerStore.DefaultDataDir();
         _modManifest = new ModManifest(dataDir);
-        _downloadHistory = new ModDownloadHistory(dataDir);
         _sections = new WorkspaceSectionStore(dataDir);
         _storeQuery = new ModQuery();
 
@@ -452,7 +450,7 @@ public sealed partial class MainWindow
     {
         var active = Vm.Servers.Where(r => r.IsUpdating || r.IsPaused)
             .Select(r => new DownloadRowView(r.Id, $"{r.Name} — {(r.IsPaused ? "paused" : $"{r.UpdateProgress:0}%")}")).ToList();
-        var history = _downloadHistory.Read()
+        var history = _downloadQueue.History.Read()
             .Select(h => new DownloadRowView(h.ServerId, $"{h.Title} {h.Version} → {h.ServerName}{(h.Error is null ? "" : " — failed: " + h.Error)}")).ToList();
         var shown = string.Join("\n", active.Select(r => r.Title)) + "\0" + string.Join("\n", history.Select(r => r.Title));
         if (shown == _downloadsShown) return;
@@ -488,7 +486,7 @@ public sealed partial class MainWindow
 
     private void OnClearDownloadHistory(object sender, RoutedEventArgs e)
     {
-        _downloadHistory.Clear();
+        _downloadQueue.History.Clear();
         RefreshDownloadsPanel();
     }
 }

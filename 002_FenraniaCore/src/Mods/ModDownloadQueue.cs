@@ -25,6 +25,9 @@ public sealed class ModDownloadQueue
         _history = new ModDownloadHistory(dataDir);
     }
 
+    /// <summary>The downloads ledger this queue writes; the window reads and clears the same instance, so its lock covers both.</summary>
+    public ModDownloadHistory History => _history;
+
     /// <summary>Queues a download; the task ends when it is staged, or fails with the reason.</summary>
     public async Task Enqueue(ModDownloadRequest request)
     {
