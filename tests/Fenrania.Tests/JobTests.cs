@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Fenrania.Tests;
 
-/// <summary>Runs alone: the Steam index test points FENRANIA_DATA (where the key file is read) at its own folder.</summary>
+/// <summary>Runs alone: the Steam index test points FENRANIA_DATA (where the key file is read) at its own folder, and the library's instance test points HOME (the per-user save folders) at its temp folder.</summary>
 [CollectionDefinition(nameof(DataDirEnvironment), DisableParallelization = true)]
 public sealed class DataDirEnvironment;
 

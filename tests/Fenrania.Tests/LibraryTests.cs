@@ -6,6 +6,7 @@ using Xunit;
 namespace Fenrania.Tests;
 
 /// <summary>The library jobs through AppController as Composition.cs joins it, over a temp data folder and library.</summary>
+[Collection(nameof(DataDirEnvironment))]
 public sealed class LibraryTests : IDisposable
 {
     private readonly Composed _app = new();
@@ -117,6 +118,27 @@ public sealed class LibraryTests : IDisposable
         var last = Assert.Single(_app.Reopened().ListServers());
         Assert.Equal((source.Id, (string?)null, (string?)null), (last.Id, last.GroupId, last.InstanceLabel));
         Assert.True(File.Exists(Path.Combine(saves, "world.sav")));
+    }
+
+    [Fact]
+    public void A_new_instance_keeps_the_originals_per_user_world_and_deleting_it_keeps_the_originals_manifest()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Root); // Valheim's worlds are per-user (LocalLow), here under the temp folder
+        try
+        {
+            var world = Path.Combine(Root, "AppData", "LocalLow", "IronGate", "Valheim", "worlds_local", "Dedicated.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(world)!);
+            File.WriteAllText(world, "w");
+            var ac = _app.Controller;
+            ac.ConfirmAdd(ac.PreviewAdd(LibraryRuleTests.MakeSteamInstall(Library, 896660, "Valheim dedicated server", "valheim_server.exe")).Draft);
+
+            ac.DeleteInstance(ac.AddInstance(ac.ListServers()[0].Id));
+
+            Assert.True(File.Exists(world));
+            Assert.Equal("1234", _app.Steam.InstalledBuildId(896660));
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
     }
 
     [Fact]

@@ -205,7 +205,7 @@ public partial class AppController
             .OrderByDescending(b => b.Label).ToList();
     }
 
-    public void WipeServer(string id, bool eraseConfig)
+    public void WipeServer(string id, bool eraseConfig, bool copiedOnly = false)
     {
         var entry   = Get(id);
         var profile = _dataProfiles.For(entry)
@@ -218,6 +218,8 @@ public partial class AppController
             // An entry with a blank relative path would resolve to the base folder itself, so it
             // is skipped.
             if (string.IsNullOrWhiteSpace(p.Rel)) continue; // never an empty-rel (root) path
+            // A new instance drops only what was copied into its install; per-user saves belong to the server it was cloned from.
+            if (copiedOnly && p.Root != DataRoot.Install) continue;
             var full = p.Resolve(entry);
             if (System.IO.File.Exists(full)) System.IO.File.Delete(full);
             else if (System.IO.Directory.Exists(full)) System.IO.Directory.Delete(full, true);
@@ -969,11 +971,15 @@ public partial class AppController
         _launcher.Stop(entry.Id);
         if (Directory.Exists(entry.InstallPath)) Directory.Delete(entry.InstallPath, true);
         // Only Steam entries with a positive AppId have a manifest to drop. Dropping it makes
-        // SteamCMD treat the app as not installed next time.
+        // SteamCMD treat the app as not installed next time, so it is dropped only when it describes
+        // this install — an instance elsewhere would otherwise take the original's manifest with it.
         if (entry.Kind == ServerKind.Steam && entry.AppId > 0)
         {
             var manifest = Path.Combine(libraryRoot, "steamapps", $"appmanifest_{entry.AppId}.acf");
-            if (File.Exists(manifest)) File.Delete(manifest);
+            var owner = AppManifestParser.TryReadFromLibrary(libraryRoot, entry.AppId);
+            if (owner is not null && string.Equals(full, Path.TrimEndingDirectorySeparator(Path.GetFullPath(
+                    Path.Combine(libraryRoot, "steamapps", "common", owner.InstallDir))), StringComparison.OrdinalIgnoreCase))
+                File.Delete(manifest);
         }
     }
 
@@ -1716,9 +1722,9 @@ public partial class AppController
             });
 
         // The wipe runs after the upsert, because WipeServer looks the entry up by id. It deletes
-        // only save paths, so copied config and ports stay.
+        // only save paths inside the new install, so copied config and ports stay.
         if (wipeSaves && HasDataProfile(newId))
-            WipeServer(newId, eraseConfig: false); // a fresh character — keep the tuned config, drop any copied saves
+            WipeServer(newId, eraseConfig: false, copiedOnly: true); // a fresh character — keep the tuned config, drop any copied saves
 
         // Mods are copied last, once both install folders exist.
         _mods.CopyForNewInstance(sourceId, newId, source.InstallPath, newInstallDir);
