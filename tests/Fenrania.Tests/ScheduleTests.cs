@@ -109,6 +109,26 @@ public sealed class ScheduleTests : IDisposable
     }
 
     [Fact]
+    public async Task A_never_run_daily_task_runs_at_its_first_slot_and_then_daily()
+    {
+        _store.Add(new ScheduledTask
+        {
+            ServerId = "srv", Action = ScheduledActionKind.Backup, Trigger = new ScheduleTrigger { DailyAt = new TimeOnly(13, 14) },
+        });
+        var start = _clock.UtcNow;
+        var runs = new List<int>();
+        // Ticks that never land on the slot itself: 12:00:30, 13:14:30, 13:15:30, and 13:14:30 the next day.
+        foreach (var minutes in new[] { 0.5, 74.5, 75.5, 1514.5 })
+        {
+            _clock.UtcNow = start.AddMinutes(minutes);
+            await _scheduler.TickAsync();
+            runs.Add(_host.Calls.Count);
+        }
+
+        Assert.Equal([0, 1, 1, 2], runs);
+    }
+
+    [Fact]
     public void The_store_refuses_tasks_the_scheduler_could_not_run()
     {
         Assert.Throws<ArgumentException>(() => _store.Add(new ScheduledTask { ServerId = "srv", Trigger = new() }));

@@ -5,7 +5,7 @@ namespace Fenrania.Core.Scheduling;
 /// <summary>
 /// Runs due scheduled tasks. Every task is evaluated against its last-run time each tick; a task may run at most once
 /// per due occurrence (Next ⩽ now). On a task's first evaluation its anchor is the current time, so nothing fires
-/// retroactively; occurrences missed while the machine was off are governed by
+/// retroactively but a daily task's slot earlier today; occurrences missed while the machine was off are governed by
 /// <see cref="ScheduleCalculator.MissedWindow"/>. Pre-restart warnings fire as the due time approaches.
 /// <see cref="RunNowAsync"/> bypasses the calendar (a manual reset/backup/update/command now). The clock and host are
 /// injected, so the tests drive it deterministically.
@@ -97,8 +97,8 @@ public sealed class SchedulerService
         }
 
         // One tick before now makes an occurrence at exactly now still count as next, yet nothing
-        // earlier is due on a first evaluation.
-        var anchor = task.LastRunUtc ?? now.AddTicks(-1); // first run: nothing due retroactively
+        // earlier is due on a first evaluation, save a daily task's slot today (NextDue looks from the start of the day).
+        var anchor = task.LastRunUtc ?? now.AddTicks(-1); // first run: nothing due retroactively but today's daily slot
         var due = ScheduleCalculator.NextDue(task, anchor, _tz);
         if (due is { } dueAt)
         {
