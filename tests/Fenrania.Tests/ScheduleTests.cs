@@ -180,8 +180,11 @@ public sealed class ScheduleJobTests
         Assert.Contains(controller.EventLog.Read("gs"), e => e.Message == "A scheduled task restarted the server");
     }
 
-    [Fact]
-    public async Task On_Free_a_scheduled_start_is_refused_while_another_server_runs()
+    /// <summary>A restart of a stopped server is a start, so it keeps the rule too.</summary>
+    [Theory]
+    [InlineData(ScheduledActionKind.Start)]
+    [InlineData(ScheduledActionKind.Restart)]
+    public async Task On_Free_a_scheduled_start_is_refused_while_another_server_runs(ScheduledActionKind action)
     {
         using var app = new Composed(freePlan: true);
         using var running = new StandInInstall();
@@ -193,7 +196,7 @@ public sealed class ScheduleJobTests
         RunWait.Until(() => controller.IsServerRunning("a"));
         controller.AddSchedule(new ScheduledTask
         {
-            ServerId = "b", Name = "Start", Action = ScheduledActionKind.Start, Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
+            ServerId = "b", Name = "Start", Action = action, Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
         });
         var host = new AppControllerSchedulerHost(controller, controller.EventLog, app.Supervisor);
 
