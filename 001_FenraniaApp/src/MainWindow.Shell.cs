@@ -74,6 +74,8 @@ public sealed partial class MainWindow
         _overLimit.SetRunningServersProvider(Vm.GetRunningServersForOverLimit);
         Vm.SelectionRequested += row => { ShowView(null); ServerList.SelectedItem = row; };
         Vm.InstallFailed += ShowInstallFailed;
+        // A scheduled start, stop or restart happens off the UI thread; the row follows it there.
+        _schedulerHost.ServerActed += id => Post(() => Vm.RefreshAfterSchedulerAction(id, Post));
         Vm.EventAppended += id => DispatcherQueue.TryEnqueue(() =>
         {
             if (Vm.SelectedServer?.Id == id && EventsPanel.Visibility == Visibility.Visible) PopulateEvents();

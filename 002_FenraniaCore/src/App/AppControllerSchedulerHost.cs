@@ -19,6 +19,9 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         _supervisor = supervisor;
     }
 
+    /// <summary>Raised with the server's id after a scheduled start, stop or restart, so the window can follow the server.</summary>
+    public event Action<string>? ServerActed;
+
     public Task RestartAsync(string serverId) => Task.Run(() =>
     {
         // A restart of a stopped server is a start, so it keeps the plan's one-server rule; a running one's doesn't add one.
@@ -27,6 +30,7 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         Stop(serverId);
         _controller.LaunchServer(serverId);
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task restarted the server");
+        ServerActed?.Invoke(serverId);
     });
 
     public Task StartAsync(string serverId) => Task.Run(() =>
@@ -37,12 +41,14 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
             throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
         _controller.LaunchServer(serverId);
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task started the server");
+        ServerActed?.Invoke(serverId);
     });
 
     public Task StopAsync(string serverId) => Task.Run(() =>
     {
         Stop(serverId);
         _log.Append(serverId, ServerEventKind.Stopped, "A scheduled task stopped the server");
+        ServerActed?.Invoke(serverId);
     });
 
     /// <summary>Backs up, which stops the server; as the manual backup, it stays stopped.</summary>
