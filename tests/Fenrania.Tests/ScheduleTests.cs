@@ -109,6 +109,26 @@ public sealed class ScheduleTests : IDisposable
     }
 
     [Fact]
+    public async Task A_never_run_daily_task_runs_at_its_first_slot_and_then_daily()
+    {
+        _store.Add(new ScheduledTask
+        {
+            ServerId = "srv", Action = ScheduledActionKind.Backup, Trigger = new ScheduleTrigger { DailyAt = new TimeOnly(13, 14) },
+        });
+        var start = _clock.UtcNow;
+        var runs = new List<int>();
+        // Ticks that never land on the slot itself: 12:00:30, 13:14:30, 13:15:30, and 13:14:30 the next day.
+        foreach (var minutes in new[] { 0.5, 74.5, 75.5, 1514.5 })
+        {
+            _clock.UtcNow = start.AddMinutes(minutes);
+            await _scheduler.TickAsync();
+            runs.Add(_host.Calls.Count);
+        }
+
+        Assert.Equal([0, 1, 1, 2], runs);
+    }
+
+    [Fact]
     public void The_store_refuses_tasks_the_scheduler_could_not_run()
     {
         Assert.Throws<ArgumentException>(() => _store.Add(new ScheduledTask { ServerId = "srv", Trigger = new() }));
@@ -160,8 +180,11 @@ public sealed class ScheduleJobTests
         Assert.Contains(controller.EventLog.Read("gs"), e => e.Message == "A scheduled task restarted the server");
     }
 
-    [Fact]
-    public async Task On_Free_a_scheduled_start_is_refused_while_another_server_runs()
+    /// <summary>A restart of a stopped server is a start, so it keeps the rule too.</summary>
+    [Theory]
+    [InlineData(ScheduledActionKind.Start)]
+    [InlineData(ScheduledActionKind.Restart)]
+    public async Task On_Free_a_scheduled_start_is_refused_while_another_server_runs(ScheduledActionKind action)
     {
         using var app = new Composed(freePlan: true);
         using var running = new StandInInstall();
@@ -173,7 +196,7 @@ public sealed class ScheduleJobTests
         RunWait.Until(() => controller.IsServerRunning("a"));
         controller.AddSchedule(new ScheduledTask
         {
-            ServerId = "b", Name = "Start", Action = ScheduledActionKind.Start, Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
+            ServerId = "b", Name = "Start", Action = action, Trigger = new ScheduleTrigger { Every = TimeSpan.FromHours(6) },
         });
         var host = new AppControllerSchedulerHost(controller, controller.EventLog, app.Supervisor);
 
