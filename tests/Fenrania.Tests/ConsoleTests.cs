@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Fenrania.Core.App;
 using Fenrania.Core.Console;
 using Fenrania.Core.Models;
@@ -70,6 +72,38 @@ public sealed class ConsoleTests : IDisposable
         Assert.Equal(ConsoleCapabilityKind.SetupTokenFromGame, before.Capability);
         Assert.Equal(ConsoleCapabilityKind.Remote, after.Capability);
         Assert.Equal("token-from-the-game", after.Password);
+    }
+
+    [Fact]
+    public async Task Palworld_console_reaches_its_rest_api_once_enabled()
+    {
+        var game = _app.Catalog.All.First(g => g.ConsoleTransport == "http-api" && !string.IsNullOrEmpty(g.RconPasswordKey));
+        var entry = Register("pal-server", game, "");
+        var port = StandIns.FreePort(SocketType.Stream, ProtocolType.Tcp);
+        // The settings file starts as a copy of the defaults Palworld ships beside its server.
+        File.WriteAllText(Path.Combine(entry.InstallPath, "DefaultPalWorldSettings.ini"), "[/Script/Pal.PalGameWorldSettings]\n" +
+            $"OptionSettings=(ServerName=\"Pal\",AdminPassword=\"\",RESTAPIEnabled=False,RESTAPIPort={port})\n");
+
+        var enabled = _app.Controller.EnableRcon(entry.Id);
+        var target = _app.Controller.ConsoleTargetFor(entry.Id);
+        Assert.True(enabled.Ok, enabled.Message);
+        Assert.Equal((ConsoleCapabilityKind.Remote, port), (target.Capability, target.Port));
+        // Palworld's REST API in miniature (the stand-in has none): the player list, behind the admin password.
+        using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        api.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await api.GetContextAsync();
+            var auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:" + target.Password));
+            ctx.Response.StatusCode = ctx.Request.Url!.AbsolutePath == "/v1/api/players" && ctx.Request.Headers["Authorization"] == auth ? 200 : 401;
+            ctx.Response.OutputStream.Write("{\"players\":[]}"u8);
+            ctx.Response.Close();
+        });
+
+        var result = await _app.Controller.SendConsoleCommandAsync(entry.Id, "ShowPlayers", "test");
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal("{\"players\":[]}", result.Text);
     }
 
     /// <summary>Adds a server of <paramref name="game"/> in its own folder, run by the stand-in.</summary>

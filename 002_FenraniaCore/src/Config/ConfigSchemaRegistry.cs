@@ -142,6 +142,8 @@ public class ConfigSchemaRegistry
             new ConfigField("Crossplay",     "CrossplayPlatforms",           ConfigFieldType.MultiChoice, new[] { "Steam", "Xbox", "PS5", "Mac" }),
             new ConfigField("Public IP",     "PublicIP",                     ConfigFieldType.Text),
             new ConfigField("Public lobby",  "-publiclobby",                  ConfigFieldType.Toggle, ArgNameWhenTrue: "-publiclobby"),
+            new ConfigField("REST API enabled", "RESTAPIEnabled",            ConfigFieldType.Toggle),
+            new ConfigField("REST API port", "RESTAPIPort",                  ConfigFieldType.Number),
         },
         InitialDefaultFile: "DefaultPalWorldSettings.ini",
         DataRoot: DataRoot.Install);
