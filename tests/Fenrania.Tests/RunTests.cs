@@ -81,6 +81,33 @@ public class RunTests
     }
 
     [Fact]
+    public void A_restart_of_a_running_server_runs_a_new_process_with_no_crash_line_and_no_supervisor_relaunch()
+    {
+        using var app = new Composed();
+        using var install = new StandInInstall();
+        app.Store.Upsert(install.Entry("s1"));
+        var launcher = new AppLikeLauncher(app.Controller.LaunchServer, app.Controller.IsServerRunning, app.Supervisor, app.Controller.EventLog);
+        app.Supervisor.Attach(launcher);
+        app.Supervisor.SetManaged("s1", true);
+        app.Supervisor.Reconcile();
+        int Pid() => Assert.Single(new ServerProcess().FindRunning(install.Exe)).Pid;
+        var first = Pid();
+
+        // The calls MainViewModel.RestartServer makes for a running server, with a supervisor tick in between.
+        app.Supervisor.NotifyManualRestart("s1");
+        app.Supervisor.Suspend("s1");
+        app.Supervisor.NotifyExpectedStop("s1");
+        app.Controller.StopServer("s1");
+        app.Supervisor.Reconcile();
+        launcher.Launch("s1");
+        app.Supervisor.Resume("s1");
+
+        RunWait.Until(() => !app.Supervisor.WasExpectedStop("s1"));
+        Assert.NotEqual(first, Pid());
+        Assert.Equal([ServerEventKind.Started, ServerEventKind.Started], app.Controller.EventLog.Read("s1").Select(e => e.Kind));
+    }
+
+    [Fact]
     public void The_supervisor_holds_back_under_the_one_server_rule_while_suspended_and_after_a_stop_on_purpose()
     {
         using var dir = new TempDir("fenrania-run-");

@@ -1334,10 +1334,34 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
         Status = $"Simulating: {row.Name} needs an update — {players}/{max} players online.";
     }
 
+    /// <summary>
+    /// A running server is stopped as an expected stop (no crash line) off the UI thread, then launched again; the
+    /// supervisor is suspended meanwhile so it doesn't relaunch it in the gap. A stopped or faulted server is launched.
+    /// </summary>
     public void RestartServer(string id)
     {
         _supervisor.NotifyManualRestart(id);
-        LaunchAttached(id, a => { if (_uiDispatcher is null) a(); else _uiDispatcher.TryEnqueue(() => a()); }, "You");
+        Action<Action> post = a => { if (_uiDispatcher is null) a(); else _uiDispatcher.TryEnqueue(() => a()); };
+        var row = Servers.FirstOrDefault(r => r.Id == id);
+        if (row?.Handle is null) { LaunchAttached(id, post, "You"); return; }
+        Status = $"Restarting {row.Name}…";
+        _supervisor.Suspend(id);
+        _supervisor.NotifyExpectedStop(id);
+        Task.Run(() =>
+        {
+            try { _controller.StopServer(id); }
+            catch { }
+            post(() =>
+            {
+                // The row lets go of the old run here, as RequestStop does; its exit, if it comes later, is then
+                // ignored as one from a replaced handle, and LaunchAttached is not held back by it.
+                row.Handle = null;
+                row.IsRunning = false;
+                _playerTracker.Clear(id);
+                LaunchAttached(id, post, "You");
+                _supervisor.Resume(id);
+            });
+        });
     }
 
     public void AdoptRunningServers(Action<Action> post)
