@@ -218,7 +218,7 @@ public sealed partial class MainWindow
                 Mods = installed.Select(m => new
                 {
                     m.FullName, m.Name, m.Version, m.Enabled, m.Author, m.Description, m.IconUrl, m.Downloads,
-                    UpdateAvailable = _modLatest.TryGetValue(Key(m), out var latest) && latest is not null && latest != m.Version,
+                    UpdateAvailable = _modLatest.TryGetValue(Key(m), out var latest) && ModVersion.IsNewer(m.Version, latest),
                 }),
                 Staged = _staged.TryGetValue(server.Id, out var staged) ? staged.Values.Select(s => s.Request.Listing).ToList() : new List<ModListing>(),
             });
@@ -228,7 +228,7 @@ public sealed partial class MainWindow
             var checker = new ModUpdateChecker();
             var found = await Task.WhenAll(toCheck.Select(m => checker.GetLatestVersionAsync(m, game)));
             for (int i = 0; i < toCheck.Count; i++) _modLatest[Key(toCheck[i])] = found[i];
-            if (found.Where((v, i) => v is not null && v != toCheck[i].Version).Any() && Vm.SelectedServer == server) await PopulateManagerAsync();
+            if (found.Where((v, i) => ModVersion.IsNewer(toCheck[i].Version, v)).Any() && Vm.SelectedServer == server) await PopulateManagerAsync();
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
     }
