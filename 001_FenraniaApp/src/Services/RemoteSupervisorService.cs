@@ -71,6 +71,8 @@ public sealed partial class RemoteSupervisorService
     /// </summary>
     private void StartServer(string id)
     {
+        // An unknown id is answered as such, not as a plan refusal while another server runs.
+        if (_controller.ListServers().All(s => s.Id != id)) throw new InvalidOperationException($"No server with id '{id}'.");
         var running = _controller.ListServers().Where(s => _controller.IsServerRunning(s.Id)).Select(s => s.Id).ToList();
         if (_gate().EvaluateStart(running, id) is StartDecision.ConfirmSwap swap)
             throw new InvalidOperationException(
