@@ -40,7 +40,6 @@ namespace Fenrania.App
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem TrayPublicAddressItem;
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem TrayFirewallItem;
         private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem StartupToggle;
-        private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem TrayStartupItem;
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem TrayQuitItem;
         private global::Microsoft.UI.Xaml.Controls.Grid TitleStrip;
         private global::Microsoft.UI.Xaml.Controls.Image TitleMark;

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : IModStager
         FirewallMenuItem.Command = FirewallCommand;
         TrayFirewallItem.Command = FirewallCommand;
         TrayOpenItem.Command = OpenCommand;
-        TrayStartupItem.Command = StartupCommand;
+        StartupToggle.Command = StartupCommand;
         TrayQuitItem.Command = QuitCommand;
 
         // First-run overlay
