@@ -106,7 +106,7 @@ public sealed class DataDirInUseException : Exception
     {
         // A blank or unreadable banner falls back to a message without holder details.
         if (!string.IsNullOrWhiteSpace(holder))
-            return $"Another Acme process is already using '{dataDir}' ({holder.Trim()}). Only one process (the desktop app or the agent) can manage a given data directory at a time — stop it first.";
-        return $"Another Acme process is already using '{dataDir}'. Only one process (the desktop app or the agent) can manage a given data directory at a time — stop the other process first.";
+            return $"Another Fenrania process is already using '{dataDir}' ({holder.Trim()}). Only one process (the desktop app or the agent) can manage a given data directory at a time — stop it first.";
+        return $"Another Fenrania process is already using '{dataDir}'. Only one process (the desktop app or the agent) can manage a given data directory at a time — stop the other process first.";
     }
 }
