@@ -122,6 +122,7 @@ public class NetTests
         const string hits = """[{"appid":"1127400","name":"Mindustry","icon":"https://cdn/m.jpg"},{"appid":"2","name":"Mindustry Soundtrack","icon":"https://cdn/s.jpg"}]""";
         Assert.Equal("https://cdn/m.jpg", SteamAppSearch.BestIconUrl(hits, "mindustry"));
         Assert.Null(SteamAppSearch.BestIconUrl("""[{"appid":"3","name":"Mine Blocks","icon":"https://cdn/x.jpg"}]""", "Minecraft"));
+        Assert.Equal("https://cdn/c.jpg", SteamAppSearch.BestIconUrl("""[{"appid":"4","name":"Rusty Lake Hotel","icon":"https://cdn/h.jpg"},{"appid":"5","name":"Rust: Console Edition","icon":"https://cdn/c.jpg"}]""", "Rust"));
 
         // An app without a library hero falls back to its store header.
         Assert.Equal(("https://cdn.cloudflare.steamstatic.com/steam/apps/440/header.jpg", "https://cdn.cloudflare.steamstatic.com/steam/apps/440/logo.png"),

@@ -9,7 +9,8 @@ public static class SteamAppSearch
     public static string SearchUrl(string gameName) => $"https://steamcommunity.com/actions/SearchApps/{Uri.EscapeDataString(gameName)}";
 
     /// <summary>The icon of the hit whose name matches the game's (ignoring case and punctuation), else of the first
-    /// hit whose name starts with it; null when no hit is that game, so an unrelated game's icon is never taken.</summary>
+    /// hit whose name starts with it and goes on with neither a letter nor a digit ("Rust: …", not "Rusty Lake Hotel");
+    /// null when no hit is that game, so an unrelated game's icon is never taken.</summary>
     public static string? BestIconUrl(string json, string gameName)
     {
         List<(string Name, string Icon)> hits;
@@ -24,11 +25,19 @@ public static class SteamAppSearch
         string want = Key(gameName);
         if (want.Length == 0) return null;
         return hits.FirstOrDefault(h => Key(h.Name) == want).Icon
-            ?? hits.FirstOrDefault(h => Key(h.Name).StartsWith(want, StringComparison.Ordinal)).Icon;
+            ?? hits.FirstOrDefault(h => Key(h.Name).StartsWith(want, StringComparison.Ordinal) && BreaksAfter(h.Name, want.Length)).Icon;
     }
 
     private static string Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
+
+    /// <summary>Whether the name, past its first <paramref name="count"/> letters and digits, ends or goes on with neither.</summary>
+    private static bool BreaksAfter(string name, int count)
+    {
+        var i = 0;
+        for (; i < name.Length && count > 0; i++) if (char.IsLetterOrDigit(name[i])) count--;
+        return i == name.Length || !char.IsLetterOrDigit(name[i]);
+    }
 
     private static string Key(string name) => new(name.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 }
