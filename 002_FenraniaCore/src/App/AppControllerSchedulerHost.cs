@@ -27,10 +27,14 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         // A restart of a stopped server is a start, so it keeps the plan's one-server rule; a running one's doesn't add one.
         if (!_controller.IsServerRunning(serverId) && _supervisor?.AllowsStart() == false)
             throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
-        Stop(serverId);
-        _controller.LaunchServer(serverId);
-        _log.Append(serverId, ServerEventKind.Started, "A scheduled task restarted the server");
-        ServerActed?.Invoke(serverId);
+        // The window follows even when the launch fails, since the stop has already happened.
+        try
+        {
+            Stop(serverId);
+            _controller.LaunchServer(serverId);
+            _log.Append(serverId, ServerEventKind.Started, "A scheduled task restarted the server");
+        }
+        finally { ServerActed?.Invoke(serverId); }
     });
 
     public Task StartAsync(string serverId) => Task.Run(() =>
