@@ -72,8 +72,9 @@ public sealed partial class RemoteSupervisorService
     private void StartServer(string id)
     {
         // An unknown id is answered as such, not as a plan refusal while another server runs.
-        if (_controller.ListServers().All(s => s.Id != id)) throw new InvalidOperationException($"No server with id '{id}'.");
-        var running = _controller.ListServers().Where(s => _controller.IsServerRunning(s.Id)).Select(s => s.Id).ToList();
+        var servers = _controller.ListServers();
+        if (servers.All(s => s.Id != id)) throw new InvalidOperationException($"No server with id '{id}'.");
+        var running = servers.Where(s => _controller.IsServerRunning(s.Id)).Select(s => s.Id).ToList();
         if (_gate().EvaluateStart(running, id) is StartDecision.ConfirmSwap swap)
             throw new InvalidOperationException(
                 $"Your plan runs one server at a time; stop {string.Join(", ", swap.RunningIds)} first.");

@@ -25,8 +25,7 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
     public Task RestartAsync(string serverId) => Task.Run(() =>
     {
         // A restart of a stopped server is a start, so it keeps the plan's one-server rule; a running one's doesn't add one.
-        if (!_controller.IsServerRunning(serverId) && _supervisor?.AllowsStart() == false)
-            throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
+        if (!_controller.IsServerRunning(serverId)) KeepPlanRule();
         // The window follows even when the launch fails, since the stop has already happened.
         try
         {
@@ -40,9 +39,7 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
     public Task StartAsync(string serverId) => Task.Run(() =>
     {
         if (_controller.IsServerRunning(serverId)) return;
-        // A scheduled start keeps the plan's one-server-at-a-time rule, as the supervisor's starts do.
-        if (_supervisor?.AllowsStart() == false)
-            throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
+        KeepPlanRule();
         _controller.LaunchServer(serverId);
         _log.Append(serverId, ServerEventKind.Started, "A scheduled task started the server");
         ServerActed?.Invoke(serverId);
@@ -54,6 +51,13 @@ public sealed class AppControllerSchedulerHost : ISchedulerHost
         _log.Append(serverId, ServerEventKind.Stopped, "A scheduled task stopped the server");
         ServerActed?.Invoke(serverId);
     });
+
+    /// <summary>A scheduled start keeps the plan's one-server-at-a-time rule, as the supervisor's starts do.</summary>
+    private void KeepPlanRule()
+    {
+        if (_supervisor?.AllowsStart() == false)
+            throw new InvalidOperationException("Your plan runs one server at a time; another server is running.");
+    }
 
     /// <summary>Backs up, which stops the server; as the manual backup, it stays stopped.</summary>
     public Task BackupAsync(string serverId) => WhileSuspendedAsync(serverId, relaunch: false, () => _controller.Backup(serverId));
