@@ -137,6 +137,15 @@ public sealed class ScheduleTests : IDisposable
             ServerId = "srv", Action = ScheduledActionKind.ConsoleCommand, Trigger = new ScheduleTrigger { DailyAt = new TimeOnly(4, 0) },
         }));
         Assert.Empty(_store.All());
+
+        // A schedules file that fails to parse is not saved over with the one new task.
+        var file = Path.Combine(_dir.Path, "schedules.json");
+        File.WriteAllText(file, "[{ not json");
+        Assert.Throws<System.Text.Json.JsonException>(() => _store.Add(new ScheduledTask
+        {
+            ServerId = "srv", Action = ScheduledActionKind.Backup, Trigger = new ScheduleTrigger { DailyAt = new TimeOnly(4, 0) },
+        }));
+        Assert.Equal("[{ not json", File.ReadAllText(file));
     }
 }
 

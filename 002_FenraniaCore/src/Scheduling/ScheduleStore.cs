@@ -43,7 +43,7 @@ public sealed partial class ScheduleStore
         var toAdd = string.IsNullOrWhiteSpace(task.Id) ? task with { Id = Guid.NewGuid().ToString("N") } : task;
         lock (_gate)
         {
-            var all = Load();
+            var all = Load(forWrite: true);
             all.Add(toAdd);
             Save(all);
         }
@@ -55,7 +55,7 @@ public sealed partial class ScheduleStore
         Validate(task);
         lock (_gate)
         {
-            var all = Load();
+            var all = Load(forWrite: true);
             var i = all.FindIndex(t => t.Id == task.Id);
             // An unknown id is ignored and the file is not rewritten.
             if (i < 0)
@@ -71,7 +71,7 @@ public sealed partial class ScheduleStore
     {
         lock (_gate)
         {
-            var all = Load();
+            var all = Load(forWrite: true);
             all.RemoveAll(t => t.Id == taskId);
             Save(all);
         }
@@ -82,7 +82,7 @@ public sealed partial class ScheduleStore
     {
         lock (_gate)
         {
-            var all = Load();
+            var all = Load(forWrite: true);
             var i = all.FindIndex(t => t.Id == taskId);
             if (i < 0)
             {
@@ -94,7 +94,9 @@ public sealed partial class ScheduleStore
         }
     }
 
-    private List<ScheduledTask> Load()
+    /// <summary>A read or parse failure gives an empty list to readers, but throws for a write
+    /// (<paramref name="forWrite"/>), so the stored tasks are never saved over with nothing.</summary>
+    private List<ScheduledTask> Load(bool forWrite = false)
     {
         try
         {
@@ -102,10 +104,10 @@ public sealed partial class ScheduleStore
             {
                 return [];
             }
-            // A missing file, a JSON null or a read or parse failure all give an empty list.
+            // A missing file or a JSON null gives an empty list.
             return JsonSerializer.Deserialize<List<ScheduledTask>>(File.ReadAllText(_path), JsonDefaults.Options) ?? [];
         }
-        catch
+        catch when (!forWrite)
         {
             return [];
         }
