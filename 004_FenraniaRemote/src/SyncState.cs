@@ -61,7 +61,8 @@ public static class SyncState
         (SyncPhase.Offline, SyncTrigger.Connect) => SyncPhase.Connecting,
 
         (SyncPhase.Connecting, SyncTrigger.Registered) => SyncPhase.Synced,
-        (SyncPhase.Connecting, SyncTrigger.Dropped) => SyncPhase.Offline,
+        // A failed attempt waits for the next Reconnect; only GiveUp ends the retries.
+        (SyncPhase.Connecting, SyncTrigger.Dropped) => SyncPhase.Reconnecting,
         (SyncPhase.Connecting, SyncTrigger.GiveUp) => SyncPhase.Offline,
 
         (SyncPhase.Synced, SyncTrigger.Dropped) => SyncPhase.Reconnecting,

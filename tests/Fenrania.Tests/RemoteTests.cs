@@ -141,6 +141,12 @@ public sealed class RemoteTests : IAsyncLifetime
         RunWait.Until(() => _agent.Phase == SyncPhase.Synced, seconds: 15);
 
         Assert.Equal(2, (await _client.AskAsync(new Frame { ListServers = new ListServers() })).ServerList.Servers.Count);
+
+        // A retry that fails too keeps the link retrying, as RelayConnection's loop steps it, until it gives up.
+        var phase = new[] { SyncTrigger.Dropped, SyncTrigger.Reconnect, SyncTrigger.Connect, SyncTrigger.Dropped, SyncTrigger.Reconnect }
+            .Aggregate(SyncPhase.Synced, SyncState.Reduce);
+        Assert.Equal(SyncPhase.Connecting, phase);
+        Assert.Equal(SyncPhase.Offline, SyncState.Reduce(phase, SyncTrigger.GiveUp));
     }
 
     /// <summary>A controller's side of the relay: asks and awaits the reply paired by seq; keeps what is pushed.</summary>
