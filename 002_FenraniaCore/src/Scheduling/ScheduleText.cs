@@ -38,9 +38,9 @@ public static class ScheduleText
     private static string DescribeDaily(TimeOnly at, DayOfWeek[]? days)
     {
         var time = at.ToString("HH:mm");
-        // With no days, or seven or more entries, the text is "Daily". Duplicates can reach the
-        // count of seven without covering every day.
-        if (days == null || days.Length == 0 || days.Length >= 7)
+        // With no days, or all seven distinct days, the text is "Daily"; duplicates don't count
+        // towards the seven.
+        if (days == null || days.Length == 0 || days.Distinct().Count() >= 7)
         {
             return "Daily at " + time;
         }
