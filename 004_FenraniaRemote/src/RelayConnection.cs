@@ -98,6 +98,8 @@ public sealed class RelayConnection : IDisposable
     private async Task ConnectAndServeAsync(CancellationToken ct)
     {
         Transition(SyncTrigger.Connect);
+        // The previous attempt's socket is done with; disposing it frees its native resources.
+        _socket?.Dispose();
         _socket = _socketFactory();
         await _socket.ConnectAsync(_relayUriFactory(), ct);
 
