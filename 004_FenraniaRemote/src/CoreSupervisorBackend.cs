@@ -100,8 +100,14 @@ public sealed class CoreSupervisorBackend : ISupervisorBackend, System.IDisposab
                 var profile = _controller.CatalogProfileFor(e.Id);
                 // Resolution runs on the thread pool so a blocking query does not hold the
                 // caller's context; servers are queried one after another.
-                var pcoResult = await System.Threading.Tasks.Task.Run(
-                    () => _players.ResolveAsync(e, profile, "127.0.0.1", _udp, _http));
+                PlayerQueryResult pcoResult;
+                // One server's failed query leaves out only its own count, not the whole batch.
+                try
+                {
+                    pcoResult = await System.Threading.Tasks.Task.Run(
+                        () => _players.ResolveAsync(e, profile, "127.0.0.1", _udp, _http));
+                }
+                catch { continue; }
                 events.Add(new PlayerCountEvent(
                     e.Id,
                     pcoResult.Count?.Current,
