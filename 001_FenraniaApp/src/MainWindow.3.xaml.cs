@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window, IModStager
         return await dlg.ShowAsync() == ContentDialogResult.Primary ? baked : null;
     }
 
-    private async Task SetCustomHeaderAsync(string id)
+    private async Task SetCustomIconAsync(string id)
     {
         var fp = new Windows.Storage.Pickers.FileOpenPicker();
         foreach (var ext in new[] { ".png", ".jpg", ".jpeg", ".ico", ".bmp", ".webp" }) fp.FileTypeFilter.Add(ext);

@@ -143,7 +143,7 @@ public sealed partial class MainWindow
 
     private async void OnSetCustomIcon(object sender, RoutedEventArgs e)
     {
-        if (Vm.SelectedServer is { } s) await SetCustomHeaderAsync(s.Id);
+        if (Vm.SelectedServer is { } s) await SetCustomIconAsync(s.Id);
     }
 
     private async void OnResetIcon(object sender, RoutedEventArgs e) => await OnSelectedAsync(s => Vm.RemoveCustomIconAsync(s.Id, Post));
