@@ -413,9 +413,10 @@ public sealed partial class ServerWorkspaceView : UserControl
         string command = ConsoleInput.Text?.Trim() ?? "";
         if (string.IsNullOrEmpty(command)) return;
 
-        // The id is captured before the await, so history and the request stay tied to the server
-        // the command was typed for.
-        string id = _row.Id;
+        // The row and id are captured before the await, so history, the request and the reply stay
+        // tied to the server the command was typed for, even if another server is opened meanwhile.
+        var row = _row;
+        string id = row.Id;
         // The command is recorded and echoed before sending. A failed send still leaves it in
         // history for recall with Up.
         _consoleHistory.Add(id, command);
@@ -428,13 +429,13 @@ public sealed partial class ServerWorkspaceView : UserControl
             // Reply text takes precedence: an error message is shown only when the result carries
             // no text and is not Ok.
             if (!string.IsNullOrEmpty(result.Text))
-                _row.AppendConsole(result.Text);
+                row.AppendConsole(result.Text);
             else if (!result.Ok)
-                _row.AppendConsole("— " + result.Error + " —");
+                row.AppendConsole("— " + result.Error + " —");
         }
         catch (Exception ex)
         {
-            _row.AppendConsole("— failed to send: " + ex.Message + " —");
+            row.AppendConsole("— failed to send: " + ex.Message + " —");
         }
     }
 
