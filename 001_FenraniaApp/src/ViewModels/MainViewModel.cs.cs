@@ -2047,16 +2047,18 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
         catch { return new Dictionary<string, string>(); }
     }
 
-    public void SaveConfig(string id, Core.Config.ConfigSaveRequest req)
+    public bool SaveConfig(string id, Core.Config.ConfigSaveRequest req)
     {
         try
         {
             _controller.SaveConfig(id, req);
             Status = $"Saved {NameOf(id)} config.";
+            return true;
         }
         catch (Exception ex)
         {
             Status = ex.Message;
+            return false;
         }
     }
 

@@ -568,8 +568,13 @@ public sealed partial class ServerWorkspaceView : UserControl
     {
         if (_row is null) return;
         // Only the raw text is sent: the form part is null and the launch args are passed through
-        // unchanged. The reload afterwards shows what was actually written.
-        _vm.SaveConfig(_row.Id, new ConfigSaveRequest(_row.Entry.Args, null, RawEditorBox.Text));
+        // unchanged. The reload afterwards shows what was actually written; a failed save skips it,
+        // so the edited text stays in the editor and the reason shows above it.
+        if (!_vm.SaveConfig(_row.Id, new ConfigSaveRequest(_row.Entry.Args, null, RawEditorBox.Text)))
+        {
+            RawEditorPath.Text = "Could not save: " + _vm.Status;
+            return;
+        }
         LoadConfig();
     }
 
