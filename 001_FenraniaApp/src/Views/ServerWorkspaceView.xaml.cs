@@ -59,7 +59,9 @@ public sealed partial class ServerWorkspaceView : UserControl
 
     private void Detach()
     {
-        if (_row is not null) _row.PropertyChanged -= OnRowPropertyChanged;
+        if (_row is null) return;
+        _row.PropertyChanged -= OnRowPropertyChanged;
+        _row.ConsoleLines.CollectionChanged -= OnConsoleLinesChanged;
     }
 
     public void SetServer(ServerRowViewModel row)
@@ -202,12 +204,13 @@ public sealed partial class ServerWorkspaceView : UserControl
     {
         if (_row is null) return;
         ConsoleList.ItemsSource = _row.ConsoleLines;
-        // This handler is added on every call and is never removed. Switching servers leaves
-        // earlier rows' collections still scrolling this list.
-        _row.ConsoleLines.CollectionChanged += (_, _) =>
-            DispatcherQueue.TryEnqueue(ScrollConsoleToEnd);
+        // Detach removes this handler again, so only the shown server's output scrolls this list.
+        _row.ConsoleLines.CollectionChanged += OnConsoleLinesChanged;
         RefreshConsoleCapability();
     }
+
+    private void OnConsoleLinesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+        DispatcherQueue.TryEnqueue(ScrollConsoleToEnd);
 
     private void ScrollConsoleToEnd()
     {
