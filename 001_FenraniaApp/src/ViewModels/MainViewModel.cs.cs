@@ -938,9 +938,10 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
             }
         }
 
-        // Walks backwards so RemoveAt does not shift indices still to be visited.
+        // Walks backwards so RemoveAt does not shift indices still to be visited. An install's
+        // "installing_" placeholder has no saved entry yet; its install removes it when it ends.
         for (int i = Servers.Count - 1; i >= 0; i--)
-            if (!seen.Contains(Servers[i].Id)) Servers.RemoveAt(i);
+            if (!seen.Contains(Servers[i].Id) && !Servers[i].Id.StartsWith("installing_", StringComparison.Ordinal)) Servers.RemoveAt(i);
 
         // Servers is kept in case-insensitive name order. The sidebar order itself comes from
         // SidebarProjection in ApplyFilter.
