@@ -938,9 +938,10 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
             }
         }
 
-        // Walks backwards so RemoveAt does not shift indices still to be visited.
+        // Walks backwards so RemoveAt does not shift indices still to be visited. An install's
+        // "installing_" placeholder has no saved entry yet; its install removes it when it ends.
         for (int i = Servers.Count - 1; i >= 0; i--)
-            if (!seen.Contains(Servers[i].Id)) Servers.RemoveAt(i);
+            if (!seen.Contains(Servers[i].Id) && !Servers[i].Id.StartsWith("installing_", StringComparison.Ordinal)) Servers.RemoveAt(i);
 
         // Servers is kept in case-insensitive name order. The sidebar order itself comes from
         // SidebarProjection in ApplyFilter.
@@ -2047,16 +2048,18 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
         catch { return new Dictionary<string, string>(); }
     }
 
-    public void SaveConfig(string id, Core.Config.ConfigSaveRequest req)
+    public bool SaveConfig(string id, Core.Config.ConfigSaveRequest req)
     {
         try
         {
             _controller.SaveConfig(id, req);
             Status = $"Saved {NameOf(id)} config.";
+            return true;
         }
         catch (Exception ex)
         {
             Status = ex.Message;
+            return false;
         }
     }
 

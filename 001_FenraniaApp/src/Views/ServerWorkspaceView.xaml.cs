@@ -59,7 +59,9 @@ public sealed partial class ServerWorkspaceView : UserControl
 
     private void Detach()
     {
-        if (_row is not null) _row.PropertyChanged -= OnRowPropertyChanged;
+        if (_row is null) return;
+        _row.PropertyChanged -= OnRowPropertyChanged;
+        _row.ConsoleLines.CollectionChanged -= OnConsoleLinesChanged;
     }
 
     public void SetServer(ServerRowViewModel row)
@@ -202,12 +204,13 @@ public sealed partial class ServerWorkspaceView : UserControl
     {
         if (_row is null) return;
         ConsoleList.ItemsSource = _row.ConsoleLines;
-        // This handler is added on every call and is never removed. Switching servers leaves
-        // earlier rows' collections still scrolling this list.
-        _row.ConsoleLines.CollectionChanged += (_, _) =>
-            DispatcherQueue.TryEnqueue(ScrollConsoleToEnd);
+        // Detach removes this handler again, so only the shown server's output scrolls this list.
+        _row.ConsoleLines.CollectionChanged += OnConsoleLinesChanged;
         RefreshConsoleCapability();
     }
+
+    private void OnConsoleLinesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+        DispatcherQueue.TryEnqueue(ScrollConsoleToEnd);
 
     private void ScrollConsoleToEnd()
     {
@@ -413,9 +416,10 @@ public sealed partial class ServerWorkspaceView : UserControl
         string command = ConsoleInput.Text?.Trim() ?? "";
         if (string.IsNullOrEmpty(command)) return;
 
-        // The id is captured before the await, so history and the request stay tied to the server
-        // the command was typed for.
-        string id = _row.Id;
+        // The row and id are captured before the await, so history, the request and the reply stay
+        // tied to the server the command was typed for, even if another server is opened meanwhile.
+        var row = _row;
+        string id = row.Id;
         // The command is recorded and echoed before sending. A failed send still leaves it in
         // history for recall with Up.
         _consoleHistory.Add(id, command);
@@ -428,13 +432,13 @@ public sealed partial class ServerWorkspaceView : UserControl
             // Reply text takes precedence: an error message is shown only when the result carries
             // no text and is not Ok.
             if (!string.IsNullOrEmpty(result.Text))
-                _row.AppendConsole(result.Text);
+                row.AppendConsole(result.Text);
             else if (!result.Ok)
-                _row.AppendConsole("— " + result.Error + " —");
+                row.AppendConsole("— " + result.Error + " —");
         }
         catch (Exception ex)
         {
-            _row.AppendConsole("— failed to send: " + ex.Message + " —");
+            row.AppendConsole("— failed to send: " + ex.Message + " —");
         }
     }
 
@@ -567,8 +571,13 @@ public sealed partial class ServerWorkspaceView : UserControl
     {
         if (_row is null) return;
         // Only the raw text is sent: the form part is null and the launch args are passed through
-        // unchanged. The reload afterwards shows what was actually written.
-        _vm.SaveConfig(_row.Id, new ConfigSaveRequest(_row.Entry.Args, null, RawEditorBox.Text));
+        // unchanged. The reload afterwards shows what was actually written; a failed save skips it,
+        // so the edited text stays in the editor and the reason shows above it.
+        if (!_vm.SaveConfig(_row.Id, new ConfigSaveRequest(_row.Entry.Args, null, RawEditorBox.Text)))
+        {
+            RawEditorPath.Text = "Could not save: " + _vm.Status;
+            return;
+        }
         LoadConfig();
     }
 
