@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window, IModStager
         // Cancel is the default button so that pressing Enter does not delete.
         var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Delete schedule?", Content = new TextBlock { Text = $"\"{task.Name}\" will stop running.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
-        Vm.DeleteSchedule(task.Id);
+        try { Vm.DeleteSchedule(task.Id); } catch (Exception ex) { StatusText.Text = ex.Message; }
         PopulateSchedules();
     }
 

@@ -395,7 +395,7 @@ public sealed partial class MainWindow
                 TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize,
             });
             var on = new ToggleSwitch { IsOn = task.Enabled, OnContent = "On", OffContent = "Off" };
-            on.Toggled += (_, _) => { Vm.UpdateSchedule(task with { Enabled = on.IsOn }); PopulateSchedules(); };
+            on.Toggled += (_, _) => { try { Vm.UpdateSchedule(task with { Enabled = on.IsOn }); } catch (Exception ex) { StatusText.Text = ex.Message; } PopulateSchedules(); };
             var run = new Button { Content = "Run now" };
             run.Click += async (_, _) => { await Vm.RunScheduleNowAsync(task.Id); PopulateSchedules(); };
             var delete = new Button { Content = "Delete" };
@@ -552,9 +552,10 @@ public sealed partial class MainWindow
     {
         if (_configServerId is not { } id || _configArgsBox is null) return;
         var raw = _configRawBox is { } box && box.Text != (string)box.Tag ? box.Text : null;
-        Vm.SaveConfig(id, new ConfigSaveRequest(_configArgsBox.Text, null, raw));
+        var saved = Vm.SaveConfig(id, new ConfigSaveRequest(_configArgsBox.Text, null, raw));
         if (_branchBox?.SelectedItem is string branch && branch != Vm.BranchOf(id)) Vm.SetBranch(id, branch);
         StatusText.Text = Vm.Status;
-        if (Vm.Servers.FirstOrDefault(r => r.Id == id) is { } row) PopulateConfig(row.Id, row.Name);
+        // A failed save keeps the edited text in the panel; only a saved file is read back.
+        if (saved && Vm.Servers.FirstOrDefault(r => r.Id == id) is { } row) PopulateConfig(row.Id, row.Name);
     }
 }

@@ -47,11 +47,11 @@ public sealed partial class ServerWorkspaceView : UserControl
         };
 
         // Console history is keyed by server id. Entries for servers removed from the list are
-        // dropped here so they don't stay in the history store. Replace and reset events carry no
-        // OldItems and are skipped.
+        // dropped here so they don't stay in the history store. Reset events carry no OldItems, and
+        // a Move (Refresh re-sorting rows) removes nothing, so both are skipped.
         _vm.Servers.CollectionChanged += (_, ce) =>
         {
-            if (ce.OldItems is null) return;
+            if (ce.OldItems is null || ce.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Move) return;
             foreach (ServerRowViewModel removed in ce.OldItems)
                 _consoleHistory.Remove(removed.Id);
         };
