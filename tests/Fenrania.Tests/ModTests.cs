@@ -90,6 +90,12 @@ public sealed class ModTests : IDisposable
         _installer.Uninstall(modsDir, listing.ItemId, _manifest, "srv");
         Assert.Empty(_manifest.Read("srv"));
         Assert.Empty(Directory.EnumerateFiles(server, "*", SearchOption.AllDirectories));
+
+        // A manifest that can't be parsed is not taken for an empty one and written over.
+        var manifestFile = Path.Combine(_root, "data", "mods", "srv.json");
+        File.WriteAllText(manifestFile, "{\"mods\": [");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => Install(ctx, listing, zip));
+        Assert.Equal("{\"mods\": [", File.ReadAllText(manifestFile));
     }
 
     [Fact]

@@ -32,13 +32,9 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            try
-            {
-                // Reads the existing list so changing only the folder keeps the installed add-ons.
-                var (_, mods) = ReadEnvelope(serverId);
-                Write(serverId, dir, mods);
-            }
-            catch { }
+            // Reads the existing list so changing only the folder keeps the installed add-ons.
+            var (_, mods) = ReadEnvelope(serverId);
+            Write(serverId, dir, mods);
         }
     }
 
@@ -46,16 +42,12 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            try
-            {
-                var (modsDir, list) = ReadEnvelope(serverId);
-                // Keyed by FullName: an existing entry is replaced, not duplicated, and the
-                // updated mod moves to the end of the list.
-                list.RemoveAll(m => m.FullName == mod.FullName);
-                list.Add(mod);
-                Write(serverId, modsDir, list);
-            }
-            catch { }
+            var (modsDir, list) = ReadEnvelope(serverId);
+            // Keyed by FullName: an existing entry is replaced, not duplicated, and the
+            // updated mod moves to the end of the list.
+            list.RemoveAll(m => m.FullName == mod.FullName);
+            list.Add(mod);
+            Write(serverId, modsDir, list);
         }
     }
 
@@ -63,13 +55,9 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            try
-            {
-                var (modsDir, list) = ReadEnvelope(serverId);
-                list.RemoveAll(m => m.FullName == fullName);
-                Write(serverId, modsDir, list);
-            }
-            catch { }
+            var (modsDir, list) = ReadEnvelope(serverId);
+            list.RemoveAll(m => m.FullName == fullName);
+            Write(serverId, modsDir, list);
         }
     }
 
@@ -77,16 +65,12 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            try
-            {
-                var (modsDir, list) = ReadEnvelope(serverId);
-                var i = list.FindIndex(m => m.FullName == fullName);
-                // Unknown names are ignored rather than creating an entry.
-                if (i < 0) return;
-                list[i] = list[i] with { Enabled = enabled };
-                Write(serverId, modsDir, list);
-            }
-            catch { }
+            var (modsDir, list) = ReadEnvelope(serverId);
+            var i = list.FindIndex(m => m.FullName == fullName);
+            // Unknown names are ignored rather than creating an entry.
+            if (i < 0) return;
+            list[i] = list[i] with { Enabled = enabled };
+            Write(serverId, modsDir, list);
         }
     }
 
@@ -134,16 +118,13 @@ public sealed class ModManifest
     private (string? ModsDir, List<InstalledMod> Mods) ReadEnvelope(string serverId)
     {
         // Re-entered from inside mutators on the same thread; Monitor locks are reentrant, so this
-        // does not deadlock.
+        // does not deadlock. Only a missing file is an empty manifest: a read or parse error
+        // throws, so a mutator never writes an empty list over add-ons it couldn't read.
         lock (_gate)
         {
-            try
-            {
-                var p = PathFor(serverId);
-                if (!File.Exists(p)) return (null, new List<InstalledMod>());
-                return ParseEnvelope(File.ReadAllText(p));
-            }
-            catch { return (null, new List<InstalledMod>()); }
+            var p = PathFor(serverId);
+            if (!File.Exists(p)) return (null, new List<InstalledMod>());
+            return ParseEnvelope(File.ReadAllText(p));
         }
     }
 
