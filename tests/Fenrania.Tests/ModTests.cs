@@ -167,6 +167,16 @@ public sealed class ModTests : IDisposable
     }
 
     [Fact]
+    public void A_modio_listing_scores_its_0_to_1_rating_on_the_0_to_100_scale()
+    {
+        var (items, _) = ModioParser.Parse("""
+            {"data": [{"id": 7, "name": "Map pack", "modfile": {"version": "1.0", "download": {"binary_url": "https://mod.io/f/7.zip"}},
+              "stats": {"ratings_weighted_aggregate": 0.87}}], "result_total": 1}
+            """);
+        Assert.Equal(87, Assert.Single(items).Score);
+    }
+
+    [Fact]
     public void Version_compare_is_numeric_per_segment()
     {
         Assert.True(ModVersion.IsNewer("1.9.0", "1.10.0"));

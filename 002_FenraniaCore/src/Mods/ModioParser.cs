@@ -68,7 +68,8 @@ public static class ModioParser
             SourceUrl: Https(Str(mod, "profile_url")),
             DownloadUrl: Https(binaryUrl),
             Version: Str(file, "version"),
-            Score: (int)NestedDouble(mod, "stats", "ratings_weighted_aggregate"),
+            // ratings_weighted_aggregate is 0..1; scores are 0..100, as ModioSource's Rating is.
+            Score: (int)System.Math.Round(NestedDouble(mod, "stats", "ratings_weighted_aggregate") * 100.0),
             Downloads: NestedLong(mod, "stats", "downloads_total"),
             UpdatedUtc: FromUnixSeconds(mod, "date_updated"),
             NsfwFlag: false,
