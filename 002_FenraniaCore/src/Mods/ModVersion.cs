@@ -32,10 +32,9 @@ public static class ModVersion
             if (A.Length != B.Length)
             {
                 var longer = A.Length > B.Length ? A : B;
-                var token = longer[n];
                 // Any non-empty text segment counts as meaningful, so "1.0" to "1.0-beta" reports
-                // newer.
-                if (IsAllDigits(token) ? long.TryParse(token, out var v) && v > 0 : token.Length > 0)
+                // newer. Every extra segment is looked at, so "1.0" to "1.0.0.1" does too.
+                if (longer.Skip(n).Any(token => IsAllDigits(token) ? long.TryParse(token, out var v) && v > 0 : token.Length > 0))
                     return B.Length > A.Length;      // latest has more segments → newer
             }
             // The versions are either equal after skipped segments, or the installed version is
