@@ -90,6 +90,12 @@ public sealed class ModTests : IDisposable
         _installer.Uninstall(modsDir, listing.ItemId, _manifest, "srv");
         Assert.Empty(_manifest.Read("srv"));
         Assert.Empty(Directory.EnumerateFiles(server, "*", SearchOption.AllDirectories));
+
+        // A manifest that can't be parsed is not taken for an empty one and written over.
+        var manifestFile = Path.Combine(_root, "data", "mods", "srv.json");
+        File.WriteAllText(manifestFile, "{\"mods\": [");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => Install(ctx, listing, zip));
+        Assert.Equal("{\"mods\": [", File.ReadAllText(manifestFile));
     }
 
     [Fact]
@@ -158,6 +164,16 @@ public sealed class ModTests : IDisposable
         Assert.Equal("<xml/>", File.ReadAllText(Path.Combine(server, "Mods", "workshop-3001", "MyMod", "ModInfo.xml")));
         var mod = Assert.Single(_manifest.Read("srv"));
         Assert.Equal(("workshop-3001", "workshop"), (mod.FullName, mod.Origin));
+    }
+
+    [Fact]
+    public void A_modio_listing_scores_its_0_to_1_rating_on_the_0_to_100_scale()
+    {
+        var (items, _) = ModioParser.Parse("""
+            {"data": [{"id": 7, "name": "Map pack", "modfile": {"version": "1.0", "download": {"binary_url": "https://mod.io/f/7.zip"}},
+              "stats": {"ratings_weighted_aggregate": 0.87}}], "result_total": 1}
+            """);
+        Assert.Equal(87, Assert.Single(items).Score);
     }
 
     [Fact]
