@@ -30,6 +30,11 @@ public class InstallRulesTests
         var w4 = JsonConfigFile.Load(json); w4.Set("Net.Port", "2456", ConfigFieldType.Number); w4.Save(json);
         Assert.Equal("2456", JsonConfigFile.Load(json).Get("Net.Port"));
         Assert.Contains("\"Port\": 2456", File.ReadAllText(json));
+        // A decimal keeps its value where the machine's culture writes decimals with a comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { w4.Set("Rate", "1.5", ConfigFieldType.Number); Assert.Equal("1.5", w4.Get("Rate")); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         var xml = Write("serverconfig.xml", "<ServerSettings><property name=\"ServerName\" value=\"a\"/><property name=\"Port\" value=\"1\"/></ServerSettings>");
         var w5 = XmlPropertyConfigFile.Load(xml); w5.Set("Port", "26900"); w5.Save(xml);

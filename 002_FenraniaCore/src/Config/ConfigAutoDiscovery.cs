@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Fenrania.Core.Config;
 
 /// <summary>
@@ -100,14 +102,13 @@ public static class ConfigAutoDiscovery
 
         // Integers are tried before doubles so whole numbers are not parsed as decimals; both map
         // to Number.
-        if (long.TryParse(value, out _))
+        if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
         {
             return ConfigFieldType.Number;
         }
 
-        // double.TryParse uses the current culture, so a decimal separator that works on one
-        // machine may give Text on another.
-        if (double.TryParse(value, out _))
+        // Config files write decimals with a dot, so they are read the same way on every machine.
+        if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
         {
             return ConfigFieldType.Number;
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -53,12 +54,13 @@ public class JsonConfigFile
 
     /// <summary>
     /// Tries an integer first so "5" stays 5 and not 5.0; "1.5" falls through to double, and
-    /// non-numeric text is kept as a string.
+    /// non-numeric text is kept as a string. Numbers are read as JSON writes them, with a dot and
+    /// no group separators, whatever the machine's culture.
     /// </summary>
     private static JsonNode? ParseNumber(string value)
     {
-        if (long.TryParse(value, out var l)) return JsonValue.Create(l);
-        if (double.TryParse(value, out var d)) return JsonValue.Create(d);
+        if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l)) return JsonValue.Create(l);
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return JsonValue.Create(d);
         return JsonValue.Create(value);
     }
 
