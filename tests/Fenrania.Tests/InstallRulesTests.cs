@@ -43,6 +43,9 @@ public class InstallRulesTests
         // What the install scan records of a file: every key with the type its text suggests.
         Assert.Equal(new[] { new ConfigKey("motd", "Hi", ConfigFieldType.Text), new ConfigKey("max-players", "8", ConfigFieldType.Number) },
             ConfigKeyReader.ReadAll(props, ConfigFormat.Properties));
+        var cfg = Write("serverDZ.cfg", "hostname=Mine\nmaxPlayers=60");
+        Assert.Equal(new[] { new ConfigKey("hostname", "Mine", ConfigFieldType.Text), new ConfigKey("maxPlayers", "60", ConfigFieldType.Number) },
+            ConfigKeyReader.ReadAll(cfg, ConfigFileConventions.FormatOf(cfg)));
     }
 
     [Fact]

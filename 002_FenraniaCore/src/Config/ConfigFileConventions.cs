@@ -32,7 +32,7 @@ public static class ConfigFileConventions
     {
         ".properties" => ConfigFormat.Properties,
         ".xml" => ConfigFormat.Xml,
-        ".ini" => ConfigFormat.KeyValueIni,
+        ".ini" or ".cfg" => ConfigFormat.KeyValueIni,
         _ => ConfigFormat.Json
     };
 }
