@@ -94,6 +94,13 @@ public sealed class LibraryRuleTests : IDisposable
         Assert.Contains($"name=\"ServerPort\" value=\"{26900 + assign.Offset}\"", xml);
         Assert.Contains("name=\"GameName\" value=\"second-world\"", xml);
         Assert.Equal(2, issues.Count);
+
+        // A value is written as given, escaped for XML, never read as a substitution pattern.
+        File.WriteAllText(Path.Combine(Root, "server.properties"), "password=old\n");
+        Assert.Empty(ConfigPortWriter.Apply(Root, [new ConfigEdit("server.properties", "password", "a$1b${0}", ConfigKind.Properties),
+            new ConfigEdit("serverconfig.xml", "GameName", "a$1 \"R&D\"", ConfigKind.Xml7dtd)]));
+        Assert.Equal("password=a$1b${0}\n", File.ReadAllText(Path.Combine(Root, "server.properties")));
+        Assert.Contains("name=\"GameName\" value=\"a$1 &quot;R&amp;D&quot;\"", File.ReadAllText(Path.Combine(Root, "serverconfig.xml")));
     }
 
     [Fact]

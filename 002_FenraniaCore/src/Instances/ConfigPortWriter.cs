@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security;
 using System.Text.RegularExpressions;
 
 namespace Fenrania.Core.Instances;
@@ -54,8 +55,8 @@ public static class ConfigPortWriter
         // dotted keys match literally.
         var line = new Regex("(?m)^(\\s*" + Regex.Escape(key) + "\\s*=).*$");
         // Only the first occurrence is replaced. The captured "key =" prefix keeps the original
-        // spacing.
-        if (line.IsMatch(text)) return line.Replace(text, "${1}" + value, 1);
+        // spacing; the value goes in as given, never read as a substitution pattern.
+        if (line.IsMatch(text)) return line.Replace(text, m => m.Groups[1].Value + value, 1);
 
         // Adds a newline separator only when the text is non-empty and lacks a trailing newline,
         // so the appended line never joins the previous one.
@@ -71,6 +72,6 @@ public static class ConfigPortWriter
         var tag = new Regex("(<property\\s+name=\"" + Regex.Escape(key) + "\"\\s+value=\")[^\"]*(\")",
                             RegexOptions.IgnoreCase);
         if (!tag.IsMatch(text)) return text;
-        return tag.Replace(text, "${1}" + value + "${2}", 1);
+        return tag.Replace(text, m => m.Groups[1].Value + SecurityElement.Escape(value) + m.Groups[2].Value, 1);
     }
 }
