@@ -154,6 +154,12 @@ public class InstallTests
         var defaults = rig.Controller.GetConfigDefaults(e.Id);
         rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = defaults["ServerName"] }));
         Assert.Contains("ServerName=\"Default Server\"", File.ReadAllText(config));
+
+        // A file the form can't be written into fails the save instead of dropping the edit.
+        RunWait.Until(() => !File.Exists(config + ".bak-" + DateTime.Now.ToString("yyyyMMdd_HHmmss")));
+        File.WriteAllText(config, "[/Script/Pal.PalGameWorldSettings]\n");
+        Assert.Throws<InvalidOperationException>(() =>
+            rig.Controller.SaveConfig(e.Id, new ConfigSaveRequest(e.Args, new Dictionary<string, string> { ["ServerName"] = "Lost" })));
     }
 
     [Fact]

@@ -589,7 +589,12 @@ public partial class AppController
                 w.Save(path);
             }
         }
-        catch { }
+        // A file that can't be read, parsed or written fails the save, so the caller can tell the
+        // user the edits were not kept.
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException($"Couldn't save {System.IO.Path.GetFileName(path)}: {ex.Message}", ex);
+        }
     }
 
     private static void EnsureProvisioned(ServerEntry entry, ConfigSchema schema)
