@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Fenrania.Core.Config;
 
 /// <summary>
@@ -44,8 +46,10 @@ public static class ConfigAutoDiscovery
                 return (Path.GetFileName(zomboidJson), ConfigFormat.Json);
             }
 
-            // Squad: ServerHostSettings.json under StreamingAssets/Settings.
-            var squad = Directory.EnumerateFiles(installPath, "*ServerHostSettings.json", SearchOption.AllDirectories)
+            // Squad: ServerHostSettings.json under StreamingAssets/Settings. An unreadable subfolder
+            // is skipped, so it doesn't end the whole discovery.
+            var squad = Directory.EnumerateFiles(installPath, "*ServerHostSettings.json",
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .FirstOrDefault(f => (Path.GetDirectoryName(f)?.Replace('\\', '/').EndsWith("StreamingAssets/Settings", StringComparison.OrdinalIgnoreCase) ?? false));
             if (squad is not null)
             {
@@ -63,7 +67,8 @@ public static class ConfigAutoDiscovery
                 // Files must pass all three filters: known extension, outside vendor trees, and a
                 // name containing server, config, settings or game. For example, "game.ini" wins
                 // over "serverconfig.xml" because its file name is shorter.
-                var candidate = Directory.EnumerateFiles(dir, "*.*", option)
+                var candidate = Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
+                    { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Where(f => ConfigFileConventions.ConfigExts.Contains(Path.GetExtension(f).ToLowerInvariant()))
                     .Where(f => !ConfigFileConventions.IsVendorPath(f))
                     .Where(f =>
@@ -100,14 +105,13 @@ public static class ConfigAutoDiscovery
 
         // Integers are tried before doubles so whole numbers are not parsed as decimals; both map
         // to Number.
-        if (long.TryParse(value, out _))
+        if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
         {
             return ConfigFieldType.Number;
         }
 
-        // double.TryParse uses the current culture, so a decimal separator that works on one
-        // machine may give Text on another.
-        if (double.TryParse(value, out _))
+        // Config files write decimals with a dot, so they are read the same way on every machine.
+        if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
         {
             return ConfigFieldType.Number;
         }
