@@ -165,13 +165,22 @@ public sealed class ConsoleTests : IDisposable
 
         // BattlEye: a three-part reply arriving out of order, with a server message in between that must be acked.
         var udp = new FakeBattlEye(loginOk: true);
-        var battlEye = await new BattlEyeRconClient(udp, "127.0.0.1", 2306, "pw", new SystemClock()).SendAsync("players");
+        var client = new BattlEyeRconClient(udp, "127.0.0.1", 2306, "pw", new SystemClock());
+        var battlEye = await client.SendAsync("players");
+        // A keepalive's reply still unread when the next command goes out belongs to neither.
+        await client.KeepAliveAsync();
+        var again = await client.SendAsync("players");
+        // A reply that stops partway fails rather than passing what arrived.
+        var cut = await new BattlEyeRconClient(new FakeBattlEye(loginOk: true, cutShort: true), "127.0.0.1", 2306, "pw", new SystemClock())
+            .SendAsync("players");
 
         Assert.True(source.Ok, source.Error);
         Assert.Equal("first half, second half", source.Text);
         Assert.True(battlEye.Ok, battlEye.Error);
         Assert.Equal("Players on server: 2", battlEye.Text);
         Assert.Contains(udp.Sent, d => d[7] == 2);
+        Assert.Equal("Players on server: 2", again.Text);
+        Assert.False(cut.Ok);
     }
 
     [Fact]
@@ -208,8 +217,9 @@ public sealed class ConsoleTests : IDisposable
     }
 
     /// <summary>A BattlEye server in miniature: answers the login, then a command with a server message and a
-    /// three-part reply sent out of order.</summary>
-    private sealed class FakeBattlEye(bool loginOk) : IUdpConduit
+    /// three-part reply sent out of order (its last part lost when <paramref name="cutShort"/>), and a keepalive with
+    /// an empty reply.</summary>
+    private sealed class FakeBattlEye(bool loginOk, bool cutShort = false) : IUdpConduit
     {
         private readonly Queue<byte[]> _inbox = new();
         public List<byte[]> Sent { get; } = new();
@@ -225,8 +235,9 @@ public sealed class ConsoleTests : IDisposable
                 _inbox.Enqueue(Frame(1, [seq, 0, 3, 2, .. "2"u8]));
                 _inbox.Enqueue(Frame(2, [0, .. "hello from the server"u8]));
                 _inbox.Enqueue(Frame(1, [seq, 0, 3, 0, .. "Players "u8]));
-                _inbox.Enqueue(Frame(1, [seq, 0, 3, 1, .. "on server: "u8]));
+                if (!cutShort) _inbox.Enqueue(Frame(1, [seq, 0, 3, 1, .. "on server: "u8]));
             }
+            else if (datagram[7] == 1) _inbox.Enqueue(Frame(1, [datagram[8]]));
             return Task.CompletedTask;
         }
 

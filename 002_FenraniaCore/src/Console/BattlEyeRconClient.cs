@@ -72,7 +72,7 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
             await SendPacketAsync(TypeCommand, command_, ct);
 
             // Reply reading draws on the same stopwatch as the login.
-            var joined = await ReadReplyAsync(wait, ct);
+            var joined = await ReadReplyAsync(seq, wait, ct);
             return joined is null ? ConsoleResult.Fail(NoResponse) : ConsoleResult.Pass(joined);
         }
         catch (OperationCanceledException) { return ConsoleResult.Fail("Cancelled."); }
@@ -94,10 +94,10 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
         await SendPacketAsync(TypeCommand, payload, ct);
     }
 
-    /// <summary>The reply is a sequence of packets 0,1,…,N; matching the count is what stops a following command's
-    /// output from being spliced onto the end of this one. It is bounded by the call's budget, so a reply that never
-    /// ends fails rather than hanging the read.</summary>
-    private async Task<string?> ReadReplyAsync(Stopwatch wait, CancellationToken ct)
+    /// <summary>The reply is a sequence of packets 0,1,…,N carrying the command's sequence byte; matching the byte and
+    /// the count is what stops an earlier or a following command's output from being spliced into this one. It is
+    /// bounded by the call's budget, so a reply that never ends fails rather than hanging the read.</summary>
+    private async Task<string?> ReadReplyAsync(byte seq, Stopwatch wait, CancellationToken ct)
     {
         // Parts are keyed by index, so a part that arrives twice overwrites itself and the output
         // is concatenated in index order.
@@ -110,9 +110,9 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
         {
             if (RemainingBudget(wait) is not { } left) return null;
             var packet = await ReceiveAsync(left, ct);
-            // A receive timeout or a datagram rejected by ReceiveAsync ends the read and returns
-            // whatever parts have arrived.
-            if (packet is null) break;
+            // A receive timeout or a datagram rejected by ReceiveAsync ends the read as no response, even with
+            // some parts in, so a reply cut short is never passed off as the whole output.
+            if (packet is null) return null;
             if (packet.Value.Type == TypeServerMessage)
             {
                 // Every server message is acknowledged.
@@ -121,6 +121,8 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
             }
             if (packet.Value.Type != TypeCommand) continue;
             var payload = packet.Value.Payload;
+            // A reply carrying another sequence byte answers an earlier command or keepalive, not this one.
+            if (payload.Length < 1 || payload[0] != seq) continue;
             // A multi-part payload has the byte 0x00 in the second position, which a single-part
             // reply is read to lack.
             if (payload.Length >= 4 && payload[1] == 0x00)               // multi-part: seq, 0x00, total, index
@@ -136,8 +138,6 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
                 break;
             }
         }
-        // An empty dictionary gives an empty string, not null, so a reply with no parts still
-        // passes.
         return string.Concat(parts.Values);
     }
 
