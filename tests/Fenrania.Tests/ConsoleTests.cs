@@ -144,11 +144,15 @@ public sealed class ConsoleTests : IDisposable
         using var server = StandIn.Start($"--rcon-port {port} --rcon-password secret");
         StandIns.WaitForTcp(port);
         var source = await new SourceRconClient(new TcpConduit(), "127.0.0.1", port, "guess").SendAsync("stop");
+        // A server that sends an empty response packet ahead of its auth reply.
+        var emptyFirst = new FakeTcp(SourceRconPacket.Encode(1, 0, "").Concat(SourceRconPacket.Encode(-1, 2, "")).ToArray());
+        var sourceEmptyFirst = await new SourceRconClient(emptyFirst, "127.0.0.1", 27015, "guess").SendAsync("stop");
         var battlEye = await new BattlEyeRconClient(new FakeBattlEye(loginOk: false), "127.0.0.1", 2306, "guess", new SystemClock())
             .SendAsync("players");
 
         Assert.False(source.Ok);
         Assert.Contains("rejected", source.Error);
+        Assert.Contains("rejected", sourceEmptyFirst.Error);
         Assert.False(battlEye.Ok);
         Assert.Contains("rejected", battlEye.Error);
     }

@@ -63,9 +63,14 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
                 return ConsoleResult.Fail(NoResponse);
             }
 
-            // Only one packet is read for auth, and only its id is checked; its kind is not
-            // inspected.
+            // Some servers send an empty response packet (kind 0) ahead of the auth reply, so those are skipped;
+            // only the id of the packet after them is checked.
             var authReply = await ReadPacketAsync(authBudget.Value, ct);
+            while (authReply is { Kind: 0 })
+            {
+                authReply = RemainingBudget(stopwatch) is { } left ? await ReadPacketAsync(left, ct) : null;
+            }
+
             if (authReply is null)
             {
                 return ConsoleResult.Fail(NoResponse);
