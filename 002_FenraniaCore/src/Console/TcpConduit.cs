@@ -42,7 +42,7 @@ public sealed class TcpConduit : ITcpConduit, IDisposable
         }
     }
 
-    /// <summary>Write all of the payload; a connection that is already gone (or that drops mid-write) is a no-op the reader's read then reports as closed.</summary>
+    /// <summary>Write all of the payload; a connection that drops mid-write throws, so the client reports the failure.</summary>
     public async Task WriteAsync(byte[] data, CancellationToken ct = default)
     {
         // Writing before a successful connect is silently skipped.
@@ -51,14 +51,7 @@ public sealed class TcpConduit : ITcpConduit, IDisposable
             return;
         }
 
-        try
-        {
-            await _socket.SendAsync(data, SocketFlags.None, ct);
-        }
-        catch
-        {
-            // Dropped mid-write: the next read observes the torn socket and reports no response.
-        }
+        await _socket.SendAsync(data, SocketFlags.None, ct);
     }
 
     /// <summary>Receive up to a buffer's worth under the timeout budget; 0 on timeout, close, or teardown.</summary>
@@ -76,10 +69,10 @@ public sealed class TcpConduit : ITcpConduit, IDisposable
             // A peer close returns 0 bytes, which callers treat the same as a timeout.
             return await _socket.ReceiveAsync(buffer, SocketFlags.None, cts.Token);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
-            // Cancellation by the caller is swallowed here too, so callers see 0 rather than an
-            // OperationCanceledException.
+            // Only the deadline and socket errors end as 0; a caller's cancel reaches the caller as
+            // an OperationCanceledException.
             return 0;
         }
     }
