@@ -46,6 +46,7 @@ public class InstallRulesTests
         var cfg = Write("serverDZ.cfg", "hostname=Mine\nmaxPlayers=60");
         Assert.Equal(new[] { new ConfigKey("hostname", "Mine", ConfigFieldType.Text), new ConfigKey("maxPlayers", "60", ConfigFieldType.Number) },
             ConfigKeyReader.ReadAll(cfg, ConfigFileConventions.FormatOf(cfg)));
+        Assert.Equal(ConfigFormat.Json, ConfigFileConventions.FormatOf(Write("dedicatedserver.cfg", "{\"ServerName\":\"a\"}")));
     }
 
     [Fact]

@@ -27,12 +27,25 @@ public static class ConfigFileConventions
                norm.Contains("/engine/binaries") || norm.Contains("/redist");
     }
 
-    /// <summary>Infer a config format from a file's extension (default JSON).</summary>
+    /// <summary>Infer a config format from a file's extension (default JSON); a .cfg from its content.</summary>
     public static ConfigFormat FormatOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
         ".properties" => ConfigFormat.Properties,
         ".xml" => ConfigFormat.Xml,
-        ".ini" or ".cfg" => ConfigFormat.KeyValueIni,
+        ".ini" => ConfigFormat.KeyValueIni,
+        ".cfg" => CfgFormat(path),
         _ => ConfigFormat.Json
     };
+
+    /// <summary>A .cfg holds key=value lines in most games, but JSON in some (Sons of the Forest's
+    /// dedicatedserver.cfg) and XML in others, so its first character tells which.</summary>
+    private static ConfigFormat CfgFormat(string path)
+    {
+        try
+        {
+            var first = File.Exists(path) ? File.ReadAllText(path).TrimStart().FirstOrDefault() : '\0';
+            return first == '{' ? ConfigFormat.Json : first == '<' ? ConfigFormat.Xml : ConfigFormat.KeyValueIni;
+        }
+        catch { return ConfigFormat.KeyValueIni; }
+    }
 }
