@@ -49,13 +49,14 @@ public class BedrockUpdater : IServerUpdater
         // A fresh folder per run keeps concurrent or leftover runs from sharing backups.
         string work = Path.Combine(Path.GetTempPath(), "gsbedrock_" + Guid.NewGuid().ToString("N"));
         string backup = Path.Combine(work, "backup");
-        bool restored = false;
+        bool restored = false, backedUp = false;
         try
         {
             Directory.CreateDirectory(backup);
             // The backup is taken before download, so a failed download can still restore over the
             // existing install.
             BackUp(install, backup);
+            backedUp = true;
 
             string zip = Path.Combine(work, "bedrock-server.zip");
             _source.Download(latest, zip);
@@ -70,9 +71,12 @@ public class BedrockUpdater : IServerUpdater
         catch (Exception ex)
         {
             string tail;
-            // Restore is retried after any failure, including partial extraction; if that also
-            // fails the backup path goes into the message.
-            try { Restore(backup, install); restored = true; tail = "your existing config and world were restored"; }
+            // A backup that failed partway must not replace the live worlds: nothing has touched
+            // the install yet, so the partial copy is only dropped. Restore is retried after any
+            // later failure, including partial extraction; if that also fails the backup path
+            // goes into the message.
+            if (!backedUp) { restored = true; tail = "your existing config and world were left untouched"; }
+            else try { Restore(backup, install); restored = true; tail = "your existing config and world were restored"; }
             catch (Exception restoreEx) { tail = $"could NOT auto-restore config/world; a backup is preserved at '{backup}' ({restoreEx.Message})"; }
             return new UpdateOutcome(false, $"Bedrock update failed ({ex.Message}); {tail}.", null);
         }
