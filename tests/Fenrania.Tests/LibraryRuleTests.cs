@@ -140,5 +140,7 @@ public sealed class LibraryRuleTests : IDisposable
     {
         Assert.Equal([PrereqResult.Ok, PrereqResult.Cancelled, PrereqResult.NotElevated, PrereqResult.Failed],
             new[] { 0, 1223, 740, 5 }.Select(PrereqOutcome.Classify));
+        // Installed with a reboot pending or started, or already there in another version.
+        Assert.All(new[] { 3010, 1641, 1638 }, code => Assert.Equal(PrereqResult.Ok, PrereqOutcome.Classify(code)));
     }
 }
