@@ -127,8 +127,13 @@ public class InstallScanner
     private static IEnumerable<string> SafeFiles(string dir)
     {
         // Recursive walk of the matched game folder; a folder that can't be listed yields no
-        // files.
-        try { return Directory.EnumerateFiles(dir, "*.*", SearchOption.AllDirectories); }
+        // files. The walk is lazy and runs outside this try, so an unreadable subfolder is
+        // skipped by the enumeration itself; the other options match as SearchOption does.
+        try
+        {
+            return Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
+                { RecurseSubdirectories = true, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 });
+        }
         catch { return Array.Empty<string>(); }
     }
 
