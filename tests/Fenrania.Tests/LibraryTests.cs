@@ -71,6 +71,17 @@ public sealed class LibraryTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Library, "steamapps", "appmanifest_2394010.acf")));
         Assert.False(Directory.Exists(Path.Combine(oldSteam, "steamapps", "common", "PalServer")));
         Assert.Equal(moved, Assert.Single(_app.Reopened().ListServers()).InstallPath);
+
+        // From another drive (here a separate in-memory mount) the folder cannot move: the report says so and it stays.
+        var otherDrive = Path.Combine("/dev/shm", Path.GetFileName(Root));
+        try
+        {
+            var game = LibraryRuleTests.MakeSteamInstall(otherDrive, 896660, "Valheim dedicated server", "valheim_server.exe");
+            var failed = _app.Controller.Consolidate(otherDrive).Report;
+            Assert.Equal((false, ""), (failed.Success, failed.MovedTo));
+            Assert.True(File.Exists(Path.Combine(game, "valheim_server.exe")));
+        }
+        finally { Directory.Delete(otherDrive, true); }
     }
 
     [Fact]

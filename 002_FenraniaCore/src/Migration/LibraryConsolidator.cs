@@ -76,8 +76,14 @@ public class LibraryConsolidator
 
         Directory.CreateDirectory(destCommon);
         // The game folder is moved before the manifest, so every report from here on names
-        // destGameFolder even when Success is false.
-        Directory.Move(source, destGameFolder);
+        // destGameFolder even when Success is false. A folder move cannot cross drives; it
+        // then fails before anything moves.
+        try { Directory.Move(source, destGameFolder); }
+        catch (Exception ex)
+        {
+            return new ConsolidationReport(gameFolder, "", false,
+                $"Moving {source} to {destGameFolder} failed ({ex.Message}) — nothing moved.");
+        }
 
         // Without a manifest there is nothing more to move.
         if (manifestPath is null || manifest is null)
