@@ -105,9 +105,11 @@ namespace Fenrania.Core.Steam
             string joined = System.IO.Path.GetFullPath(
                 System.IO.Path.Combine(_libraryRoot, "steamapps", "workshop", "content", workshopAppId.ToString(), publishedFileId));
             // The trailing separator keeps a sibling folder whose name merely begins with the
-            // library name from passing the prefix check.
-            string normalizedLibrary = System.IO.Path.GetFullPath(_libraryRoot)
-                + System.IO.Path.DirectorySeparatorChar;
+            // library name from passing the prefix check; a root that already ends in one (a drive
+            // root, or one typed with it) keeps it single.
+            string normalizedLibrary = System.IO.Path.GetFullPath(_libraryRoot);
+            if (!System.IO.Path.EndsInDirectorySeparator(normalizedLibrary))
+                normalizedLibrary += System.IO.Path.DirectorySeparatorChar;
             if (!joined.StartsWith(normalizedLibrary, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Resolved Workshop content path escapes the library root.");
             return joined;
