@@ -72,6 +72,11 @@ public class InstallTests
         Assert.True(outcome.Succeeded, outcome.Message);
         Assert.Equal("1002", rig.Get(e.Id).LastKnownBuildId);
         Assert.False(rig.Controller.GetAllRemoteInfo().Single().Remote.Version.UpdateAvailable);
+
+        // An instance copy, updated, keeps running from its own folder, not the original's.
+        var copy = rig.Get(rig.Controller.DuplicateInstance(e.Id));
+        Assert.True(rig.Controller.UpdateServer(copy.Id, null).Succeeded);
+        Assert.Equal(copy.InstallPath, rig.Get(copy.Id).InstallPath);
     }
 
     [Fact]

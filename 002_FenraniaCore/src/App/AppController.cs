@@ -1361,10 +1361,12 @@ public partial class AppController
             var current = Get(id);
             // Repoint the entry only when the resolved folder differs from the stored one and
             // exists on disk. Comparison is case-insensitive, so a path that differs only in case
-            // is not rewritten.
+            // is not rewritten. A folder another server runs from is never taken over: an instance
+            // copy keeps its own folder instead of moving onto the original's.
             if (!string.IsNullOrEmpty(resolvedInstallPath) &&
                 !string.Equals(current.InstallPath, resolvedInstallPath, StringComparison.OrdinalIgnoreCase) &&
-                Directory.Exists(resolvedInstallPath))
+                Directory.Exists(resolvedInstallPath) &&
+                !ListServers().Any(s => s.Id != id && string.Equals(s.InstallPath, resolvedInstallPath, StringComparison.OrdinalIgnoreCase)))
                 current = current with { InstallPath = resolvedInstallPath };
             // Record the installed build so the update indicator can clear.
             if (outcome.NewVersion is not null)
