@@ -48,16 +48,21 @@ public sealed class PrimeCoordinator
 
         // Watching starts before the launch so config writes made during startup are not missed.
         events.Start(watchDirs);
-        launcher.Launch(entry);
-
         PrimeStopReason reason;
-        // Each iteration reads the clock afresh; tick is the only pause, so a no-op tick
-        // busy-spins.
-        while ((reason = timer.Evaluate(_clock.UtcNow, events.LastEventUtc, launcher.HasExited))
-               == PrimeStopReason.Running)
+        try
         {
-            tick();
+            launcher.Launch(entry);
+
+            // Each iteration reads the clock afresh; tick is the only pause, so a no-op tick
+            // busy-spins.
+            while ((reason = timer.Evaluate(_clock.UtcNow, events.LastEventUtc, launcher.HasExited))
+                   == PrimeStopReason.Running)
+            {
+                tick();
+            }
         }
+        // A launch or tick that throws still stops the watcher and any server it started.
+        catch { events.Stop(); launcher.StopServer(entry); throw; }
 
         // The watcher stops before the server is stopped, so shutdown writes never reach the
         // timer.
