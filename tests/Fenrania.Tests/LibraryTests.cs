@@ -72,16 +72,20 @@ public sealed class LibraryTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(oldSteam, "steamapps", "common", "PalServer")));
         Assert.Equal(moved, Assert.Single(_app.Reopened().ListServers()).InstallPath);
 
-        // From another drive (here a separate in-memory mount) the folder cannot move: the report says so and it stays.
+        // From another drive (here a separate in-memory mount, where the machine has one) the folder cannot move:
+        // the report says so and it stays.
         var otherDrive = Path.Combine("/dev/shm", Path.GetFileName(Root));
-        try
+        if (DriveInfo.GetDrives().Any(d => d.Name == "/dev/shm"))
         {
-            var game = LibraryRuleTests.MakeSteamInstall(otherDrive, 896660, "Valheim dedicated server", "valheim_server.exe");
-            var failed = _app.Controller.Consolidate(otherDrive).Report;
-            Assert.Equal((false, ""), (failed.Success, failed.MovedTo));
-            Assert.True(File.Exists(Path.Combine(game, "valheim_server.exe")));
+            try
+            {
+                var game = LibraryRuleTests.MakeSteamInstall(otherDrive, 896660, "Valheim dedicated server", "valheim_server.exe");
+                var failed = _app.Controller.Consolidate(otherDrive).Report;
+                Assert.Equal((false, ""), (failed.Success, failed.MovedTo));
+                Assert.True(File.Exists(Path.Combine(game, "valheim_server.exe")));
+            }
+            finally { Directory.Delete(otherDrive, true); }
         }
-        finally { Directory.Delete(otherDrive, true); }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Fenrania.Core.Mods;
+using Fenrania.Core.Steam;
 using Fenrania.Stubs.ModApis;
 using Xunit;
 
@@ -164,6 +165,11 @@ public sealed class ModTests : IDisposable
         Assert.Equal("<xml/>", File.ReadAllText(Path.Combine(server, "Mods", "workshop-3001", "MyMod", "ModInfo.xml")));
         var mod = Assert.Single(_manifest.Read("srv"));
         Assert.Equal(("workshop-3001", "workshop"), (mod.FullName, mod.Origin));
+
+        // A library root typed with a trailing separator finds the same download.
+        var second = ModTargets.For(294420, Path.Combine(_root, "7dtd-2")).ModsDir;
+        new WorkshopInstaller(new SteamCmd(app.Library + Path.DirectorySeparatorChar, new ProcessRunner())).Install(251570, "3001", second, _manifest, "srv2");
+        Assert.True(File.Exists(Path.Combine(second, "workshop-3001", "MyMod", "ModInfo.xml")));
     }
 
     [Fact]

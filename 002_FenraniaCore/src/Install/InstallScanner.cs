@@ -147,7 +147,9 @@ public class InstallScanner
         foreach (var (dir, option) in ConfigFileConventions.SearchTargets(entry.InstallPath))
         {
             if (!Directory.Exists(dir)) continue;
-            foreach (var f in Directory.EnumerateFiles(dir, "*.*", option))
+            // An unreadable subfolder is skipped, as in SafeFiles, so it doesn't end the whole scan.
+            foreach (var f in Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
+                { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 }))
             {
                 if (ConfigFileConventions.IsVendorPath(f)) continue;
                 var ext = Path.GetExtension(f).ToLowerInvariant();
