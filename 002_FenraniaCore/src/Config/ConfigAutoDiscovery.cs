@@ -49,7 +49,7 @@ public static class ConfigAutoDiscovery
             // Squad: ServerHostSettings.json under StreamingAssets/Settings. An unreadable subfolder
             // is skipped, so it doesn't end the whole discovery.
             var squad = Directory.EnumerateFiles(installPath, "*ServerHostSettings.json",
-                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+                    ConfigFileConventions.Walk(SearchOption.AllDirectories))
                 .FirstOrDefault(f => (Path.GetDirectoryName(f)?.Replace('\\', '/').EndsWith("StreamingAssets/Settings", StringComparison.OrdinalIgnoreCase) ?? false));
             if (squad is not null)
             {
@@ -67,8 +67,7 @@ public static class ConfigAutoDiscovery
                 // Files must pass all three filters: known extension, outside vendor trees, and a
                 // name containing server, config, settings or game. For example, "game.ini" wins
                 // over "serverconfig.xml" because its file name is shorter.
-                var candidate = Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
-                    { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 })
+                var candidate = Directory.EnumerateFiles(dir, "*.*", ConfigFileConventions.Walk(option))
                     .Where(f => ConfigFileConventions.ConfigExts.Contains(Path.GetExtension(f).ToLowerInvariant()))
                     .Where(f => !ConfigFileConventions.IsVendorPath(f))
                     .Where(f =>

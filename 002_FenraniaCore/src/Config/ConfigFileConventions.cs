@@ -16,6 +16,11 @@ public static class ConfigFileConventions
         (Path.Combine(installPath, "Saved", "Config"), SearchOption.AllDirectories)
     ];
 
+    /// <summary>How the config scans list a folder: as <paramref name="option"/> would, but an unreadable subfolder is
+    /// skipped, so it doesn't end the whole scan.</summary>
+    public static EnumerationOptions Walk(SearchOption option) => new()
+        { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 };
+
     /// <summary>EAC / BattleEye / CommonRedist / engine-redist anti-cheat + bootstrap folders — vendor trees Fenrania never reads or touches.</summary>
     public static bool IsVendorPath(string path)
     {

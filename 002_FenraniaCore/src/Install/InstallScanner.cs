@@ -131,8 +131,7 @@ public class InstallScanner
         // skipped by the enumeration itself; the other options match as SearchOption does.
         try
         {
-            return Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
-                { RecurseSubdirectories = true, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 });
+            return Directory.EnumerateFiles(dir, "*.*", ConfigFileConventions.Walk(SearchOption.AllDirectories));
         }
         catch { return Array.Empty<string>(); }
     }
@@ -148,8 +147,7 @@ public class InstallScanner
         {
             if (!Directory.Exists(dir)) continue;
             // An unreadable subfolder is skipped, as in SafeFiles, so it doesn't end the whole scan.
-            foreach (var f in Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions
-                { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 }))
+            foreach (var f in Directory.EnumerateFiles(dir, "*.*", ConfigFileConventions.Walk(option)))
             {
                 if (ConfigFileConventions.IsVendorPath(f)) continue;
                 var ext = Path.GetExtension(f).ToLowerInvariant();
