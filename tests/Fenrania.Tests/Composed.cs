@@ -12,7 +12,7 @@ using Fenrania.Core.Update.Bedrock;
 namespace Fenrania.Tests;
 
 /// <summary>
-/// The app's services joined as 001_FenraniaApp/src/Composition.cs joins them (store, catalog, launcher with each
+/// The app's services joined as Fenrania.App/src/Composition.cs joins them (store, catalog, launcher with each
 /// game's stop line, SteamCMD and Bedrock updaters, AppController, HostingSupervisor), over a temp data folder whose
 /// settings name a library in the same temp folder. The supervisor's account gate is open (the relay tests give the
 /// agent its own) unless <c>freePlan</c> gives it Free's one-server rule, and SteamCMD is never downloaded: it is the stand-in when a test asks for it, else absent (a
