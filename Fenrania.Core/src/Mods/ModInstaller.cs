@@ -627,12 +627,12 @@ public sealed class ModInstaller
         var toRoot = Path.GetFullPath(toDir) + Path.DirectorySeparatorChar;
         foreach (var rel in files)
         {
-            var legacyLeaf = rel;
+            var liveLeaf = rel;
             var holdingLeaf = HoldingRel(name, rel);
             // On the live side the path keeps its "<name>/" segment. In the holding folder it is
             // stripped, e.g. "Foo/a.dll" on the live side becomes "Mods_disabled/Foo/a.dll".
-            var fromLeaf = enabled ? holdingLeaf : legacyLeaf;
-            var toLeaf = enabled ? legacyLeaf : holdingLeaf;
+            var fromLeaf = enabled ? holdingLeaf : liveLeaf;
+            var toLeaf = enabled ? liveLeaf : holdingLeaf;
             var fromPath = Path.GetFullPath(Path.Combine(fromDir, fromLeaf));
             // Paths that resolve outside the source root, or files that are already gone, are
             // skipped, so a half-moved mod can still be toggled.

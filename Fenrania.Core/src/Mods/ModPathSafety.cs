@@ -26,9 +26,9 @@ public static class ModPathSafety
     {
         // Trailing separators are trimmed so "x/" and "x" compare equal; the child check then
         // requires a separator after the outer path.
-        var a = Path.GetFullPath(outer).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var b = Path.GetFullPath(inner).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        if (string.Equals(a, b, StringComparison.OrdinalIgnoreCase)) return true;
-        return b.StartsWith(a + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        var outerFull = Path.GetFullPath(outer).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var innerFull = Path.GetFullPath(inner).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (string.Equals(outerFull, innerFull, StringComparison.OrdinalIgnoreCase)) return true;
+        return innerFull.StartsWith(outerFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -14,10 +14,10 @@ public static class ModTargets
     /// </summary>
     public static ModTarget For(int appId, string installPath)
     {
-        var g = ModCatalog.For(appId);
-        if (g?.Installer == ModInstallerKind.BepInEx)
+        var game = ModCatalog.For(appId);
+        if (game?.Installer == ModInstallerKind.BepInEx)
             return new ModTarget(System.IO.Path.Combine(installPath, "BepInEx", "plugins"),
-                ModLoaderKind.BepInEx, g.BepInExPackFullName);
+                ModLoaderKind.BepInEx, game.BepInExPackFullName);
         if (appId == PalworldAppId)   // UE4SS-modded Palworld loads .pak files from a ~mods folder (modern Paks path)
             return new ModTarget(System.IO.Path.Combine(installPath, "Pal", "Content", "Paks", "~mods"), ModLoaderKind.None, null);
         // This app id is matched as a raw literal and takes a lowercase "mods" folder, unlike the

@@ -11,17 +11,17 @@ public static class ModVersion
         if (string.IsNullOrWhiteSpace(installed) || string.IsNullOrWhiteSpace(latest)) return false;
         try
         {
-            var a = Normalize(installed);
-            var b = Normalize(latest);
+            var installedNorm = Normalize(installed);
+            var latestNorm = Normalize(latest);
             // Equal strings after trimming and removing a leading "v" are not newer. So "v1.2" and
             // "1.2" compare as equal.
-            if (string.Equals(a, b, StringComparison.Ordinal)) return false;
-            var A = Split(a);
-            var B = Split(b);
-            var n = Math.Min(A.Length, B.Length);
+            if (string.Equals(installedNorm, latestNorm, StringComparison.Ordinal)) return false;
+            var installedParts = Split(installedNorm);
+            var latestParts = Split(latestNorm);
+            var n = Math.Min(installedParts.Length, latestParts.Length);
             for (var i = 0; i < n; i++)
             {
-                var c = CompareComponent(A[i], B[i]);
+                var c = CompareComponent(installedParts[i], latestParts[i]);
                 // Only a numeric segment against a text segment gives null, or a number too big
                 // for long. For example, "1.2.3" vs "1.beta.4" skips index 1 and decides on 3 < 4.
                 if (c == null) continue;             // mixed or unparseable segments → keep going
@@ -29,13 +29,13 @@ public static class ModVersion
             }
             // Common segments all equal → the longer version is newer when it has more meaningful tokens
             // (e.g. 1.0 -> 1.0.1).
-            if (A.Length != B.Length)
+            if (installedParts.Length != latestParts.Length)
             {
-                var longer = A.Length > B.Length ? A : B;
+                var longer = installedParts.Length > latestParts.Length ? installedParts : latestParts;
                 // Any non-empty text segment counts as meaningful, so "1.0" to "1.0-beta" reports
                 // newer. Every extra segment is looked at, so "1.0" to "1.0.0.1" does too.
                 if (longer.Skip(n).Any(token => IsAllDigits(token) ? long.TryParse(token, out var v) && v > 0 : token.Length > 0))
-                    return B.Length > A.Length;      // latest has more segments → newer
+                    return latestParts.Length > installedParts.Length;      // latest has more segments → newer
             }
             // The versions are either equal after skipped segments, or the installed version is
             // the longer one. In both cases the answer is "not newer".
