@@ -31,17 +31,17 @@ public sealed class ModDownloadQueue
     /// <summary>Queues a download; the task ends when it is staged, or fails with the reason.</summary>
     public async Task Enqueue(ModDownloadRequest request)
     {
-        var l = request.Listing;
+        var listing = request.Listing;
         await _one.WaitAsync().ConfigureAwait(false);
         try
         {
             var url = await ResolveUrlAsync(request).ConfigureAwait(false)
-                      ?? throw new InvalidOperationException("No download is offered for " + l.Name + ".");
+                      ?? throw new InvalidOperationException("No download is offered for " + listing.Name + ".");
             var bytes = await _http.GetBytesAsync(url, null, Timeout).ConfigureAwait(false)
-                        ?? throw new InvalidOperationException("Download failed: " + l.Name + ".");
+                        ?? throw new InvalidOperationException("Download failed: " + listing.Name + ".");
             var dir = Path.Combine(_stageDir, ModPathSafety.SanitizeName(request.ServerId));
             Directory.CreateDirectory(dir);
-            var zip = Path.Combine(dir, ModPathSafety.SanitizeName(l.ItemId + "-" + l.Version) + ".zip");
+            var zip = Path.Combine(dir, ModPathSafety.SanitizeName(listing.ItemId + "-" + listing.Version) + ".zip");
             await File.WriteAllBytesAsync(zip, bytes).ConfigureAwait(false);
             _stager.Stage(request, zip);
             _history.Append(Entry(request, null));
@@ -54,23 +54,23 @@ public sealed class ModDownloadQueue
         finally { _one.Release(); }
     }
 
-    private static ModDownloadHistoryEntry Entry(ModDownloadRequest r, string? error) =>
-        new(r.ServerId, r.ServerName, r.Listing.Name, r.Listing.ItemId, r.Listing.Version, r.Listing.Source, DateTime.UtcNow, error);
+    private static ModDownloadHistoryEntry Entry(ModDownloadRequest request, string? error) =>
+        new(request.ServerId, request.ServerName, request.Listing.Name, request.Listing.ItemId, request.Listing.Version, request.Listing.Source, DateTime.UtcNow, error);
 
     /// <summary>Thunderstore and mod.io listings carry their file link; Modrinth and Nexus are asked for it.</summary>
-    private async Task<string?> ResolveUrlAsync(ModDownloadRequest r)
+    private async Task<string?> ResolveUrlAsync(ModDownloadRequest request)
     {
-        var l = r.Listing;
-        if (!string.IsNullOrEmpty(l.DownloadUrl)) return l.DownloadUrl;
-        var id = l.ItemId[(l.ItemId.IndexOf('-') + 1)..];
-        switch (l.Source)
+        var listing = request.Listing;
+        if (!string.IsNullOrEmpty(listing.DownloadUrl)) return listing.DownloadUrl;
+        var id = listing.ItemId[(listing.ItemId.IndexOf('-') + 1)..];
+        switch (listing.Source)
         {
             case ModSourceKind.Modrinth:
                 return await new ModrinthSource(_http).ResolveDownloadUrlAsync(id).ConfigureAwait(false);
             case ModSourceKind.Modio:
-                return await new ModioSource(_http).ResolveDownloadUrlAsync(r.Game.SourceRef, id).ConfigureAwait(false);
+                return await new ModioSource(_http).ResolveDownloadUrlAsync(request.Game.SourceRef, id).ConfigureAwait(false);
             case ModSourceKind.NexusMods:
-                return ModUpdateChecker.ParseNexusFullName(l.ItemId) is { } nexus
+                return ModUpdateChecker.ParseNexusFullName(listing.ItemId) is { } nexus
                     ? await new NexusSource(_http).ResolveDownloadUrlAsync(nexus.domain, nexus.modId).ConfigureAwait(false)
                     : null;
             default:

@@ -42,12 +42,12 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            var (modsDir, list) = ReadEnvelope(serverId);
+            var (modsDir, mods) = ReadEnvelope(serverId);
             // Keyed by FullName: an existing entry is replaced, not duplicated, and the
             // updated mod moves to the end of the list.
-            list.RemoveAll(m => m.FullName == mod.FullName);
-            list.Add(mod);
-            Write(serverId, modsDir, list);
+            mods.RemoveAll(m => m.FullName == mod.FullName);
+            mods.Add(mod);
+            Write(serverId, modsDir, mods);
         }
     }
 
@@ -55,9 +55,9 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            var (modsDir, list) = ReadEnvelope(serverId);
-            list.RemoveAll(m => m.FullName == fullName);
-            Write(serverId, modsDir, list);
+            var (modsDir, mods) = ReadEnvelope(serverId);
+            mods.RemoveAll(m => m.FullName == fullName);
+            Write(serverId, modsDir, mods);
         }
     }
 
@@ -65,12 +65,12 @@ public sealed class ModManifest
     {
         lock (_gate)
         {
-            var (modsDir, list) = ReadEnvelope(serverId);
-            var i = list.FindIndex(m => m.FullName == fullName);
+            var (modsDir, mods) = ReadEnvelope(serverId);
+            var i = mods.FindIndex(m => m.FullName == fullName);
             // Unknown names are ignored rather than creating an entry.
             if (i < 0) return;
-            list[i] = list[i] with { Enabled = enabled };
-            Write(serverId, modsDir, list);
+            mods[i] = mods[i] with { Enabled = enabled };
+            Write(serverId, modsDir, mods);
         }
     }
 
@@ -87,8 +87,8 @@ public sealed class ModManifest
                 if (srcList.Count == 0 && srcDir == null) return;
                 // Install folders under the old root are rewritten under the new root; folders
                 // outside it are kept as they are.
-                var list = srcList.Select(m => m with { InstallBaseDir = Rebase(m.InstallBaseDir, oldInstallRoot, newInstallRoot) }).ToList();
-                Write(newId, Rebase(srcDir, oldInstallRoot, newInstallRoot), list);
+                var mods = srcList.Select(m => m with { InstallBaseDir = Rebase(m.InstallBaseDir, oldInstallRoot, newInstallRoot) }).ToList();
+                Write(newId, Rebase(srcDir, oldInstallRoot, newInstallRoot), mods);
             }
             catch { }
         }
@@ -122,9 +122,9 @@ public sealed class ModManifest
         // throws, so a mutator never writes an empty list over add-ons it couldn't read.
         lock (_gate)
         {
-            var p = PathFor(serverId);
-            if (!File.Exists(p)) return (null, new List<InstalledMod>());
-            return ParseEnvelope(File.ReadAllText(p));
+            var path = PathFor(serverId);
+            if (!File.Exists(path)) return (null, new List<InstalledMod>());
+            return ParseEnvelope(File.ReadAllText(path));
         }
     }
 
@@ -134,8 +134,8 @@ public sealed class ModManifest
         // A bare JSON array is the older format with no folder; both shapes are accepted.
         if (trimmed.Length > 0 && trimmed[0] == '[')
         {
-            var list = JsonSerializer.Deserialize<List<InstalledMod>>(json, JsonDefaults.Options);
-            return (null, list ?? new List<InstalledMod>());
+            var mods = JsonSerializer.Deserialize<List<InstalledMod>>(json, JsonDefaults.Options);
+            return (null, mods ?? new List<InstalledMod>());
         }
         var env = JsonSerializer.Deserialize<ManifestEnvelope>(json, JsonDefaults.Options);
         return (env?.ModsDir, env?.Mods ?? new List<InstalledMod>());

@@ -23,10 +23,10 @@ public sealed class ModUpdateChecker
     /// </summary>
     public static ModSourceKind? EffectiveSource(InstalledMod mod)
     {
-        var fn = mod.FullName ?? "";
-        if (fn.StartsWith("nexus-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.NexusMods;
-        if (fn.StartsWith("modio-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.Modio;
-        if (fn.StartsWith("modrinth-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.Modrinth;
+        var fullName = mod.FullName ?? "";
+        if (fullName.StartsWith("nexus-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.NexusMods;
+        if (fullName.StartsWith("modio-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.Modio;
+        if (fullName.StartsWith("modrinth-", StringComparison.OrdinalIgnoreCase)) return ModSourceKind.Modrinth;
         return mod.Source;
     }
 
@@ -76,9 +76,9 @@ public sealed class ModUpdateChecker
     {
         // The domain and mod id come from ParseNexusFullName. For example, "nexus-my-game-123"
         // gives domain "my-game" and id "123".
-        var p = ParseNexusFullName(fullName);
-        if (p == null) return null;
-        var (domain, modId) = p.Value;
+        var nexusId = ParseNexusFullName(fullName);
+        if (nexusId == null) return null;
+        var (domain, modId) = nexusId.Value;
         var src = new NexusSource(_http, _nexusApiKeyOverride);
         return await src.GetLatestVersionAsync(domain, modId).ConfigureAwait(false);
     }
@@ -101,11 +101,11 @@ public sealed class ModUpdateChecker
         // Thunderstore needs the game's community to fetch the listing index. Without it there is
         // nothing to match against.
         if (string.IsNullOrEmpty(fullName) || game == null || string.IsNullOrWhiteSpace(game.Community)) return null;
-        var ts = new ThunderstoreClient(_http, null);
-        var index = await ts.GetIndexAsync(game.Community).ConfigureAwait(false);
-        foreach (var l in index)
-            if (l.ItemId == fullName)
-                return string.IsNullOrWhiteSpace(l.Version) ? null : l.Version;
+        var thunderstore = new ThunderstoreClient(_http, null);
+        var index = await thunderstore.GetIndexAsync(game.Community).ConfigureAwait(false);
+        foreach (var listing in index)
+            if (listing.ItemId == fullName)
+                return string.IsNullOrWhiteSpace(listing.Version) ? null : listing.Version;
         return null;
     }
 
@@ -123,9 +123,9 @@ public sealed class ModUpdateChecker
 
     private async Task<ModInfo?> NexusInfoAsync(string? fullName)
     {
-        var p = ParseNexusFullName(fullName);
-        if (p == null) return null;
-        var (domain, modId) = p.Value;
+        var nexusId = ParseNexusFullName(fullName);
+        if (nexusId == null) return null;
+        var (domain, modId) = nexusId.Value;
         var src = new NexusSource(_http, _nexusApiKeyOverride);
         return await src.GetModInfoAsync(domain, modId).ConfigureAwait(false);
     }
@@ -142,15 +142,15 @@ public sealed class ModUpdateChecker
     private async Task<ModInfo?> ThunderstoreInfoAsync(string? fullName, ModGame? game)
     {
         if (string.IsNullOrEmpty(fullName) || game == null || string.IsNullOrWhiteSpace(game.Community)) return null;
-        var ts = new ThunderstoreClient(_http, null);
-        var index = await ts.GetIndexAsync(game.Community).ConfigureAwait(false);
-        foreach (var l in index)
+        var thunderstore = new ThunderstoreClient(_http, null);
+        var index = await thunderstore.GetIndexAsync(game.Community).ConfigureAwait(false);
+        foreach (var listing in index)
         {
-            if (l.ItemId != fullName) continue;
-            if (string.IsNullOrWhiteSpace(l.Version)) return null;
+            if (listing.ItemId != fullName) continue;
+            if (string.IsNullOrWhiteSpace(listing.Version)) return null;
             // A listing with a blank version is treated as not found, the same as in
             // ThunderstoreLatestAsync.
-            return new ModInfo(l.Version, l.Name, l.Summary, l.Author, l.PreviewUrl, l.SourceUrl, l.Downloads, l.Score);
+            return new ModInfo(listing.Version, listing.Name, listing.Summary, listing.Author, listing.PreviewUrl, listing.SourceUrl, listing.Downloads, listing.Score);
         }
         return null;
     }

@@ -12,29 +12,29 @@ public static class ModioParser
     /// <summary>Parses the listing page: <c>{ "data": [...], "result_total": n }</c>.</summary>
     public static (IReadOnlyList<ModListing> Items, int Total) Parse(string json)
     {
-        var list = new List<ModListing>();
+        var listings = new List<ModListing>();
         int total = 0;
         try
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
-            if (root.ValueKind != JsonValueKind.Object) return (list, 0);
+            if (root.ValueKind != JsonValueKind.Object) return (listings, 0);
             total = Int(root, "result_total");
             if (!root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Array)
-                return (list, total);
+                return (listings, total);
 
             foreach (var mod in data.EnumerateArray())
             {
                 try
                 {
-                    var m = ParseMod(mod);
-                    if (m != null) list.Add(m);
+                    var listing = ParseMod(mod);
+                    if (listing != null) listings.Add(listing);
                 }
                 catch { /* skip an unreadable entry */ }
             }
         }
         catch { /* malformed page → empty */ }
-        return (list, total);
+        return (listings, total);
     }
 
     /// <summary>The <c>_sort</c> query value for a <see cref="ModSortKey"/>.</summary>
@@ -112,22 +112,22 @@ public static class ModioParser
         return d;
     }
 
-    private static string NestedStr(JsonElement e, string a, string b)
+    private static string NestedStr(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x)) return "";
-        return Str(x, b);
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child)) return "";
+        return Str(child, name);
     }
 
-    private static long NestedLong(JsonElement e, string a, string b)
+    private static long NestedLong(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x)) return 0;
-        return Long(x, b);
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child)) return 0;
+        return Long(child, name);
     }
 
-    private static double NestedDouble(JsonElement e, string a, string b)
+    private static double NestedDouble(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x)) return 0;
-        return Double(x, b);
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child)) return 0;
+        return Double(child, name);
     }
 
     private static System.DateTime FromUnixSeconds(JsonElement e, string name)

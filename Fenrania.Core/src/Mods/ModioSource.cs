@@ -176,16 +176,16 @@ public sealed class ModioSource : IModSearchSource
         return v.GetString() ?? "";
     }
 
-    private static string NestedStr(JsonElement e, string a, string b)
+    private static string NestedStr(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x)) return "";
-        return Str(x, b);
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child)) return "";
+        return Str(child, name);
     }
 
-    private static long NestedLong(JsonElement e, string a, string b)
+    private static long NestedLong(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x) ||
-            !x.TryGetProperty(b, out var v) || !v.TryGetInt64(out var n))
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child) ||
+            !child.TryGetProperty(name, out var v) || !v.TryGetInt64(out var n))
         {
             return 0;
         }
@@ -193,10 +193,10 @@ public sealed class ModioSource : IModSearchSource
         return n;
     }
 
-    private static double NestedDouble(JsonElement e, string a, string b)
+    private static double NestedDouble(JsonElement e, string parent, string name)
     {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(a, out var x) ||
-            !x.TryGetProperty(b, out var v) || !v.TryGetDouble(out var d))
+        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(parent, out var child) ||
+            !child.TryGetProperty(name, out var v) || !v.TryGetDouble(out var d))
         {
             return 0;
         }

@@ -30,13 +30,13 @@ public sealed class ModrinthSource : IModSearchSource
             const int limit = 60; // fixed page size; paging via offset = Page*limit
             // Each inner list is its own facet group, so a category adds a second group next to
             // the project-type group instead of replacing it.
-            string base3 = "[[\"project_type:mod\"]]";
+            string facets = "[[\"project_type:mod\"]]";
             if (!string.IsNullOrEmpty(query.Category))
-                base3 = "[[\"project_type:mod\"],[\"categories:" + query.Category + "\"]]";
+                facets = "[[\"project_type:mod\"],[\"categories:" + query.Category + "\"]]";
             // Offset is Page*limit, so page 2 starts at offset 120; the whole facets JSON is
             // escaped once as a single query value.
             string path = $"https://api.modrinth.com/v2/search?limit={limit}&offset={query.Page * limit}" +
-                          $"&index={ModrinthParser.SortParam(query.Sort)}&facets={Uri.EscapeDataString(base3)}";
+                          $"&index={ModrinthParser.SortParam(query.Sort)}&facets={Uri.EscapeDataString(facets)}";
             if (!string.IsNullOrEmpty(query.Text)) path += "&query=" + Uri.EscapeDataString(query.Text);
 
             string? json = await _http.GetAsync(path, timeout: Timeout);
@@ -120,8 +120,7 @@ public sealed class ModrinthSource : IModSearchSource
                 "https://api.modrinth.com/v2/project/" + Uri.EscapeDataString(projectId), timeout: Timeout);
             if (projectJson is null) return null;
 
-            string projectSnapshot = projectJson;
-            using var projectDoc = JsonDocument.Parse(projectSnapshot);
+            using var projectDoc = JsonDocument.Parse(projectJson);
             JsonElement root = projectDoc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return null;
 

@@ -14,33 +14,33 @@ public static class NexusParser
     /// </summary>
     public static (IReadOnlyList<ModListing> Mods, int TotalCount) Parse(string json, string? fallbackDomain = null)
     {
-        var list = new List<ModListing>();
+        var listings = new List<ModListing>();
         var total = 0;
         try
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
-            if (root.ValueKind != JsonValueKind.Object) return (list, 0);
-            if (!root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object) return (list, 0);
-            if (!data.TryGetProperty("mods", out var mods) || mods.ValueKind != JsonValueKind.Object) return (list, 0);
+            if (root.ValueKind != JsonValueKind.Object) return (listings, 0);
+            if (!root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object) return (listings, 0);
+            if (!data.TryGetProperty("mods", out var mods) || mods.ValueKind != JsonValueKind.Object) return (listings, 0);
             // totalCount is read before nodes, so a response with no nodes array still reports the
             // total.
             total = Int(mods, "totalCount");
-            if (!mods.TryGetProperty("nodes", out var nodes) || nodes.ValueKind != JsonValueKind.Array) return (list, total);
+            if (!mods.TryGetProperty("nodes", out var nodes) || nodes.ValueKind != JsonValueKind.Array) return (listings, total);
             foreach (var node in nodes.EnumerateArray())
             {
                 // Each node is parsed in its own try block, so one bad node is skipped and does
                 // not drop the whole page.
                 try
                 {
-                    var m = ParseNode(node, fallbackDomain);
-                    if (m != null) list.Add(m);
+                    var listing = ParseNode(node, fallbackDomain);
+                    if (listing != null) listings.Add(listing);
                 }
                 catch { }
             }
         }
         catch { }
-        return (list, total);
+        return (listings, total);
     }
 
     private static ModListing? ParseNode(JsonElement node, string? fallbackDomain)
@@ -91,8 +91,8 @@ public static class NexusParser
     internal static long Long(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt64(out var i) ? i : 0;
 
-    private static string NestedStr(JsonElement e, string a, string b) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(a, out var x) ? Str(x, b) : "";
+    private static string NestedStr(JsonElement e, string parent, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(parent, out var child) ? Str(child, name) : "";
 
     private static DateTime ParseIsoDate(JsonElement e, string name)
     {
@@ -106,7 +106,7 @@ public static class NexusParser
     private static IReadOnlyList<string> CategoryNames(JsonElement node)
     {
         // Only the single modCategory name is kept. If it is missing, the list is empty.
-        var c = NestedStr(node, "modCategory", "name");
-        return c.Length > 0 ? new[] { c } : Array.Empty<string>();
+        var category = NestedStr(node, "modCategory", "name");
+        return category.Length > 0 ? new[] { category } : Array.Empty<string>();
     }
 }

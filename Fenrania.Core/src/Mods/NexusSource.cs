@@ -73,11 +73,11 @@ public sealed class NexusSource : IModSearchSource
     {
         using var doc = await GetKeyedAsync($"/v1/games/{domain}/mods/{modId}.json").ConfigureAwait(false);
         if (doc is null) return null;
-        var r = doc.RootElement;
-        var version = Str(r, "version");
+        var root = doc.RootElement;
+        var version = Str(root, "version");
         if (string.IsNullOrWhiteSpace(version)) return null;
-        return new ModInfo(version, Str(r, "name"), Str(r, "summary"), Str(r, "author"), Https(Str(r, "picture_url")),
-            $"https://www.nexusmods.com/{domain}/mods/{modId}", Long(r, "mod_downloads"), (int)Long(r, "endorsement_count"));
+        return new ModInfo(version, Str(root, "name"), Str(root, "summary"), Str(root, "author"), Https(Str(root, "picture_url")),
+            $"https://www.nexusmods.com/{domain}/mods/{modId}", Long(root, "mod_downloads"), (int)Long(root, "endorsement_count"));
     }
 
     /// <summary>Link to the mod's newest main file; null without a key or when Nexus gives none

@@ -21,31 +21,31 @@ public sealed class ThunderstoreClient
     /// <summary>Every package of the community; empty when the request or parse fails.</summary>
     public async Task<IReadOnlyList<ModListing>> GetIndexAsync(string community)
     {
-        var list = new List<ModListing>();
+        var listings = new List<ModListing>();
         try
         {
             var json = await _http.GetAsync($"{_baseUrl}/c/{Uri.EscapeDataString(community)}/api/v1/package/", null, Timeout).ConfigureAwait(false);
-            if (json is null) return list;
+            if (json is null) return listings;
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.ValueKind != JsonValueKind.Array) return list;
-            foreach (var p in doc.RootElement.EnumerateArray())
+            if (doc.RootElement.ValueKind != JsonValueKind.Array) return listings;
+            foreach (var package in doc.RootElement.EnumerateArray())
             {
                 // A package with no versions has nothing to download and is left out.
-                if (!p.TryGetProperty("versions", out var versions) || versions.ValueKind != JsonValueKind.Array || versions.GetArrayLength() == 0)
+                if (!package.TryGetProperty("versions", out var versions) || versions.ValueKind != JsonValueKind.Array || versions.GetArrayLength() == 0)
                     continue;
                 var latest = versions[0];
                 long downloads = 0;
                 foreach (var v in versions.EnumerateArray())
                     if (v.TryGetProperty("downloads", out var d) && d.TryGetInt64(out var n)) downloads += n;
-                list.Add(new ModListing(Str(p, "full_name"), Str(p, "name"), Str(p, "owner"), Str(latest, "description"),
-                    Https(Str(latest, "icon")), Https(Str(p, "package_url")), Https(Str(latest, "download_url")),
+                listings.Add(new ModListing(Str(package, "full_name"), Str(package, "name"), Str(package, "owner"), Str(latest, "description"),
+                    Https(Str(latest, "icon")), Https(Str(package, "package_url")), Https(Str(latest, "download_url")),
                     Str(latest, "version_number"),
-                    p.TryGetProperty("rating_score", out var r) && r.TryGetInt32(out var score) ? score : 0,
+                    package.TryGetProperty("rating_score", out var rating) && rating.TryGetInt32(out var score) ? score : 0,
                     downloads,
-                    DateTime.TryParse(Str(p, "date_updated"), CultureInfo.InvariantCulture,
+                    DateTime.TryParse(Str(package, "date_updated"), CultureInfo.InvariantCulture,
                         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at) ? at : default,
-                    p.TryGetProperty("has_nsfw_content", out var nsfw) && nsfw.ValueKind == JsonValueKind.True,
-                    p.TryGetProperty("categories", out var cats) && cats.ValueKind == JsonValueKind.Array
+                    package.TryGetProperty("has_nsfw_content", out var nsfw) && nsfw.ValueKind == JsonValueKind.True,
+                    package.TryGetProperty("categories", out var cats) && cats.ValueKind == JsonValueKind.Array
                         ? cats.EnumerateArray().Where(c => c.ValueKind == JsonValueKind.String).Select(c => c.GetString()!).ToList()
                         : Array.Empty<string>(),
                     Array.Empty<string>(), ModSourceKind.Thunderstore));
@@ -55,7 +55,7 @@ public sealed class ThunderstoreClient
         {
             // A failed index reads as empty, the same as the other sources' failed searches.
         }
-        return list;
+        return listings;
     }
 
     private static string Str(JsonElement e, string name) =>
