@@ -12,9 +12,9 @@ namespace Fenrania.Core.Steam
         {
             // Only the first "branches" key is used; without it, or without a following brace, the
             // result is empty.
-            int b = appInfoPrintOutput.IndexOf("\"branches\"", StringComparison.OrdinalIgnoreCase);
-            if (b < 0) return Array.Empty<string>();
-            int brace = appInfoPrintOutput.IndexOf('{', b);
+            int branchesIdx = appInfoPrintOutput.IndexOf("\"branches\"", StringComparison.OrdinalIgnoreCase);
+            if (branchesIdx < 0) return Array.Empty<string>();
+            int brace = appInfoPrintOutput.IndexOf('{', branchesIdx);
             if (brace < 0) return Array.Empty<string>();
 
             int len = appInfoPrintOutput.Length, depth = 0;

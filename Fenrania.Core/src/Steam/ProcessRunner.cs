@@ -62,10 +62,7 @@ namespace Fenrania.Core.Steam
             var full = new StringBuilder();
             StreamSegments(p.StandardOutput, full, onOutputLine);
             p.WaitForExit();
-            int exit = p.ExitCode;
-            string stdout = full.ToString();
-            string stderr = stderrTask.GetAwaiter().GetResult();
-            return new ProcessResult(exit, stdout, stderr);
+            return new ProcessResult(p.ExitCode, full.ToString(), stderrTask.GetAwaiter().GetResult());
         }
 
         // Emits a segment at every `\r` or `\n` boundary (SteamCMD rewrites its progress line in place with `\r`); the full

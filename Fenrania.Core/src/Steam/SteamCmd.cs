@@ -158,15 +158,15 @@ namespace Fenrania.Core.Steam
             // An empty list returns at once without starting SteamCMD.
             if (appIds.Count == 0) return result;
             var prints = string.Join(" ", appIds.Select(id => $"+app_info_print {id}"));
-            ProcessResult r;
+            ProcessResult output;
             lock (_gate)
             {
                 EnsureInstalled();
-                r = _runner.Run(ExePath,
+                output = _runner.Run(ExePath,
                     "+login anonymous +app_info_update 1 " + prints + " +quit",
                     _libraryRoot);
             }
-            string stdout = r.StdOut ?? "";
+            string stdout = output.StdOut ?? "";
             // Each app's segment starts at the first quoted occurrence of its id; apps whose id
             // never appears are left out of the result.
             var ordered = appIds.Select(id => (id,

@@ -41,11 +41,11 @@ public sealed class SteamConsoleLogReader
             var n = 0;
             while (n < buf.Length)
             {
-                var r = fs.Read(buf, n, buf.Length - n);
+                var read = fs.Read(buf, n, buf.Length - n);
                 // The file may shrink between the length check and the read; keep whatever bytes
                 // arrived.
-                if (r == 0) break;
-                n += r;
+                if (read == 0) break;
+                n += read;
             }
             var chunk = System.Text.Encoding.UTF8.GetString(buf, 0, n);
             var lastNl = chunk.LastIndexOf('\n');
