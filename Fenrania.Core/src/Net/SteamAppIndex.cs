@@ -202,12 +202,12 @@ public class SteamAppIndex
                     break;
                 }
 
-                if (!response.TryGetProperty("last_appid", out var last2))
+                if (!response.TryGetProperty("last_appid", out var cursor))
                 {
                     break;
                 }
 
-                lastAppId = last2.GetInt32();
+                lastAppId = cursor.GetInt32();
             }
 
             // An empty result, for example when the first page has no "apps" property or nothing
@@ -255,12 +255,12 @@ public class SteamAppIndex
     }
 
     /// <summary>
-    /// The first item of each app-id group wins, so callers pass the preferred source as a. For
+    /// The first item of each app-id group wins, so callers pass the preferred source first. For
     /// example, a cached entry (730, "X") with a seed entry (730, "Y") keeps "X". The result is
     /// sorted by name with the default string comparer, which is culture-sensitive.
     /// </summary>
-    private static List<SteamApp> Merge(IEnumerable<SteamApp> a, IEnumerable<SteamApp> b) =>
-        a.Concat(b).GroupBy(x => x.AppId).Select(g => g.First()).OrderBy(x => x.Name).ToList();
+    private static List<SteamApp> Merge(IEnumerable<SteamApp> preferred, IEnumerable<SteamApp> fallback) =>
+        preferred.Concat(fallback).GroupBy(x => x.AppId).Select(g => g.First()).OrderBy(x => x.Name).ToList();
 
     private List<SteamApp> LoadCache()
     {
