@@ -59,12 +59,12 @@ public partial class MainViewModel
         switch (profile.AppId)
         {
             case MinecraftJavaAppId:
-                var paper = new PaperResolver(_http2);
+                var paper = new PaperResolver(_http);
                 var url = await paper.ResolveDownloadUrlAsync(status);
                 return (url, paper.LastResolvedJavaMajor);
-            case VintageStoryAppId: return (await new VintageStoryResolver(_http2).ResolveDownloadUrlAsync(status), null);
+            case VintageStoryAppId: return (await new VintageStoryResolver(_http).ResolveDownloadUrlAsync(status), null);
             case MinecraftBedrockAppId: return (await new BedrockResolver().ResolveDownloadUrlAsync(status), null);
-            case MindustryAppId: return (await new MindustryResolver(_http2).ResolveDownloadUrlAsync(status), null);
+            case MindustryAppId: return (await new MindustryResolver(_http).ResolveDownloadUrlAsync(status), null);
             default: return (null, null);
         }
     }

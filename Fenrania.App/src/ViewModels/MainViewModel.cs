@@ -40,8 +40,8 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
     {
         _controller = controller;
         _events = controller.EventLog;
-        // Field initializers run before the constructor body, so _http2 is already set here.
-        _resolver = new Fenrania.App.Services.NonSteamArtResolver(_http2);
+        // Field initializers run before the constructor body, so _http is already set here.
+        _resolver = new Fenrania.App.Services.NonSteamArtResolver(_http);
         // Fan the controller's event-log appends out to pages
         _events.Appended += id => EventAppended?.Invoke(id);
         _supervisor = supervisor;
@@ -235,7 +235,7 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
     private readonly Core.Lifecycle.LifecycleReconciler _reconciler = new Core.Lifecycle.LifecycleReconciler();
     private readonly Core.Lifecycle.IHostEventLog _hostLog = new WindowsSystemEventLog();
     private readonly IUdpQuery _udp = new UdpQuery();
-    private readonly IHttpGet _http2 = new HttpGet();
+    private readonly IHttpGet _http = new HttpGet();
     private readonly Core.News.SteamNews _news = new Core.News.SteamNews(new HttpGet());
     private readonly Core.News.GamingRss _gamingRss = new Core.News.GamingRss(new HttpGet());
     private readonly Core.Players.PlayerTracker _playerTracker = new Core.Players.PlayerTracker();
@@ -1466,7 +1466,7 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
 
                     string host = _lanIp ?? "127.0.0.1";
                     // The host is the LAN IP, falling back to loopback when none was found.
-                    var res = await Task.Run(() => _players.ResolveAsync(entry, profile, host, _udp, _http2));
+                    var res = await Task.Run(() => _players.ResolveAsync(entry, profile, host, _udp, _http));
                     string text = res.Count?.ToString() ?? res.Note ?? "—";
                     post(() => row.PlayerText = res.Count.HasValue ? text : "— (" + res.Note + ")");
 
