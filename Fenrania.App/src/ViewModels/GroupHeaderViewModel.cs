@@ -80,14 +80,14 @@ public sealed class GroupHeaderViewModel : INotifyPropertyChanged
         => _collapsed ? Visibility.Collapsed : Visibility.Visible;
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void Notify(string n) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    private void Notify(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
     /// <summary>
     /// Unlike Count and IsCollapsed, this assigns and notifies even when the value is unchanged.
     /// </summary>
-    private void Set<T>(ref T field, string n, T value)
+    private void Set<T>(ref T field, string name, T value)
     {
         field = value;
-        Notify(n);
+        Notify(name);
     }
 }

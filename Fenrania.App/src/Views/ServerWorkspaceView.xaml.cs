@@ -119,9 +119,9 @@ public sealed partial class ServerWorkspaceView : UserControl
         if (_row is null) return;
         // Exit callbacks from the view model may arrive on any thread. This wrapper runs them on
         // the UI dispatcher.
-        Action<Action> onExited = a => DispatcherQueue.TryEnqueue(() => a());
-        if (_row.IsRunning) _vm.RequestStop(_row.Id, onExited);
-        else _vm.LaunchAttached(_row.Id, onExited, "You", null);
+        Action<Action> post = a => DispatcherQueue.TryEnqueue(() => a());
+        if (_row.IsRunning) _vm.RequestStop(_row.Id, post);
+        else _vm.LaunchAttached(_row.Id, post, "You", null);
     }
 
     private void OnRestartClick(object sender, RoutedEventArgs e)
