@@ -27,13 +27,13 @@ public class NonSteamArtResolver
     private static string Sanitize(string id) =>
         string.Concat(id.Select(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0 ? c : '_'));
 
-    private static string CachePath(string serverId) => Path.Combine(CacheDir, Sanitize(serverId) + ".iconurl");
+    private static string IconCachePath(string serverId) => Path.Combine(CacheDir, Sanitize(serverId) + ".iconurl");
     private static string HeroCachePath(string serverId) => Path.Combine(CacheDir, Sanitize(serverId) + ".herourl");
     private static string LogoCachePath(string serverId) => Path.Combine(CacheDir, Sanitize(serverId) + ".logourl");
 
-    public bool HasCachedIconUrl(string serverId) => File.Exists(CachePath(serverId));
+    public bool HasCachedIconUrl(string serverId) => File.Exists(IconCachePath(serverId));
 
-    public string CachedIconUrl(string serverId) => ReadCache(CachePath(serverId)) ?? "";
+    public string CachedIconUrl(string serverId) => ReadCache(IconCachePath(serverId)) ?? "";
     public string CachedHeroUrl(string serverId) => ReadCache(HeroCachePath(serverId)) ?? "";
 
     /// <summary>Read the stored SteamGridDB key (null when none is stored).</summary>
@@ -45,7 +45,7 @@ public class NonSteamArtResolver
     /// when SteamGridDB and Steam both miss.
     /// </summary>
     public Task<string> ResolveIconUrlAsync(string serverId, string gameName, string curatedFallback) =>
-        ResolveCachedUrlAsync(CachePath(serverId), () => RunIconChainAsync(gameName), curatedFallback);
+        ResolveCachedUrlAsync(IconCachePath(serverId), () => RunIconChainAsync(gameName), curatedFallback);
 
     /// <summary>
     /// Returns the cached hero URL when present; otherwise resolves via SteamGridDB only
@@ -185,11 +185,11 @@ public class NonSteamArtResolver
     }
 
     /// <summary>Wipe the cached icon URL. Forces a re-resolve on next call.</summary>
-    public void ClearCache(string serverId)
+    public void ClearIconCache(string serverId)
     {
         try
         {
-            var path = CachePath(serverId);
+            var path = IconCachePath(serverId);
             if (File.Exists(path)) File.Delete(path);
         }
         catch { }

@@ -427,7 +427,7 @@ public partial class MainViewModel : INotifyPropertyChanged, Fenrania.Core.App.I
     public async Task RemoveCustomIconAsync(string id, Action<Action> post)
     {
         _icons.DeleteCustom(id);
-        _resolver.ClearCache(id);
+        _resolver.ClearIconCache(id);
         var row = Servers.FirstOrDefault(r => r.Id == id);
         if (row != null)
         {
