@@ -6,7 +6,7 @@ using Fenrania.Core.Account;
 namespace Fenrania.App.Services;
 
 /// <summary>
-/// App-wide Account truth (D13/D14). Owns the live session + resolved entitlement
+/// App-wide Account truth. Owns the live session + resolved entitlement
 /// snapshot, refreshes them (silent refresh before access-token expiry + on launch),
 /// and is the single place the tier gates get a decision. Shells out to Fenrania.Core;
 /// the GUI calls in here rather than touching Core directly.
@@ -45,7 +45,7 @@ public sealed class AccountService
     /// <summary>The live entitlement snapshot — what every gate decision reads.</summary>
     public AccountStatus Status { get; private set; } = Anonymous();
 
-    /// <summary>The single chokepoint for tier gating (D13) — combines the resolved
+    /// <summary>The single chokepoint for tier gating — combines the resolved
     /// snapshot with the user's concurrency-limit preference.</summary>
     public EntitlementGate Gate() => new(Status.Snapshot, enforce: _cfg.EnforceConcurrencyLimit);
 
@@ -96,7 +96,7 @@ public sealed class AccountService
     }
 
     /// <summary>Browser-OAuth sign-in (Discord / Google) via the system browser + a
-    /// loopback redirect, with PKCE (D14). Steam is a different flow, see
+    /// loopback redirect, with PKCE. Steam is a different flow, see
     /// <see cref="SignInSteamAsync"/>.</summary>
     public async Task<AuthResult> SignInProviderAsync(string provider)
     {
@@ -159,7 +159,7 @@ public sealed class AccountService
                 return AuthResult.Fail(AuthErrorKind.Network, "Steam sign-in was cancelled.");
             // The expiry is set to one hour from now rather than read from the token, so the first
             // refresh fires about 58 minutes later.
-            var session = new Session(at, rt, DateTime.UtcNow.AddHours(1)); // Supabase access tokens run ~1h (D2)
+            var session = new Session(at, rt, DateTime.UtcNow.AddHours(1)); // Supabase access tokens run ~1h
             await OnSignedInAsync(session, email: null);
             return AuthResult.Ok(session);
         }
@@ -230,8 +230,8 @@ public sealed class AccountService
     }
 
     /// <summary>Queries /entitlements with the current session and refreshes the gate.
-    /// No session → anonymous. Network off → keeps the stored grace (or Free), which is
-    /// the offline resilience DECISIONS.md specifies.</summary>
+    /// No session → anonymous. Network off → keeps the stored grace (or Free) for
+    /// offline resilience.</summary>
     public async Task RefreshEntitlementsAsync()
     {
         try
@@ -269,7 +269,7 @@ public sealed class AccountService
                 return;
             }
 
-            // Offline: fall back to the stored grace token (DW5.4) so the client
+            // Offline: fall back to the stored grace token so the client
             // behaves on the tier the server last granted, not a hardcoded Free.
             var stored = _sessionStore.LoadGrace();
             (EffectiveCaps Caps, DateTime ExpUtc)? fb = stored is not null && GraceToken.TryParse(stored, out var fc, out var fexp) ? (fc, fexp) : null;

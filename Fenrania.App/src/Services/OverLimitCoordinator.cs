@@ -8,16 +8,16 @@ using Fenrania.Core.App;
 namespace Fenrania.App.Services;
 
 /// <summary>
-/// Owns live over-limit enforcement (design D1/D2/D4). Evaluates
+/// Owns live over-limit enforcement. Evaluates
 /// <see cref="OverLimitReconciler.Evaluate"/> on account state or running-server changes,
 /// persists grace via <see cref="OverLimitStore"/>, enforces keep-one with a grace-expiry
-/// random pick (D3) and banned force-stop + logout (D5). UI-neutral: state is NEVER booleans —
-/// consumers pattern-match <see cref="CurrentState"/> (P4). Marshals <see cref="Changed"/> /
+/// random pick and banned force-stop + logout. UI-neutral: state is NEVER booleans —
+/// consumers pattern-match <see cref="CurrentState"/>. Marshals <see cref="Changed"/> /
 /// <see cref="Suspended"/> onto the UI thread via the injected <paramref name="post"/>.
 /// </summary>
 public sealed class OverLimitCoordinator
 {
-    private const int AllowedConcurrent = 1;   // v1 = 1 (spec D3/D8)
+    private const int AllowedConcurrent = 1;
 
     private readonly AccountService _account;
     private readonly HostingSupervisor _supervisor;
@@ -140,7 +140,7 @@ public sealed class OverLimitCoordinator
         }
     }
 
-    /// <summary>Record the user's chosen keep-server (dashboard radio / banner pick), D3.</summary>
+    /// <summary>Record the user's chosen keep-server (dashboard radio / banner pick).</summary>
     public void SetChosenKeep(string id) => SaveAndNotify(CurrentState with { KeepServerId = id });
 
     /// <summary>Stop all running servers except <paramref name="keepId"/> (used by Resume to
