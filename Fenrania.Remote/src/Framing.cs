@@ -11,7 +11,7 @@ namespace Fenrania.Remote;
 public static class Framing
 {
     /// <summary>Writes one length-delimited frame to <paramref name="stream" />.</summary>
-    public static void WriteFrame(Stream stream, Frame frame) => ((IMessage)frame).WriteDelimitedTo(stream);
+    public static void WriteFrame(Stream stream, Frame frame) => frame.WriteDelimitedTo(stream);
 
     /// <summary>
     /// Reads one length-delimited frame from <paramref name="stream" />. Throws if the stream is
