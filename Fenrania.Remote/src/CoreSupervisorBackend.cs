@@ -100,19 +100,19 @@ public sealed class CoreSupervisorBackend : ISupervisorBackend, System.IDisposab
                 var profile = _controller.CatalogProfileFor(e.Id);
                 // Resolution runs on the thread pool so a blocking query does not hold the
                 // caller's context; servers are queried one after another.
-                PlayerQueryResult pcoResult;
+                PlayerQueryResult queryResult;
                 // One server's failed query leaves out only its own count, not the whole batch.
                 try
                 {
-                    pcoResult = await System.Threading.Tasks.Task.Run(
+                    queryResult = await System.Threading.Tasks.Task.Run(
                         () => _players.ResolveAsync(e, profile, "127.0.0.1", _udp, _http));
                 }
                 catch { continue; }
                 events.Add(new PlayerCountEvent(
                     e.Id,
-                    pcoResult.Count?.Current,
-                    pcoResult.Count?.Max,
-                    pcoResult.Source.ToString()));
+                    queryResult.Count?.Current,
+                    queryResult.Count?.Max,
+                    queryResult.Source.ToString()));
             }
 
             // Events are diffed only after every running server is resolved, so one batch goes out
@@ -202,7 +202,7 @@ public sealed class CoreSupervisorBackend : ISupervisorBackend, System.IDisposab
         var schema = _schemas.SchemaFor(entry);
         if (schema is null) return "{}";
 
-        var obj = new
+        var form = new
         {
             relativePath = schema.RelativePath,
             format = schema.Format.ToString(),
@@ -214,33 +214,33 @@ public sealed class CoreSupervisorBackend : ISupervisorBackend, System.IDisposab
                 choices = f.Choices
             })
         };
-        return System.Text.Json.JsonSerializer.Serialize(obj);
+        return System.Text.Json.JsonSerializer.Serialize(form);
     }
 
     public string GetConfig(string id)
     {
         var view = _controller.GetConfig(id);
-        var dict = new System.Collections.Generic.Dictionary<string, string>();
+        var values = new System.Collections.Generic.Dictionary<string, string>();
         // Form values win: they are written first and AllSettings only fills keys still missing.
         if (view.Form is not null)
             foreach (var fv in view.Form.Fields)
-                dict[fv.Field.Key] = fv.Value;
+                values[fv.Field.Key] = fv.Value;
         if (view.AllSettings is not null)
             foreach (var fv in view.AllSettings.Fields)
-                dict.TryAdd(fv.Field.Key, fv.Value);
+                values.TryAdd(fv.Field.Key, fv.Value);
         if (view.Raw is not null)
-            dict["__raw__"] = view.Raw.Text;
-        return System.Text.Json.JsonSerializer.Serialize(dict);
+            values["__raw__"] = view.Raw.Text;
+        return System.Text.Json.JsonSerializer.Serialize(values);
     }
 
     public void SetConfig(string id, string valuesJson)
     {
         // A JSON null body becomes an empty dictionary rather than a null save request.
-        var dict = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(valuesJson)
+        var values = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(valuesJson)
                    ?? new System.Collections.Generic.Dictionary<string, string>();
         // Keeps the server's existing args; an unknown id saves with empty args.
         var args = FindEntry(id)?.Args ?? "";
-        _controller.SaveConfig(id, new ConfigSaveRequest(args, dict));
+        _controller.SaveConfig(id, new ConfigSaveRequest(args, values));
     }
 
     private Fenrania.Core.Models.ServerEntry? FindEntry(string id)
