@@ -82,9 +82,9 @@ public static class FrameDispatcher
                 }
             case Frame.PayloadOneofCase.EnableRcon:
                 {
-                    var (tuple, failure) = TryRunValue(() => backend.EnableRcon(incoming.EnableRcon.Id));
-                    // On failure the tuple is default and unused; only the failure Ack is sent.
-                    yield return Reply(incoming, failure ?? new Ack { Ok = tuple.Ok, Message = tuple.Message });
+                    var (result, failure) = TryRunValue(() => backend.EnableRcon(incoming.EnableRcon.Id));
+                    // On failure the result is default and unused; only the failure Ack is sent.
+                    yield return Reply(incoming, failure ?? new Ack { Ok = result.Ok, Message = result.Message });
                     break;
                 }
             case Frame.PayloadOneofCase.SetConsoleToken:
