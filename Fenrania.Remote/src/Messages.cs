@@ -22,7 +22,7 @@ public sealed record ServerInfo(
     string HeroUrl = "",
     string ConsoleCapability = "");
 
-/// <summary>Result of <see cref="RemoteClient.SendCommandAsync"/>.</summary>
+/// <summary>Result of <see cref="ISupervisorBackend.SendConsoleCommand"/>.</summary>
 public sealed record ConsoleSendResult(
     string Text,
     bool Ok,
