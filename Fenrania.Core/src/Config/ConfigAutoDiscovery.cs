@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Fenrania.Core.Config;
 
 /// <summary>
-/// Guess the config file + format from an installed server's on-disk layout (M4: auto-detect).
+/// Guess the config file + format from an installed server's on-disk layout (auto-detect).
 /// A known config name match wins, then a known layout (Project Zomboid / PalWorld), then a convention scan of the canonical
 /// config/data folders. Pure folder sniffing — never reads a binary.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace Fenrania.Core.Config;
 
-/// <summary>The cross-engine facts about config/data files (M4) — a single source of
+/// <summary>The cross-engine facts about config/data files — a single source of
 /// truth per rule, used by discovery, the sibling-config listing, the read gate, and the folder watch.</summary>
 public static class ConfigFileConventions
 {

@@ -1,6 +1,6 @@
 namespace Fenrania.Core.Console;
 
-/// <summary>Linux's stdin transport (M7): hand the command line to the running process's standard input. No protocol and no response read —
+/// <summary>Linux's stdin transport: hand the command line to the running process's standard input. No protocol and no response read —
 /// the client's host library owns stdout/stderr and the log tail already surfaces their output, so the console reads as settled fire-and-forget.</summary>
 public sealed class StdinConsoleTransport : IConsoleTransport, IDisposable
 {

@@ -2,7 +2,7 @@ using System.Net.Sockets;
 
 namespace Fenrania.Core.Console;
 
-/// <summary>The real TCP conduit a <see cref="SourceRconClient"/> speaks through (M5 wiring): every connect/read is bounded by a
+/// <summary>The real TCP conduit a <see cref="SourceRconClient"/> speaks through: every connect/read is bounded by a
 /// <see cref="CancellationTokenSource.CancelAfter"/> deadline linked to the caller's token, so a silent host ends as a disconnected read or
 /// a false connect instead of a hang, and a caller cancel wins immediately.</summary>
 public sealed class TcpConduit : ITcpConduit, IDisposable

@@ -2,7 +2,7 @@ using System.Net.Sockets;
 
 namespace Fenrania.Core.Console;
 
-/// <summary>The real UDP conduit the ConAn client speaks through (M5 wiring): datagram semantics — a send is one whole packet, a receive
+/// <summary>The real UDP conduit the ConAn client speaks through: datagram semantics — a send is one whole packet, a receive
 /// is one whole packet, and a silent peer ends as a null receive under its timeout budget rather than a hang.</summary>
 public sealed class UdpConduit : IUdpConduit, IDisposable
 {
