@@ -66,10 +66,10 @@ public sealed class BattlEyeRconClient : IConsoleTransport, IDisposable
             var seq = _seq++;
             // Non-ASCII characters in the command are replaced by ASCII encoding, so the byte
             // count and the bytes copied agree.
-            var command_ = new byte[1 + Encoding.ASCII.GetByteCount(command ?? "")];
-            command_[0] = seq;
-            Encoding.ASCII.GetBytes(command ?? "").CopyTo(command_, 1);
-            await SendPacketAsync(TypeCommand, command_, ct);
+            var payload = new byte[1 + Encoding.ASCII.GetByteCount(command ?? "")];
+            payload[0] = seq;
+            Encoding.ASCII.GetBytes(command ?? "").CopyTo(payload, 1);
+            await SendPacketAsync(TypeCommand, payload, ct);
 
             // Reply reading draws on the same stopwatch as the login.
             var joined = await ReadReplyAsync(seq, wait, ct);

@@ -18,25 +18,25 @@ public sealed class ConsoleHistoryStore
 
     public void Add(string serverId, string text)
     {
-        if (!_history.TryGetValue(serverId, out var h)) _history[serverId] = h = new List<string>();
-        h.Add(text);
-        while (h.Count > MaxHistoryPerServer) h.RemoveAt(0);
+        if (!_history.TryGetValue(serverId, out var history)) _history[serverId] = history = new List<string>();
+        history.Add(text);
+        while (history.Count > MaxHistoryPerServer) history.RemoveAt(0);
         // Each new entry puts the cursor past the end, so the next step of -1 recalls it.
-        _pos[serverId] = h.Count;
+        _pos[serverId] = history.Count;
     }
 
     /// <summary>The entry <paramref name="delta"/> steps from the cursor, with the cursor moved there; past the last
     /// entry it returns an empty string. <c>null</c> when there is no history.</summary>
     public string? Navigate(string serverId, int delta)
     {
-        if (!_history.TryGetValue(serverId, out var h) || h.Count == 0) return null;
+        if (!_history.TryGetValue(serverId, out var history) || history.Count == 0) return null;
         // A server with history but no cursor starts past the end.
-        int p = _pos.TryGetValue(serverId, out var s) ? s : h.Count;
+        int cursor = _pos.TryGetValue(serverId, out var saved) ? saved : history.Count;
         // The cursor is clamped to the range 0 to Count; with three entries, a cursor at 3 and a
         // step of -5 lands on 0.
-        p = Math.Max(0, Math.Min(h.Count, p + delta));
-        _pos[serverId] = p;
-        return p >= h.Count ? "" : h[p];
+        cursor = Math.Max(0, Math.Min(history.Count, cursor + delta));
+        _pos[serverId] = cursor;
+        return cursor >= history.Count ? "" : history[cursor];
     }
 
     /// <summary>Drops one server's history and cursor together.</summary>

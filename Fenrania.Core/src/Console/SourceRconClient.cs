@@ -85,7 +85,7 @@ public sealed class SourceRconClient : IConsoleTransport, IDisposable
             await _conduit.WriteAsync(SourceRconPacket.Encode(2, CommandId, command), ct);
             // Id 3 with kind 0 and an empty body; an echoed SentinelId ends collection, which a
             // multi-packet command reply alone could not signal.
-            await _conduit.WriteAsync(SourceRconPacket.Encode(3, 0, ""), ct);
+            await _conduit.WriteAsync(SourceRconPacket.Encode(SentinelId, 0, ""), ct);
 
             var text = new StringBuilder();
             while (true)
