@@ -19,12 +19,12 @@ public static class LaunchArgs
            return GetQueryOption(args, flag);
         } 
 
-        var t = Tokenize(args);
-        for (int i = 0; i < t.Count; i++)
+        var tokens = Tokenize(args);
+        for (int i = 0; i < tokens.Count; i++)
         {
             // Only the first occurrence counts; a flag given as the last token has no value and
             // falls through to null.
-            if (t[i] == flag && i + 1 < t.Count) return t[i + 1];
+            if (tokens[i] == flag && i + 1 < tokens.Count) return tokens[i + 1];
         }
            return null;
     }
@@ -34,14 +34,14 @@ public static class LaunchArgs
     /// <summary>Adds or removes the bare flag.</summary>
     public static string SetFlag(string args, string flag, bool on)
     {
-        var t = Tokenize(args);
-        bool present = t.Contains(flag);
+        var tokens = Tokenize(args);
+        bool present = tokens.Contains(flag);
         // Turning the flag on does not add a duplicate, while turning it off removes every copy.
-        if (on && !present) t.Add(flag);
-        else if (!on) t.RemoveAll(x => x == flag);
+        if (on && !present) tokens.Add(flag);
+        else if (!on) tokens.RemoveAll(x => x == flag);
         // Rejoining re-quotes only tokens that contain spaces, so quoting and spacing in the
         // original args may change.
-        return Join(t);
+        return Join(tokens);
     }
 
     /// <summary>Sets <paramref name="flag" /> to <paramref name="value" />, replacing an
@@ -57,18 +57,18 @@ public static class LaunchArgs
         if (flag.Length>0 && flag[0] == '?'){
             return SetQueryOption(args, flag, value);
         }
-        var t = Tokenize(args);
-        for (int i = 0; i < t.Count; i++)
+        var tokens = Tokenize(args);
+        for (int i = 0; i < tokens.Count; i++)
         {
-            if (t[i] == flag)
+            if (tokens[i] == flag)
             {
                 // A flag at the very end gets its value appended after it.
-                if (i + 1 < t.Count) t[i + 1] = value; else t.Add(value);
-                return Join(t);
+                if (i + 1 < tokens.Count) tokens[i + 1] = value; else tokens.Add(value);
+                return Join(tokens);
             }
         }
-        t.Add(flag); t.Add(value);
-        return Join(t);
+        tokens.Add(flag); tokens.Add(value);
+        return Join(tokens);
     }
     //---- Basic functions
     /// <summary>Splits <c>args</c> into (firstToken, rest). The first token is
