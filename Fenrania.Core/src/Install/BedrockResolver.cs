@@ -19,9 +19,9 @@ public class BedrockResolver
         try
         {
             // GetLatest runs on the thread pool, so a blocking source does not hold up the caller.
-            var r = await Task.Run(_source.GetLatest);
-            status?.Invoke($"Bedrock resolver: latest is {r.Version}.");
-            return r.DownloadUrl;
+            var latest = await Task.Run(_source.GetLatest);
+            status?.Invoke($"Bedrock resolver: latest is {latest.Version}.");
+            return latest.DownloadUrl;
         }
         catch (Exception ex)
         {

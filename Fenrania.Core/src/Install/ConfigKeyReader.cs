@@ -23,7 +23,7 @@ public static class ConfigKeyReader
                 _ => Array.Empty<(string, string)>(),
             };
             // Each value's type is inferred from its text alone.
-            return pairs.Select(kv => new ConfigKey(kv.Item1, kv.Item2, ConfigAutoDiscovery.InferType(kv.Item2))).ToList();
+            return pairs.Select(kv => new ConfigKey(kv.Key, kv.Value, ConfigAutoDiscovery.InferType(kv.Value))).ToList();
         }
         catch { return new List<ConfigKey>(); }
     }

@@ -17,10 +17,10 @@ public static class DownloadIntegrity
     {
         try
         {
-            using var a = ZipFile.OpenRead(path);
+            using var archive = ZipFile.OpenRead(path);
             // Counting the entries reads the central directory, so a truncated archive fails here
             // even if it opened.
-            _ = a.Entries.Count;
+            _ = archive.Entries.Count;
             return true;
         }
         catch { return false; }

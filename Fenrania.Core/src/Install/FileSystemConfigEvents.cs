@@ -31,8 +31,8 @@ public sealed class FileSystemConfigEvents : IConfigEventSource
         {
             // Watcher callbacks run on pool threads, so the long is read and written with Volatile
             // to avoid torn or stale values.
-            var t = Volatile.Read(ref _lastTicks);
-            return t == 0 ? null : new DateTime(t, DateTimeKind.Utc);
+            var ticks = Volatile.Read(ref _lastTicks);
+            return ticks == 0 ? null : new DateTime(ticks, DateTimeKind.Utc);
         }
     }
 
@@ -45,35 +45,35 @@ public sealed class FileSystemConfigEvents : IConfigEventSource
             if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir)) continue;
             try
             {
-                var w = new FileSystemWatcher(dir)
+                var watcher = new FileSystemWatcher(dir)
                 {
                     IncludeSubdirectories = true,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
                     InternalBufferSize = 65536
                 };
-                FileSystemEventHandler h = (_, e) =>
+                FileSystemEventHandler onChange = (_, e) =>
                 {
                     if (Exts.Contains(Path.GetExtension(e.FullPath)))
                         Volatile.Write(ref _lastTicks, DateTime.UtcNow.Ticks);
                 };
-                w.Created += h;
-                w.Changed += h;
+                watcher.Created += onChange;
+                watcher.Changed += onChange;
                 // Renamed uses its own handler type; e.FullPath is the new name, so renaming a
                 // file into a config extension counts.
-                w.Renamed += (_, e) =>
+                watcher.Renamed += (_, e) =>
                 {
                     if (Exts.Contains(Path.GetExtension(e.FullPath)))
                         Volatile.Write(ref _lastTicks, DateTime.UtcNow.Ticks);
                 };
                 // Hata (ör. buffer taşması) sonrası izlemeyi yeniden başlat.
-                w.Error += (_, _) =>
+                watcher.Error += (_, _) =>
                 {
                     // Toggling EnableRaisingEvents restarts the watcher after an error; events
                     // lost in between are not recorded.
-                    try { w.EnableRaisingEvents = false; w.EnableRaisingEvents = true; } catch { }
+                    try { watcher.EnableRaisingEvents = false; watcher.EnableRaisingEvents = true; } catch { }
                 };
-                w.EnableRaisingEvents = true;
-                _watchers.Add(w);
+                watcher.EnableRaisingEvents = true;
+                _watchers.Add(watcher);
             }
             catch { }
         }
@@ -81,9 +81,9 @@ public sealed class FileSystemConfigEvents : IConfigEventSource
 
     public void Stop()
     {
-        foreach (var w in _watchers)
+        foreach (var watcher in _watchers)
         {
-            try { w.EnableRaisingEvents = false; w.Dispose(); } catch { }
+            try { watcher.EnableRaisingEvents = false; watcher.Dispose(); } catch { }
         }
         _watchers.Clear();
     }

@@ -21,17 +21,17 @@ public static class FingerprintChecker
         // equal; the comparison still respects case.
         string exe = entry.ServerExe.Replace('\\', '/');
 
-        foreach (DataPath p in profile.Fingerprint)
+        foreach (DataPath path in profile.Fingerprint)
         {
-            string abs = p.Resolve(entry);
+            string abs = path.Resolve(entry);
             // A fingerprint entry may be a file or a folder, so either existing is enough.
             bool exists = File.Exists(abs) || Directory.Exists(abs);
             if (exists) continue;
 
-            missing.Add(p.Rel);
+            missing.Add(path.Rel);
             // Eksik dosya InstallRoot-altındaki sunucu exe'si ise sunucu bulunamadı.
-            if (p.Root == DataRoot.Install &&
-                p.Rel.Replace('\\', '/') == exe)
+            if (path.Root == DataRoot.Install &&
+                path.Rel.Replace('\\', '/') == exe)
                 serverMissing = true;
         }
 

@@ -16,10 +16,10 @@ public static class GameNameMatcher
         void Add(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return;
-            string n = Norm(s);
+            string normalised = Norm(s);
             // Hints shorter than three normalised characters are dropped as too likely to match
             // unrelated folders.
-            if (n.Length >= 3) hints.Add(n);
+            if (normalised.Length >= 3) hints.Add(normalised);
         }
         Add(gameName); Add(company);
         // Kelime öneklerini dene: tam ad → kısalan oyun adı.
@@ -33,11 +33,11 @@ public static class GameNameMatcher
 
     public static bool Matches(string folderName, IReadOnlyList<string> hints)
     {
-        string f = Norm(folderName);
-        if (f.Length < 3) return false;
+        string folder = Norm(folderName);
+        if (folder.Length < 3) return false;
         // Substring matching in either direction needs a hint of at least six characters; shorter
         // hints must match exactly.
-        return hints.Any(h => f == h || (h.Length >= 6 && (f.Contains(h) || h.Contains(f))));
+        return hints.Any(h => folder == h || (h.Length >= 6 && (folder.Contains(h) || h.Contains(folder))));
     }
 
     private static string Norm(string s) =>

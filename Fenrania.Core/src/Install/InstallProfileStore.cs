@@ -22,11 +22,11 @@ public class InstallProfileStore
 
     private string PathFor(string id) => Path.Combine(_dir, Sanitize(id) + ".json");
 
-    public void Save(InstallProfile p)
+    public void Save(InstallProfile profile)
     {
-        var path = PathFor(p.ServerId);
+        var path = PathFor(profile.ServerId);
         // Serialization runs outside the lock so a slow serialize doesn't hold up other saves.
-        var json = JsonSerializer.Serialize(p, JsonDefaults.Options);
+        var json = JsonSerializer.Serialize(profile, JsonDefaults.Options);
 
         lock (_gate)
         {

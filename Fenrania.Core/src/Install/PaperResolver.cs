@@ -53,20 +53,20 @@ public class PaperResolver
 
             // Each later URL is built from values parsed out of the previous response, so the
             // steps cannot run in parallel.
-            var projectResponse = await _http.GetAsync($"{ApiBase}/versions/{version}", null, Timeout);
-            if (projectResponse is null)
+            var versionResponse = await _http.GetAsync($"{ApiBase}/versions/{version}", null, Timeout);
+            if (versionResponse is null)
             {
                 status?.Invoke("Paper resolver couldn't reach papermc.io — using the pinned fallback jar.");
                 return PinnedFallbackUrl;
             }
 
-            // The version-level project response carries the Java requirement, so a Paper install needs exactly this Java line.
-            LastResolvedJavaMajor = PaperResolverParser.ParseJavaMajor(projectResponse);
+            // The version response carries the Java requirement, so a Paper install needs exactly this Java line.
+            LastResolvedJavaMajor = PaperResolverParser.ParseJavaMajor(versionResponse);
 
             // LastResolvedJavaMajor is already updated here. If a later step falls back to the
             // pinned jar, it still describes this resolved version. If an earlier step fails, it
             // keeps the previous resolve's value.
-            var build = PaperResolverParser.ParseLatestBuild(projectResponse);
+            var build = PaperResolverParser.ParseLatestBuild(versionResponse);
             if (build is null)
             {
                 status?.Invoke($"Paper resolver: no builds found for {version} — using the pinned fallback jar.");

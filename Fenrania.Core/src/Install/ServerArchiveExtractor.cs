@@ -60,7 +60,7 @@ public static class ServerArchiveExtractor
                 continue;
             }
 
-            string relped;
+            string rootRelative;
             if (rootPrefix is not null)
             {
                 // Case-insensitive to match how FindSubdirPrefix found the prefix.
@@ -69,22 +69,22 @@ public static class ServerArchiveExtractor
                     continue;   // outside the server folder
                 }
 
-                relped = rel[rootPrefix.Length..];
-                if (relped.Length == 0)
+                rootRelative = rel[rootPrefix.Length..];
+                if (rootRelative.Length == 0)
                 {
                     continue;   // the folder's own directory entry
                 }
             }
             else
             {
-                relped = rel;
+                rootRelative = rel;
             }
 
             // Directory entries end in "/" or have an empty file name; both forms appear in real
             // archives.
-            var isDir = relped.EndsWith("/") || string.IsNullOrEmpty(entry.Name);
+            var isDir = rootRelative.EndsWith("/") || string.IsNullOrEmpty(entry.Name);
             var target = Path.GetFullPath(Path.Combine(destDir,
-                relped.Replace('/', Path.DirectorySeparatorChar)));
+                rootRelative.Replace('/', Path.DirectorySeparatorChar)));
             // GetFullPath resolves ".." segments, so "../x" lands outside fullDest and is refused
             // here; entries before it may already be written.
             if (!target.StartsWith(fullDest, StringComparison.OrdinalIgnoreCase))
