@@ -46,7 +46,7 @@ public sealed class ServerLauncher
         return handle;
     }
 
-    public IServerHandle? Get(string id) => _running.TryGetValue(id, out var r) && !r.Handle.HasExited ? r.Handle : null;
+    public IServerHandle? Get(string id) => _running.TryGetValue(id, out var held) && !held.Handle.HasExited ? held.Handle : null;
 
     public bool IsRunning(string id) => Get(id) is not null;
 
@@ -54,18 +54,18 @@ public sealed class ServerLauncher
     public void Stop(string id)
     {
         if (!_running.TryGetValue(id, out var held)) return;
-        var h = held.Handle;
-        var command = h.HasStdin ? _stopCommand(held.Entry) : null;
+        var handle = held.Handle;
+        var command = handle.HasStdin ? _stopCommand(held.Entry) : null;
         var asked = false;
         if (!string.IsNullOrWhiteSpace(command))
         {
-            try { h.SendLine(command); asked = true; }
+            try { handle.SendLine(command); asked = true; }
             catch (IOException) { }   // its input is already closed: it is going down anyway
         }
-        if (!asked || !h.WaitForExit(StopGrace))
+        if (!asked || !handle.WaitForExit(StopGrace))
         {
-            h.Kill();
-            h.WaitForExit(KillWait);
+            handle.Kill();
+            handle.WaitForExit(KillWait);
         }
         _running.TryRemove(new KeyValuePair<string, Held>(id, held));
     }
@@ -80,9 +80,9 @@ public sealed class ServerLauncher
         foreach (var e in servers)
         {
             if (IsRunning(e.Id) || string.IsNullOrWhiteSpace(e.ServerExe)) continue;
-            var h = Untracked(e).FirstOrDefault();
-            if (h is null) continue;
-            Track(e, h);
+            var handle = Untracked(e).FirstOrDefault();
+            if (handle is null) continue;
+            Track(e, handle);
             adopted.Add(e.Id);
         }
         return adopted;
@@ -93,7 +93,7 @@ public sealed class ServerLauncher
     {
         foreach (var e in servers)
             if (!IsRunning(e.Id) && !string.IsNullOrWhiteSpace(e.ServerExe))
-                foreach (var h in Untracked(e)) h.Kill();
+                foreach (var handle in Untracked(e)) handle.Kill();
     }
 
     private IEnumerable<ServerHandle> Untracked(ServerEntry e) =>
