@@ -75,8 +75,8 @@ public class FolderDetector
             Directory.GetParent(installPath)?.Parent?.FullName
         })
         {
-            var m = ReadManifestFor(dir, folderName);
-            if (m is not null) return m;
+            var manifest = ReadManifestFor(dir, folderName);
+            if (manifest is not null) return manifest;
         }
         return null;
     }
@@ -87,8 +87,8 @@ public class FolderDetector
         var candidates = new List<AppManifest>();
         foreach (var file in Directory.EnumerateFiles(steamappsDir, "appmanifest_*.acf"))
         {
-            var m = AppManifestParser.Parse(File.ReadAllText(file));
-            if (m is not null) candidates.Add(m);
+            var manifest = AppManifestParser.Parse(File.ReadAllText(file));
+            if (manifest is not null) candidates.Add(manifest);
         }
 
         var exact = candidates.FirstOrDefault(m =>

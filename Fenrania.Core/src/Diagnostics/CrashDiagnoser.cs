@@ -111,9 +111,9 @@ public static class CrashDiagnoser
                     // Only majors 4 to 99 count, so a stray small number such as "1" or "2" after
                     // the name is skipped and the next match is tried; e.g. "requires Java 17"
                     // yields "java17" with RequiredMajor 17.
-                    if (int.TryParse(numText, out var n) && n >= 4 && n <= 99)
+                    if (int.TryParse(numText, out var major) && major >= 4 && major <= 99)
                     {
-                        return new CrashDiagnosis($"{dep.PrereqPrefix}{n}", $"{dep.Label} {n} or newer", n, dep.LauncherEmbedded);
+                        return new CrashDiagnosis($"{dep.PrereqPrefix}{major}", $"{dep.Label} {major} or newer", major, dep.LauncherEmbedded);
                     }
                 }
             }

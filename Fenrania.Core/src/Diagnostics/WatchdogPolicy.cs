@@ -6,17 +6,17 @@ public static class WatchdogPolicy
     /// Checks run in priority order: a dead process ends the watch before any restart limit,
     /// back-off or grace period is considered.
     /// </summary>
-    public static WatchdogAction Evaluate(WatchdogInputs s, WatchdogThresholds t)
+    public static WatchdogAction Evaluate(WatchdogInputs inputs, WatchdogThresholds thresholds)
     {
-        if (!s.ProcessAlive) return WatchdogAction.Exit;
-        if (s.RestartsInWindow >= t.MaxRestartsInWindow) return WatchdogAction.GiveUp;
-        if (s.LastRestartUtc is DateTime last && s.NowUtc - last < t.MinRestartInterval)
+        if (!inputs.ProcessAlive) return WatchdogAction.Exit;
+        if (inputs.RestartsInWindow >= thresholds.MaxRestartsInWindow) return WatchdogAction.GiveUp;
+        if (inputs.LastRestartUtc is DateTime last && inputs.NowUtc - last < thresholds.MinRestartInterval)
             return WatchdogAction.Wait;
-        if (s.NowUtc - s.WatchdogStartUtc < t.StartupGrace) return WatchdogAction.Wait;
+        if (inputs.NowUtc - inputs.WatchdogStartUtc < thresholds.StartupGrace) return WatchdogAction.Wait;
         // A heartbeat from a different pid is stale from an earlier process, so it never counts
         // toward a restart.
-        if (s.LastBeatUtc is not DateTime beat || s.BeatPid != s.WatchedPid)
+        if (inputs.LastBeatUtc is not DateTime beat || inputs.BeatPid != inputs.WatchedPid)
             return WatchdogAction.Wait;
-        return s.NowUtc - beat > t.HungAfter ? WatchdogAction.Restart : WatchdogAction.Wait;
+        return inputs.NowUtc - beat > thresholds.HungAfter ? WatchdogAction.Restart : WatchdogAction.Wait;
     }
 }
