@@ -1572,7 +1572,7 @@ public partial class AppController
         _store.Load().Servers.FirstOrDefault(s => s.Id == id)
         ?? throw new InvalidOperationException($"No server with id '{id}'.");
 
-    // ── Hosting Readiness: console commands ───────────────────────
+    // ── Console commands ──────────────────────────────────────────
 
     /// <summary>Console command vocabulary for a registered server, resolved from its catalog profile.</summary>
     public ConsoleProfile ConsoleCommandsFor(string id)
@@ -1582,7 +1582,7 @@ public partial class AppController
         return ConsoleCommands.For(entry, profile);
     }
 
-    // ── Hosting Readiness: declared ports ─────────────────────────
+    // ── Declared ports ────────────────────────────────────────────
 
     /// <summary>The catalog profile for a registered server, or null.</summary>
     public GameProfile? CatalogProfileFor(string id)
@@ -1639,7 +1639,7 @@ public partial class AppController
         return true;
     }
 
-    // ── Hosting Readiness: per-server address overrides ───────────
+    // ── Per-server address overrides ──────────────────────────────
 
     /// <summary>Set (or clear, via null/blank) a server's address overrides — the LAN IP, a hand-entered public IP, the real public port, and the DNS hostname.</summary>
     public void SetAddressOverrides(string id, string? lan, string? publicIp, string? publicPort, string? dns)
@@ -1654,7 +1654,7 @@ public partial class AppController
         });
     }
 
-    // ── Hosting Readiness: co-host instances ──────────────────────
+    // ── Co-host instances ─────────────────────────────────────────
 
     /// <summary>Add another instance of the same game; returns its new id.</summary>
     public string AddInstance(string gameId, string? label = null) => CreateInstance(gameId, label, wipeSaves: true);
