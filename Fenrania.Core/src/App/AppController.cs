@@ -550,43 +550,43 @@ public partial class AppController
         {
             if (format == ConfigFormat.Json)
             {
-                var w = JsonConfigFile.Load(path);
+                var file = JsonConfigFile.Load(path);
                 foreach (var f in fields)
                     if (TrySaveFieldValue(f, fieldValues, out var v))
-                        w.Set(f.Key, v, f.Type);
-                w.Save(path);
+                        file.Set(f.Key, v, f.Type);
+                file.Save(path);
             }
             else if (format == ConfigFormat.Properties)
             {
-                var w = PropertiesConfigFile.Load(path);
+                var file = PropertiesConfigFile.Load(path);
                 foreach (var f in fields)
                     if (TrySaveFieldValue(f, fieldValues, out var v))
-                        w.Set(f.Key, v);
-                w.Save(path);
+                        file.Set(f.Key, v);
+                file.Save(path);
             }
             else if (format == ConfigFormat.Ini)
             {
-                var w = PalworldIniFile.Load(path);
+                var file = PalworldIniFile.Load(path);
                 foreach (var f in fields)
                     if (TrySaveFieldValue(f, fieldValues, out var v))
-                        w.Set(f.Key, v, f.Type);
-                w.Save(path);
+                        file.Set(f.Key, v, f.Type);
+                file.Save(path);
             }
             else if (format == ConfigFormat.KeyValueIni)
             {
-                var w = IniConfigFile.Load(path);
+                var file = IniConfigFile.Load(path);
                 foreach (var f in fields)
                     if (TrySaveFieldValue(f, fieldValues, out var v))
-                        w.Set(f.Key, v, f.Type);
-                w.Save(path);
+                        file.Set(f.Key, v, f.Type);
+                file.Save(path);
             }
             else
             {
-                var w = XmlPropertyConfigFile.Load(path);
+                var file = XmlPropertyConfigFile.Load(path);
                 foreach (var f in fields)
                     if (TrySaveFieldValue(f, fieldValues, out var v))
-                        w.Set(f.Key, v);
-                w.Save(path);
+                        file.Set(f.Key, v);
+                file.Save(path);
             }
         }
         // A file that can't be read, parsed or written fails the save, so the caller can tell the
@@ -671,9 +671,9 @@ public partial class AppController
     {
         var schema = _configSchemas.SchemaFor(Get(id));
         if (schema is null) return (null, null);
-        string? P(string name) => schema.Fields.FirstOrDefault(f =>
+        string? FieldKey(string name) => schema.Fields.FirstOrDefault(f =>
             string.Equals(f.Key, name, StringComparison.OrdinalIgnoreCase))?.Key;
-        return (P("PublicIP"), P("PublicPort"));
+        return (FieldKey("PublicIP"), FieldKey("PublicPort"));
     }
 
     /// <summary>Normalise blank to null. A blank override must delete the saved value, not keep it.</summary>
@@ -828,14 +828,14 @@ public partial class AppController
     private IReadOnlyDictionary<string, string> MergedConfigValues(string id)
     {
         var view = GetConfig(id);
-        var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (view.AllSettings is not null)
-            foreach (var fv in view.AllSettings.Fields) d[fv.Field.Key] = fv.Value;
+            foreach (var fv in view.AllSettings.Fields) values[fv.Field.Key] = fv.Value;
         // Form values are applied after AllSettings, so a schema or discovered value wins over a
         // profile-scanned value for the same key.
         if (view.Form is not null)
-            foreach (var fv in view.Form.Fields) d[fv.Field.Key] = fv.Value;
-        return d;
+            foreach (var fv in view.Form.Fields) values[fv.Field.Key] = fv.Value;
+        return values;
     }
 
     private static bool IsPortFree(int port)
@@ -844,8 +844,8 @@ public partial class AppController
         {
             // Free means it binds on loopback right now. The listener is released before
             // returning, so the port can be taken before the caller uses it.
-            using var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
-            l.Start();
+            using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
             return true;
         }
         catch { return false; }
@@ -905,9 +905,9 @@ public partial class AppController
     public InstallProfile RescanProfile(string id)
     {
         var entry = Get(id);
-        var p = _scanner.Scan(entry, _catalog.Find(entry.AppId), _dataProfiles.For(entry), _clock);
-        _profiles.Save(p);
-        return p;
+        var profile = _scanner.Scan(entry, _catalog.Find(entry.AppId), _dataProfiles.For(entry), _clock);
+        _profiles.Save(profile);
+        return profile;
     }
 
     public InstallProfile? ProfileFor(string id) => _profiles.Load(id);
@@ -1408,7 +1408,7 @@ public partial class AppController
     public IReadOnlyList<string> AvailableBranches(string id)
     {
         // Any failure, including an unknown id, yields no branches.
-        try { var e = Get(id); return _updaters.For(e).AvailableBranches(e); }
+        try { var entry = Get(id); return _updaters.For(entry).AvailableBranches(entry); }
         catch { return Array.Empty<string>(); }
     }
 
@@ -1505,7 +1505,7 @@ public partial class AppController
         var profile = _catalog.Find(entry.AppId);
         // A positive catalog icon appid wins. Otherwise sentinel appids give 0, meaning no Steam
         // icon.
-        if (profile?.IconAppId is int ica && ica > 0) return ica;
+        if (profile?.IconAppId is int iconAppId && iconAppId > 0) return iconAppId;
         return IsNonSteamSentinelAppId(entry.AppId) ? 0 : entry.AppId;
     }
 
@@ -1644,8 +1644,8 @@ public partial class AppController
     /// <summary>Set (or clear, via null/blank) a server's address overrides — the LAN IP, a hand-entered public IP, the real public port, and the DNS hostname.</summary>
     public void SetAddressOverrides(string id, string? lan, string? publicIp, string? publicPort, string? dns)
     {
-        var s = Get(id);
-        _store.Upsert(s with
+        var entry = Get(id);
+        _store.Upsert(entry with
         {
             LanOverride        = Norm(lan),
             PublicIpOverride   = Norm(publicIp),
@@ -1770,10 +1770,10 @@ public partial class AppController
     {
         foreach (var kv in changes)
         {
-            var e = ListServers().FirstOrDefault(s => s.Id == kv.Key);
+            var entry = ListServers().FirstOrDefault(s => s.Id == kv.Key);
             // Only rows whose order actually changed are written. Ids not in the library are
             // skipped.
-            if (e is not null && e.SortOrder != kv.Value) _store.Upsert(e with { SortOrder = kv.Value });
+            if (entry is not null && entry.SortOrder != kv.Value) _store.Upsert(entry with { SortOrder = kv.Value });
         }
     }
 
@@ -1814,8 +1814,8 @@ public partial class AppController
         // matching the store's case-insensitive id checks.
         for (var i = 2; ; i++)
         {
-            var c = baseId + "-" + i;
-            if (!taken.Contains(c)) return c;
+            var candidate = baseId + "-" + i;
+            if (!taken.Contains(candidate)) return candidate;
         }
     }
 
@@ -1905,14 +1905,14 @@ public partial class AppController
 
     private sealed class PrimeLauncherAdapter : IPrimeLauncher
     {
-        private readonly ServerLauncher _l;
+        private readonly ServerLauncher _launcher;
         private readonly string _id;
-        public PrimeLauncherAdapter(ServerLauncher l, string id) { _l = l; _id = id; }
-        public void Launch(ServerEntry e) => _l.Launch(e);
+        public PrimeLauncherAdapter(ServerLauncher launcher, string id) { _launcher = launcher; _id = id; }
+        public void Launch(ServerEntry e) => _launcher.Launch(e);
         /// <summary>
         /// Priming treats not running as exited.
         /// </summary>
-        public bool HasExited => !_l.IsRunning(_id);
-        public void StopServer(ServerEntry e) => _l.Stop(e.Id);
+        public bool HasExited => !_launcher.IsRunning(_id);
+        public void StopServer(ServerEntry e) => _launcher.Stop(e.Id);
     }
 }
