@@ -39,21 +39,21 @@ public sealed class DrainCoordinator(IClock clock)
         var finished = new List<string>();
         lock (_gate)
         {
-            foreach (var (id, d) in _drains)
+            foreach (var (id, drain) in _drains)
             {
-                var left = d.DeadlineUtc - now;
+                var left = drain.DeadlineUtc - now;
                 if (left <= TimeSpan.Zero) { finished.Add(id); continue; }
                 // Only the nearest mark is said, so a late tick does not send a burst of old warnings.
                 var mark = WarnAtMinutes.FirstOrDefault(m => left.TotalMinutes <= m, int.MaxValue);
-                if (mark >= d.LastWarnedAt) continue;
-                d.LastWarnedAt = mark;
+                if (mark >= drain.LastWarnedAt) continue;
+                drain.LastWarnedAt = mark;
                 var minutes = (int)Math.Ceiling(left.TotalMinutes);
                 var message = $"Server restarting for an update in {minutes} minute{(minutes == 1 ? "" : "s")}";
-                warnings.Add((id, message, d.Console.Say + message));
+                warnings.Add((id, message, drain.Console.Say + message));
             }
             foreach (var id in finished) _drains.Remove(id);
         }
-        foreach (var w in warnings) announce(w.Id, w.Message, w.Line);
+        foreach (var warning in warnings) announce(warning.Id, warning.Message, warning.Line);
         foreach (var id in finished) { save(id); done(id); }
     }
 }

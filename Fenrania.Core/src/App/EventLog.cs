@@ -68,9 +68,9 @@ public sealed class EventLog
         lock (_gate) lines = File.Exists(path) ? File.ReadAllLines(path) : [];
         // A torn last line (the app died mid-write) is skipped rather than failing the whole log.
         var events = new List<ServerEvent>(lines.Length);
-        foreach (var l in lines)
+        foreach (var line in lines)
         {
-            try { if (JsonSerializer.Deserialize<ServerEvent>(l, Compact) is { } e) events.Add(e); }
+            try { if (JsonSerializer.Deserialize<ServerEvent>(line, Compact) is { } e) events.Add(e); }
             catch (JsonException) { }
         }
         return events.OrderBy(e => e.TimestampUtc).ToList();

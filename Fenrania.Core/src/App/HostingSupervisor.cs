@@ -98,7 +98,7 @@ public sealed class HostingSupervisor
                 var st = StateOf(id);
                 if (running) { st.LaunchedAtUtc = null; continue; }
                 if (st.Suspends > 0 || st.Faulted || st.RestartAtUtc > now) continue;
-                if (st.LaunchedAtUtc is { } l && now - l < LaunchGrace) continue;
+                if (st.LaunchedAtUtc is { } launchedAt && now - launchedAt < LaunchGrace) continue;
             }
             // The rule is asked afresh for each start, counting the starts of this pass.
             if (!AllowsStart(launched))
