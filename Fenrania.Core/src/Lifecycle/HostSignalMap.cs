@@ -1,5 +1,3 @@
-using Fenrania.Core.Lifecycle;
-
 namespace Fenrania.Core.Lifecycle;
 
 /// <summary>

@@ -1,7 +1,5 @@
 namespace Fenrania.Core.Storage;
 
-using Fenrania.Core.Storage;
-
 /// <summary>
 /// Reads an optional API key/URL file sitting in the app's data folder — keeps secrets
 /// out of this app's state file and out of the repo.

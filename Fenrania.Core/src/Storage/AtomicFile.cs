@@ -1,7 +1,5 @@
 namespace Fenrania.Core.Storage;
 
-using Fenrania.Core.Storage;
-
 /// <summary>
 /// Crash-safe file write: writes to a sibling <c>.tmp</c>, then moves it over the destination.
 /// A process killed mid-write (or a power cut) can only ever leave a stray <c>.tmp</c> behind —

@@ -67,9 +67,9 @@ public sealed class DataDirLock : IDisposable
         {
             // Opened with FileShare.ReadWrite so reading is possible while another process holds
             // the file for writing.
-            using var reader = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            using var sr = new StreamReader(reader);
-            return sr.ReadToEnd();
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(stream);
+            return reader.ReadToEnd();
         }
         catch { return null; }
     }
