@@ -20,8 +20,8 @@ public sealed class LifecycleReconciler
     public IReadOnlyList<ReconstructedEvent> Reconstruct(
         SessionSnapshot? previous, IHostEventLog hostLog, DateTime nowUtc)
     {
-        var syn = new List<ReconstructedEvent>();
-        if (previous is null || previous.Clean) return syn;      // fresh install / clean shutdown → nothing missed
+        var markers = new List<ReconstructedEvent>();
+        if (previous is null || previous.Clean) return markers;  // fresh install / clean shutdown → nothing missed
 
         // Only host events after the last beat are considered, so anything from before the
         // previous session went quiet cannot affect the cause.
@@ -33,9 +33,9 @@ public sealed class LifecycleReconciler
         if (cause == HostDownCause.AppOnly)
         {
             // Fenrania died but Windows stayed up — the servers weren't down at all.
-            syn.Add(new ReconstructedEvent(null, ServerEventKind.Offline, "Fenrania stopped unexpectedly (host stayed up) — servers kept running", previous.LastBeatUtc));
-            syn.Add(new ReconstructedEvent(null, ServerEventKind.Online,  "Fenrania restarted", nowUtc));
-            return syn;
+            markers.Add(new ReconstructedEvent(null, ServerEventKind.Offline, "Fenrania stopped unexpectedly (host stayed up) — servers kept running", previous.LastBeatUtc));
+            markers.Add(new ReconstructedEvent(null, ServerEventKind.Online,  "Fenrania restarted", nowUtc));
+            return markers;
         }
 
         // Pin DOWN to the matching host event (or the last beat when there is none).
@@ -47,36 +47,36 @@ public sealed class LifecycleReconciler
                               .Select(e => (DateTime?)e.TimeUtc).OrderByDescending(t => t).FirstOrDefault();
         // If no boot is logged after the down time, UP falls back to the current time.
         var up       = bootUp ?? nowUtc;
-        var (ourMsg, childMsg) = Messages(cause);
+        var (hostMessage, serverMessage) = Messages(cause);
 
         // Host-level markers (ServerId null).
-        syn.Add(new ReconstructedEvent(null, ServerEventKind.Offline, ourMsg, down));
-        syn.Add(new ReconstructedEvent(null, ServerEventKind.Online,  "Windows booted", up));
+        markers.Add(new ReconstructedEvent(null, ServerEventKind.Offline, hostMessage, down));
+        markers.Add(new ReconstructedEvent(null, ServerEventKind.Online,  "Windows booted", up));
 
         // Per-instance markers for every server that was online when the host went down.
         foreach (var id in previous.Online)
         {
-            syn.Add(new ReconstructedEvent(id, ServerEventKind.Offline, childMsg, down));
-            syn.Add(new ReconstructedEvent(id, ServerEventKind.Online,  "Server back online after host restart", up));
+            markers.Add(new ReconstructedEvent(id, ServerEventKind.Offline, serverMessage, down));
+            markers.Add(new ReconstructedEvent(id, ServerEventKind.Online,  "Server back online after host restart", up));
         }
-        return syn;
+        return markers;
     }
 
     /// <summary>
     /// Priority order matters. A crash outranks a planned restart, which outranks a clean shutdown,
     /// so a gap holding both a restart and a crash is reported as a crash.
     /// </summary>
-    private static HostDownCause Classify(IReadOnlyList<HostLogEntry> e)
+    private static HostDownCause Classify(IReadOnlyList<HostLogEntry> entries)
     {
-        if (e.Any(x => x.Signal == HostSignal.Crash))         return HostDownCause.Crash;          // unexpected kernel death dominates
-        if (e.Any(x => x.Signal == HostSignal.PlannedRestart)) return HostDownCause.PlannedRestart;
-        if (e.Any(x => x.Signal == HostSignal.CleanShutdown)) return HostDownCause.CleanShutdown;
+        if (entries.Any(x => x.Signal == HostSignal.Crash))         return HostDownCause.Crash;          // unexpected kernel death dominates
+        if (entries.Any(x => x.Signal == HostSignal.PlannedRestart)) return HostDownCause.PlannedRestart;
+        if (entries.Any(x => x.Signal == HostSignal.CleanShutdown)) return HostDownCause.CleanShutdown;
         // An empty entry list lands here, so a missing host log reads as an app-only stop.
         return HostDownCause.AppOnly;                        // stale heartbeat but no host event → Fenrania's own fault
     }
 
     // The earliest matching host event (the moment the box went down).
-    private static DateTime? DownTime(IReadOnlyList<HostLogEntry> e, HostDownCause cause)
+    private static DateTime? DownTime(IReadOnlyList<HostLogEntry> entries, HostDownCause cause)
     {
         // AppOnly never reaches this switch because Reconstruct returns first, so the default arm
         // maps only CleanShutdown.
@@ -85,10 +85,10 @@ public sealed class LifecycleReconciler
                                  _ => HostSignal.CleanShutdown };
         // Takes the earliest matching event. For example, with shutdown events at 02:00 and 02:05
         // the down time is 02:00.
-        return e.Where(x => x.Signal == sig).Select(x => (DateTime?)x.TimeUtc).OrderBy(t => t).FirstOrDefault();
+        return entries.Where(x => x.Signal == sig).Select(x => (DateTime?)x.TimeUtc).OrderBy(t => t).FirstOrDefault();
     }
 
-    private static (string ourMsg, string childMsg) Messages(HostDownCause cause) => cause switch
+    private static (string hostMessage, string serverMessage) Messages(HostDownCause cause) => cause switch
     {
         HostDownCause.Crash          => ("Windows crashed / lost power",   "Server offline — host crashed / lost power"),
         HostDownCause.PlannedRestart => ("Windows restarted (planned)",    "Server offline — host restarted"),
