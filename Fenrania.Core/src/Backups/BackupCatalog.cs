@@ -30,17 +30,17 @@ public sealed class BackupCatalog
             if (!Directory.Exists(serverRoot))
                 return Array.Empty<BackupInfo>();
 
-            var list = new List<BackupInfo>();
+            var backups = new List<BackupInfo>();
             foreach (var dir in Directory.GetDirectories(serverRoot))
             {
                 // Describe returns null for a folder it cannot read, so one broken backup is
                 // skipped without hiding the rest.
                 var info = Describe(serverId, dir);
                 if (info is not null)
-                    list.Add(info);
+                    backups.Add(info);
             }
 
-            return list.OrderByDescending(b => b.CreatedUtc).ToList();
+            return backups.OrderByDescending(b => b.CreatedUtc).ToList();
         }
         catch
         {

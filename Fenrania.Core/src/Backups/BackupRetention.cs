@@ -23,11 +23,11 @@ public static class BackupRetention
 
         for (int i = 0; i < ordered.Count; i++)
         {
-            var b = ordered[i];
+            var backup = ordered[i];
             // Matching on Id as well as reference protects the newest even if it appears as a
             // separate instance with the same Id.
-            if (ReferenceEquals(b, newest) || b.Id == newest.Id) continue;
-            if (lastGood != null && b.Id == lastGood.Id) continue;
+            if (ReferenceEquals(backup, newest) || backup.Id == newest.Id) continue;
+            if (lastGood != null && backup.Id == lastGood.Id) continue;
 
             // The index counts the newest and last-Good entries too, so they use up KeepLast
             // slots. With KeepLast = 3 and five backups, indices 3 and 4 are over count unless one
@@ -36,9 +36,9 @@ public static class BackupRetention
             // The age check is strict. With KeepDays = 7, a backup exactly 7.0 days old is kept
             // and one 7.5 days old is pruned. A zero or negative KeepLast or KeepDays turns that
             // rule off, so if both are off nothing is pruned.
-            bool overAge = policy.KeepDays > 0 && (nowUtc - b.CreatedUtc).TotalDays > policy.KeepDays;
+            bool overAge = policy.KeepDays > 0 && (nowUtc - backup.CreatedUtc).TotalDays > policy.KeepDays;
             // Either rule alone is enough to prune.
-            if (overCount || overAge) prune.Add(b);
+            if (overCount || overAge) prune.Add(backup);
         }
         return prune;
     }
@@ -78,7 +78,7 @@ public sealed class BackupService
             var (id, dir) = UniqueBackupDir(serverId, baseId);
             Directory.CreateDirectory(dir);
 
-            var copiedAnyMissing = new List<string>();
+            var missingPaths = new List<string>();
             foreach (var source in sources)
             {
                 var dest = Path.Combine(dir, source.RelKey);
@@ -89,13 +89,13 @@ public sealed class BackupService
                     continue;
                 }
                 // Missing path — skip rather than fail the whole backup.
-                copiedAnyMissing.Add(source.AbsolutePath);
+                missingPaths.Add(source.AbsolutePath);
             }
 
             // The manifest is written last, after every source has been copied into the directory.
             BackupManifest.Build(serverId, game, now, reason, dir).Write(dir);
-            var note = copiedAnyMissing.Count == 0 ? "Backup created."
-                     : $"Backup created ({copiedAnyMissing.Count} source path(s) not found and were skipped).";
+            var note = missingPaths.Count == 0 ? "Backup created."
+                     : $"Backup created ({missingPaths.Count} source path(s) not found and were skipped).";
             return new BackupResult(true, note, id);
         }
         catch (Exception ex)
