@@ -41,9 +41,7 @@ public static class FuzzyMatcher
         if (string.IsNullOrEmpty(title) || query.Length > title.Length)
             return null;
 
-        var q = query;
-        var t = title;
-        int qLen = q.Length, tLen = t.Length;
+        int qLen = query.Length, tLen = title.Length;
 
         // dp[i][j]: best score using query[..i] with query[i-1] matched at title[j-1];
         //           NegInf when impossible. Rolling arrays — both rows start as "all impossible".
@@ -57,14 +55,14 @@ public static class FuzzyMatcher
             // The reused row still holds values from two query characters back and must be reset
             // to impossible.
             Array.Fill(cur, NegInf);
-            var qc = char.ToLowerInvariant(q[i]);
+            var qc = char.ToLowerInvariant(query[i]);
 
             for (var j = 0; j < tLen; j++)
             {
-                if (char.ToLowerInvariant(t[j]) != qc)
+                if (char.ToLowerInvariant(title[j]) != qc)
                     continue;
 
-                var bonus = BaseCharScore + (IsWordStart(t, j) ? WordStartBonus : 0);
+                var bonus = BaseCharScore + (IsWordStart(title, j) ? WordStartBonus : 0);
                 int priorBest;
                 // The first query character has no predecessor, so any matching column starts from
                 // zero.
