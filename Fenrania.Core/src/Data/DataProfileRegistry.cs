@@ -16,11 +16,11 @@ public class DataProfileRegistry
     /// Returns null for any server neither Bedrock nor listed by app id, so the backup has no data
     /// directory to guess at.
     /// </summary>
-    public DataProfile? For(ServerEntry e)
+    public DataProfile? For(ServerEntry entry)
     {
         // Bedrock is matched by kind before the app id switch, so its profile wins whatever app id
         // the entry carries.
-        if (e.Kind == ServerKind.Bedrock)
+        if (entry.Kind == ServerKind.Bedrock)
         {
             // Every path here lives under the install's own directory. `server.properties` governs the world — game
             // mode, difficulty, spawn protection, the seed — so it cannot be left out and still back up a working
@@ -31,7 +31,7 @@ public class DataProfileRegistry
 
         // Each profile is world data first, then config; a config entry may be a single file or a
         // whole folder, such as SCUM's Config.
-        return e.AppId switch
+        return entry.AppId switch
         {
             4129620 => new DataProfile(
                 new[] { DataPath.Install("R5/Saved/SaveProfiles") },

@@ -28,11 +28,11 @@ public static class ScheduleText
         // dropped, so 90 minutes reads as "Every 90 minutes".
         if (every.Ticks % TimeSpan.TicksPerHour == 0)
         {
-            var h = (int)every.TotalHours;
-            return $"Every {h} hour{(h == 1 ? "" : "s")}";
+            var hours = (int)every.TotalHours;
+            return $"Every {hours} hour{(hours == 1 ? "" : "s")}";
         }
-        var m = (int)every.TotalMinutes;
-        return $"Every {m} minute{(m == 1 ? "" : "s")}";
+        var minutes = (int)every.TotalMinutes;
+        return $"Every {minutes} minute{(minutes == 1 ? "" : "s")}";
     }
 
     private static string DescribeDaily(TimeOnly at, DayOfWeek[]? days)

@@ -23,10 +23,10 @@ public class SteamUpdater : IServerUpdater
     {
         // We need the steamcmd transcript itself to confirm the install completed — exit code
         // alone is not enough.
-        ProcessResult r = _steam.Update(entry.AppId, entry.Branch, validate, onOutputLine, ct);
+        ProcessResult result = _steam.Update(entry.AppId, entry.Branch, validate, onOutputLine, ct);
         // A null transcript is treated as empty, which means no success line and so a failed
         // outcome.
-        string output = r.StdOut ?? "";
+        string output = result.StdOut ?? "";
         string? buildId = _steam.InstalledBuildId(entry.AppId);
 
         // A success line for this exact AppId is required; a zero exit code alone still counts as
@@ -37,8 +37,8 @@ public class SteamUpdater : IServerUpdater
         // An error line marks failure even when a success line is also present.
         bool failed = !complete || errorLine is not null;
         string message = failed
-            ? errorLine ?? (r.ExitCode != 0
-                ? $"steamcmd exited {r.ExitCode}"
+            ? errorLine ?? (result.ExitCode != 0
+                ? $"steamcmd exited {result.ExitCode}"
                 : "Update did not complete — steamcmd reported no success. Try More → Reinstall.")
             : "Updated (buildid " + buildId + ")";
 
