@@ -1703,7 +1703,7 @@ public partial class AppController
         var newId   = UniqueId(Fenrania.Core.Instances.InstancePlanner.Slug(name));
         // The new row goes last in the grid: one past the highest SortOrder, or 1 when the library
         // is empty.
-        var sortAppended = (ListServers().Select(s => s.SortOrder).DefaultIfEmpty(0)).Max() + 1;
+        var sortAppended = ListServers().Select(s => s.SortOrder).DefaultIfEmpty(0).Max() + 1;
         var newEntry = source with
         {
             Id = newId,
@@ -1826,7 +1826,7 @@ public partial class AppController
         // rather than 1.
         if (source.GroupId is null && NumberOf(source) == 0) numbers.Add(1);
         // Example: sibling labels "Game 1" and "Game 3" give 4. Gaps are never refilled.
-        return (numbers.DefaultIfEmpty(0)).Max() + 1;
+        return numbers.DefaultIfEmpty(0).Max() + 1;
     }
 
     private static int NumberOf(ServerEntry e)
