@@ -1,7 +1,7 @@
 namespace Fenrania.Core.Scheduling;
 
-/// <summary>Next-run math for <see cref="ScheduledTask"/>s. Everything is UTC instants; <see cref="ScheduledTask.At"/>
-/// wall-clock times and <see cref="ScheduledTask.Days"/> are interpreted in the supplied <see cref="TimeZoneInfo"/>.</summary>
+/// <summary>Next-run math for <see cref="ScheduledTask"/>s. Everything is UTC instants; <see cref="ScheduleTrigger.DailyAt"/>
+/// wall-clock times and <see cref="ScheduleTrigger.Days"/> are interpreted in the supplied <see cref="TimeZoneInfo"/>.</summary>
 public static partial class ScheduleCalculator
 {
     /// <summary>True when the task has a due slot that has passed but not been run yet.</summary>
