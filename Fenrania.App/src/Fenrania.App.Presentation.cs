@@ -26,8 +26,7 @@ namespace Fenrania.App
                     // The WinRT As cast is used rather than a plain C# cast because the target
                     // arrives as a projected object. A target of the wrong type fails here, before
                     // any field is assigned.
-                    global::Microsoft.UI.Xaml.Controls.Grid element2 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    RootGrid = element2;
+                    this.RootGrid = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 3:
@@ -40,28 +39,28 @@ namespace Fenrania.App
                 {
                     // The server-row menu is not stored. It is reached only through its Opening
                     // event.
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element14 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element14).Opening += this.OnServerMoreMenuOpening;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element4 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element4).Opening += this.OnServerMoreMenuOpening;
                 }
                 break;
             case 17:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element42 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element42).Click += this.OnDownloadRowPause;
+                    global::Microsoft.UI.Xaml.Controls.Button element17 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element17).Click += this.OnDownloadRowPause;
                 }
                 // The separators are kept in fields so they can be hidden together with the items
                 // they divide.
                 break;
             case 18:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element42 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element42).Click += this.OnDownloadRowCancel;
+                    global::Microsoft.UI.Xaml.Controls.Button element18 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element18).Click += this.OnDownloadRowCancel;
                 }
                 break;
             case 34:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element12 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ((global::Microsoft.UI.Xaml.UIElement)element12).RightTapped += this.OnServerItemRightTapped;
+                    global::Microsoft.UI.Xaml.Controls.Grid element34 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                    ((global::Microsoft.UI.Xaml.UIElement)element34).RightTapped += this.OnServerItemRightTapped;
                 }
                 break;
             case 40:
@@ -95,22 +94,22 @@ namespace Fenrania.App
                 break;
             case 44:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element16 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element16).Click += this.OnAddInstance;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element44 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element44).Click += this.OnAddInstance;
                 }
                 break;
             case 45:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element17 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element17).Click += this.OnDuplicateInstance;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element45 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element45).Click += this.OnDuplicateInstance;
                 }
                 // OnClearDownloadHistory is bound here and again in case 109 for the expanded
                 // downloads view. Both buttons clear the same history.
                 break;
             case 46:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element18 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element18).Click += this.OnRenameInstance;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element46 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element46).Click += this.OnRenameInstance;
                 }
                 break;
             case 47:
@@ -136,8 +135,8 @@ namespace Fenrania.App
                 break;
             case 50:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element20 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element20).Click += this.OnRemoveFromLibrary;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element50 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element50).Click += this.OnRemoveFromLibrary;
                 }
                 break;
             case 51:
@@ -168,50 +167,44 @@ namespace Fenrania.App
                 break;
             case 55:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element5 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    TitleStrip = element5;
+                    this.TitleStrip = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 // All six detail tabs share OnSelectTab. The handler must tell them apart by
                 // sender, so each tab is kept in its own field for comparison.
                 break;
             case 56:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element6 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    BodyGrid = element6;
+                    this.BodyGrid = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 // TabRent is stored but gets no Click subscription in this method.
                 break;
             case 57:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Border element7 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                    OverLimitBanner = element7;
+                    this.OverLimitBanner = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
                 }
                 break;
             case 58:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element8 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    FirstRunOverlay = element8;
+                    this.FirstRunOverlay = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 // OnEditAddresses is bound here and in case 168. Two buttons open the same address
                 // editor.
                 break;
             case 59:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element9 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    PaletteOverlay = element9;
-                    ((global::Microsoft.UI.Xaml.UIElement)element9).Tapped += this.OnPaletteScrimTapped;
+                    this.PaletteOverlay = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                    ((global::Microsoft.UI.Xaml.UIElement)this.PaletteOverlay).Tapped += this.OnPaletteScrimTapped;
                 }
                 break;
             case 60:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element10 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    RedesignRoot = element10;
+                    this.RedesignRoot = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 61:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Border element30 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                    ((global::Microsoft.UI.Xaml.UIElement)element30).Tapped += this.OnPaletteSurfaceTapped;
+                    global::Microsoft.UI.Xaml.Controls.Border element61 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
+                    ((global::Microsoft.UI.Xaml.UIElement)element61).Tapped += this.OnPaletteSurfaceTapped;
                 }
                 break;
             case 62:
@@ -232,16 +225,16 @@ namespace Fenrania.App
                     // ManipulationDelta fires repeatedly while dragging and ManipulationCompleted
                     // fires once at the end. The grip's ManipulationMode must allow translation
                     // for either event to be raised.
-                    global::Microsoft.UI.Xaml.Controls.Button element39 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element39).Click += this.OnDismissFirstRun;
+                    global::Microsoft.UI.Xaml.Controls.Button element67 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element67).Click += this.OnDismissFirstRun;
                 }
                 // The button is stored without a handler. Its flyout is connected separately in
                 // case 205.
                 break;
             case 68:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element40 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element40).Click += this.OnFirstRunPickAGame;
+                    global::Microsoft.UI.Xaml.Controls.Button element68 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element68).Click += this.OnFirstRunPickAGame;
                 }
                 break;
             case 71:
@@ -251,28 +244,27 @@ namespace Fenrania.App
                 break;
             case 72:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element44 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element44).Click += this.OnDismissFirstRun;
+                    global::Microsoft.UI.Xaml.Controls.Button element72 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element72).Click += this.OnDismissFirstRun;
                 }
                 // The flyout's Opening event fires each time before it shows. That is the point at
                 // which the tier, email and renewal items from cases 222 to 224 can be refreshed.
                 break;
             case 73:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element45 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element45).Click += this.OnAddAllFirstRun;
+                    global::Microsoft.UI.Xaml.Controls.Button element73 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element73).Click += this.OnAddAllFirstRun;
                 }
                 break;
             case 79:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element49 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element49).Click += this.OnAddGame;
+                    global::Microsoft.UI.Xaml.Controls.Button element79 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element79).Click += this.OnAddGame;
                 }
                 break;
             case 80:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element22 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    StatusText = element22;
+                    this.StatusText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 81:
@@ -293,68 +285,61 @@ namespace Fenrania.App
                 break;
             case 84:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Border element28 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
-                    DownloadsBadge = element28;
+                    this.DownloadsBadge = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
                 }
                 break;
             case 85:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element27 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    DownloadsBadgeText = element27;
+                    this.DownloadsBadgeText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 86:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element23 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    NoActiveDownloadsText = element23;
+                    this.NoActiveDownloadsText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 87:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ItemsControl element24 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
-                    ActiveDownloadsList = element24;
+                    this.ActiveDownloadsList = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
                 }
                 break;
             case 88:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element25 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    NoDownloadHistoryText = element25;
+                    this.NoDownloadHistoryText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 89:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ItemsControl element26 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
-                    DownloadHistoryList = element26;
+                    this.DownloadHistoryList = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
                 }
                 break;
             case 90:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element50 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element50).Click += this.OnClearDownloadHistory;
+                    global::Microsoft.UI.Xaml.Controls.Button element90 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element90).Click += this.OnClearDownloadHistory;
                 }
                 break;
             case 91:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element29 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element29).Click += this.OnExpandDownloads;
+                    global::Microsoft.UI.Xaml.Controls.Button element91 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element91).Click += this.OnExpandDownloads;
                 }
                 break;
             case 92:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element33 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    OverLimitBannerText = element33;
+                    this.OverLimitBannerText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 93:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element34 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element34).Click += this.OnChooseWhichToKeep;
+                    global::Microsoft.UI.Xaml.Controls.Button element93 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element93).Click += this.OnChooseWhichToKeep;
                 }
                 break;
             case 94:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element35 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element35).Click += this.OnOverLimitRenewClicked;
+                    global::Microsoft.UI.Xaml.Controls.Button element94 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element94).Click += this.OnOverLimitRenewClicked;
                 }
                 break;
             case 95:
@@ -364,14 +349,12 @@ namespace Fenrania.App
                 break;
             case 96:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element58 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ConfigPanel = element58;
+                    this.ConfigPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 97:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element15 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    ConfigNote = element15;
+                    this.ConfigNote = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 98:
@@ -382,273 +365,236 @@ namespace Fenrania.App
                 break;
             case 99:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element37 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    ConfigContent = element37;
+                    this.ConfigContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 100:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element59 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    ConfigTitle = element59;
+                    this.ConfigTitle = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 101:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element36 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element36).Click += this.OnCloseConfig;
+                    global::Microsoft.UI.Xaml.Controls.Button element101 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element101).Click += this.OnCloseConfig;
                 }
                 break;
             case 102:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element31 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    DetailHeroRow = element31;
+                    this.DetailHeroRow = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 103:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element11 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    HomePanel = element11;
-                    ((global::Microsoft.UI.Xaml.FrameworkElement)element11).Loaded += this.OnHomeLoaded;
+                    this.HomePanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                    ((global::Microsoft.UI.Xaml.FrameworkElement)this.HomePanel).Loaded += this.OnHomeLoaded;
                 }
                 break;
             case 104:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element12 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    PulsePanel = element12;
+                    this.PulsePanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 105:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element13 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ModsView = element13;
+                    this.ModsView = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 106:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element21 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    DownloadsView = element21;
+                    this.DownloadsView = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 107:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element18 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    NoDownloadHistoryTextExpanded = element18;
+                    this.NoDownloadHistoryTextExpanded = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 108:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ItemsControl element19 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
-                    DownloadHistoryListExpanded = element19;
+                    this.DownloadHistoryListExpanded = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
                 }
                 break;
             case 109:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element20 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element20).Click += this.OnClearDownloadHistory;
+                    global::Microsoft.UI.Xaml.Controls.Button element109 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element109).Click += this.OnClearDownloadHistory;
                 }
                 break;
             case 110:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element14 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    NoActiveDownloadsTextExpanded = element14;
+                    this.NoActiveDownloadsTextExpanded = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 111:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ItemsControl element15 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
-                    ActiveDownloadsListExpanded = element15;
+                    this.ActiveDownloadsListExpanded = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
                 }
                 break;
             case 112:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element16 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element16).Click += this.OnMinimizeDownloads;
+                    global::Microsoft.UI.Xaml.Controls.Button element112 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element112).Click += this.OnMinimizeDownloads;
                 }
                 break;
             case 113:
                 {
-                    global::Microsoft.UI.Xaml.Controls.WebView2 element9 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
-                    StoreWeb = element9;
+                    this.StoreWeb = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
                 }
                 break;
             case 114:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element33 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    PulseContent = element33;
+                    this.PulseContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 115:
                 {
-                    global::Microsoft.UI.Xaml.Controls.WebView2 element10 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
-                    HomeWeb = element10;
+                    this.HomeWeb = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
                 }
                 break;
             case 116:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element26 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ConsolePanel = element26;
+                    this.ConsolePanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 117:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element27 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    BasicPanel = element27;
+                    this.BasicPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 118:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element28 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    AdvancedPanel = element28;
+                    this.AdvancedPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 119:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element29 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    EventsPanel = element29;
+                    this.EventsPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 120:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element30 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ModsPanel = element30;
+                    this.ModsPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 121:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element31 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    SchedulesPanel = element31;
+                    this.SchedulesPanel = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
                 }
                 break;
             case 122:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element33 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    SchedulesContent = element33;
+                    this.SchedulesContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 123:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element69 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.ScheduleAddButton = element69;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element69).Click += this.OnAddSchedule;
+                    this.ScheduleAddButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.ScheduleAddButton).Click += this.OnAddSchedule;
                 }
                 break;
             case 124:
                 {
-                    global::Microsoft.UI.Xaml.Controls.WebView2 element75 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
-                    ModsWeb = element75;
+                    this.ModsWeb = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
                 }
                 break;
             case 125:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element33 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    EventsContent = element33;
+                    this.EventsContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 126:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element36 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.EventsClearButton = element36;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element36).Click += this.OnClearEvents;
+                    this.EventsClearButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.EventsClearButton).Click += this.OnClearEvents;
                 }
                 break;
             case 127:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ScrollViewer element29 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ScrollViewer>(target);
-                    AdvancedScroll = element29;
+                    this.AdvancedScroll = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ScrollViewer>(target);
                 }
                 break;
             case 128:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element31 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    SettingsNote2 = element31;
+                    this.SettingsNote2 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 129:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element34 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.SettingsSaveAdvanced = element34;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element34).Click += this.OnSaveSettings;
+                    this.SettingsSaveAdvanced = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.SettingsSaveAdvanced).Click += this.OnSaveSettings;
                 }
                 break;
             case 130:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element35 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element35).Click += this.OnReloadSettings;
+                    global::Microsoft.UI.Xaml.Controls.Button element130 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element130).Click += this.OnReloadSettings;
                 }
                 break;
             case 131:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element38 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.SettingsDefaultsAdvanced = element38;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element38).Click += this.OnRestoreDefaults;
+                    this.SettingsDefaultsAdvanced = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.SettingsDefaultsAdvanced).Click += this.OnRestoreDefaults;
                 }
                 break;
             case 132:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element79 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    AdvancedContent = element79;
+                    this.AdvancedContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 133:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ScrollViewer element37 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ScrollViewer>(target);
-                    BasicScroll = element37;
+                    this.BasicScroll = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ScrollViewer>(target);
                 }
                 break;
             case 134:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element38 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    SettingsNote = element38;
+                    this.SettingsNote = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 135:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element41 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.SettingsSaveBasic = element41;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element41).Click += this.OnSaveSettings;
+                    this.SettingsSaveBasic = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.SettingsSaveBasic).Click += this.OnSaveSettings;
                 }
                 break;
             case 136:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element42 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element42).Click += this.OnReloadSettings;
+                    global::Microsoft.UI.Xaml.Controls.Button element136 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element136).Click += this.OnReloadSettings;
                 }
                 break;
             case 137:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element44 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.SettingsDefaultsBasic = element44;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element44).Click += this.OnRestoreDefaults;
+                    this.SettingsDefaultsBasic = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.SettingsDefaultsBasic).Click += this.OnRestoreDefaults;
                 }
                 break;
             case 138:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element107 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element107).Click += this.OnCopyInstallPath;
+                    global::Microsoft.UI.Xaml.Controls.Button element138 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element138).Click += this.OnCopyInstallPath;
                 }
                 break;
             case 139:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element109 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    BasicContent = element109;
+                    this.BasicContent = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 141:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element115 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element115).Click += this.OnCopyConsole;
+                    global::Microsoft.UI.Xaml.Controls.Button element141 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element141).Click += this.OnCopyConsole;
                 }
                 break;
             case 142:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBox element116 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBox>(target);
-                    ConsoleBox = element116;
+                    this.ConsoleBox = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBox>(target);
                 }
                 break;
             case 143:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element117 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    ConsoleBannerHost = element117;
+                    this.ConsoleBannerHost = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 144:
@@ -665,15 +611,13 @@ namespace Fenrania.App
                 break;
             case 146:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element115 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.TabExpandButton = element115;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element115).Click += this.OnToggleTabExpand;
+                    this.TabExpandButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)this.TabExpandButton).Click += this.OnToggleTabExpand;
                 }
                 break;
             case 147:
                 {
-                    global::Microsoft.UI.Xaml.Controls.FontIcon element116 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.FontIcon>(target);
-                    this.TabExpandIcon = element116;
+                    this.TabExpandIcon = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.FontIcon>(target);
                 }
                 break;
             case 148:
@@ -725,168 +669,163 @@ namespace Fenrania.App
                 break;
             case 161:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element9 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element9).Click += this.OnOpenPortsUpnp;
+                    global::Microsoft.UI.Xaml.Controls.Button element161 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element161).Click += this.OnOpenPortsUpnp;
                 }
                 break;
             case 162:
                 {
-                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element25 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element25).Click += this.OnPortForwardHelp;
+                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element162 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element162).Click += this.OnPortForwardHelp;
                 }
                 break;
             case 163:
                 {
-                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element28 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element28).Click += this.OnCopyLan;
+                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element163 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element163).Click += this.OnCopyLan;
                 }
                 break;
             case 165:
                 {
-                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element29 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element29).Click += this.OnCopyDns;
+                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element165 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element165).Click += this.OnCopyDns;
                 }
                 break;
             case 166:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element41 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element41).Click += this.OnEditAddresses;
+                    global::Microsoft.UI.Xaml.Controls.Button element166 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element166).Click += this.OnEditAddresses;
                 }
                 break;
             case 167:
                 {
-                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element48 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element48).Click += this.OnCopyPublic;
+                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element167 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element167).Click += this.OnCopyPublic;
                 }
                 break;
             case 168:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element50 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element50).Click += this.OnEditAddresses;
+                    global::Microsoft.UI.Xaml.Controls.Button element168 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element168).Click += this.OnEditAddresses;
                 }
                 break;
             case 169:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element51 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element51).Click += this.OnEnablePalworldRest;
+                    global::Microsoft.UI.Xaml.Controls.Button element169 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element169).Click += this.OnEnablePalworldRest;
                 }
                 break;
             case 174:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element90 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element90).Click += this.OnRestartServer;
+                    global::Microsoft.UI.Xaml.Controls.Button element174 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element174).Click += this.OnRestartServer;
                 }
                 break;
             case 180:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element112 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element112).Click += this.OnToggleManaged;
+                    global::Microsoft.UI.Xaml.Controls.Button element180 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element180).Click += this.OnToggleManaged;
                 }
                 break;
             case 181:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Grid element159 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                    ((global::Microsoft.UI.Xaml.FrameworkElement)element159).Loaded += this.OnSupervisorEyeLoaded;
+                    global::Microsoft.UI.Xaml.Controls.Grid element181 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                    ((global::Microsoft.UI.Xaml.FrameworkElement)element181).Loaded += this.OnSupervisorEyeLoaded;
                 }
                 break;
             case 182:
                 {
-                    global::Microsoft.UI.Xaml.Shapes.Ellipse element130 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Shapes.Ellipse>(target);
-                    SupervisorBloomEllipse = element130;
+                    this.SupervisorBloomEllipse = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Shapes.Ellipse>(target);
                 }
                 break;
             case 183:
                 {
-                    global::Microsoft.UI.Xaml.Shapes.Ellipse element131 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Shapes.Ellipse>(target);
-                    SupervisorGlowEllipse = element131;
+                    this.SupervisorGlowEllipse = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Shapes.Ellipse>(target);
                 }
                 break;
             case 188:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element42 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element42).Click += this.OnPrimaryAction;
+                    global::Microsoft.UI.Xaml.Controls.Button element188 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element188).Click += this.OnPrimaryAction;
                 }
                 break;
             case 189:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element46 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element46).Click += this.OnCancelDownload;
+                    global::Microsoft.UI.Xaml.Controls.Button element189 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element189).Click += this.OnCancelDownload;
                 }
                 break;
             case 190:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element48 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element48).Click += this.OnSetCustomHero;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element190 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element190).Click += this.OnSetCustomHero;
                 }
                 break;
             case 191:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element49 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element49).Click += this.OnResetHero;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element191 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element191).Click += this.OnResetHero;
                 }
                 break;
             case 192:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element51 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element51).Click += this.OnSetCustomLogo;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element192 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element192).Click += this.OnSetCustomLogo;
                 }
                 break;
             case 193:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element52 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element52).Click += this.OnResetLogo;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element193 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element193).Click += this.OnResetLogo;
                 }
                 break;
             case 194:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element54 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element54).Click += this.OnSetCustomIcon;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element194 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element194).Click += this.OnSetCustomIcon;
                 }
                 break;
             case 195:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element55 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element55).Click += this.OnResetIcon;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element195 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element195).Click += this.OnResetIcon;
                 }
                 break;
             case 196:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element57 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element57).Click += this.OnRenameServer;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element196 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element196).Click += this.OnRenameServer;
                 }
                 break;
             case 197:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element58 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element58).Click += this.OnResetName;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element197 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element197).Click += this.OnResetName;
                 }
                 break;
             case 199:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Image element62 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
-                    HeroLogoImage = element62;
+                    this.HeroLogoImage = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
                 }
                 break;
             case 200:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ListView element63 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ListView>(target);
-                    ServerList = element63;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)element63).SelectionChanged += this.OnSelectionChanged;
-                    ((global::Microsoft.UI.Xaml.Controls.ListViewBase)element63).ItemClick += this.OnServerItemClick;
+                    this.ServerList = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ListView>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.Selector)this.ServerList).SelectionChanged += this.OnSelectionChanged;
+                    ((global::Microsoft.UI.Xaml.Controls.ListViewBase)this.ServerList).ItemClick += this.OnServerItemClick;
                 }
                 break;
             case 201:
                 {
-                    global::Fenrania.App.ColumnResizeGrip element31 = global::WinRT.CastExtensions.As<global::Fenrania.App.ColumnResizeGrip>(target);
-                    ((global::Microsoft.UI.Xaml.UIElement)element31).ManipulationDelta += this.OnSidebarResize;
-                    ((global::Microsoft.UI.Xaml.UIElement)element31).ManipulationCompleted += this.OnSidebarResizeDone;
+                    global::Fenrania.App.ColumnResizeGrip element201 = global::WinRT.CastExtensions.As<global::Fenrania.App.ColumnResizeGrip>(target);
+                    ((global::Microsoft.UI.Xaml.UIElement)element201).ManipulationDelta += this.OnSidebarResize;
+                    ((global::Microsoft.UI.Xaml.UIElement)element201).ManipulationCompleted += this.OnSidebarResizeDone;
                 }
                 break;
             case 202:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBox element39 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBox>(target);
-                    SearchBox = element39;
-                    ((global::Microsoft.UI.Xaml.Controls.TextBox)element39).TextChanged += this.OnSearchChanged;
+                    this.SearchBox = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBox>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.TextBox)this.SearchBox).TextChanged += this.OnSearchChanged;
                 }
                 break;
             case 204:
@@ -896,22 +835,20 @@ namespace Fenrania.App
                 break;
             case 205:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element87 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element87).Opening += this.OnOptionsMenuOpening;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element205 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element205).Opening += this.OnOptionsMenuOpening;
                 }
                 break;
             case 208:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem element90 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>(target);
-                    this.OptionsStartupToggle = element90;
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element90).Click += this.ToggleStartupMenu;
+                    this.OptionsStartupToggle = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)this.OptionsStartupToggle).Click += this.ToggleStartupMenu;
                 }
                 break;
             case 209:
                 {
-                    global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem element91 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>(target);
-                    this.OptionsRedesignToggle = element91;
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element91).Click += this.ToggleRedesignMenu;
+                    this.OptionsRedesignToggle = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)this.OptionsRedesignToggle).Click += this.ToggleRedesignMenu;
                 }
                 break;
             case 212:
@@ -940,8 +877,7 @@ namespace Fenrania.App
                 break;
             case 216:
                 {
-                    global::Microsoft.UI.Xaml.Controls.StackPanel element95 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
-                    AccountStrip = element95;
+                    this.AccountStrip = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
                 }
                 break;
             case 217:
@@ -952,88 +888,80 @@ namespace Fenrania.App
                 break;
             case 218:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element97 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    this.AccountButton = element97;
+                    this.AccountButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
                 }
                 break;
             case 221:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element111 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
-                    this.AccountMenuFlyout = element111;
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element111).Opening += this.OnAccountMenuOpening;
+                    this.AccountMenuFlyout = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)this.AccountMenuFlyout).Opening += this.OnAccountMenuOpening;
                 }
                 break;
             case 222:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element114 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    AccountTierMenuItem = element114;
+                    this.AccountTierMenuItem = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
                 }
                 break;
             case 223:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element116 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    AccountEmailMenuItem = element116;
+                    this.AccountEmailMenuItem = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
                 }
                 break;
             case 224:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element117 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    AccountRenewalMenuItem = element117;
+                    this.AccountRenewalMenuItem = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
                 }
                 break;
             case 225:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element118 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    this.AccountLicenseMenuItem = element118;
+                    this.AccountLicenseMenuItem = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
                     ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)this.AccountLicenseMenuItem).Click += this.OnCopyLicenseKey;
                 }
                 break;
             case 226:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element119 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element119).Click += this.OnOpenAccountView;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element226 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element226).Click += this.OnOpenAccountView;
                 }
                 break;
             case 227:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element120 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element120).Click += this.OnUpgradeClicked;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element227 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element227).Click += this.OnUpgradeClicked;
                 }
                 break;
             case 228:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element121 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element121).Click += this.OnManageBillingClicked;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element228 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element228).Click += this.OnManageBillingClicked;
                 }
                 break;
             case 229:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element122 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element122).Click += this.OnRefreshAccount;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element229 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element229).Click += this.OnRefreshAccount;
                 }
                 break;
             case 230:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element123 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element123).Click += this.OnSignOut;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element230 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element230).Click += this.OnSignOut;
                 }
                 break;
             case 231:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Image element124 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
-                    TitleMark = element124;
+                    this.TitleMark = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
                 }
                 break;
             case 232:
                 {
-                    global::Microsoft.UI.Xaml.Controls.TextBlock element125 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
-                    TitleText = element125;
+                    this.TitleText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 233:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element132 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
-                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element132).Opening += this.OnTrayMenuOpening;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyout element233 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyout>(target);
+                    ((global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase)element233).Opening += this.OnTrayMenuOpening;
                 }
                 break;
             case 235:
