@@ -139,7 +139,7 @@ namespace Fenrania.App
         private global::Microsoft.UI.Xaml.Controls.Button SettingsDefaultsBasic;
         private global::Microsoft.UI.Xaml.Controls.Grid AdvancedPanel;
         private global::Microsoft.UI.Xaml.Controls.ScrollViewer AdvancedScroll;
-        private global::Microsoft.UI.Xaml.Controls.TextBlock SettingsNote2;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock SettingsNoteAdvanced;
         private global::Microsoft.UI.Xaml.Controls.StackPanel AdvancedContent;
         private global::Microsoft.UI.Xaml.Controls.Button SettingsSaveAdvanced;
         private global::Microsoft.UI.Xaml.Controls.Button SettingsDefaultsAdvanced;

@@ -516,7 +516,7 @@ namespace Fenrania.App
                 break;
             case 128:
                 {
-                    this.SettingsNote2 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                    this.SettingsNoteAdvanced = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                 }
                 break;
             case 129:

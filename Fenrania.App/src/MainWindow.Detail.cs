@@ -456,7 +456,7 @@ public sealed partial class MainWindow
         _configFile = view.Form?.FilePath is { Length: > 0 } form ? form : view.Raw?.FilePath;
         // The first time a config is opened its file is kept as the "original settings".
         if (_configFile is not null) Vm.CaptureDefaults(_configFile);
-        SettingsNote.Text = SettingsNote2.Text = ConfigNote.Text = _configRunning
+        SettingsNote.Text = SettingsNoteAdvanced.Text = ConfigNote.Text = _configRunning
             ? "The server is running: saved changes apply after a restart."
             : "Saved changes apply the next time the server starts.";
         SettingsDefaultsBasic.IsEnabled = SettingsDefaultsAdvanced.IsEnabled = _configFile is not null && Vm.HasDefaults(_configFile);
