@@ -59,7 +59,7 @@ public sealed partial class MainWindow
                 Content = new TextBlock
                 {
                     Text = $"Starting {selected.Name} will stop {string.Join(", ", names)}. Continue?",
-                    TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize
+                    TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize
                 },
                 PrimaryButtonText = "Stop & start",
                 CloseButtonText = "Cancel",
@@ -120,7 +120,7 @@ public sealed partial class MainWindow
                 Text = installed
                     ? $"Remove {selected.Name} from your library?\n\nIt's still installed — you can delete its files too, or keep them on disk."
                     : $"Remove {selected.Name} from your library?",
-                TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize
+                TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize
             },
             PrimaryButtonText = installed ? "Remove & uninstall" : "Remove",
             SecondaryButtonText = installed ? "Remove, keep files" : null,
@@ -207,7 +207,7 @@ public sealed partial class MainWindow
             Content = new TextBlock
             {
                 Text = "This verifies the game's files and re-downloads only what's missing or corrupt. Your saves and config are kept. Use it if the server won't launch or an update got stuck. For a clean slate, Uninstall (or Wipe Server for saves).",
-                TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize
+                TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize
             },
             PrimaryButtonText = "Repair",
             CloseButtonText = "Cancel",

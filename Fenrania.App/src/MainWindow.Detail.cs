@@ -219,7 +219,7 @@ public sealed partial class MainWindow
     }
 
     private Task<bool> ConfirmAsync(string title, string text, string yes) =>
-        ConfirmAsync(title, new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, yes);
+        ConfirmAsync(title, new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, yes);
 
     private async Task<bool> ConfirmAsync(string title, object content, string yes)
     {
@@ -367,7 +367,7 @@ public sealed partial class MainWindow
         };
         var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         line.Children.Add(new Ellipse { Width = EventDotSize, Height = EventDotSize, Fill = new SolidColorBrush(colour), VerticalAlignment = VerticalAlignment.Center });
-        line.Children.Add(new TextBlock { Text = $"{utc.ToLocalTime():g}  {message}", FontSize = EventIconSize, TextWrapping = TextWrapping.Wrap });
+        line.Children.Add(new TextBlock { Text = $"{utc.ToLocalTime():g}  {message}", FontSize = BodyFontSize, TextWrapping = TextWrapping.Wrap });
         return line;
     }
 
@@ -392,7 +392,7 @@ public sealed partial class MainWindow
             row.Children.Add(new TextBlock
             {
                 Text = $"{task.Name}  ·  {task.Action}  ·  {Vm.DescribeTrigger(task.Trigger)}\nLast: {Vm.LastRunText(task)}  ·  Next: {Vm.NextRunText(task)}",
-                TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize,
+                TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize,
             });
             var on = new ToggleSwitch { IsOn = task.Enabled, OnContent = "On", OffContent = "Off" };
             on.Toggled += (_, _) => { try { Vm.UpdateSchedule(task with { Enabled = on.IsOn }); } catch (Exception ex) { StatusText.Text = ex.Message; } PopulateSchedules(); };

@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window, IModStager
     private async Task ConfirmDeleteScheduleAsync(ScheduledTask task)
     {
         // Cancel is the default button so that pressing Enter does not delete.
-        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Delete schedule?", Content = new TextBlock { Text = $"\"{task.Name}\" will stop running.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Delete schedule?", Content = new TextBlock { Text = $"\"{task.Name}\" will stop running.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
         try { Vm.DeleteSchedule(task.Id); } catch (Exception ex) { StatusText.Text = ex.Message; }
         PopulateSchedules();
@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window, IModStager
         try
         {
             AppWindow.Show(); Activate();
-            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Account suspended", Content = new TextBlock { Text = "This account has been suspended. Contact support if you believe this is a mistake.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, CloseButtonText = "OK" };
+            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Account suspended", Content = new TextBlock { Text = "This account has been suspended. Contact support if you believe this is a mistake.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, CloseButtonText = "OK" };
             await dlg.ShowAsync();
         }
         catch { }
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window, IModStager
         // away.
         if (s.IsRunning)
         {
-            var go = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+            var go = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
             if (await go.ShowAsync() != ContentDialogResult.Primary) return;
         }
         // The backup reports progress through this callback, which moves each update onto the UI

@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window, IModStager
             {
                 Text = "This stops the download and aborts the job (not the same as Pause). Partly-downloaded files stay on disk, so starting again later resumes from where it left off.",
                 TextWrapping = TextWrapping.Wrap,
-                FontSize = EventIconSize
+                FontSize = BodyFontSize
             },
             PrimaryButtonText = "Cancel download",
             CloseButtonText = "Keep downloading",
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window, IModStager
             {
                 Text = "This permanently deletes this server instance — its files, saves, and config. Other instances of the game are not affected. This can't be undone.",
                 TextWrapping = TextWrapping.Wrap,
-                FontSize = EventIconSize
+                FontSize = BodyFontSize
             },
             PrimaryButtonText = "Delete instance",
             CloseButtonText = "Cancel",
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window, IModStager
             {
                 Text = "This stops the download and aborts the job (not the same as Pause). Partly-downloaded files stay on disk, so starting again later resumes from where it left off.",
                 TextWrapping = TextWrapping.Wrap,
-                FontSize = EventIconSize
+                FontSize = BodyFontSize
             },
             PrimaryButtonText = "Cancel download",
             CloseButtonText = "Keep downloading",

@@ -314,7 +314,7 @@ public sealed partial class MainWindow
         _installFailedDialogOpen = true;
         try
         {
-            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Couldn't install {failure.Name}", Content = new TextBlock { Text = failure.Message, TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "I already have it…", CloseButtonText = "OK" };
+            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Couldn't install {failure.Name}", Content = new TextBlock { Text = failure.Message, TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "I already have it…", CloseButtonText = "OK" };
             if (await dlg.ShowAsync() == ContentDialogResult.Primary) await AddExistingFolderAsync();
         }
         finally { _installFailedDialogOpen = false; }

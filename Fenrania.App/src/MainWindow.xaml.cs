@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window, Fenrania.Core.Mods.IModStager
     private ListView _restoreList;
     private string _restoreServerId;
     private bool _eyePulseStarted;
-    private const double EventIconSize = 14d;
+    private const double BodyFontSize = 14d;
     private const double EventDotSize = 9d;
     private const double SidebarMinWidth = 170d;
     private const double SidebarMaxWidth = 460d;
