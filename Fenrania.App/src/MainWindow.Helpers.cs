@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window, IModStager
         panel.Children.Add(slider);
 
         // The view is rendered in the Apply handler because once ShowAsync returns the dialog is
-        // gone and the frame is no longer laid out to paste from.
+        // gone and the frame is no longer laid out to render from.
         byte[]? baked = null; // baked in the click handler while the frame is still laid out
         var dlg = new ContentDialog { Title = "Adjust header image", Content = panel, PrimaryButtonText = "Apply", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary, XamlRoot = Content.XamlRoot };
         // The default dialog width limit is narrower than the frame can be, so it is raised to fit
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window, IModStager
         {
             // Rendering is asynchronous; the deferral keeps the dialog (and the frame) up until it is done.
             var wait = e.GetDeferral();
-            try { baked = await PasteView(source, frameW, frameH, transform); } finally { wait.Complete(); }
+            try { baked = await RenderHeaderFrameAsync(source, frameW, frameH, transform); } finally { wait.Complete(); }
         };
         return await dlg.ShowAsync() == ContentDialogResult.Primary ? baked : null;
     }

@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Account dialog. Gated by <see cref="_accountDialogOpen"/> so it can't be stacked.
     /// </summary>
-    private async void ShowAccountDialogAsync()
+    private async void ShowAccountDialog()
     {
         // This flag stops a second click from stacking another dialog while the first is still
         // being awaited.

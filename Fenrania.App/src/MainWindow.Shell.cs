@@ -264,7 +264,7 @@ public sealed partial class MainWindow
 
     private async void OnSignOut(object sender, RoutedEventArgs e) => await SignOutAsync();
 
-    private void OnOpenAccountView(object sender, RoutedEventArgs e) => ShowAccountDialogAsync();
+    private void OnOpenAccountView(object sender, RoutedEventArgs e) => ShowAccountDialog();
 
     private void OnUpgradeClicked(object sender, RoutedEventArgs e) => OpenAccountPage(PricingUrl);
 

@@ -326,7 +326,7 @@ public sealed partial class MainWindow
     /// Renders the header frame as the user left it (the image under <paramref name="transform"/>,
     /// clipped to the frame) at up to the source's resolution, as PNG bytes.
     /// </summary>
-    private async Task<byte[]?> PasteView(BitmapImage source, double frameW, double frameH, CompositeTransform transform)
+    private async Task<byte[]?> RenderHeaderFrameAsync(BitmapImage source, double frameW, double frameH, CompositeTransform transform)
     {
         var frame = VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot)
             .Select(p => FindByTransform(p.Child, transform)).FirstOrDefault(f => f is not null);
