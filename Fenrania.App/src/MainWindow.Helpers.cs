@@ -62,18 +62,18 @@ public sealed partial class MainWindow : Window, IModStager
         dlg.PrimaryButtonClick += async (s, e) =>
         {
             // Rendering is asynchronous; the deferral keeps the dialog (and the frame) up until it is done.
-            var wait = e.GetDeferral();
-            try { baked = await RenderHeaderFrameAsync(source, frameW, frameH, transform); } finally { wait.Complete(); }
+            var deferral = e.GetDeferral();
+            try { baked = await RenderHeaderFrameAsync(source, frameW, frameH, transform); } finally { deferral.Complete(); }
         };
         return await dlg.ShowAsync() == ContentDialogResult.Primary ? baked : null;
     }
 
     private async Task SetCustomIconAsync(string id)
     {
-        var fp = new Windows.Storage.Pickers.FileOpenPicker();
-        foreach (var ext in new[] { ".png", ".jpg", ".jpeg", ".ico", ".bmp", ".webp" }) fp.FileTypeFilter.Add(ext);
-        WinRT.Interop.InitializeWithWindow.Initialize(fp, WinRT.Interop.WindowNative.GetWindowHandle(this));
-        var file = await fp.PickSingleFileAsync();
+        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        foreach (var ext in new[] { ".png", ".jpg", ".jpeg", ".ico", ".bmp", ".webp" }) picker.FileTypeFilter.Add(ext);
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+        var file = await picker.PickSingleFileAsync();
         // A null file means the user cancelled the picker; nothing changes.
         if (file is null) return;
         await Vm.SetCustomIconAsync(id, file.Path);
@@ -158,8 +158,8 @@ public sealed partial class MainWindow : Window, IModStager
         // away.
         if (s.IsRunning)
         {
-            var go = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
-            if (await go.ShowAsync() != ContentDialogResult.Primary) return;
+            var confirm = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
         }
         // The backup reports progress through this callback, which moves each update onto the UI
         // thread.

@@ -147,7 +147,7 @@ public sealed partial class MainWindow
     {
         var community = msg.Community ?? _storeGameKey;
         var game = ModCatalog.Games.FirstOrDefault(g => g.Community == community);
-        var listing = (_storeGlobalShellUp ? _storeGlobalMods?.Where(m => m.Item1 == community).Select(m => m.Item2) : _storePage)
+        var listing = (_storeGlobalShellUp ? _storeGlobalMods?.Where(m => m.Community == community).Select(m => m.Listing) : _storePage)
             ?.FirstOrDefault(l => l.ItemId == msg.FullName);
         return (game, community, listing);
     }

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window, Fenrania.Core.Mods.IModStager
     private ModDownloadQueue _downloadQueue;
     private string _storeGameKey;
     private string _storeGlobalQuery;
-    private List<(string, ModListing)> _storeGlobalMods;
+    private List<(string Community, ModListing Listing)> _storeGlobalMods;
     private int _storeNav;
     private bool _storeWebInit;
     private bool _modsWebInit;
