@@ -218,7 +218,7 @@ public sealed partial class MainWindow
         // The dispatcher is taken from the current thread, the UI thread this handler runs on
         // after the await, so Repair's callbacks land back on the UI.
         var dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
-        Vm.Repair(selected.Id, a => dispatcher.TryEnqueue(new Microsoft.UI.Dispatching.DispatcherQueueHandler(() => a())));
+        Vm.Repair(selected.Id, a => dispatcher.TryEnqueue(() => a()));
         StatusText.Text = Vm.Status;
     }
 

@@ -163,7 +163,6 @@ public sealed partial class MainWindow : Window, IModStager
         }
         // The backup reports progress through this callback, which moves each update onto the UI
         // thread.
-        Action<Action> ui = a => DispatcherQueue.TryEnqueue(() => a());
-        Vm.Backup(s.Id, ui); StatusText.Text = Vm.Status;
+        Vm.Backup(s.Id, a => DispatcherQueue.TryEnqueue(() => a())); StatusText.Text = Vm.Status;
     }
 }
