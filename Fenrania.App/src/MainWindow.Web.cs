@@ -147,7 +147,7 @@ public sealed partial class MainWindow
     {
         var community = msg.Community ?? _storeGameKey;
         var game = ModCatalog.Games.FirstOrDefault(g => g.Community == community);
-        var listing = (_storeGlobalShellUp ? _storeGlobalMods?.Where(m => m.Item1 == community).Select(m => m.Item2) : _storePage)
+        var listing = (_storeGlobalShellUp ? _storeGlobalMods?.Where(m => m.Community == community).Select(m => m.Listing) : _storePage)
             ?.FirstOrDefault(l => l.ItemId == msg.FullName);
         return (game, community, listing);
     }
@@ -314,7 +314,7 @@ public sealed partial class MainWindow
         _installFailedDialogOpen = true;
         try
         {
-            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Couldn't install {failure.Name}", Content = new TextBlock { Text = failure.Message, TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "I already have it…", CloseButtonText = "OK" };
+            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["SleekDialog"], Title = $"Couldn't install {failure.Name}", Content = new TextBlock { Text = failure.Message, TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "I already have it…", CloseButtonText = "OK" };
             if (await dlg.ShowAsync() == ContentDialogResult.Primary) await AddExistingFolderAsync();
         }
         finally { _installFailedDialogOpen = false; }
@@ -326,7 +326,7 @@ public sealed partial class MainWindow
     /// Renders the header frame as the user left it (the image under <paramref name="transform"/>,
     /// clipped to the frame) at up to the source's resolution, as PNG bytes.
     /// </summary>
-    private async Task<byte[]?> PasteView(BitmapImage source, double frameW, double frameH, CompositeTransform transform)
+    private async Task<byte[]?> RenderHeaderFrameAsync(BitmapImage source, double frameW, double frameH, CompositeTransform transform)
     {
         var frame = VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot)
             .Select(p => FindByTransform(p.Child, transform)).FirstOrDefault(f => f is not null);

@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window, IModStager
         panel.Children.Add(slider);
 
         // The view is rendered in the Apply handler because once ShowAsync returns the dialog is
-        // gone and the frame is no longer laid out to paste from.
+        // gone and the frame is no longer laid out to render from.
         byte[]? baked = null; // baked in the click handler while the frame is still laid out
         var dlg = new ContentDialog { Title = "Adjust header image", Content = panel, PrimaryButtonText = "Apply", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary, XamlRoot = Content.XamlRoot };
         // The default dialog width limit is narrower than the frame can be, so it is raised to fit
@@ -62,18 +62,18 @@ public sealed partial class MainWindow : Window, IModStager
         dlg.PrimaryButtonClick += async (s, e) =>
         {
             // Rendering is asynchronous; the deferral keeps the dialog (and the frame) up until it is done.
-            var wait = e.GetDeferral();
-            try { baked = await PasteView(source, frameW, frameH, transform); } finally { wait.Complete(); }
+            var deferral = e.GetDeferral();
+            try { baked = await RenderHeaderFrameAsync(source, frameW, frameH, transform); } finally { deferral.Complete(); }
         };
         return await dlg.ShowAsync() == ContentDialogResult.Primary ? baked : null;
     }
 
     private async Task SetCustomIconAsync(string id)
     {
-        var fp = new Windows.Storage.Pickers.FileOpenPicker();
-        foreach (var ext in new[] { ".png", ".jpg", ".jpeg", ".ico", ".bmp", ".webp" }) fp.FileTypeFilter.Add(ext);
-        WinRT.Interop.InitializeWithWindow.Initialize(fp, WinRT.Interop.WindowNative.GetWindowHandle(this));
-        var file = await fp.PickSingleFileAsync();
+        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        foreach (var ext in new[] { ".png", ".jpg", ".jpeg", ".ico", ".bmp", ".webp" }) picker.FileTypeFilter.Add(ext);
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+        var file = await picker.PickSingleFileAsync();
         // A null file means the user cancelled the picker; nothing changes.
         if (file is null) return;
         await Vm.SetCustomIconAsync(id, file.Path);
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window, IModStager
     private async Task ConfirmDeleteScheduleAsync(ScheduledTask task)
     {
         // Cancel is the default button so that pressing Enter does not delete.
-        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Delete schedule?", Content = new TextBlock { Text = $"\"{task.Name}\" will stop running.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+        var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Delete schedule?", Content = new TextBlock { Text = $"\"{task.Name}\" will stop running.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Delete", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
         try { Vm.DeleteSchedule(task.Id); } catch (Exception ex) { StatusText.Text = ex.Message; }
         PopulateSchedules();
@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window, IModStager
         try
         {
             AppWindow.Show(); Activate();
-            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Account suspended", Content = new TextBlock { Text = "This account has been suspended. Contact support if you believe this is a mistake.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, CloseButtonText = "OK" };
+            var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = "Account suspended", Content = new TextBlock { Text = "This account has been suspended. Contact support if you believe this is a mistake.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, CloseButtonText = "OK" };
             await dlg.ShowAsync();
         }
         catch { }
@@ -158,12 +158,11 @@ public sealed partial class MainWindow : Window, IModStager
         // away.
         if (s.IsRunning)
         {
-            var go = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = EventIconSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
-            if (await go.ShowAsync() != ContentDialogResult.Primary) return;
+            var confirm = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SleekDialog"], Title = $"Back up {s.Name}?", Content = new TextBlock { Text = "Backing up briefly stops the server for a clean copy of its world & config. A managed (Supervisor-on) server restarts automatically right after.", TextWrapping = TextWrapping.Wrap, FontSize = BodyFontSize }, PrimaryButtonText = "Stop & back up", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
         }
         // The backup reports progress through this callback, which moves each update onto the UI
         // thread.
-        Action<Action> ui = a => DispatcherQueue.TryEnqueue(() => a());
-        Vm.Backup(s.Id, ui); StatusText.Text = Vm.Status;
+        Vm.Backup(s.Id, a => DispatcherQueue.TryEnqueue(() => a())); StatusText.Text = Vm.Status;
     }
 }
